@@ -1,0 +1,9 @@
+using Prism.Events;
+
+namespace solbeto.Events
+{
+    /// <summary>
+    /// No payload; subscribers receive only notification of the publish.
+    /// </summary>
+    public class CloseQueueDisplayEvent : PubSubEvent { }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace solbeto.Helper
+{
+    /// <summary>
+    /// A small UTF-8 text file holding one entry per line, under
+    /// <c>%LocalAppData%\OBLAREX\</c>.
+    /// </summary>
+    public sealed class BeamQrLineFile
+    {
+        private readonly string _path;
+
+        public BeamQrLineFile(string path)
+        {
+            _path = path;
+        }
+
+        public static string DefaultPath(string fileName)
+        {
+            return Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "OBLAREX", fileName);
+        }
+
+        /// <summary>Every non-blank line; a missing or unreadable file is empty.</summary>
+        public List<string> Read()
+        {
+            var lines = new List<string>();
+            try
+            {
+                if (!File.Exists(_path)) return lines;
+                // ReadAllLines reads everything before the loop starts, so a read error leaves the
+                // list empty.
+                foreach (string line in File.ReadAllLines(_path, Utf8NoBom))
+                    if (!string.IsNullOrWhiteSpace(line)) lines.Add(line.TrimEnd());
+            }
+            catch (Exception)
+            {
+                // Unreadable — return what was read so far.
+            }
+            return lines;
+        }
+
+        /// <summary>False when the file could not be written.</summary>
+        public bool Write(IEnumerable<string> lines)
+        {
+            try
+            {
+                string dir = Path.GetDirectoryName(_path);
+                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                // Same write-temp-then-swap as WebStorageMirrorFile, for the same reason.
+                string temp = _path + ".tmp";
+                // The lines are enumerated during the write. If that enumeration throws, the
+                // result is false and the file is left as it was.
+                File.WriteAllLines(temp, lines, Utf8NoBom);
+                if (File.Exists(_path)) File.Replace(temp, _path, null);
+                else File.Move(temp, _path);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static readonly UTF8Encoding Utf8NoBom = new UTF8Encoding(false);
+    }
+}

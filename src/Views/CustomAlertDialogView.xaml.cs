@@ -1,0 +1,20 @@
+using solbeto.Properties;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace solbeto.Views
+{
+
+    public partial class CustomAlertDialogView : UserControl
+    {
+        public CustomAlertDialogView()
+        {
+            InitializeComponent();
+            // Set after InitializeComponent, so the font named in settings replaces any font set
+            // in XAML.
+            FontFamily = new FontFamily(new Uri("pack://application:,,,/OBLAREX;component"), $"./Fonts/#{Settings.Default.FontFamily}");
+        }
+    }
+}

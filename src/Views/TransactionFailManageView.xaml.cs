@@ -1,0 +1,17 @@
+using solbeto.ViewModels.ShopTab.InnerDialog.PayDialog.Steps.TransactionManageFail;
+using System.Windows.Controls;
+
+namespace solbeto.Views
+{
+
+    public partial class TransactionFailManageView : UserControl
+    {
+        /// <summary>
+        /// Only loads the XAML; there are no code-behind handlers.
+        /// </summary>
+        public TransactionFailManageView()
+        {
+            InitializeComponent();
+        }
+    }
+}
