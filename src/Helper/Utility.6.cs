@@ -1,10 +1,5 @@
 using MaterialDesignThemes.Wpf;
 using Microsoft.ML.OnnxRuntime;
-using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Client.Disconnecting;
-using MQTTnet.Extensions.ManagedClient;
-using MQTTnet.Protocol;
 using Newtonsoft.Json;
 using Nanoid;
 using Prism.Regions;

@@ -27,7 +27,6 @@ using System.Runtime.InteropServices;
 using solbeto.Utilities;
 using MQTTnet.Protocol;
 using solbeto.Enumerate;
-using MQTTnet.Client.Unsubscribing;
 using MaterialDesignThemes.Wpf;
 using solbeto.Helpers;
 using LibVLCSharp.Shared;

@@ -1,4 +1,3 @@
-using MQTTnet.Protocol;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Model;

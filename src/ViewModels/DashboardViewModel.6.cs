@@ -1,6 +1,5 @@
 using LibVLCSharp.Shared;
 using MaterialDesignThemes.Wpf;
-using MQTTnet;
 using MQTTnet.Client;
 using MQTTnet.Extensions.ManagedClient;
 using MQTTnet.Formatter;

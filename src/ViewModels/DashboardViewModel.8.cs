@@ -1,9 +1,5 @@
 using Makaretu.Dns;
 using Microsoft.AppCenter.Crashes;
-using MQTTnet;
-using MQTTnet.Client.Connecting;
-using MQTTnet.Exceptions;
-using MQTTnet.Extensions.ManagedClient;
 using MQTTnet.Protocol;
 using Prism.Mvvm;
 using Prism.Regions;
@@ -20,7 +16,6 @@ using solbeto.Model;
 using solbeto.Views;
 using yesPlay;
 using yesPlay.Helper;
-using MQTTnet.Protocol;
 namespace solbeto.ViewModels
 {
     public partial class DashboardViewModel : BindableBase, INavigationAware, IRegionMemberLifetime

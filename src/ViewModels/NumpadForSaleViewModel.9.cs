@@ -1,6 +1,5 @@
 using libzkfpcsharp;
 using LibVLCSharp.Shared;
-using MQTTnet;
 using Newtonsoft.Json;
 using solbeto.Constants;
 using solbeto.EDCLib;

@@ -14,7 +14,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using Microsoft.AppCenter.Analytics;
-using MQTTnet.Client;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;

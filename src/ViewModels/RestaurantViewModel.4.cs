@@ -1,6 +1,5 @@
 using Accord.Video.DirectShow;
 using MaterialDesignThemes.Wpf;
-using MQTTnet.Protocol;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Prism.Events;

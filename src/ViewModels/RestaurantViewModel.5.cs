@@ -1,6 +1,4 @@
 using libzkfpcsharp;
-using MQTTnet;
-using MQTTnet.Client;
 using solbeto.DatabaseServices;
 using solbeto.Event;
 using solbeto.Events;

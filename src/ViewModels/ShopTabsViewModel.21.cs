@@ -15,8 +15,6 @@ using Accord.Video.DirectShow;
 using CefSharp;
 using LibVLCSharp.Shared;
 using MathNet.Numerics;
-using MQTTnet;
-using MQTTnet.Extensions.ManagedClient;
 using Newtonsoft.Json;
 using solbeto.DatabaseServices;
 using solbeto.Events;

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using MQTTnet.Server;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;

@@ -53,7 +53,6 @@ using Decoder = solbeto.Helper.Decoder;
 using LibVLCSharp.Shared;
 using Cursors = System.Windows.Input.Cursors;
 using PCSC;
-using MQTTnet.Client.Disconnecting;
 using solbeto.Model.Responder;
 
 namespace solbeto.ViewModels

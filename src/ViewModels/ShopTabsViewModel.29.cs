@@ -1,9 +1,6 @@
 using CefSharp;
 using Dapper;
 using MaterialDesignThemes.Wpf;
-using MQTTnet;
-using MQTTnet.Client.Disconnecting;
-using MQTTnet.Protocol;
 using solbeto.Constants;
 using solbeto.Extensions;
 using solbeto.Helper;

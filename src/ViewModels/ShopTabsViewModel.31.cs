@@ -31,7 +31,6 @@ using static solbeto.Helper.SettlementManager;
 using solbeto.DatabaseServices.Realms.Models;
 using solbeto.DatabaseServices.Realms;
 using solbeto.DatabaseServices.Services;
-using MQTTnet;
 using CefSharp;
 using static solbeto.DatabaseServices.Services.MQTT;
 using System.Timers;

@@ -9,8 +9,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using CefSharp;
 using LibVLCSharp.Shared;
-using MQTTnet.Adapter;
-using MQTTnet.Server;
 using Newtonsoft.Json;
 using solbeto.Api;
 using solbeto.Constant;

@@ -1,7 +1,6 @@
 #region using
 
 using CefSharp;
-using MQTTnet.Client;
 using Serilog;
 using solbeto.APICommunication.Base;
 using solbeto.APIs;

@@ -1,7 +1,3 @@
-using MQTTnet.Client;
-using MQTTnet.Client.Connecting;
-using MQTTnet.Client.Disconnecting;
-using MQTTnet.Client.Options;
 using Newtonsoft.Json;
 using solbeto.CustomUI;
 using solbeto.Enums;

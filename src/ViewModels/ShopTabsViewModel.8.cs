@@ -9,7 +9,6 @@ using CefSharp;
 using CefSharp.Wpf;
 using Dapper;
 using MaterialDesignThemes.Wpf;
-using MQTTnet.Extensions.ManagedClient;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;

@@ -1,6 +1,5 @@
 using Accord.Video.DirectShow;
 using Microsoft.AppCenter.Analytics;
-using MQTTnet.Client.Connecting;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;
