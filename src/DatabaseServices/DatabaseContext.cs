@@ -1,7 +1,6 @@
 using System;
 using System.Data.Entity;
 using solbeto.Model;
-using SQLite;
 using System.Data.SQLite;
 using SQLite.CodeFirst;
 using System.Data.Common;

@@ -1,4 +1,3 @@
-using Dapper.Contrib.Extensions;
 using solbeto.Extensions;
 using solbeto.Model;
 using solbeto.Properties;

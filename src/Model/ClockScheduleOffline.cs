@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Dapper.Contrib.Extensions;
 using PropertyChanged;
 using Realms;
 

@@ -1,4 +1,3 @@
-using Dapper.Contrib.Extensions;
 using PropertyChanged;
 using Realms;
 using System;

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel.DataAnnotations;
-using Dapper.Contrib.Extensions;
 
 namespace solbeto.Model
 {

@@ -1,4 +1,3 @@
-using Dapper.Contrib.Extensions;
 using System;
 using System.ComponentModel.DataAnnotations;
 

@@ -1,4 +1,3 @@
-using SQLite.CodeFirst;
 
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;

@@ -1,5 +1,4 @@
 using Dapper;
-using Dapper.Contrib.Extensions;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Caching.Abstractions;
 using Microsoft.Extensions.Caching.InMemory;
@@ -19,7 +18,6 @@ using RJCP.IO.Ports;
 using Serilog;
 using Serilog.Exceptions;
 using Serilog.Sinks.File;
-using SQLite.CodeFirst;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -14,7 +14,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using SQLite.CodeFirst;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

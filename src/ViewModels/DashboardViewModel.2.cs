@@ -1,6 +1,5 @@
 using Accord.Video;
 using Clean.Data.Model;
-using Dapper.Contrib.Extensions;
 using libzkfpcsharp;
 using System;
 using System.Collections.Generic;

@@ -83,7 +83,6 @@ using MaterialDesignThemes.Wpf;
 using static solbeto.ViewModels.ReportPageViewModel;
 using Prism.Common;
 using Dapper;
-using Slapper;
 using System.Windows.Forms;
 using Application = System.Windows.Application;
 using solbeto.Printing.KitchenSticker;

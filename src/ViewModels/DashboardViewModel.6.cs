@@ -20,7 +20,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Serilog.Core;
-using Slapper;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

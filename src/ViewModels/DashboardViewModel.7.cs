@@ -12,7 +12,6 @@ using Prism.Mvvm;
 using Prism.Regions;
 using Serilog;
 using Serilog.Core;
-using Slapper;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -18,7 +18,6 @@ using Serilog;
 using MaterialDesignThemes.Wpf;
 using System.Windows.Controls;
 using System.ComponentModel.DataAnnotations;
-using Dapper.Contrib.Extensions;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Prism.Events;

@@ -1,5 +1,4 @@
 using CefSharp;
-using SQLite;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -25,7 +25,6 @@ using solbeto.Model.Enum;
 using solbeto.Activators;
 using Newtonsoft.Json;
 using System.Windows;
-using Slapper;
 
 namespace solbeto.ViewModels
 {

@@ -1,4 +1,3 @@
-using Dapper.Contrib.Extensions;
 using solbeto.Constants;
 using solbeto.DatabaseServices;
 using solbeto.Events;

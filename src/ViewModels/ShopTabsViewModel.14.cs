@@ -29,7 +29,6 @@ using solbeto.Model.Enum;
 using solbeto.Services;
 using solbeto.Views;
 using solbeto.Views.Growls;
-using Slapper;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -17,7 +17,6 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using RJCP.IO.Ports;
 using Serilog;
-using SQLite.CodeFirst;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -14,8 +14,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Serilog;
-using Slapper;
-using SQLite.CodeFirst;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

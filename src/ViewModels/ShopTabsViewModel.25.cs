@@ -1,6 +1,5 @@
 using CefSharp;
 using Dapper;
-using Dapper.Contrib.Extensions;
 using MaterialDesignThemes.Wpf;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;

@@ -16,7 +16,6 @@ using Prism.Services.Dialogs;
 using Realms;
 using Serilog;
 using Serilog.Events;
-using Slapper;
 using System;
 using System.Printing;
 using System.Windows.Media;

@@ -19,7 +19,6 @@ using Prism.Mvvm;
 using Prism.Regions;
 using ToastNotifications.Lifetime.Clear;
 using ToastNotifications;
-using SQLite.CodeFirst;
 using Dapper;
 using System.Data;
 using System.Diagnostics.Tracing;

@@ -14,7 +14,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
-using SQLite.CodeFirst;
 using Sentry;
 using System;
 using System.Collections.Concurrent;

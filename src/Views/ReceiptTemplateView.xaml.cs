@@ -1,4 +1,3 @@
-using Dapper.Contrib.Extensions;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Models;
