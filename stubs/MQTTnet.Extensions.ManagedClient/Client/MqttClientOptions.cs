@@ -129,7 +129,7 @@ namespace MQTTnet.Client
             return this;
         }
 
-        public MqttClientOptionsBuilder WithTcpServer(string server, int? port = null)
+        public MqttClientOptionsBuilder WithTcpServer(string server, int port)
         {
             _options.ChannelOptions = new MqttClientTcpOptions { Server = server, Port = port };
             _options.WebSocketUri = null;
@@ -142,7 +142,7 @@ namespace MQTTnet.Client
             return this;
         }
 
-        public MqttClientOptionsBuilder WithCleanSession(bool value = true)
+        public MqttClientOptionsBuilder WithCleanSession(bool value)
         {
             _options.CleanSession = value;
             return this;
