@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 using Newtonsoft.Json;
 using solbeto.DatabaseServices;
 using solbeto.Model;

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CefSharp;
-using CefSharp.DevTools;
 using CefSharp.Wpf;
 
 namespace solbeto.Helper

@@ -15,7 +15,6 @@ using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Services;
 using solbeto.View.Component;
-using RJCP.IO.Ports;
 using Serilog;
 using Serilog.Exceptions;
 using Serilog.Sinks.File;

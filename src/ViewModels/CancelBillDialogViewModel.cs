@@ -1,4 +1,3 @@
-using CefSharp;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using solbeto.EDCLib.Helper;

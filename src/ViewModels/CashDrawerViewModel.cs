@@ -1,4 +1,3 @@
-using Accord.Collections;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using solbeto.Helper;
@@ -24,7 +23,6 @@ using solbeto.Extensions;
 using ToastNotifications;
 using ToastNotifications.Lifetime;
 using ToastNotifications.Position;
-using Binding = RJCP.IO.Ports.Binding;
 using Message = solbeto.Model.Message;
 using Application = System.Windows.Application;
 using Serilog;

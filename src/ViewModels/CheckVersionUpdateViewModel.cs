@@ -1,4 +1,3 @@
-using CefSharp.DevTools.Network;
 using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using Microsoft.AppCenter.Analytics;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Services;

@@ -1,7 +1,5 @@
-using Accord.Video;
 using Clean.Data.Model;
 using Dapper.Contrib.Extensions;
-using libzkfpcsharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,7 +29,6 @@ using MQTTnet.Client.Unsubscribing;
 using MaterialDesignThemes.Wpf;
 using solbeto.Helpers;
 using LibVLCSharp.Shared;
-using Accord.Math;
 using System.Windows.Resources;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;

@@ -1,6 +1,5 @@
 using LibVLCSharp.Shared;
 using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using MQTTnet;
 using MQTTnet.Client;
 using MQTTnet.Extensions.ManagedClient;

@@ -1,5 +1,4 @@
 using Makaretu.Dns;
-using Microsoft.AppCenter.Crashes;
 using MQTTnet;
 using MQTTnet.Client.Connecting;
 using MQTTnet.Exceptions;

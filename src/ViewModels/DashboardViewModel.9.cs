@@ -1,4 +1,3 @@
-using CefSharp.Wpf;
 using Prism.Mvvm;
 using Prism.Regions;
 using solbeto.Constants;

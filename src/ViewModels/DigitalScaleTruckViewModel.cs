@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 using LibVLCSharp.Shared;
 using Newtonsoft.Json;
 using Prism.Commands;
@@ -33,7 +32,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using PCSC.Iso7816;
 using System.Timers;
 
 namespace solbeto.ViewModels

@@ -12,7 +12,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using RJCP.IO.Ports;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using MQTTnet.Server;
 using Prism.Commands;
 using Prism.Events;

@@ -1,4 +1,3 @@
-using Microsoft.AppCenter.Analytics;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

@@ -1,5 +1,4 @@
 using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 using System;
 using System.Threading.Tasks;
 using solbeto.Events;
@@ -27,7 +26,6 @@ using System.Net.Http;
 using Sentry;
 using Newtonsoft.Json.Linq;
 using solbeto.Extensions;
-using Microsoft.AppCenter.Crashes;
 using System.Net.NetworkInformation;
 using solbeto.EDCLib.Helper;
 using solbeto.EDCLib.Model.Enum;

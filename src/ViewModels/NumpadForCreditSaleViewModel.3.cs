@@ -16,7 +16,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using RJCP.IO.Ports;
 using Sentry.Infrastructure;
 using Serilog;
 using Serilog.Exceptions;

@@ -1,5 +1,3 @@
-using Accord.Video.DirectShow;
-using CefSharp;
 using Dapper;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.Win32;

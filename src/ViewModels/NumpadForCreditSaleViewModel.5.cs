@@ -7,7 +7,6 @@ using System.Net.Http.Headers;
 using System.Windows;
 using System.Windows.Input;
 using MaterialDesignThemes.Wpf;
-using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using solbeto.EDCLib.Model;
 using solbeto.EDCLib.Model.Enum;
 using solbeto.EDCLib.Protocol.KLManager;

@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 
 using MaterialDesignThemes.Wpf;
 

@@ -1,6 +1,5 @@
 #region using
 
-using CefSharp;
 using solbeto.Model;
 using solbeto.Helper;
 using solbeto.Properties;
@@ -13,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Printing;
 using System.Windows.Interop;
-using RJCP.IO.Ports;
 using Serilog;
 using MaterialDesignThemes.Wpf;
 using System.Windows.Controls;
@@ -38,7 +36,6 @@ using System.Windows.Media.Imaging;
 using ZXing;
 using System.Windows.Input;
 using solbeto.Services.PartnerServices;
-using CefSharp.DevTools.Runtime;
 using Common.Log;
 using System.Text.Json;
 using solbeto.ViewModels.Orders.Dialogs;

@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 using HN.Controls.ImageEx;
 using LibVLCSharp.Shared;
 using solbeto.Dialog;
@@ -33,7 +32,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using System.Windows.Xps;
 using solbeto.Services;
-using Zeroconf;
 using ZXing;
 
 namespace solbeto.ViewModels

@@ -1,4 +1,3 @@
-using CefSharp;
 using SQLite;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using libzkfpcsharp;
 using LibVLCSharp.Shared;
 using MQTTnet;
 using Newtonsoft.Json;

@@ -1,5 +1,3 @@
-using CefSharp;
-using CefSharp.DevTools.CacheStorage;
 using Newtonsoft.Json;
 using solbeto.Api;
 using solbeto.EDCLib.Model.Enum;

@@ -1,5 +1,3 @@
-using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using solbeto.Helper;
 using solbeto.Model;
 using Prism.Commands;

@@ -1,5 +1,3 @@
-using CefSharp;
-using CefSharp.Wpf;
 using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using Prism.Commands;

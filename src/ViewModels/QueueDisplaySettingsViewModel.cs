@@ -1,4 +1,3 @@
-using Accord;
 using Dapper;
 using solbeto.DatabaseServices;
 using solbeto.Events;

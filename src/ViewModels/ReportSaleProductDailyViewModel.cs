@@ -1,4 +1,3 @@
-using CefSharp;
 using Microsoft.AppCenter.Analytics;
 using Prism.Commands;
 using Prism.Events;

@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 using Newtonsoft.Json;
 using OpenCvSharp.Dnn;
 using Prism.Commands;

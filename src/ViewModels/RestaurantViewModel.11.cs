@@ -1,4 +1,3 @@
-using Microsoft.AppCenter.Crashes;
 using solbeto.DatabaseServices;
 using solbeto.Extensions;
 using solbeto.Helper;

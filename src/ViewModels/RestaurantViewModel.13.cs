@@ -1,4 +1,3 @@
-using CefSharp;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 using MaterialDesignThemes.Wpf;
 using MQTTnet.Protocol;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using libzkfpcsharp;
 using MQTTnet;
 using MQTTnet.Client;
 using solbeto.DatabaseServices;

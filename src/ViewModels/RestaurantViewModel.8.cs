@@ -20,7 +20,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
-using RJCP.IO.Ports;
 using solbeto.Model.Enum;
 using solbeto.Activators;
 using Newtonsoft.Json;

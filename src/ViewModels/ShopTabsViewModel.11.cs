@@ -1,5 +1,3 @@
-using CefSharp;
-using CefSharp.Wpf;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using Prism.Commands;

@@ -1,7 +1,4 @@
-using Accord.Video.DirectShow;
-using PCSC;
 using PelteVo.Models;
-using RJCP.IO.Ports;
 using Sentry;
 using ZXing;
 using ZXing.Common;

@@ -1,4 +1,3 @@
-using CefSharp;
 using LibVLCSharp.Shared;
 using MathNet.Numerics;
 using Newtonsoft.Json;

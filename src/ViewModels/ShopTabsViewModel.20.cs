@@ -1,6 +1,5 @@
 using Dapper;
 using Makaretu.Dns;
-using PCSC;
 using solbeto.Constant;
 using solbeto.DatabaseServices;
 using solbeto.Events;
@@ -15,7 +14,6 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using RJCP.IO.Ports;
 using Serilog;
 using SQLite.CodeFirst;
 using System;

@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Accord.Video.DirectShow;
-using CefSharp;
 using LibVLCSharp.Shared;
 using MathNet.Numerics;
 using MQTTnet;
@@ -29,7 +27,6 @@ using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using SkiaSharp;
-using Zeroconf;
 
 namespace solbeto.ViewModels
 {

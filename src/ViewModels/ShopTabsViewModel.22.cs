@@ -1,5 +1,3 @@
-using CefSharp;
-using CefSharp.Wpf;
 using LibVLCSharp.Shared;
 using MaterialDesignThemes.Wpf;
 using MQTTnet;

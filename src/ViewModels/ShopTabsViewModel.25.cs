@@ -1,4 +1,3 @@
-using CefSharp;
 using Dapper;
 using Dapper.Contrib.Extensions;
 using MaterialDesignThemes.Wpf;
@@ -22,7 +21,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
-using RJCP.IO.Ports;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

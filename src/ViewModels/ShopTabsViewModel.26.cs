@@ -1,4 +1,3 @@
-using CefSharp;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;

@@ -1,4 +1,3 @@
-using CefSharp;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;
@@ -19,7 +18,6 @@ using solbeto.Services;
 using solbeto.Shared;
 using solbeto.UserControls;
 using solbeto.Views;
-using RJCP.IO.Ports;
 
 
 using System;
@@ -40,7 +38,6 @@ using Notification = solbeto.Model.Notification;
 
 
 using CashRegister = solbeto.Model.CashRegister;
-using Microsoft.AppCenter.Crashes;
 
 
 using Cache = solbeto.Helper.Cache;
@@ -52,7 +49,6 @@ using Decoder = solbeto.Helper.Decoder;
 
 using LibVLCSharp.Shared;
 using Cursors = System.Windows.Input.Cursors;
-using PCSC;
 using MQTTnet.Client.Disconnecting;
 using solbeto.Model.Responder;
 

@@ -1,4 +1,3 @@
-using CefSharp.DevTools.CSS;
 using Dapper;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;

@@ -1,4 +1,3 @@
-using CefSharp;
 using Dapper;
 using MaterialDesignThemes.Wpf;
 using MQTTnet;

@@ -32,7 +32,6 @@ using solbeto.DatabaseServices.Realms.Models;
 using solbeto.DatabaseServices.Realms;
 using solbeto.DatabaseServices.Services;
 using MQTTnet;
-using CefSharp;
 using static solbeto.DatabaseServices.Services.MQTT;
 using System.Timers;
 using System.Diagnostics;
@@ -40,7 +39,6 @@ using System.Windows.Media.Animation;
 using solbeto.Model.Request;
 using solbeto.Services;
 using solbeto.Views.Shops;
-using PCSC.Iso7816;
 using System.Windows.Threading;
 
 namespace solbeto.ViewModels

@@ -1,6 +1,4 @@
 using KeepAwake;
-using CefSharp;
-using CefSharp.Wpf;
 using LibVLCSharp.Shared;
 using Makaretu.Dns;
 using MaterialDesignThemes.Wpf;
@@ -29,8 +27,6 @@ using solbeto.Views.Components;
 using solbeto.Views.Components.ManageSaveBill;
 using solbeto.Views.Components.ManageKitchenStatus;
 using solbeto.Views.Components.ManageCounterQueue;
-using PCSC;
-using PCSC.Iso7816;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
-using CefSharp;
 using LibVLCSharp.Shared;
 using MQTTnet.Adapter;
 using MQTTnet.Server;
@@ -33,7 +32,6 @@ using ZXing;
 using ZXing.Common;
 using ZXing.Datamatrix;
 using ZXing.QrCode.Internal;
-using PCSC;
 
 // ReSharper disable once CheckNamespace
 

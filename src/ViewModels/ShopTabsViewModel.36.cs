@@ -1,5 +1,3 @@
-using Accord.Video.DirectShow;
-using CefSharp.Wpf;
 using MaterialDesignThemes.Wpf;
 using OpenCvSharp;
 using solbeto.Command;

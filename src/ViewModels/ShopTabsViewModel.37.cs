@@ -1,6 +1,4 @@
-using CefSharp;
 using Makaretu.Dns;
-using Microsoft.AppCenter.Crashes;
 using solbeto.DatabaseServices;
 using solbeto.Extensions;
 using solbeto.Helper;
@@ -16,7 +14,6 @@ using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using Prism.Unity;
-using RJCP.IO.Serial;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -29,7 +26,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Zeroconf;
 using static solbeto.Model.Enum.MappingFilter;
 using static System.Net.Mime.MediaTypeNames;
 

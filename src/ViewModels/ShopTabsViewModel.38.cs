@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 using MathNet.Numerics.LinearAlgebra.Double.Solvers;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.VisualBasic.Logging;
@@ -17,7 +16,6 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using RJCP.IO.Ports;
 using Serilog;
 using System;
 using System.Collections.Generic;

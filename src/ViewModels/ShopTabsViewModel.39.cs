@@ -19,7 +19,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using CefSharp.DevTools.CSS;
 using System.Windows.Media.Animation;
 
 namespace solbeto.ViewModels

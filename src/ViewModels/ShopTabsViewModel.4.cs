@@ -32,7 +32,6 @@ using Prism.Events;
 using solbeto.Bases;
 using solbeto.Views;
 using solbeto.Widgets;
-using RJCP.IO.Ports;
 using Serilog;
 
 namespace solbeto.ViewModels

@@ -1,4 +1,3 @@
-using CefSharp;
 using Newtonsoft.Json;
 using OfflineInvoice;
 using solbeto.Events;

@@ -20,7 +20,6 @@ using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using Serilog;
-using Accord.Video.DirectShow;
 using MessageBox = System.Windows.MessageBox;
 using solbeto.HttpRequests;
 using solbeto.Converter;

@@ -1,7 +1,5 @@
 using MaterialDesignThemes.Wpf;
-using Microsoft.AppCenter.Analytics;
 using OpenCvSharp;
-using solbeto.CefSharp;
 using solbeto.Events;
 using solbeto.Helper;
 using solbeto.Model;

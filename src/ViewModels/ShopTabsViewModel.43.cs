@@ -1,4 +1,3 @@
-using CefSharp.DevTools.Page;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using solbeto.Events;
@@ -13,7 +12,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using RJCP.IO.Ports;
 using Serilog;
 using System;
 using System.Collections.Concurrent;

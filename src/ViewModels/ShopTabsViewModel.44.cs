@@ -1,4 +1,3 @@
-using CefSharp;
 using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -20,7 +19,6 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using solbeto.Model.Enum;
 using solbeto.Views;
-using RJCP.IO.Ports;
 using Sentry.Protocol;
 using Serilog;
 using System;

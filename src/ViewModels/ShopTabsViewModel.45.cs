@@ -9,12 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Prism.Mvvm;
 using Prism.Regions;
-using Accord.Video;
-using Accord.Video.DirectShow;
-using CefSharp;
-using CefSharp.DevTools.Network;
-using CefSharp.DevTools.Page;
-using CefSharp.Wpf;
 using LibVLCSharp.Shared;
 using MaterialDesignThemes.Wpf;
 using OpenCvSharp;
@@ -71,7 +65,6 @@ using solbeto.View.Shop_Tabs.Product;
 using solbeto.View.Shop_Tabs.Product.Popup.ProductBarcodeScan;
 using solbeto.Views;
 using solbeto.Views.ItemViews;
-using solbeto.zkemkeeper;
 
 namespace solbeto.ViewModels
 {

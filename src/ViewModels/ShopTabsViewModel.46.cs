@@ -13,7 +13,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Accord.Video.DirectShow;
 using MathNet.Numerics.Random;
 using Microsoft.VisualBasic.Devices;
 using Microsoft.Win32;

@@ -1,6 +1,5 @@
 #region using
 
-using CefSharp;
 using MQTTnet.Client;
 using Serilog;
 using solbeto.APICommunication.Base;

@@ -16,12 +16,9 @@ using solbeto.Helpers;
 using solbeto.Properties;
 using System.Text.Json;
 using System.Printing;
-using CefSharp.Wpf;
 using nudetection;
 using solbeto.Model.Zkteco;
-using Microsoft.AppCenter.Crashes;
 using QRCoder;
-using RJCP.IO.Ports;
 using Unity;
 
 using System.Threading.Tasks;

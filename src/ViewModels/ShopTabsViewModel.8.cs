@@ -5,8 +5,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Resources.Languages;
 using solbeto.Services;
-using CefSharp;
-using CefSharp.Wpf;
 using Dapper;
 using MaterialDesignThemes.Wpf;
 using MQTTnet.Extensions.ManagedClient;

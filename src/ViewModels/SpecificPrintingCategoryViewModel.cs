@@ -1,6 +1,5 @@
 using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using solbeto.Event;
 using solbeto.Extensions;

@@ -1,4 +1,3 @@
-using Microsoft.AppCenter.Analytics;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;

@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 using Microsoft.AppCenter.Analytics;
 using MQTTnet.Client.Connecting;
 using Newtonsoft.Json;

@@ -1,6 +1,5 @@
 using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using solbeto.DatabaseServices;
 using solbeto.Dialogs;
 using solbeto.Extensions;

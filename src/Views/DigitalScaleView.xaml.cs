@@ -1,4 +1,3 @@
-using CefSharp.DevTools.DOM;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using CefSharp.DevTools.Runtime;
 using solbeto.ViewModels;
 using System;
 using System.Windows;

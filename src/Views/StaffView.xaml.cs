@@ -1,4 +1,3 @@
-using CefSharp.DevTools.DOM;
 using solbeto.Utility;
 using solbeto.ViewModels;
 using System;

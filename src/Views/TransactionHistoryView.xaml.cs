@@ -1,4 +1,3 @@
-using CefSharp;
 using Microsoft.Win32;
 using LibVLCSharp.Shared;
 using solbeto.ViewModels;

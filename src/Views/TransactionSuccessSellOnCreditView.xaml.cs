@@ -1,4 +1,3 @@
-using CefSharp;
 using solbeto.ViewModels;
 using System;
 using System.Windows;

@@ -1,4 +1,3 @@
-using CefSharp;
 using solbeto.Helpers;
 using solbeto.ViewModels;
 using System;
