@@ -32,11 +32,6 @@ namespace CefSharp.Wpf
             SetCurrentValue(WebBrowserProperty, this);
         }
 
-        public ChromiumWebBrowser(string address) : this()
-        {
-            Address = address;
-        }
-
         public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
 
         public event EventHandler<FrameLoadStartEventArgs> FrameLoadStart;
