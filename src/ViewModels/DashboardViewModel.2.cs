@@ -1,6 +1,4 @@
-using Accord.Video;
 using Clean.Data.Model;
-using libzkfpcsharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,7 +27,6 @@ using solbeto.Enumerate;
 using MaterialDesignThemes.Wpf;
 using solbeto.Helpers;
 using LibVLCSharp.Shared;
-using Accord.Math;
 using System.Windows.Resources;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;

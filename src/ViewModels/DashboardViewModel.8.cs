@@ -1,5 +1,4 @@
 using Makaretu.Dns;
-using Microsoft.AppCenter.Crashes;
 using MQTTnet.Protocol;
 using Prism.Mvvm;
 using Prism.Regions;

@@ -1,4 +1,3 @@
-using libzkfpcsharp;
 using LibVLCSharp.Shared;
 using Newtonsoft.Json;
 using solbeto.Constants;

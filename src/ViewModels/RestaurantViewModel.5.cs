@@ -1,4 +1,3 @@
-using libzkfpcsharp;
 using solbeto.DatabaseServices;
 using solbeto.Event;
 using solbeto.Events;

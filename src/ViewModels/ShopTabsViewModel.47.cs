@@ -1,6 +1,5 @@
 #region using
 
-using CefSharp;
 using Serilog;
 using solbeto.APICommunication.Base;
 using solbeto.APIs;

@@ -1,4 +1,3 @@
-using Accord.Video.DirectShow;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using Prism.Commands;
