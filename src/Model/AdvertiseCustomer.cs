@@ -1,4 +1,5 @@
 using Realms;
+using PropertyChanged;
 
 namespace solbeto.Model
 {

@@ -1,4 +1,5 @@
 using Realms;
+using PropertyChanged;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 

@@ -1,6 +1,5 @@
 using System;
 using Realms;
-using MongoDB.Bson;
 using System.Net.NetworkInformation;
 using PropertyChanged;
 

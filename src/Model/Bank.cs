@@ -1,5 +1,4 @@
 using Realms;
-using MongoDB.Bson;
 using System.Net.NetworkInformation;
 using PropertyChanged;
 

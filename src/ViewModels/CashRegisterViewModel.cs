@@ -14,7 +14,6 @@ using System.Collections.ObjectModel;
 using solbeto.Helper;
 using System.Threading.Tasks;
 using solbeto.View.Dialog;
-using Realms.Sync;
 
 namespace solbeto.ViewModels
 {
