@@ -28,8 +28,6 @@ using Prism.Regions;
 using Serilog;
 using HN.Controls;
 using static solbeto.Helper.SettlementManager;
-using solbeto.DatabaseServices.Realms.Models;
-using solbeto.DatabaseServices.Realms;
 using solbeto.DatabaseServices.Services;
 using MQTTnet;
 using CefSharp;

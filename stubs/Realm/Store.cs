@@ -128,14 +128,27 @@ namespace Realms
             {
                 lock (sync)
                 {
-                    if (commit)
+                    try
                     {
-                        Save();
+                        if (commit)
+                        {
+                            Save();
+                            return;
+                        }
                     }
-                    else
+                    catch (Exception e) when (!(e is RealmException))
                     {
-                        Clear();
-                        Load(committed);
+                        commit = false;
+                        throw new RealmException("The write to " + path + " failed: " + e.Message, e);
+                    }
+                    finally
+                    {
+                        if (!commit)
+                        {
+                            // Back to the last commit: what the transaction did is dropped.
+                            Clear();
+                            Load(committed);
+                        }
                     }
                 }
             }
@@ -207,7 +220,11 @@ namespace Realms
                 if (obj.Store == this && objects.TryGetValue(obj.GetType(), out var list) && list.Remove(obj))
                 {
                     obj.Removed = true;
-                    keys.Remove(obj.GetType());
+                    var key = ModelInfo.Of(obj.GetType()).PrimaryKey?.GetValue(obj);
+                    if (key != null && keys.TryGetValue(obj.GetType(), out var index))
+                    {
+                        index.Remove(key);
+                    }
                 }
             }
         }
@@ -298,89 +315,123 @@ namespace Realms
         }
 
         /// <summary>
-        /// Writes every stored object to the file. Links to removed objects are dropped, and plain
-        /// objects that stored objects were given since are stored with them.
+        /// Writes every stored object to the file. Links to removed objects are dropped first, and
+        /// plain objects that stored objects were given since are stored with them.
         /// </summary>
         private void Save()
         {
-            var types = new JObject();
-            foreach (var pair in unknownTypes)
-            {
-                types[pair.Key] = pair.Value;
-            }
             var pending = new Queue<RealmObjectBase>(objects.Values.SelectMany(list => list));
-            var written = new Dictionary<Type, JArray>();
             while (pending.Count > 0)
             {
                 var obj = pending.Dequeue();
-                var info = ModelInfo.Of(obj.GetType());
-                var json = new JObject { ["$id"] = obj.Id };
-                foreach (var property in info.Properties)
+                foreach (var property in ModelInfo.Of(obj.GetType()).Properties)
                 {
                     var value = property.GetValue(obj);
                     if (value is RealmObjectBase linked)
                     {
-                        json[property.Name] = Link(linked, pending, obj.Owner);
                         if (linked.Removed)
                         {
                             property.SetValue(obj, null);
                         }
+                        else if (linked.Store == null)
+                        {
+                            // A plain object set on a stored one is stored with it, as Add would.
+                            Manage(linked, ++nextId, obj.Owner);
+                            pending.Enqueue(linked);
+                        }
                     }
                     else if (value is IList list && ModelInfo.IsList(property.PropertyType))
                     {
-                        var items = new JArray();
-                        foreach (var item in list.Cast<object>().ToList())
+                        foreach (var item in list.OfType<RealmObjectBase>().ToList())
                         {
-                            if (item is RealmObjectBase o && o.Removed)
+                            if (item.Removed)
                             {
                                 list.Remove(item);
-                                continue;
                             }
-                            items.Add(item is RealmObjectBase other ? Link(other, pending, obj.Owner) : ToToken(item));
+                            else if (item.Store == null)
+                            {
+                                Manage(item, ++nextId, obj.Owner);
+                                pending.Enqueue(item);
+                            }
                         }
-                        json[property.Name] = items;
-                    }
-                    else
-                    {
-                        json[property.Name] = ToToken(value);
                     }
                 }
-                if (!written.TryGetValue(obj.GetType(), out var array))
+            }
+            var text = new StringWriter();
+            using (var writer = new JsonTextWriter(text))
+            {
+                writer.WriteStartObject();
+                writer.WritePropertyName("SchemaVersion");
+                writer.WriteValue(schemaVersion);
+                writer.WritePropertyName("NextId");
+                writer.WriteValue(nextId);
+                writer.WritePropertyName("Types");
+                writer.WriteStartObject();
+                foreach (var pair in unknownTypes)
                 {
-                    array = new JArray();
-                    written[obj.GetType()] = array;
-                    types[obj.GetType().Name] = array;
+                    writer.WritePropertyName(pair.Key);
+                    pair.Value.WriteTo(writer);
                 }
-                array.Add(json);
+                foreach (var pair in objects.Where(pair => pair.Value.Count > 0))
+                {
+                    var properties = ModelInfo.Of(pair.Key).Properties;
+                    writer.WritePropertyName(pair.Key.Name);
+                    writer.WriteStartArray();
+                    foreach (var obj in pair.Value)
+                    {
+                        writer.WriteStartObject();
+                        writer.WritePropertyName("$id");
+                        writer.WriteValue(obj.Id);
+                        foreach (var property in properties)
+                        {
+                            writer.WritePropertyName(property.Name);
+                            var value = property.GetValue(obj);
+                            if (value is IList list && ModelInfo.IsList(property.PropertyType))
+                            {
+                                writer.WriteStartArray();
+                                foreach (var item in list)
+                                {
+                                    WriteValue(writer, item);
+                                }
+                                writer.WriteEndArray();
+                            }
+                            else
+                            {
+                                WriteValue(writer, value);
+                            }
+                        }
+                        writer.WriteEndObject();
+                    }
+                    writer.WriteEndArray();
+                }
+                writer.WriteEndObject();
+                writer.WriteEndObject();
             }
-            var file = new JObject
-            {
-                ["SchemaVersion"] = schemaVersion,
-                ["NextId"] = nextId,
-                ["Types"] = types,
-            };
-            committed = file.ToString(Formatting.None);
-            File.WriteAllText(path, committed);
+            // Written beside and then moved over the file, so the file always holds a whole commit.
+            File.WriteAllText(path + ".tmp", text.ToString());
+            File.Move(path + ".tmp", path, true);
+            committed = text.ToString();
         }
 
-        private JToken Link(RealmObjectBase linked, Queue<RealmObjectBase> pending, Realm realm)
+        private static void WriteValue(JsonWriter writer, object value)
         {
-            if (linked.Removed)
+            if (value is RealmObjectBase linked)
             {
-                return JValue.CreateNull();
+                writer.WriteStartObject();
+                writer.WritePropertyName("$ref");
+                writer.WriteValue(linked.GetType().Name);
+                writer.WritePropertyName("$id");
+                writer.WriteValue(linked.Id);
+                writer.WriteEndObject();
             }
-            if (linked.Store == null)
+            else if (value == null || value is IConvertible || value is DateTimeOffset || value is Guid || value is TimeSpan || value is byte[])
             {
-                // A plain object set on a stored one is stored with it, as Add would.
-                Manage(linked, ++nextId, realm);
-                pending.Enqueue(linked);
+                writer.WriteValue(value);
             }
-            return new JObject { ["$ref"] = linked.GetType().Name, ["$id"] = linked.Id };
-        }
-
-        private static JToken ToToken(object value)
-        {
-            return value == null ? JValue.CreateNull() : JToken.FromObject(value, serializer);
+            else
+            {
+                serializer.Serialize(writer, value);
+            }
         }
 
         private void Load(string text)
@@ -395,9 +446,10 @@ namespace Realms
             unknownTypes = new Dictionary<string, JToken>();
             var byId = new Dictionary<long, RealmObjectBase>();
             var loaded = new List<(RealmObjectBase, JObject)>();
+            var modelTypes = ModelTypes();
             foreach (var pair in (JObject)file["Types"])
             {
-                var type = FindType(pair.Key);
+                modelTypes.TryGetValue(pair.Key, out var type);
                 if (type == null)
                 {
                     unknownTypes[pair.Key] = pair.Value;
@@ -453,19 +505,31 @@ namespace Realms
             return token.ToObject(type, serializer);
         }
 
-        private static Type FindType(string className)
+        /// <summary>Model classes by class name: those of the default schema first, then any other loaded.</summary>
+        private static Dictionary<string, Type> ModelTypes()
         {
+            var types = new Dictionary<string, Type>();
             lock (Schema.RealmSchema.DefaultTypes)
             {
-                var type = Schema.RealmSchema.DefaultTypes.FirstOrDefault(t => t.Name == className);
-                if (type != null)
+                Schema.RealmSchema.DefaultTypes.ForEach(type => types[type.Name] = type);
+            }
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type[] candidates;
+                try
                 {
-                    return type;
+                    candidates = assembly.GetTypes();
+                }
+                catch (System.Reflection.ReflectionTypeLoadException e)
+                {
+                    candidates = e.Types.Where(type => type != null).ToArray();
+                }
+                foreach (var type in candidates.Where(type => typeof(RealmObjectBase).IsAssignableFrom(type) && !type.IsAbstract && !types.ContainsKey(type.Name)))
+                {
+                    types[type.Name] = type;
                 }
             }
-            return AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(assembly => { try { return assembly.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                .FirstOrDefault(t => t.Name == className && typeof(RealmObjectBase).IsAssignableFrom(t) && !t.IsAbstract);
+            return types;
         }
     }
 }
