@@ -27,7 +27,6 @@ namespace Realms
     public sealed class PreserveAttribute : Attribute
     {
         public bool AllMembers;
-        public bool Conditional;
 
         public PreserveAttribute()
         {
@@ -36,7 +35,6 @@ namespace Realms
         public PreserveAttribute(bool allMembers, bool conditional)
         {
             AllMembers = allMembers;
-            Conditional = conditional;
         }
     }
 
@@ -46,10 +44,7 @@ namespace Realms
     {
         public WovenAttribute(Type helperType)
         {
-            HelperType = helperType;
         }
-
-        public Type HelperType { get; }
     }
 
     /// <summary>Left by the weaver on a property whose accessors go through GetValue/SetValue once managed.</summary>

@@ -10,9 +10,9 @@ namespace Realms
     {
         public delegate void MigrationCallbackDelegate(Migration migration, ulong oldSchemaVersion);
 
-        public RealmConfiguration(string optionalPath = null)
+        public RealmConfiguration(string databasePath)
         {
-            DatabasePath = System.IO.Path.GetFullPath(optionalPath ?? "default.realm");
+            DatabasePath = System.IO.Path.GetFullPath(databasePath);
         }
 
         public string DatabasePath { get; }
@@ -170,7 +170,7 @@ namespace Realms
             owner?.EndWrite(true);
         }
 
-        public void Rollback()
+        private void Rollback()
         {
             var owner = realm;
             realm = null;

@@ -12,11 +12,8 @@ namespace Realms
 {
     public interface IRealmObjectBase
     {
+        /// <summary>The realm through which the object was added (null while plain or once loaded from the file).</summary>
         Realm Realm { get; }
-
-        bool IsManaged { get; }
-
-        bool IsValid { get; }
     }
 
     public abstract class RealmObjectBase : IRealmObjectBase, INotifyPropertyChanged
