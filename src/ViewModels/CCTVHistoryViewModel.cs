@@ -14,7 +14,6 @@ using solbeto.Model;
 using solbeto.Services;
 using Prism.Commands;
 using Prism.Events;
-using Prism.Logging;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;

@@ -81,7 +81,6 @@ using Serilog;
 using Newtonsoft.Json;
 using MaterialDesignThemes.Wpf;
 using static solbeto.ViewModels.ReportPageViewModel;
-using Prism.Common;
 using Dapper;
 using Slapper;
 using System.Windows.Forms;

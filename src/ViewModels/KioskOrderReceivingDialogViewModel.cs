@@ -4,7 +4,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using solbeto.Helper;
-using Prism.Logging;
 using solbeto.Services;
 using Prism.Services.Dialogs;
 using StringIO = System.IO;

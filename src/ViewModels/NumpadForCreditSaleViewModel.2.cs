@@ -6,7 +6,6 @@ using solbeto.Helper;
 using solbeto.Model.Enum;
 using solbeto.Model;
 using Prism.Commands;
-using Prism.Common;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;

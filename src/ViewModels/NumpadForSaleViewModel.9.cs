@@ -18,7 +18,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Mvvm;
-using Prism.Navigation;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using Serilog;

@@ -38,7 +38,6 @@ using solbeto.View.ShopTaps.OwnerOnly;
 using solbeto.ViewModels.ProductVM;
 using solbeto.View.ShopTaps.PopupSection;
 using solbeto.View.ShopTaps.VatPrintout.NonVAT;
-using Prism.Unity;
 using Unity;
 using HN.Controls.ImageEx.Core;
 using solbeto.Model.TransferTokenToMobile;

@@ -15,7 +15,6 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using Prism.Unity;
 using RJCP.IO.Serial;
 using Serilog;
 using System;

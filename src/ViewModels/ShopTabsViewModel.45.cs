@@ -54,8 +54,6 @@ using solbeto.Model.Enum;
 using solbeto.Model.SK11;
 using solbeto.MultiPosPrinter;
 using solbeto.MultiScreen;
-using solbeto.Prism;
-using solbeto.Prism.Components.ViewModel;
 using solbeto.Repository;
 using solbeto.SK11;
 using solbeto.Tax_invoice;

@@ -18,7 +18,6 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Reactive.Linq;
-using PrismExtension.Core;
 using SkiaSharp;
 using System.Windows;
 using System.Windows.Media.Animation;

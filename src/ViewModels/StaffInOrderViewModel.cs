@@ -10,7 +10,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using Prism.Unity;
 using Serilog;
 using System;
 using System.Collections.Generic;
