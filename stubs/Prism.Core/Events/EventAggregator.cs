@@ -2,7 +2,7 @@
 // instance of each event type, handed out by GetEvent<T>().
 using System;
 using System.Collections.Generic;
-using System.Windows.Threading;
+using System.Threading;
 
 namespace Prism.Events
 {
@@ -14,8 +14,9 @@ namespace Prism.Events
     public class EventAggregator : IEventAggregator
     {
         private readonly Dictionary<Type, EventBase> _events = new Dictionary<Type, EventBase>();
-        // The dispatcher of the thread that creates the aggregator (the UI thread): ThreadOption.UIThread runs there.
-        private readonly Dispatcher _uiDispatcher = Dispatcher.CurrentDispatcher;
+        // The synchronization context of the thread that creates the aggregator: on the WPF UI thread that
+        // is the dispatcher's, and ThreadOption.UIThread subscribers are posted to it.
+        private readonly SynchronizationContext _uiContext = SynchronizationContext.Current;
 
         public TEventType GetEvent<TEventType>() where TEventType : EventBase, new()
         {
@@ -24,7 +25,7 @@ namespace Prism.Events
                 if (!_events.TryGetValue(typeof(TEventType), out var existing))
                 {
                     existing = new TEventType();
-                    existing.UIDispatcher = _uiDispatcher;
+                    existing.UIContext = _uiContext;
                     _events[typeof(TEventType)] = existing;
                 }
                 return (TEventType)existing;

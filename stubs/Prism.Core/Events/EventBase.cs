@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Windows.Threading;
+using System.Threading;
 
 namespace Prism.Events
 {
@@ -13,7 +13,7 @@ namespace Prism.Events
     {
         private readonly List<Subscription> _subscriptions = new List<Subscription>();
 
-        internal Dispatcher UIDispatcher { get; set; }
+        internal SynchronizationContext UIContext { get; set; }
 
         public void Unsubscribe(SubscriptionToken token)
         {
@@ -25,6 +25,8 @@ namespace Prism.Events
         {
             if (action == null)
                 throw new ArgumentNullException(nameof(action));
+            if (threadOption == ThreadOption.UIThread && UIContext == null)
+                throw new InvalidOperationException("ThreadOption.UIThread needs the EventAggregator to be created on the UI thread.");
             var subscription = new Subscription
             {
                 Token = new SubscriptionToken(),
@@ -72,7 +74,7 @@ namespace Prism.Events
                 switch (subscription.ThreadOption)
                 {
                     case ThreadOption.UIThread:
-                        UIDispatcher.BeginInvoke(run);
+                        UIContext.Post(_ => run(), null);
                         break;
                     case ThreadOption.BackgroundThread:
                         Task.Run(run);

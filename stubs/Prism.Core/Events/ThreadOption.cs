@@ -6,7 +6,7 @@ namespace Prism.Events
     {
         /// <summary>On the publisher's thread, before Publish returns.</summary>
         PublisherThread,
-        /// <summary>Queued to the UI thread's dispatcher.</summary>
+        /// <summary>Posted to the UI thread (the synchronization context the EventAggregator was created on).</summary>
         UIThread,
         /// <summary>On a thread-pool thread.</summary>
         BackgroundThread
