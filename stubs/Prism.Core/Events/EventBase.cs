@@ -67,7 +67,7 @@ namespace Prism.Events
                 Action run = () =>
                 {
                     var filter = subscription.Filter?.Target;
-                    if (filter != null && !(bool)filter.DynamicInvoke(arguments))
+                    if (filter != null && !(bool)filter.DynamicInvoke(arguments.Length == 0 ? new object[] { null } : arguments))
                         return;
                     Invoke(action, arguments);
                 };

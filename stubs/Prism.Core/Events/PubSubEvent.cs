@@ -17,7 +17,13 @@ namespace Prism.Events
 
         public SubscriptionToken Subscribe(Action action, ThreadOption threadOption, bool keepSubscriberReferenceAlive)
         {
-            return AddSubscription(action, null, threadOption, keepSubscriberReferenceAlive);
+            return Subscribe(action, threadOption, keepSubscriberReferenceAlive, null);
+        }
+
+        /// <summary>The subscriber runs only when the filter (given null, as there is no payload) accepts; always when the filter is null.</summary>
+        public SubscriptionToken Subscribe(Action action, ThreadOption threadOption, bool keepSubscriberReferenceAlive, Predicate<object> filter)
+        {
+            return AddSubscription(action, filter, threadOption, keepSubscriberReferenceAlive);
         }
 
         public void Unsubscribe(Action subscriber)

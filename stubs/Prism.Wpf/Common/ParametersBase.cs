@@ -24,10 +24,6 @@ namespace Prism.Common
             }
         }
 
-        public int Count => _entries.Count;
-
-        public IEnumerable<string> Keys => _entries.Select(e => e.Key);
-
         public void Add(string key, object value)
         {
             _entries.Add(new KeyValuePair<string, object>(key, value));

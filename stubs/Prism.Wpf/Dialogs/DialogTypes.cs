@@ -21,10 +21,6 @@ namespace Prism.Services.Dialogs
 
     public interface IDialogParameters
     {
-        object this[string key] { get; }
-
-        int Count { get; }
-
         void Add(string key, object value);
 
         bool ContainsKey(string key);

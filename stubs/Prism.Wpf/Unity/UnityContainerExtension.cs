@@ -1,4 +1,4 @@
-// Stand-in for Prism (Prism.Unity.Wpf): Prism.Unity.UnityContainerExtension, the IContainerExtension
+// Stand-in for Prism (Prism.Unity.Wpf, kept in the Prism.Wpf stand-in): Prism.Unity.UnityContainerExtension, the IContainerExtension
 // over the Unity container (NuGet package Unity), which builds classes by constructor injection.
 using System;
 using Prism.Ioc;
