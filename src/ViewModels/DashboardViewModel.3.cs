@@ -77,7 +77,6 @@ using Serilog;
 using Newtonsoft.Json;
 using MaterialDesignThemes.Wpf;
 using static solbeto.ViewModels.ReportPageViewModel;
-using Prism.Common;
 using Dapper;
 using System.Windows.Forms;
 using Application = System.Windows.Application;

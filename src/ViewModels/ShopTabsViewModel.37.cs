@@ -13,7 +13,6 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using Prism.Unity;
 using Serilog;
 using System;
 using System.Collections.Generic;
