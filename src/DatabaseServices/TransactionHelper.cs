@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using solbeto.Model.Enum;
 using solbeto.Model.GoogleSpreadsheetModel;
 using System.Windows.Forms;
-using MaterialDesignThemes.Wpf.Transitions;
 using System.Data;
 
 namespace solbeto.DatabaseServices

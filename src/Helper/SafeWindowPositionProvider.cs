@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using ToastNotifications.Core;
 using ToastNotifications.Position;
 
 namespace solbeto.Helper
@@ -55,13 +54,13 @@ namespace solbeto.Helper
 
             switch (_corner)
             {
-                case Corner.BottomLeftCorner:
+                case Corner.BottomLeft:
                     return new Point(_offsetX, area.Bottom - actualPopupHeight - _offsetY);
-                case Corner.BottomRightCorner:
+                case Corner.BottomRight:
                     return new Point(area.Right - actualPopupWidth - _offsetX, area.Bottom - actualPopupHeight - _offsetY);
-                case Corner.TopLeftCorner:
+                case Corner.TopLeft:
                     return new Point(_offsetX, _offsetY);
-                case Corner.TopRightCorner:
+                case Corner.TopRight:
                     return new Point(area.Right - actualPopupWidth - _offsetX, _offsetY);
                 default:
                     // Other corner types fall back to the bottom-left of the work area.

@@ -26,7 +26,6 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ToastNotifications.Messages;
 using static solbeto.ViewModels.BillHistoryViewModel;
 using static QRCoder.PayloadGenerator;
 

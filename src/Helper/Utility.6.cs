@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Microsoft.ML.OnnxRuntime;
 using MQTTnet;
 using MQTTnet.Client;

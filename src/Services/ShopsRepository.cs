@@ -1,6 +1,5 @@
 using Dapper;
 using Dapper.Contrib.Extensions;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Caching.Abstractions;
 using Microsoft.Extensions.Caching.InMemory;
 using Microsoft.ML.OnnxRuntime.Tensors;

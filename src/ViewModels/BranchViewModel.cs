@@ -1,6 +1,4 @@
-using HN.Controls.ImageEx.Wpf;
 using LibVLCSharp.Shared;
-using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
 using solbeto.DatabaseServices;
 using solbeto.Events;
@@ -22,7 +20,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Windows;
-using ToastNotifications.Messages;
 using Utils = solbeto.Helper.Utility;
 
 namespace solbeto.ViewModels

@@ -1,7 +1,6 @@
 using Accord.Video.DirectShow;
 using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;
-using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
 using Prism.Commands;
 using Prism.Events;

@@ -21,7 +21,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using solbeto.Extensions;
-using ToastNotifications;
 using ToastNotifications.Lifetime;
 using ToastNotifications.Position;
 using Binding = RJCP.IO.Ports.Binding;

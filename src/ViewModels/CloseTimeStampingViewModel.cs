@@ -21,7 +21,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using ToastNotifications;
 using ToastNotifications.Lifetime;
 using ToastNotifications.Position;
 

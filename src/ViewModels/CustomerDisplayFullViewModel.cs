@@ -17,7 +17,6 @@ using System.Windows.Media.Imaging;
 using Microsoft.AppCenter.Analytics;
 using Serilog;
 using Serilog.Exceptions;
-using WpfScreenHelper;
 using System.IO;
 using System.Windows.Controls;
 using System.Windows.Threading;

@@ -1,5 +1,4 @@
 using LibVLCSharp.Shared;
-using MaterialDesignThemes.Wpf;
 using MQTTnet;
 using MQTTnet.Client;
 using MQTTnet.Extensions.ManagedClient;

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Forms;
 using screens = System.Windows.Forms.Screen;
-using WpfScreenHelper;
 using solbeto.Helper;
 using solbeto.Interfaces;
 using solbeto.Services;

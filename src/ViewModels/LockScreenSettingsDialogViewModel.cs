@@ -14,7 +14,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using solbeto.DatabaseServices;
-using ToastNotifications.Core;
 using ToastNotifications.Lifetime;
 using ToastNotifications.Position;
 

@@ -1,6 +1,5 @@
 using Accord.Video.DirectShow;
 using BCrypt.Net;
-using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Prism.Commands;

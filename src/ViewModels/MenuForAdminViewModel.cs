@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using solbeto.Extensions;
 using solbeto.Model;
 using solbeto.Services;

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Windows;
 using System.Windows.Input;
-using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using Prism.Commands;

@@ -1,6 +1,5 @@
 using Accord.Video.DirectShow;
 
-using MaterialDesignThemes.Wpf;
 
 using solbeto.Events;
 using solbeto.Extensions;

@@ -15,7 +15,6 @@ using System.Printing;
 using System.Windows.Interop;
 using RJCP.IO.Ports;
 using Serilog;
-using MaterialDesignThemes.Wpf;
 using System.Windows.Controls;
 using System.ComponentModel.DataAnnotations;
 using Dapper.Contrib.Extensions;

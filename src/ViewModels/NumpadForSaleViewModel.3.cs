@@ -1,5 +1,4 @@
 using Accord.Video.DirectShow;
-using HN.Controls.ImageEx;
 using LibVLCSharp.Shared;
 using solbeto.Dialog;
 using solbeto.EDCLib;

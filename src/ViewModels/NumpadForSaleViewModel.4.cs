@@ -27,7 +27,6 @@ using solbeto.WPFControls;
 using Realms;
 using Prism.Services.Dialogs;
 using solbeto.WindowServices;
-using MaterialDesignThemes.Wpf;
 using System.Collections.ObjectModel;
 using ProviderType = solbeto.EDCLib.Model.Enum.ProviderType;
 

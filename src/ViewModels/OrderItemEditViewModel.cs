@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
@@ -23,10 +22,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using ToastNotifications;
 using ToastNotifications.Lifetime;
-using ToastNotifications.Lifetime.Clear;
-using ToastNotifications.Messages;
 using ToastNotifications.Position;
 
 namespace solbeto.ViewModels

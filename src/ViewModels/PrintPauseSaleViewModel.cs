@@ -1,6 +1,5 @@
 using CefSharp;
 using CefSharp.Wpf;
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;

@@ -16,7 +16,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Data;
 using System.Windows.Input;
-using ToastNotifications.Core;
 using ToastNotifications.Lifetime;
 
 namespace solbeto.ViewModels

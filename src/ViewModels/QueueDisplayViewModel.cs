@@ -15,10 +15,7 @@ using solbeto.Model;
 using solbeto.Helper;
 using solbeto.Extensions;
 using solbeto.Services;
-using ToastNotifications.Animations;
-using ToastNotifications.Core;
 using ToastNotifications.Position;
-using WpfScreenHelper;
 
 namespace solbeto.ViewModels
 {

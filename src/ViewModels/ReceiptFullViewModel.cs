@@ -17,7 +17,6 @@ using Serilog;
 using System.Windows.Media;
 using Prism.Events;
 using OpenCvSharp;
-using HN.Controls.ImageEx.Wpf;
 using System.Windows.Controls;
 using solbeto.Converter;
 using Prism.Services.Dialogs;

@@ -34,7 +34,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using ZXing;
-using MaterialDesignThemes.Wpf;
 using solbeto.Views.Dialog.SelectStaff;
 using solbeto.Mobiles.Telegram;
 

@@ -20,7 +20,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using Serilog;
-using FontAwesome.WPF;
 using SentrySdk = Sentry.SentrySdk;
 using Sentry;
 

@@ -15,7 +15,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using ToastNotifications.Core;
 using Zeroconf;
 
 namespace solbeto.ViewModels

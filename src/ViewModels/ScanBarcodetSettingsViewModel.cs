@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;

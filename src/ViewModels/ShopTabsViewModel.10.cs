@@ -17,7 +17,6 @@ using Realms;
 using System.Windows.Media.Imaging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using MaterialDesignThemes.Wpf;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using MQTTnet.Client.Options;

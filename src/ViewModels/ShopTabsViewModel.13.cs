@@ -40,7 +40,6 @@ using solbeto.View.ShopTaps.PopupSection;
 using solbeto.View.ShopTaps.VatPrintout.NonVAT;
 using Prism.Unity;
 using Unity;
-using HN.Controls.ImageEx.Core;
 using solbeto.Model.TransferTokenToMobile;
 using Serilog;
 using solbeto.View.ShopTaps.PopupAITraining;

@@ -1,7 +1,6 @@
 using CefSharp;
 using CefSharp.Wpf;
 using LibVLCSharp.Shared;
-using MaterialDesignThemes.Wpf;
 using MQTTnet;
 using MQTTnet.Client;
 using MQTTnet.Diagnostics;

@@ -1,7 +1,6 @@
 using CefSharp;
 using Dapper;
 using Dapper.Contrib.Extensions;
-using MaterialDesignThemes.Wpf;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using solbeto.Controls;
@@ -35,7 +34,6 @@ using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Unity;
-using WpfScreenHelper;
 using static solbeto.Model.ConsumableUnitList;
 using ZXing;
 using static solbeto.Helper.FileHelper;

@@ -33,7 +33,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using ToastNotifications.Messages;
 using Notification = solbeto.Model.Notification;
 
 

@@ -1,6 +1,5 @@
 using CefSharp.DevTools.CSS;
 using Dapper;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using solbeto.Error;

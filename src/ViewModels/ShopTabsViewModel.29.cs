@@ -1,6 +1,5 @@
 using CefSharp;
 using Dapper;
-using MaterialDesignThemes.Wpf;
 using MQTTnet;
 using MQTTnet.Client.Disconnecting;
 using MQTTnet.Protocol;
@@ -38,7 +37,6 @@ using solbeto.ViewModels.Dialog.v2;
 using System.Threading.Tasks;
 using solbeto.Helper.PingHelper;
 using System.Collections.ObjectModel;
-using FontAwesome.WPF;
 using solbeto.Model.Enum.Delivery;
 using Sentry;
 using System.Windows.Interop;

@@ -7,7 +7,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.MyCheckBox;
 using solbeto.Views;
-using MaterialDesignThemes.Wpf;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

@@ -3,7 +3,6 @@ using CefSharp;
 using CefSharp.Wpf;
 using LibVLCSharp.Shared;
 using Makaretu.Dns;
-using MaterialDesignThemes.Wpf;
 using MQTTnet.Client;
 using MQTTnet.Client.Options;
 using MQTTnet;
@@ -64,7 +63,6 @@ using System.Data.Entity;
 using System.Net.Security;
 using static solbeto.Model.PrinterConfigV2;
 using Image = System.Drawing.Image;
-using HN.Controls.ImageEx;
 using Font = System.Drawing.Font;
 
 namespace solbeto.ViewModels

@@ -1,6 +1,5 @@
 using Accord.Video.DirectShow;
 using CefSharp.Wpf;
-using MaterialDesignThemes.Wpf;
 using OpenCvSharp;
 using solbeto.Command;
 using solbeto.CustomerDisplay;

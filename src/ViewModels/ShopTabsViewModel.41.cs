@@ -26,7 +26,6 @@ using solbeto.HttpRequests;
 using solbeto.Converter;
 using static solbeto.Helper.ZKPrintMessageQueue;
 using System.Diagnostics.Eventing;
-using MaterialDesignThemes.Wpf;
 using static solbeto.Helper.Constants;
 
 namespace solbeto.ViewModels

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
 using OpenCvSharp;
 using solbeto.CefSharp;

@@ -1,5 +1,4 @@
 using CefSharp;
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using solbeto.Constants;

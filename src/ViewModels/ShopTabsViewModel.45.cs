@@ -16,7 +16,6 @@ using CefSharp.DevTools.Network;
 using CefSharp.DevTools.Page;
 using CefSharp.Wpf;
 using LibVLCSharp.Shared;
-using MaterialDesignThemes.Wpf;
 using OpenCvSharp;
 using ParkSquare.Gp3Lib;
 using solbeto.Argument;

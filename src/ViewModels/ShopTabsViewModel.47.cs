@@ -41,7 +41,6 @@ using solbeto.APICommunication.Models;
 using solbeto.APICommunication.Controllers;
 using System.Text.Json;
 using System.Windows.Media.Animation;
-using MaterialDesignThemes.Wpf;
 #endregion
 
 namespace solbeto.ViewModels

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MaterialDesignThemes.Wpf;
 using solbeto.Constants;
 using solbeto.Events;
 using solbeto.Extensions;

@@ -8,7 +8,6 @@ using solbeto.Services;
 using CefSharp;
 using CefSharp.Wpf;
 using Dapper;
-using MaterialDesignThemes.Wpf;
 using MQTTnet.Extensions.ManagedClient;
 using Newtonsoft.Json;
 using Prism.Commands;
@@ -39,8 +38,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using ToastNotifications;
-using ToastNotifications.Messages;
 
 namespace solbeto.ViewModels
 {

@@ -1,7 +1,6 @@
 using solbeto.Enums;
 using solbeto.Events;
 using solbeto.Extensions;
-using MaterialDesignThemes.Wpf;
 using MQTTnet.Protocol;
 using solbeto.Model;
 using solbeto.Model.Enum;

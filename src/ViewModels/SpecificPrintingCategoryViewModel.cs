@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;

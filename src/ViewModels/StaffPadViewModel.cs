@@ -1,5 +1,4 @@
 using BCrypt.Net;
-using MaterialDesignColors;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Extensions;

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
 using solbeto.Extensions;
 using solbeto.Helper;

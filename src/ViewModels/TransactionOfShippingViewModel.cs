@@ -14,7 +14,6 @@ using System.Collections.ObjectModel;
 using System.Reflection;
 using System.Threading.Tasks;
 using ToastNotifications.Position;
-using ToastNotifications.Core;
 using ToastNotifications.Lifetime;
 using TimeSpan = System.TimeSpan;
 using System.Globalization;

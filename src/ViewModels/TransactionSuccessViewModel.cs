@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using System;
 using System.Text.RegularExpressions;
 using System.Windows;

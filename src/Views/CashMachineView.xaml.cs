@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using MathNet.Numerics.RootFinding;
 using Newtonsoft.Json;
 using solbeto.Helper;

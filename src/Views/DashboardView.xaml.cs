@@ -3,9 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using solbeto.ViewModels;
-using FontAwesome.WPF;
-using HN.Controls.ImageEx.Wpf;
-using MaterialDesignThemes.Wpf;
 using Serilog;
 
 namespace solbeto.Views

@@ -1,4 +1,5 @@
 using LibVLCSharp.Shared;
+using LibVLCSharp.WPF;
 using solbeto.Properties;
 using solbeto.ViewModels;
 using System;

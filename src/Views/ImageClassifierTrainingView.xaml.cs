@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Threading.Tasks;
-using MaterialDesignThemes.Wpf;
 
 using solbeto.ViewModels;
 using solbeto.Model;

@@ -1,4 +1,3 @@
-using FontAwesome.WPF;
 using solbeto.Helper;
 using System;
 using System.Linq;

@@ -7,8 +7,6 @@ using solbeto.Services;
 using solbeto.Utils;
 using solbeto.Views.ItemViews;
 using solbeto.ViewModels;
-using ToastNotifications.Position;
-using WpfScreenHelper;
 using solbeto.Views.Widgets;
 
 namespace solbeto.Views

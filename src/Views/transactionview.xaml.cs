@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using solbeto.ViewModels;
 using System;
 using System.ComponentModel;
