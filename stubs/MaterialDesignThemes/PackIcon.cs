@@ -18,7 +18,7 @@ namespace MaterialDesignThemes.Wpf
             { PackIconKind.Check, "\uE73E" },                       // CheckMark
             { PackIconKind.Close, "\uE711" },                       // Cancel
             { PackIconKind.ContentCopy, "\uE8C8" },                 // Copy
-            { PackIconKind.WindowMaximize, "\uE922" },              // Maximize
+            { PackIconKind.WindowMaximize, "\uE922" },              // ChromeMaximize
             { PackIconKind.WindowRestore, "\uE923" }                // ChromeRestore
         };
 
