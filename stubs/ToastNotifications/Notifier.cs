@@ -11,17 +11,23 @@ using ToastNotifications.Position;
 
 namespace ToastNotifications
 {
-    public class Notifier : IDisposable
+    public class Notifier
     {
         private readonly NotifierConfiguration _configuration = new NotifierConfiguration();
         private readonly List<NotificationBase> _shown = new List<NotificationBase>();
         private readonly StackPanel _panel = new StackPanel();
         private Window _window;
-        private bool _disposed;
 
         public Notifier(Action<NotifierConfiguration> configurationAction)
         {
             configurationAction(_configuration);
+
+            var provider = _configuration.PositionProvider;
+            if (provider != null)
+            {
+                provider.UpdatePositionRequested += OnUpdatePositionRequested;
+                provider.UpdateHeightRequested += OnUpdateHeightRequested;
+            }
         }
 
         private Dispatcher Dispatcher => _configuration.Dispatcher ?? Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
@@ -31,7 +37,6 @@ namespace ToastNotifications
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (_disposed) return;
                 EnsureWindow();
 
                 // Made here, so its display part belongs to the dispatcher's thread.
@@ -79,24 +84,34 @@ namespace ToastNotifications
                 Content = _panel
             };
             _window.SizeChanged += (s, e) => UpdatePosition();
+            _window.Closed += OnWindowClosed;
 
-            var provider = _configuration.PositionProvider;
-            if (provider != null)
-            {
-                if (provider.ParentWindow != null && provider.ParentWindow.IsVisible)
-                    _window.Owner = provider.ParentWindow;
-                _window.MaxHeight = provider.GetHeight();
-                provider.UpdatePositionRequested += OnUpdatePositionRequested;
-                provider.UpdateHeightRequested += OnUpdateHeightRequested;
-            }
+            var parent = _configuration.PositionProvider?.ParentWindow;
+            if (parent != null && parent.IsVisible)
+                _window.Owner = parent;
+            UpdateMaxHeight();
+        }
+
+        /// <summary>The window closes with its owner; the toasts it showed close with it.</summary>
+        private void OnWindowClosed(object sender, EventArgs e)
+        {
+            var window = _window;
+            _window = null;
+            window.Content = null;
+            foreach (var notification in _shown.ToArray())
+                notification.Close();
         }
 
         private void OnUpdatePositionRequested(object sender, EventArgs e) => UpdatePosition();
 
-        private void OnUpdateHeightRequested(object sender, EventArgs e)
+        private void OnUpdateHeightRequested(object sender, EventArgs e) => UpdateMaxHeight();
+
+        private void UpdateMaxHeight()
         {
-            if (_window != null && _configuration.PositionProvider != null)
-                _window.MaxHeight = _configuration.PositionProvider.GetHeight();
+            if (_window == null || _configuration.PositionProvider == null) return;
+            // A parent window not laid out yet has no height; the toasts then keep theirs.
+            var height = _configuration.PositionProvider.GetHeight();
+            _window.MaxHeight = height > 0 ? height : double.PositiveInfinity;
         }
 
         private void UpdatePosition()
@@ -106,24 +121,6 @@ namespace ToastNotifications
             var position = _configuration.PositionProvider.GetPosition(_window.ActualWidth, _window.ActualHeight);
             _window.Left = position.X;
             _window.Top = position.Y;
-        }
-
-        public void Dispose()
-        {
-            if (_disposed) return;
-            _disposed = true;
-            Dispatcher.BeginInvoke(new Action(() =>
-            {
-                var provider = _configuration.PositionProvider;
-                if (provider != null)
-                {
-                    provider.UpdatePositionRequested -= OnUpdatePositionRequested;
-                    provider.UpdateHeightRequested -= OnUpdateHeightRequested;
-                    provider.Dispose();
-                }
-                _window?.Close();
-                _window = null;
-            }));
         }
     }
 }
