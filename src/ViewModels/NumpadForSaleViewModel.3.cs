@@ -1,4 +1,3 @@
-using HN.Controls.ImageEx;
 using LibVLCSharp.Shared;
 using solbeto.Dialog;
 using solbeto.EDCLib;

@@ -39,7 +39,6 @@ using solbeto.ViewModels.ProductVM;
 using solbeto.View.ShopTaps.PopupSection;
 using solbeto.View.ShopTaps.VatPrintout.NonVAT;
 using Unity;
-using HN.Controls.ImageEx.Core;
 using solbeto.Model.TransferTokenToMobile;
 using Serilog;
 using solbeto.View.ShopTaps.PopupAITraining;

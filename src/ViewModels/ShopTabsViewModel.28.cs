@@ -1,5 +1,4 @@
 using Dapper;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using solbeto.Error;

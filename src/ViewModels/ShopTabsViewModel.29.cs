@@ -1,5 +1,4 @@
 using Dapper;
-using MaterialDesignThemes.Wpf;
 using solbeto.Constants;
 using solbeto.Extensions;
 using solbeto.Helper;
@@ -33,7 +32,6 @@ using solbeto.ViewModels.Dialog.v2;
 using System.Threading.Tasks;
 using solbeto.Helper.PingHelper;
 using System.Collections.ObjectModel;
-using FontAwesome.WPF;
 using solbeto.Model.Enum.Delivery;
 using Sentry;
 using System.Windows.Interop;

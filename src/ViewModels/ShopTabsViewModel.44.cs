@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using solbeto.Constants;

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using Prism.Mvvm;
 using Prism.Regions;
 using LibVLCSharp.Shared;
-using MaterialDesignThemes.Wpf;
 using OpenCvSharp;
 using ParkSquare.Gp3Lib;
 using solbeto.Argument;

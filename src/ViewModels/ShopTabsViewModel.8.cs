@@ -6,7 +6,6 @@ using solbeto.Model;
 using solbeto.Resources.Languages;
 using solbeto.Services;
 using Dapper;
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Events;
@@ -35,8 +34,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using ToastNotifications;
-using ToastNotifications.Messages;
 
 namespace solbeto.ViewModels
 {

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
 using solbeto.DatabaseServices;
 using solbeto.Dialogs;
