@@ -33,8 +33,6 @@ namespace solbeto.ViewModels
 {
     public partial class DashboardViewModel : BindableBase, INavigationAware, IRegionMemberLifetime
     {
-        public bool isEnablePrivateConnect { get; set; }
-
         private Task _mqttRestaurantClient_DisconnectedAsync(MqttClientDisconnectedEventArgs arg)
         {
             try

@@ -495,11 +495,6 @@ namespace solbeto.ViewModels
             get => Utility.Instance.SolveNorettings.ExtraSettingsObj.isEnableCustomTableLayout;
         }
 
-        // Table Layout Sheets fields for multiple named layouts
-        private ObservableCollection<TableLayoutSheet> _layoutSheets;
-
-        private TableLayoutSheet _currentTableLayoutSheet;
-
         // Table Layout Positions - maps TableNo to relative position
         private Dictionary<int, Converter.TablePosition> _tablePositions;
         /// <summary>

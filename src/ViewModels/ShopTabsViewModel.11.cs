@@ -70,7 +70,6 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _orderSelectedIndex, value); }
         }
 
-        private string _shopDisplayTemplate;
         public string ShopDisplayTemplate
         {
             get { return _shopDisplayTemplate; }
@@ -129,7 +128,6 @@ namespace solbeto.ViewModels
         /// bindings only when a list is assigned to this property. The same holds for every List
         /// property in this class.
         /// </summary>
-        private List<Product> _baseProductList;
         public List<Product> BaseProductList
         {
             get { return _baseProductList; }
@@ -145,7 +143,6 @@ namespace solbeto.ViewModels
             }
         }
 
-        private List<Product> _pinProductList;
         public List<Product> PinProductList
         {
             get { return _pinProductList; }
@@ -361,7 +358,6 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _isPinProductDisplayPopupOpen, value); }
         }
 
-        private bool _isCategoryTreeExpanded = false;
         public bool IsCategoryTreeExpanded
         {
             get { return _isCategoryTreeExpanded; }
@@ -678,7 +674,6 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _totalPaid, value); }
         }
 
-        private string _merchantFeeDisplay;
         public string MerchantFeeDisplay
         {
             get { return _merchantFeeDisplay; }
@@ -758,7 +753,6 @@ namespace solbeto.ViewModels
         }
 
 
-        private bool _isShowRightOrderPannelForPortrait;
         public bool isShowRightOrderPannelForPortrait
         {
             get { return _isShowRightOrderPannelForPortrait; }
@@ -767,7 +761,6 @@ namespace solbeto.ViewModels
 
 
 
-        private int _discountBillType;
         public int DiscountBillType
         {
             get { return _discountBillType; }

@@ -316,7 +316,6 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _isShowPriceProduct, value); }
         }
 
-        private bool _isShowBillDiscount;
         public bool isShowBillDiscount
         {
             get { return _isShowBillDiscount; }
@@ -808,7 +807,6 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _isKioskModeForSale, value); }
         }
 
-        private string _kioskStatus;
         public string KioskStatus
         {
             get { return _kioskStatus; }
@@ -829,7 +827,6 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _currentLanguage, value); }
         }
         
-        private bool _isShowTotalPaidIncludeVateAndDiscount;
         public bool isShowTotalPaidIncludeVateAndDiscount
         {
             get { return _isShowTotalPaidIncludeVateAndDiscount; }
@@ -843,7 +840,11 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _pauseSaleWaitUpdate, value); }
         }
 
-        private Dictionary<string, string> _promotionCouponDicts;
+        private Dictionary<string, string> _promotionCouponDicts = new Dictionary<string, string>();
+        /// <summary>
+        /// Maps a coupon _id to its promotion _id. Coupons with no entry never have their balance
+        /// restored.
+        /// </summary>
         public Dictionary<string, string> PromotionCouponDicts
         {
             get { return _promotionCouponDicts; }
@@ -959,7 +960,6 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _QRCodeEMenuList, value); }
         }
 
-        private string _fromPage;
         public string FromPage
         {
             get { return _fromPage; }

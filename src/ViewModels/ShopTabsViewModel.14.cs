@@ -76,12 +76,6 @@ namespace solbeto.ViewModels
 
         List<Product> _pinProductList = new List<Product>();
 
-        /// <summary>
-        /// Each entry pairs a category list with the id selected in it, so stepping back can
-        /// restore both the list and the selection.
-        /// </summary>
-        private Stack<(ObservableCollection<Category> List, string SelectedId)> _categoryListStack = new Stack<(ObservableCollection<Category> List, string SelectedId)>();
-
         bool _isCategoryTreeExpanded = true;
         string _merchantFeeDisplay = "0";
         bool _isShowRightOrderPannelForPortrait = true;
@@ -439,7 +433,6 @@ namespace solbeto.ViewModels
 
         string _scheduledQueueResetTime = "";
 
-        private readonly List<DateTime> _hybridFailures = new List<DateTime>();
         int DAY_TIME_AUTO_SYNC = 24;
 
         /// <summary>

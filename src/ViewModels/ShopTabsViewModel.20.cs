@@ -490,7 +490,6 @@ namespace solbeto.ViewModels
 
         // ===== PLU pad button visibility =====
 
-        private bool _isShowBarcodePadButton;
         public bool IsShowBarcodePadButton
         {
             get => _isShowBarcodePadButton;

@@ -60,30 +60,6 @@ public partial class ShopTabsViewModel : BindableBase, INavigationAware, IRegion
     private static readonly TimeSpan HYBRID_WINDOW = TimeSpan.FromMinutes(60);
     private static readonly TimeSpan HYBRID_TIMEOUT = TimeSpan.FromSeconds(30);
 
-    public Shop ShopSetting { get; set; }
-    public ShopCurrency ShopCurrency { get; set; }
-    public int NoteRestaurantType { get; set; }
-    public Member SelectedMember { get; set; }
-    public decimal TotalPaid { get; set; }
-    public double RoundingAmount { get; set; }
-    public string? ReceiptComment { get; set; }
-    public PrintReceiptType PrintReceiptType { get; set; }
-    public TransactionData TransactionReceipt { get; set; }
-    public int QueueNumber { get; set; }
-    public int OrderQueueNumber { get; set; }
-    public PauseSale? TmpPauseSale { get; set; }
-    public bool isEnableQueueReceipt { get; set; }
-    public bool isEnableQueueOrder { get; set; }
-    public bool isEnableQueuePauseSale { get; set; }
-    public SolveNorettings? SolveNorettings { get; set; }
-    public TemplateReceiptAbbreviate Template { get; set; }
-    public TemplatePauseSale TemplatePauseSale { get; set; }
-    public PauseSale? PauseSaleWaitUpdate { get; set; }
-    public bool isEnableQueueSystem { get; set; } = false;
-    public bool isShowToggleOfflineMode { get; set; }
-    public bool isOfflineMode { get; set; }
-    public bool isHybridDegraded { get; set; }
-
     private async Task HandleNumpadForSale(List<Product> orders, List<SegmentDetail> segmentDetails, bool isNewTotalPaid, bool isMultiplePay)
     {
         try

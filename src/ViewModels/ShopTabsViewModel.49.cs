@@ -465,12 +465,6 @@ namespace solbeto.ViewModels
         }
 
         /// <summary>
-        /// Maps a coupon _id to its promotion _id. Coupons with no entry never have their balance
-        /// restored.
-        /// </summary>
-        private Dictionary<string, string> PromotionCouponDicts = new Dictionary<string, string>();
-
-        /// <summary>
         /// When coupon discounts are capped by ShopHelper.CapCouponDiscountToSalePrice,
         /// the unused quantity is returned to the promotion's limited_balance.
         /// </summary>

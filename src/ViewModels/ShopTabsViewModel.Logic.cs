@@ -234,8 +234,6 @@ namespace solbeto.ViewModels
 
         }
 
-        private static readonly TimeSpan HYBRID_WINDOW = TimeSpan.FromMinutes(10);
-        private static readonly TimeSpan HYBRID_TIMEOUT = TimeSpan.FromSeconds(3);
         private static readonly object _failedPrintersLock = new object();
         private static volatile bool _isRetryDialogShowing = false;
         private static volatile int _pendingDialogHandlers = 0;
