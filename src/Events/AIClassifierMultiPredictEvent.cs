@@ -1,0 +1,8 @@
+using Prism.Events;
+using PelteVo.Models;
+using System.Collections.Generic;
+
+namespace solbeto.Events
+{
+    public class AIClassifierMultiPredictEvent : PubSubEvent<List<DetectionResult>> { }
+}

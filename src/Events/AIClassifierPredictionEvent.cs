@@ -1,0 +1,7 @@
+using Prism.Events;
+using PelteVo.Models;
+
+namespace solbeto.Events
+{
+    public class AIClassifierPredictionEvent : PubSubEvent<DetectionResult> { }
+}

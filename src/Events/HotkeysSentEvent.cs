@@ -1,0 +1,7 @@
+using Prism.Events;
+using solbeto.Model.Enum;
+
+namespace solbeto.Events
+{
+    public class HotkeysSentEvent : PubSubEvent<Hotkeys> { }
+}

@@ -1,0 +1,6 @@
+using Prism.Events;
+
+namespace solbeto.Events
+{
+    public class ShopSettingImageContentModeSentEvent : PubSubEvent { }
+}
