@@ -1,5 +1,4 @@
 using Realms;
-using static solbeto.Constants;
 using PropertyChanged;
 
 namespace solbeto.Model

@@ -18,6 +18,7 @@ using Prism.Events;
 
 namespace solbeto.ViewModels
 {
+    using Constants = solbeto.Constant.Constants;
     public partial class NumpadForCreditSaleViewModel : BindableBase, IDialogAware
     {
         private const string NUMPAD_FOR_CREATE_SALE_DIALOG_HOST = "NumpadForCreditSaleDialogHost";
