@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class Order : RealmObject
+    {
+        [PrimaryKey]
+        public string _id { get; set; }
+        public bool attribute_status { get; set; }
+        public int lineIndex { get; set; }
+        public string note_display { get; set; }
+        public IList<string> note_in_order { get; } = new List<string>();
+        public int number { get; set; }
+        public int price { get; set; }
+        public double price_include_discount { get; set; }
+        public double price_include_vat { get; set; }
+        public double price_per_unit { get; set; }
+        public IList<SerialNumber> serial_numbers { get; } = new List<SerialNumber>();
+        public IList<ProductSKUList> sku_list { get; } = new List<ProductSKUList>();
+        public bool status_serial_number { get; set; }
+        public bool status_topping { get; set; }
+        public double stock { get; set; }
+        public IList<ProductTopping> topping_in_order { get; } = new List<ProductTopping>();
+        public double total_discount { get; set; }
+        public double total_paid { get; set; }
+        public double total_price_include_discount { get; set; }
+        public double total_price_not_include_discount { get; set; }
+        public double vat_per_unit { get; set; }
+    }
+}

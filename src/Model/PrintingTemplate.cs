@@ -1,0 +1,10 @@
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class PrintingTemplate : RealmObject
+    {
+        public TemplateReceiptAbbreviate receipt_abbreviate { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class ProductAttributeChild : RealmObject
+    {
+        [PrimaryKey]
+        public string _id { get; set; }
+        public int level { get; set; }
+    }
+}

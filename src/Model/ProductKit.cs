@@ -1,0 +1,9 @@
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class ProductKit : RealmObject
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class ReceiptInvoiceExcludeTransaction : RealmObject
+    {
+        [PrimaryKey]
+        public string _id { get; set; }
+        public string code { get; set; }
+        public IList<Installment> installments_history { get; } = new List<Installment>();
+        public string reference_id { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class ReceiverInformation : RealmObject
+    {
+        public string address { get; set; }
+        public Country country { get; set; }
+        public District district { get; set; }
+        public string name { get; set; }
+        public string phonenumber { get; set; }
+        public Province province { get; set; }
+        public string province_other { get; set; }
+        public SubDistrict sub_district { get; set; }
+        public string zipcode { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class RelationPrice : RealmObject
+    {
+        public string parent_product_id { get; set; }
+        public RelationPriceProduct product { get; set; }
+        public RelationPrice promotion_price_list { get; set; }
+    }
+}

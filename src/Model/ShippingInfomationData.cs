@@ -1,0 +1,11 @@
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class ShippingInfomationData : RealmObject
+    {
+        public Courier courier_selected { get; set; }
+        public string tracking_number { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class SubDistrict : RealmObject
+    {
+        [PrimaryKey]
+        public string _id { get; set; }
+        public string ZIP_CODE { get; set; }
+    }
+}
