@@ -8,5 +8,6 @@ namespace solbeto.Model
         [PrimaryKey]
         public string _id { get; set; }
         public string name { get; set; }
+        public string tracking_url { get; set; }
     }
 }

@@ -8,5 +8,6 @@ namespace solbeto.Model
         [PrimaryKey]
         public string _id { get; set; }
         public bool is_default_food_delivery { get; set; }
+        public string name { get; set; }
     }
 }

@@ -5,5 +5,7 @@ namespace solbeto.Model
     [Preserve(AllMembers = true)]
     public class NoticationConfig : RealmObject
     {
+        public bool clock_in_enable { get; set; }
+        public bool open_cash_drawer { get; set; }
     }
 }

@@ -7,5 +7,6 @@ namespace solbeto.Model
     {
         public int limit_restaurant_device_for_order { get; set; }
         public int limit_restaurant_display { get; set; }
+        public string name { get; set; }
     }
 }

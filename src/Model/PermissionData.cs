@@ -30,5 +30,7 @@ namespace solbeto.Model
         public bool stock_access { get; set; }
         public bool summary_clock_schedule_access { get; set; }
         public bool transactions_access { get; set; }
+        public bool pause_sell_access { get; set; }
+        public bool skip_clock_in_out_system_access { get; set; }
     }
 }

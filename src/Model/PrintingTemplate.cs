@@ -6,5 +6,6 @@ namespace solbeto.Model
     public class PrintingTemplate : RealmObject
     {
         public TemplateReceiptAbbreviate receipt_abbreviate { get; set; }
+        public TemplateTaxInvoiceAbbreviate tax_invoice_abbreviate { get; set; }
     }
 }

@@ -99,6 +99,11 @@ namespace solbeto.Model
         public WeightInfo weight_info { get; set; }
         public double wholesale_minimum_order { get; set; }
         public ProductWholesalePriceGroupData wholesale_price_group { get; set; }
+        public string service_charge_code { get; set; }
+        public bool unlimited_stock { get; set; }
+
+        [Ignored]
+        public string Name => name;
 
         public Product CreateDeepCopy()
         {

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Realms;
 
 namespace solbeto.Model
@@ -5,5 +6,6 @@ namespace solbeto.Model
     [Preserve(AllMembers = true)]
     public class ProductAttribute : RealmObject
     {
+        public IList<ProductAttributeChild> child { get; } = new List<ProductAttributeChild>();
     }
 }

@@ -8,5 +8,6 @@ namespace solbeto.Model
         [PrimaryKey]
         public string _id { get; set; }
         public int level { get; set; }
+        public double total { get; set; }
     }
 }

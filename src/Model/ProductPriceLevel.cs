@@ -6,5 +6,7 @@ namespace solbeto.Model
     public class ProductPriceLevel : RealmObject
     {
         public double price { get; set; }
+        public string level_id { get; set; }
+        public int level_value { get; set; }
     }
 }

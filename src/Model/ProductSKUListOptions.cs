@@ -5,6 +5,8 @@ namespace solbeto.Model
     [Preserve(AllMembers = true)]
     public class ProductSKUListOptions : RealmObject
     {
+        [PrimaryKey]
+        public string _id { get; set; }
         public string name { get; set; }
     }
 }

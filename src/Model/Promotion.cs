@@ -24,5 +24,7 @@ namespace solbeto.Model
         public string status { get; set; }
         public string title { get; set; }
         public PromotionType type { get; set; }
+        public double discount_max { get; set; }
+        public int qty { get; set; }
     }
 }

@@ -5,5 +5,8 @@ namespace solbeto.Model
     [Preserve(AllMembers = true)]
     public class PromotionType : RealmObject
     {
+        [PrimaryKey]
+        public string _id { get; set; }
+        public string name_en { get; set; }
     }
 }
