@@ -7,7 +7,7 @@ namespace solbeto.Model
     {
         public string denom { get; set; }
         public string name { get; set; }
-        public int qty { get; set; }
+        public double qty { get; set; }
         public int type { get; set; }
         public double value { get; set; }
     }

@@ -13,7 +13,7 @@ namespace solbeto.Model
         public string note_display { get; set; }
         public IList<string> note_in_order { get; } = new List<string>();
         public int number { get; set; }
-        public int price { get; set; }
+        public double price { get; set; }
         public double price_include_discount { get; set; }
         public double price_include_vat { get; set; }
         public double price_per_unit { get; set; }

@@ -10,6 +10,7 @@ namespace solbeto.Model
         public string _id { get; set; }
         public string color { get; set; }
         public string name { get; set; }
-        public IList<int> tableNoList { get; } = new List<int>();
+        [Ignored]
+        public IList<int> tableNoList { get; set; }
     }
 }
