@@ -5,5 +5,7 @@ namespace solbeto.Model
     [Preserve(AllMembers = true)]
     public class DriverDetail : RealmObject
     {
+        public string name { get; set; }
+        public string vehicle_registration_number { get; set; }
     }
 }

@@ -26,5 +26,6 @@ namespace solbeto.Model
         public PromotionType type { get; set; }
         public double discount_max { get; set; }
         public int qty { get; set; }
+        public double qty_max { get; set; }
     }
 }

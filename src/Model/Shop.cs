@@ -55,5 +55,14 @@ namespace solbeto.Model
         public bool update_product_price { get; set; }
         public int vat_layout { get; set; }
         public double vat_rate { get; set; }
+        public bool allow_sell_out_of_stock { get; set; }
+        public bool category_sort { get; set; }
+        public bool custom_reorder { get; set; }
+        public int discount_type { get; set; }
+        public string email { get; set; }
+        public bool enable_best_seller { get; set; }
+        public bool enable_decimal { get; set; }
+        public bool enable_relation_price { get; set; }
+        public bool enable_scan_barcode_product { get; set; }
     }
 }
