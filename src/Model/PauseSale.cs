@@ -10,7 +10,6 @@ namespace solbeto.Model
         [Dapper.Contrib.Extensions.ExplicitKey]
         public string _id { get; set; }
         public string actual_staff_detail { get; set; }
-        [Dapper.Contrib.Extensions.Write(false)]
         public IList<string> alert { get; } = new List<string>();
         public string alert_list { get; set; }
         public int amount { get; set; }
@@ -27,7 +26,6 @@ namespace solbeto.Model
         public int discount_type { get; set; }
         public bool enable_avoid_vat { get; set; }
         public bool from_restaurant_mode { get; set; }
-        [Dapper.Contrib.Extensions.Write(false)]
         public PauseSaleGroup group { get; set; }
         public string group_string { get; set; }
         public int increment_number { get; set; }
@@ -67,7 +65,6 @@ namespace solbeto.Model
         public string title { get; set; }
         public double total { get; set; }
         public double total_vat { get; set; }
-        [Dapper.Contrib.Extensions.Write(false)]
         public IList<string> transactionIds { get; } = new List<string>();
         public string transaction_id_list { get; set; }
         public double use_point_value { get; set; }
