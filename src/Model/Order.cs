@@ -22,7 +22,7 @@ namespace solbeto.Model
         public bool status_serial_number { get; set; }
         public bool status_topping { get; set; }
         public double stock { get; set; }
-        public IList<ProductTopping> topping_in_order { get; } = new List<ProductTopping>();
+        public IList<ProductToppingForTransaction> topping_in_order { get; } = new List<ProductToppingForTransaction>();
         public double total_discount { get; set; }
         public double total_paid { get; set; }
         public double total_price_include_discount { get; set; }
