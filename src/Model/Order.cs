@@ -28,5 +28,14 @@ namespace solbeto.Model
         public double total_price_include_discount { get; set; }
         public double total_price_not_include_discount { get; set; }
         public double vat_per_unit { get; set; }
+        public Category category { get; set; }
+        public string order_id { get; set; }
+        public bool enable_topping { get; set; }
+        public string topping_code { get; set; }
+        public Staff staff_in_charge { get; set; }
+        public bool status_digital_weight { get; set; }
+        public string digital_weight_code { get; set; }
+        public bool quick_sale_status { get; set; }
+        public string quick_sale_code { get; set; }
     }
 }
