@@ -102,7 +102,9 @@ namespace solbeto.Model
         public string service_charge_code { get; set; }
         public bool unlimited_stock { get; set; }
 
+        // Only nameof(Product.Name) and the list view's "Name" bindings use this.
         [Ignored]
+        [Newtonsoft.Json.JsonIgnore]
         public string Name => name;
 
         public Product CreateDeepCopy()
