@@ -47,7 +47,7 @@ namespace solbeto.Model
         public string request_staff { get; set; }
         public double rounding_amount { get; set; }
         public double rounding_amount_exclude_vat { get; set; }
-        public string rounding_rule { get; set; }
+        public int rounding_rule { get; set; }
         public string selected_buffet_promotion_id { get; set; }
         public string selected_buffet_promotion_title { get; set; }
         public double service_charge_percent { get; set; }

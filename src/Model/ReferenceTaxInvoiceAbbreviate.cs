@@ -5,5 +5,6 @@ namespace solbeto.Model
     [Preserve(AllMembers = true)]
     public class ReferenceTaxInvoiceAbbreviate : RealmObject
     {
+        public string code { get; set; }
     }
 }
