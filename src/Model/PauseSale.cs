@@ -7,7 +7,7 @@ namespace solbeto.Model
     public class PauseSale : RealmObject
     {
         [PrimaryKey]
-        [Dapper.Contrib.Extensions.ExplicitKey]
+        [Dapper.Contrib.Extensions.Key]
         public string _id { get; set; }
         public string actual_staff_detail { get; set; }
         public IList<string> alert { get; } = new List<string>();
