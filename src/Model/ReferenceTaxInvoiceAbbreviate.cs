@@ -1,0 +1,10 @@
+using Realms;
+
+namespace solbeto.Model
+{
+    [Preserve(AllMembers = true)]
+    public class ReferenceTaxInvoiceAbbreviate : RealmObject
+    {
+        public string code { get; set; }
+    }
+}
