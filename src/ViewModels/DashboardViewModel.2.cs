@@ -1,4 +1,3 @@
-using Clean.Data.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,17 +13,13 @@ using Prism.Events;
 using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
-using solbeto.Sunmi;
 using SkiaSharp;
 using System.Windows.Media;
 using System.Drawing;
 using solbeto.Events;
 using solbeto.Views;
 using System.Runtime.InteropServices;
-using solbeto.Utilities;
 using MQTTnet.Protocol;
-using solbeto.Enumerate;
-using solbeto.Helpers;
 using LibVLCSharp.Shared;
 using System.Windows.Resources;
 using System.Windows.Media.Animation;
@@ -328,7 +323,7 @@ namespace solbeto.ViewModels
                     {
                         // Retained, so the broker keeps this last message and hands it to clients
                         // that subscribe later.
-                        _restaurantService.PublishMessage<InfoResponseMQTTList<PauseSale>>("oblarex/order/all", response, MqttQualityOfServiceLevel.ExactlyOnce, retain: true, addNameSpace: true);
+                        _restaurantService.PublishMessage<InfoResponseMQTTList<PauseSale>>("oblarex/order/all", response, MqttQualityOfServiceLevel.ExactlyOnce, retain: true);
                     }
                 }
                 else if (SolveNorettings.isEnableMQTTPOSPOS)

@@ -31,7 +31,7 @@ namespace solbeto.ViewModels
                 if (isClockIn)
                 {
                     ShowLoading();
-                    List<Staff> staffList = await _repository.LoadStaffListAsync();
+                    List<Staff> staffList = await _repository.LoadStaffListAsync(true);
                     HideLoading();
 
                     DialogParameters paras = new DialogParameters
@@ -87,7 +87,7 @@ namespace solbeto.ViewModels
             {
                 ShowLoading();
 
-                InfoResponseList<Shop> response = await _repository.LoadShopListAsync();
+                InfoResponseList<Shop> response = await _repository.LoadShopListAsync(true);
                 HideLoading();
 
                 // A null response throws here. The catch logs it and shows the exception text.
@@ -111,21 +111,21 @@ namespace solbeto.ViewModels
                 {
                     await Helper.Utility.Instance.ShowAlertDialogAsync("",
                         "เกิดข้อผิดพลาด โปรดตรวจสอบการเชื่อมต่ออินเทอร์เน็ต",
-                        placeholder: DASHBOARD_DIALOG_HOST);
+                        identifier: DASHBOARD_DIALOG_HOST);
                 }
                 else
                 {
                     await Helper.Utility.Instance.ShowAlertDialogAsync(
-                        title: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"),
-                        message: $"ไม่สามารถเปลี่ยนสาขาได้ เนื่องจากไม่มีสาขาให้เปลี่ยน",
-                        placeholder: DASHBOARD_DIALOG_HOST);
+                        header: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"),
+                        content: $"ไม่สามารถเปลี่ยนสาขาได้ เนื่องจากไม่มีสาขาให้เปลี่ยน",
+                        identifier: DASHBOARD_DIALOG_HOST);
                 }
             }
             catch (Exception ex)
             {
                 _logError.Error(ex, ex.Message);
                 HideLoading();
-                await Helper.Utility.Instance.ShowAlertDialogAsync(title: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), message: ex.Message, placeholder: DASHBOARD_DIALOG_HOST);
+                await Helper.Utility.Instance.ShowAlertDialogAsync(header: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), content: ex.Message, identifier: DASHBOARD_DIALOG_HOST);
             }
 
         }
@@ -179,9 +179,9 @@ namespace solbeto.ViewModels
                     thresholdMegabytes);
 
                 await Helper.Utility.Instance.ShowAlertDialogAsync(
-                    title: Extensions.StringExtenstions.Translate("LowDiskSpaceTitle"),
-                    message: message,
-                    placeholder: DASHBOARD_DIALOG_HOST);
+                    header: Extensions.StringExtenstions.Translate("LowDiskSpaceTitle"),
+                    content: message,
+                    identifier: DASHBOARD_DIALOG_HOST);
             }
             catch (Exception ex)
             {
@@ -377,7 +377,7 @@ namespace solbeto.ViewModels
             catch (Exception ex)
             {
                 _logError.Error(ex, ex.Message);
-                await Helper.Utility.Instance.ShowAlertDialogAsync(title: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), message: ex.Message, placeholder: DASHBOARD_DIALOG_HOST);
+                await Helper.Utility.Instance.ShowAlertDialogAsync(header: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), content: ex.Message, identifier: DASHBOARD_DIALOG_HOST);
             }
         }
 
@@ -441,7 +441,7 @@ namespace solbeto.ViewModels
             catch (Exception ex)
             {
                 _logError.Error(ex, ex.Message);
-                await Helper.Utility.Instance.ShowAlertDialogAsync(title: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), message: ex.Message, placeholder: DASHBOARD_DIALOG_HOST);
+                await Helper.Utility.Instance.ShowAlertDialogAsync(header: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), content: ex.Message, identifier: DASHBOARD_DIALOG_HOST);
             }
         }
 
@@ -473,7 +473,7 @@ namespace solbeto.ViewModels
             catch (Exception ex)
             {
                 _logError.Error(ex, ex.Message);
-                await Helper.Utility.Instance.ShowAlertDialogAsync(title: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), message: ex.Message, placeholder: DASHBOARD_DIALOG_HOST);
+                await Helper.Utility.Instance.ShowAlertDialogAsync(header: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), content: ex.Message, identifier: DASHBOARD_DIALOG_HOST);
             }
         }
 
@@ -718,7 +718,7 @@ namespace solbeto.ViewModels
             {
                 trans.TryRollback(_logError);
                 _logError.Error(ex, ex.Message);
-                Helper.Utility.Instance.ShowAlertDialogAsync(title: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), message: ex.Message, placeholder: DASHBOARD_DIALOG_HOST);
+                Helper.Utility.Instance.ShowAlertDialogAsync(header: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), content: ex.Message, identifier: DASHBOARD_DIALOG_HOST);
             }
         }
         /// <summary>
@@ -746,7 +746,7 @@ namespace solbeto.ViewModels
                 try
                 {
                     ShowLoading();
-                    List<Staff> staffList = await _repository.LoadStaffListAsync();
+                    List<Staff> staffList = await _repository.LoadStaffListAsync(true);
                     HideLoading();
 
                     DialogParameters paras = new DialogParameters
@@ -803,12 +803,12 @@ namespace solbeto.ViewModels
                     System.Uri currentPage = journal.CurrentEntry.Uri;
                     string dialogHost = currentPage.Equals("TimeStampingView") ? "TimeStampingDialogHost" : DASHBOARD_DIALOG_HOST;
                     Helper.Utility.Instance.ShowConfirmDialog(
-                        title: StringExtenstions.Translate("DialogConfirmLogoutTitle") ?? "",
-                        message: StringExtenstions.Translate("DialogConfirmLogoutContent") ?? "",
-                        confirmButtonContent: StringExtenstions.Translate("Confirm") ?? "",
-                        closeButtonContent: StringExtenstions.Translate("Cancel") ?? "",
-                        placeholder: dialogHost,
-                        okAction: async (result) =>
+                        header: StringExtenstions.Translate("DialogConfirmLogoutTitle") ?? "",
+                        content: StringExtenstions.Translate("DialogConfirmLogoutContent") ?? "",
+                        yesButton: StringExtenstions.Translate("Confirm") ?? "",
+                        noButton: StringExtenstions.Translate("Cancel") ?? "",
+                        identifier: dialogHost,
+                        callback: async (result) =>
                         {
                             if (result is true)
                             {
@@ -849,7 +849,7 @@ namespace solbeto.ViewModels
                 _logError.Error(ex, ex.Message);
 
                 HideLoading();
-                await Helper.Utility.Instance.ShowAlertDialogAsync(title: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), message: ex.Message, placeholder: DASHBOARD_DIALOG_HOST);
+                await Helper.Utility.Instance.ShowAlertDialogAsync(header: Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), content: ex.Message, identifier: DASHBOARD_DIALOG_HOST);
             }
         }
     }

@@ -11,11 +11,8 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Model.Database;
 using solbeto.Model.Enum;
-using solbeto.Model.WebRest;
 using solbeto.Properties;
-using solbeto.Repository;
 using solbeto.Views;
 using Prism.Commands;
 using Prism.Events;
@@ -109,7 +106,7 @@ namespace solbeto.ViewModels
                     SolveNorettings.isEnableIDCard = false;
                     SolveNorettings.isShowPromotionLayout = false;
                     SolveNorettings.isShowManageGroupOrderLayout = false;
-                    SolveNorettings.CategoryLayoutType = (int)CategoryLayoutType.SINGLE_CATEGORY;
+                    SolveNorettings.CategoryLayoutType = (int)CategoryLayoutType.ComboBox;
                     SolveNorettings.isOpenMemberViewAutomatic = false;
                     SolveNorettings.isSaveStaffInBill = false;
                     SolveNorettings.FontFamily = "Noto Sans Thai";
@@ -667,7 +664,7 @@ namespace solbeto.ViewModels
                     if ( _mqttRestaurantClient != null && _mqttRestaurantClient.IsConnected && SolveNorettings.isMQTTPOSPOSParentMode)
                     {
                         string topicCheckParent = $"oblarex/v1/restaurant/check/parent/request";
-                        OnMQTTPOSPOSRestaurantPublish(topicCheckParent, new dd<string>(tick), MqttQualityOfServiceLevel.AtMostOnce, false, true);
+                        OnMQTTPOSPOSRestaurantPublish(topicCheckParent, new { ticket_id = tick }, MqttQualityOfServiceLevel.AtMostOnce, false, true);
                     }
                 }
 

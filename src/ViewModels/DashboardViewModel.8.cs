@@ -8,12 +8,9 @@ using System.Windows;
 using System.Windows.Forms;
 using screens = System.Windows.Forms.Screen;
 using solbeto.Helper;
-using solbeto.Interfaces;
 using solbeto.Services;
 using solbeto.Model;
 using solbeto.Views;
-using yesPlay;
-using yesPlay.Helper;
 namespace solbeto.ViewModels
 {
     public partial class DashboardViewModel : BindableBase, INavigationAware, IRegionMemberLifetime

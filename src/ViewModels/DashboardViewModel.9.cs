@@ -6,7 +6,6 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Repository;
 using solbeto.Services;
 using solbeto.Views;
 using System;
@@ -20,7 +19,7 @@ namespace solbeto.ViewModels
 {
     public partial class DashboardViewModel : BindableBase, INavigationAware, IRegionMemberLifetime
     {
-        private async Task OnLoadData()
+        public async Task OnLoadData()
         {
             Stopwatch sw = Stopwatch.StartNew();
             Serilog.Log.Information("OnLoadData: start");

@@ -9,11 +9,8 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Model.PrimaryData;
 using solbeto.Model.Enum;
 using Printer = solbeto.Model.Printer;
-using Config = solbeto.Model.Config;
-using TableSeating = solbeto.Model.TableSeating;
 using solbeto.Services;
 using solbeto.DatabaseServices;
 

@@ -319,7 +319,7 @@ namespace solbeto.ViewModels
             }
             catch (Exception ex)
             {
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, dialogHostName: "RootDialogHost");
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, identifier: "RootDialogHost");
             }
         }
 
@@ -331,7 +331,7 @@ namespace solbeto.ViewModels
             }
             catch (Exception ex)
             {
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, dialogHostName: "RootDialogHost");
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, identifier: "RootDialogHost");
             }
         }
 
@@ -345,7 +345,7 @@ namespace solbeto.ViewModels
             }
             catch( Exception ex )
             {
-                Utility.Instance.ShowAlertDialogAsync( "DialogConfirmErrorCommonTitle".Translate(), ex.Message, dialogHostName: "RootDialogHost" );
+                Utility.Instance.ShowAlertDialogAsync( "DialogConfirmErrorCommonTitle".Translate(), ex.Message, identifier: "RootDialogHost" );
             }
         }
 
@@ -360,7 +360,7 @@ namespace solbeto.ViewModels
             }
             catch (Exception ex)
             {
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, dialogHostName: "RootDialogHost");
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, identifier: "RootDialogHost");
             }
 
         }
@@ -444,9 +444,9 @@ namespace solbeto.ViewModels
 				catch (Exception)
 				{
 					if (string.IsNullOrEmpty(rawScan))
-						Utility.Instance.ShowAlertDialogAsync("รูปแบบข้อมูลที่ได้รับไม่ถูกต้อง", dialogHostName: "RootDialogHost");
+						Utility.Instance.ShowAlertDialogAsync("รูปแบบข้อมูลที่ได้รับไม่ถูกต้อง", identifier: "RootDialogHost");
 					else
-						Utility.Instance.ShowAlertDialogAsync("รูปแบบข้อมูลไม่ถูกต้อง", $"ข้อมูลที่ได้รับ : {rawScan}", dialogHostName: "RootDialogHost");
+						Utility.Instance.ShowAlertDialogAsync("รูปแบบข้อมูลไม่ถูกต้อง", $"ข้อมูลที่ได้รับ : {rawScan}", identifier: "RootDialogHost");
 				}
 			}
 			else if (_barcodeChar.Count > 0)
@@ -524,7 +524,7 @@ namespace solbeto.ViewModels
             }
             catch (Exception ex)
             {
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, dialogHostName: "RootDialogHost");
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, identifier: "RootDialogHost");
             }
         }
 
@@ -653,7 +653,7 @@ namespace solbeto.ViewModels
             }
             catch (Exception ex)
             {
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, dialogHostName: "RootDialogHost");
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, identifier: "RootDialogHost");
             }
         }
 
@@ -969,7 +969,7 @@ namespace solbeto.ViewModels
             }
             catch (Exception ex)
             {
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, dialogHostName: "RootDialogHost");
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, identifier: "RootDialogHost");
             }
 
         }

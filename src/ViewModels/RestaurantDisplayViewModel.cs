@@ -4,19 +4,14 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using solbeto.Controls;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Messages;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Printer;
 using solbeto.Services;
 using solbeto.Views;
-using solbeto.Views.Dialog;
-using solbeto.Views.Dialog.LocalNotification;
 using Realms;
 using Serilog;
 using System;
@@ -33,8 +28,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using ZXing;
-using solbeto.Views.Dialog.SelectStaff;
-using solbeto.Mobiles.Telegram;
 
 namespace solbeto.ViewModels
 {

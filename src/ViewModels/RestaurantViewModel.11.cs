@@ -14,7 +14,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Data;
-using static solbeto.Model.FontAwesomeData;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;

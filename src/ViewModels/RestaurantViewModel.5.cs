@@ -1,14 +1,8 @@
 using solbeto.DatabaseServices;
-using solbeto.Event;
 using solbeto.Events;
 using solbeto.Helper;
-using solbeto.Kitchen.TCP;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Network;
-using solbeto.Printer;
-using solbeto.Resources.Controls;
-using solbeto.Updater;
 using solbeto.Views;
 using System;
 using System.Collections.Generic;
@@ -132,7 +126,7 @@ namespace solbeto.ViewModels
                     { "CancelButtonText", StringExtenstions.Translate("DialogCancelBtn") }
                 };
 
-                _dialogService.ShowDialogSafe(nameof(Views.Dialog.SimpleTextInputDialogView), param, result =>
+                _dialogService.ShowDialogSafe(nameof(Views.SimpleTextInputDialogView), param, result =>
                 {
                     if (result.Result == ButtonResult.OK)
                     {
@@ -163,12 +157,12 @@ namespace solbeto.ViewModels
             var message = StringExtenstions.Translate("ResetLayoutConfirmMessage");
 
             Utility.Instance.ShowConfirmDialog(
-                title: StringExtenstions.Translate("ResetLayoutConfirmTitle"),
-                message: message,
-                okButtonText: StringExtenstions.Translate("DialogConfirmBtn"),
-                cancelButtonText: StringExtenstions.Translate("DialogCancelBtn"),
-                dialogHost: RESTAURANT_DIALOG_HOST,
-                actionCallback: result =>
+                header: StringExtenstions.Translate("ResetLayoutConfirmTitle"),
+                content: message,
+                yesButton: StringExtenstions.Translate("DialogConfirmBtn"),
+                noButton: StringExtenstions.Translate("DialogCancelBtn"),
+                identifier: RESTAURANT_DIALOG_HOST,
+                callback: result =>
                 {
                     if (result)
                     {
@@ -937,7 +931,7 @@ namespace solbeto.ViewModels
         {
             var param = new DialogParameters();
 
-            _dialogService.ShowDialogSafe(nameof(Views.Dialog.AddDecoratorDialogView), param, result =>
+            _dialogService.ShowDialogSafe(nameof(Views.AddDecoratorDialogView), param, result =>
             {
                 if (result.Result == ButtonResult.OK)
                 {
@@ -965,7 +959,7 @@ namespace solbeto.ViewModels
             var param = new DialogParameters();
             param.Add("Decorator", decorator); // Pass existing decorator for edit
 
-            _dialogService.ShowDialogSafe(nameof(Views.Dialog.AddDecoratorDialogView), param, result =>
+            _dialogService.ShowDialogSafe(nameof(Views.AddDecoratorDialogView), param, result =>
             {
                 if (result.Result == ButtonResult.OK)
                 {

@@ -496,7 +496,7 @@ namespace solbeto.ViewModels
 		{
 			try
 			{
-				await Utility.Instance.ShowAlertDialogAsync(title, content, "", hostName: SETTING_NAME_RESTAURANT_TABLE_DIALOG_HOST);
+				await Utility.Instance.ShowAlertDialogAsync(title, content, "", identifier: SETTING_NAME_RESTAURANT_TABLE_DIALOG_HOST);
 			}
 			catch (Exception)
 			{

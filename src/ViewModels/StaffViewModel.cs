@@ -443,7 +443,7 @@ namespace solbeto.ViewModels
         private void ShowAlertMessage(string message, string title, string indentifier = STAFF_DIALOG_HOST)
         {
 
-            Utility.Instance.ShowAlertDialogAsync(title: title, message: message, identifier: STAFF_DIALOG_HOST);
+            Utility.Instance.ShowAlertDialogAsync(header: title, content: message, identifier: STAFF_DIALOG_HOST);
         }
 
         #endregion
