@@ -1,0 +1,6 @@
+namespace solbeto.Model
+{
+    public class MachineStatusEnvelope_cauley
+    {
+    }
+}

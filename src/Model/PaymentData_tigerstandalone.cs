@@ -1,0 +1,6 @@
+namespace solbeto.Model
+{
+    public class PaymentData_tigerstandalone
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace solbeto.Model
+{
+    public class ShopPanelRatio
+    {
+    }
+}
