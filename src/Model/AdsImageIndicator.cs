@@ -2,5 +2,7 @@ namespace solbeto.Model
 {
     public class AdsImageIndicator
     {
+        public int Index { get; set; }
+        public bool IsActive { get; set; }
     }
 }

@@ -2,5 +2,13 @@ namespace solbeto.Model
 {
     public class DeliveryInvoice
     {
+        public TransactionData transaction { get; set; }
+        public double paid { get; set; }
+        public string reference_id { get; set; }
+        public string status { get; set; }
+        public string member { get; set; }
+        public Member member_detail { get; set; }
+        public int create_from { get; set; }
+        public string note { get; set; }
     }
 }

@@ -2,5 +2,8 @@ namespace solbeto.Model
 {
     public class ErrorInfo_cauley
     {
+        public string code { get; set; }
+        public string message { get; set; }
+        public string id { get; set; }
     }
 }

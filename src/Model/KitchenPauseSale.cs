@@ -1,6 +1,18 @@
+using solbeto.Events;
+using System.Collections.Generic;
+
 namespace solbeto.Model
 {
     public class KitchenPauseSale
     {
+        public string action { get; set; }
+        public string _id { get; set; }
+        public string currentPauseSale { get; set; }
+        public List<MQTTOrderDisplay> orders { get; set; }
+        public string queue { get; set; }
+        public PauseSale newPauseSale { get; set; }
+        public bool showId { get; set; }
+        public List<int> from { get; set; }
+        public List<int> to { get; set; }
     }
 }

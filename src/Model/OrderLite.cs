@@ -2,5 +2,7 @@ namespace solbeto.Model
 {
     public class OrderLite
     {
+        public string topping_in_order { get; set; }
+        public double stock { get; set; }
     }
 }

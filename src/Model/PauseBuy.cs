@@ -2,5 +2,7 @@ namespace solbeto.Model
 {
     public class PauseBuy
     {
+        public string id { get; set; }
+        public BeamQrData data { get; set; }
     }
 }

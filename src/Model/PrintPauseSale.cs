@@ -2,5 +2,6 @@ namespace solbeto.Model
 {
     public class PrintPauseSale
     {
+        public string pauseSale { get; set; }
     }
 }

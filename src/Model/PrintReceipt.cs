@@ -1,6 +1,25 @@
+using System;
+
 namespace solbeto.Model
 {
     public class PrintReceipt
     {
+        public string id { get; set; }
+        public TransactionData transaction { get; set; }
+        public string type { get; set; }
+        public string installmentsHistory { get; set; }
+        public bool isForcePrint { get; set; }
+        public string logger { get; set; }
+        public bool isOpenCashdrawer { get; set; }
+        public PromptPayData promptPayData { get; set; }
+        public SOLVENORhowPromptPay solveNorhowPromptPay { get; set; }
+        public int queueNumber { get; set; }
+        public bool isReceiptCopied { get; set; }
+        public string transactionID { get; set; }
+        public string numberOfCopy { get; set; }
+        public bool isRunQueueNumber { get; set; }
+        public string installmentReceiptOverride { get; set; }
+        public string receiptDateTimeOverride { get; set; }
+        public bool isViaWebview { get; set; }
     }
 }

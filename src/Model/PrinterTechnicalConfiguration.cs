@@ -2,5 +2,6 @@ namespace solbeto.Model
 {
     public class PrinterTechnicalConfiguration
     {
+
     }
 }

@@ -2,5 +2,12 @@ namespace solbeto.Model
 {
     public class SolveNorhowActivityChange
     {
+        public int version { get; set; }
+        public bool interactive { get; set; }
+        public string activity { get; set; }
+        public double change { get; set; }
+        public string currency { get; set; }
+        public string shopName { get; set; }
+        public string posOS { get; set; }
     }
 }

@@ -2,5 +2,8 @@ namespace solbeto.Model
 {
     public class SolveNorhowActivityCloseDialog
     {
+        public int version { get; set; }
+        public bool interactive { get; set; }
+        public string activity { get; set; }
     }
 }

@@ -1,6 +1,19 @@
+using System.Collections.Generic;
+
 namespace solbeto.Model
 {
     public class SolveNorhowActivityOrder
     {
+        public int version { get; set; }
+        public bool interactive { get; set; }
+        public string activity { get; set; }
+        public string total { get; set; }
+        public double sub_total { get; set; }
+        public double vat { get; set; }
+        public double vat_percent { get; set; }
+        public double rounding_amount { get; set; }
+        public double discount { get; set; }
+        public string currency { get; set; }
+        public List<OrderLines> order_lines { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace solbeto.Model
 {
     public class SummaryMemberPoint
     {
+        public decimal UsePointValue { get; set; }
+        public decimal DiscountPointValue { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace solbeto.Model
 {
     public class TaxInvoiceAbbreviateData
     {
+        public TransactionData transaction { get; set; }
+        public string note { get; set; }
     }
 }

@@ -2,5 +2,7 @@ namespace solbeto.Model
 {
     public class VersionProgram
     {
+        public string title { get; set; }
+        public string content { get; set; }
     }
 }

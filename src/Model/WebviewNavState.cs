@@ -2,5 +2,7 @@ namespace solbeto.Model
 {
     public class WebviewNavState
     {
+        public string CanGoBack { get; set; }
+        public string CanGoForward { get; set; }
     }
 }

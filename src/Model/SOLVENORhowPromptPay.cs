@@ -1,0 +1,7 @@
+namespace solbeto.Model
+{
+    public class SOLVENORhowPromptPay
+    {
+        public double amount { get; set; }
+    }
+}
