@@ -3,7 +3,7 @@ namespace solbeto.Model
     public class CreateProductForm
     {
         public string name { get; set; }
-        public bool price { get; set; }
+        public double price { get; set; }
         public double special_price { get; set; }
         public string category { get; set; }
         public double unit { get; set; }
@@ -11,8 +11,8 @@ namespace solbeto.Model
         public int cost_discount_price { get; set; }
         public string lastupdate { get; set; }
         public int min_stock { get; set; }
-        public bool cost { get; set; }
-        public bool stock { get; set; }
+        public double cost { get; set; }
+        public double stock { get; set; }
         public string code { get; set; }
     }
 }

@@ -10,5 +10,6 @@ namespace solbeto.Model
         public Member member_detail { get; set; }
         public int create_from { get; set; }
         public string note { get; set; }
+        public string code { get; set; }
     }
 }

@@ -14,5 +14,6 @@ namespace solbeto.Model
         public bool showId { get; set; }
         public List<int> from { get; set; }
         public List<int> to { get; set; }
+        public List<string> alert { get; set; }
     }
 }

@@ -22,7 +22,7 @@ namespace solbeto.Model
         public PrintReceiptType PrintReceiptType { get; set; }
         public string TransactionDateTime { get; set; }
         public string ReceiptDateTime { get; set; }
-        public bool FoodDeliveryNumber { get; set; }
+        public string FoodDeliveryNumber { get; set; }
         public string KioskOrderReceivingNote { get; set; }
         public string ETaxCode { get; set; }
         public BitmapImage TransactionBarCodeImage { get; set; }
@@ -41,7 +41,7 @@ namespace solbeto.Model
         public double TaxVat { get; set; }
         public double RoundingAmountReceipt { get; set; }
         public BitmapImage ETaxQRCodeImage { get; set; }
-        public bool PromptPayBankName { get; set; }
+        public string PromptPayBankName { get; set; }
         public BitmapImage PromptPayQRCodeImage { get; set; }
         public List<Installment> InstallmentsHistory { get; set; }
     }
