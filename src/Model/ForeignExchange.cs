@@ -1,4 +1,3 @@
-using solbeto.Resources.Localization;
 using PropertyChanged;
 using Serilog;
 using Serilog.Core;

@@ -3,8 +3,6 @@ using SQLite.CodeFirst;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using Realms;
-using solbeto.Controller;
-using solbeto.Utils;
 using System.Diagnostics;
 
 namespace solbeto.Model

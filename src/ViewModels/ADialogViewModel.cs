@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using solbeto.CustomControl;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;

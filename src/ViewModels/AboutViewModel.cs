@@ -10,7 +10,6 @@ using System.Reflection;
 using System.Windows;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Resources.Controls;
 using solbeto.Properties;
 
 namespace solbeto.ViewModels

@@ -1,6 +1,5 @@
 using LibVLCSharp.Shared;
 using Microsoft.AppCenter.Analytics;
-using solbeto.Resources.Dialogs;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using Serilog;

@@ -1,6 +1,5 @@
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json.Linq;
-using solbeto.DataAccess;
 using solbeto.DatabaseServices;
 using Prism.Commands;
 using Prism.Events;

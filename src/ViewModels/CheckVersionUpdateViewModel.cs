@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using solbeto.DatabaseServices;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Injections;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Services;

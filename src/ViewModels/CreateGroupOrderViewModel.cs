@@ -17,7 +17,6 @@ using System.Collections.ObjectModel;
 using solbeto.Model;
 using System.ComponentModel.DataAnnotations;
 using System.Reflection;
-using solbeto.CustomControl;
 
 namespace solbeto.ViewModels
 {

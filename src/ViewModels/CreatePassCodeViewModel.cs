@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using Serilog;
 using solbeto.Model;
 using System.ComponentModel.DataAnnotations;
-using solbeto.CustomControl;
 
 namespace solbeto.ViewModels
 {

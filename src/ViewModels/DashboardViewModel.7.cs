@@ -4,7 +4,6 @@ using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Helper.RDP;
 using solbeto.Model;
 using solbeto.Views;
 using Prism.Events;

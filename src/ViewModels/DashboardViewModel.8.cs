@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using screens = System.Windows.Forms.Screen;
 using WpfScreenHelper;
 using solbeto.Helper;
-using solbeto.Interfaces;
 using solbeto.Services;
 using solbeto.Model;
 using solbeto.Views;

@@ -7,7 +7,6 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Repository;
 using solbeto.Services;
 using solbeto.Views;
 using System;

@@ -12,7 +12,6 @@ using solbeto.Helper;
 using solbeto.LabelPrinter;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Rest;
 using solbeto.Services;
 using RJCP.IO.Ports;
 using Serilog;

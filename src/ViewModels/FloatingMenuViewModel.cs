@@ -9,7 +9,6 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Model.PrimaryData;
 using solbeto.Model.Enum;
 using Printer = solbeto.Model.Printer;
 using Config = solbeto.Model.Config;

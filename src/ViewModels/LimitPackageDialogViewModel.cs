@@ -10,7 +10,6 @@ using solbeto.Helper;
 using Serilog;
 using solbeto.Model;
 using solbeto.Services;
-using solbeto.CustomControl;
 
 namespace solbeto.ViewModels
 {

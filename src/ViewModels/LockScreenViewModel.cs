@@ -11,7 +11,6 @@ using solbeto.Events;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Services;
-using solbeto.Utilities;
 using solbeto.Properties;
 using Serilog;
 using System;

@@ -8,7 +8,6 @@ using solbeto.Localization;
 using solbeto.Model;
 using solbeto.Properties;
 using solbeto.Services;
-using solbeto.Validation;
 using solbeto.Views;
 using Prism.Commands;
 using Prism.Events;

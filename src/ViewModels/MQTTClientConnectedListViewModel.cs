@@ -20,7 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Threading.Tasks;
-using solbeto.Repository;
 using System.Data;
 using System.Windows.Threading;
 

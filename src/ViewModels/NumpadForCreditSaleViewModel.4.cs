@@ -18,7 +18,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.RealmBase.Services;
 using solbeto.Services;
 using solbeto.Views;
 using System;

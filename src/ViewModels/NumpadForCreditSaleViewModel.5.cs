@@ -14,26 +14,20 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using solbeto.Daos;
 using solbeto.Events;
 using solbeto.EDCLib.Helper;
 using solbeto.EDCLib.Model.Enum;
 using solbeto.EDCLib.Services;
 using solbeto.EDCLib.Model;
 using solbeto.Helper;
-using solbeto.Manager;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Properties;
 using solbeto.Services;
 using static solbeto.EDCLib.Model.Constant;
-using solbeto.Model.Exceptions;
 using static solbeto.Model.Constant;
 using solbeto.Extensions;
 using QRCoder;
-using solbeto.EDCLib.Data.Model;
-using solbeto.EDCLib.Helpers;
-using solbeto.ViewModels.Resource;
 
 namespace solbeto.ViewModels
 {

@@ -7,19 +7,16 @@ using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using solbeto.EDCLib.Model;
 using solbeto.EDCLib.Model.Enum;
-using solbeto.EDCLib.Protocol.KLManager;
 using solbeto.EDCLib.Services;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Service;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using Serilog.Core;
 using static solbeto.Helper.Utility;
-using solbeto.Model.Responses;
 
 namespace solbeto.ViewModels
 {

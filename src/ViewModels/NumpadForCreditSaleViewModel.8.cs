@@ -8,8 +8,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.EDCLib.Model;
 using solbeto.EDCLib.Model.Enum;
-using solbeto.Repositories;
-using solbeto.Resources;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using Accord.Video.DirectShow;
 using HN.Controls.ImageEx;
 using LibVLCSharp.Shared;
-using solbeto.Dialog;
 using solbeto.EDCLib;
 using solbeto.EDCLib.Helper;
 using solbeto.EDCLib.Model;

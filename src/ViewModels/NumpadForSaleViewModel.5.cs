@@ -7,7 +7,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Printer;
 using solbeto.Services;
-using solbeto.Services.Realm;
 using solbeto.Views;
 using solbeto.Views.Dialog;
 using solbeto.Views.Manual;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using solbeto.EDCLib;
-using solbeto.EDCLib.Extensions;
 using solbeto.EDCLib.Helper;
 using solbeto.EDCLib.Model.Enum;
 using solbeto.EDCLib.Services;

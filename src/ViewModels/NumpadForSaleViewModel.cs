@@ -1,7 +1,6 @@
 using CefSharp;
 using CefSharp.DevTools.CacheStorage;
 using Newtonsoft.Json;
-using solbeto.Api;
 using solbeto.EDCLib.Model.Enum;
 using solbeto.Events;
 using solbeto.Helper;

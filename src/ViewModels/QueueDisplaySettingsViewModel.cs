@@ -3,7 +3,6 @@ using Dapper;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;
-using solbeto.Framework.Command;
 using solbeto.Helper;
 using solbeto.Services;
 using System;
@@ -25,7 +24,6 @@ using Serilog;
 using System.Windows.Media;
 using solbeto.Model;
 using OpenCvSharp.Flann;
-using solbeto.Managers;
 using System.Windows.Forms;
 
 namespace solbeto.ViewModels

@@ -5,15 +5,12 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using solbeto.Controls;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Messages;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Printer;
 using solbeto.Services;
 using solbeto.Views;
 using solbeto.Views.Dialog;
@@ -36,7 +33,6 @@ using System.Windows.Threading;
 using ZXing;
 using MaterialDesignThemes.Wpf;
 using solbeto.Views.Dialog.SelectStaff;
-using solbeto.Mobiles.Telegram;
 
 namespace solbeto.ViewModels
 {

@@ -10,7 +10,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Repositories;
 using solbeto.Services;
 using solbeto.Views;
 using System;

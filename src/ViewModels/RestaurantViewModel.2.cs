@@ -3,7 +3,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using solbeto.Commons;
 using solbeto.Constant;
 using solbeto.DatabaseServices;
 using solbeto.Events;

@@ -17,18 +17,14 @@ using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using System.Windows;
 using solbeto.Events;
-using solbeto.Repository;
 using System.Media;
 using solbeto.Model.Enum;
 using System.Windows.Data;
 using System.Drawing.Printing;
-using solbeto.Printer.Helper;
 using System.Windows.Controls;
 using OpenCvSharp;
 using SkiaSharp;
-using solbeto.Model.Slapper;
 using solbeto.Converter;
-using solbeto.Resources;
 
 namespace solbeto.ViewModels
 {

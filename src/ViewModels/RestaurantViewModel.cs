@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using solbeto.Events;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Model.Dto;
 using solbeto.Model.Enum;
 using solbeto.Services;
 using solbeto.Views;

@@ -3,7 +3,6 @@ using solbeto.Events;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Properties;
-using solbeto.ViewModels.Base;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

@@ -1,6 +1,5 @@
 using solbeto.DatabaseServices;
 using solbeto.Helper;
-using solbeto.Service;
 using solbeto.Model;
 using System;
 using System.Collections.ObjectModel;
@@ -10,7 +9,6 @@ using Prism.Mvvm;
 using Prism.Regions;
 using solbeto.Views;
 using Prism.Events;
-using solbeto.Dialogs;
 using Serilog.Events;
 using System.Windows.Interop;
 using Realms;
@@ -30,8 +28,6 @@ using MQTTnet.Server;
 using MQTTnet.Client.Connecting;
 using MQTTnet.Client.Disconnecting;
 using SystemClock = solbeto.Model.SystemClock;
-using solbeto.DatabaseManager;
-using solbeto.Helper.Feature.Component.Product;
 using DrawingImage = System.Drawing.Image;
 
 namespace solbeto.ViewModels

@@ -6,7 +6,6 @@ using Prism.Mvvm;
 using Prism.Regions;
 using solbeto.Model;
 using solbeto.Views;
-using solbeto.Util;
 using solbeto.Model.Enum;
 using System.Windows.Media.Imaging;
 using System.Collections.Specialized;

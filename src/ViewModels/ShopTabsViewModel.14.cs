@@ -23,7 +23,6 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Localization;
-using solbeto.LogFactory;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Services;

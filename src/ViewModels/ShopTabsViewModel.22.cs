@@ -12,7 +12,6 @@ using solbeto.EDCLib.Services;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model.Enum;
-using solbeto.Model.KOT;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

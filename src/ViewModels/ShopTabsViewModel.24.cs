@@ -4,8 +4,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Model.Hardware;
-using solbeto.Printing;
 using solbeto.Services;
 using solbeto.Views;
 using Prism.Events;

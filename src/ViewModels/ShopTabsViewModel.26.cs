@@ -7,21 +7,14 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using solbeto.Constants;
 using solbeto.DatabaseServices;
-using solbeto.DatabaseServices.Reports;
-using solbeto.EDCLib.Model.Args;
 using solbeto.EDCLib.Model.Enum;
 using solbeto.EDCLib.Services;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Helper.Localization;
-using solbeto.Helper.MySQLDAO;
 using solbeto.Model;
-using solbeto.Model.CheckoutPayloadV2;
 using solbeto.Model.Enum;
-using solbeto.Repository;
 using solbeto.Services;
-using solbeto.Utils;
 using solbeto.Views;
 using RJCP.IO.Ports;
 using Serilog;
@@ -40,7 +33,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Weakly;
-using solbeto.Exceptions;
 
 namespace solbeto.ViewModels
 {

@@ -7,8 +7,6 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using Serilog;
 using Serilog.Sinks.File;
-using solbeto.AICamera;
-using solbeto.Database;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;
@@ -16,8 +14,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Services;
-using solbeto.Shared;
-using solbeto.UserControls;
 using solbeto.Views;
 using RJCP.IO.Ports;
 
@@ -54,7 +50,6 @@ using LibVLCSharp.Shared;
 using Cursors = System.Windows.Input.Cursors;
 using PCSC;
 using MQTTnet.Client.Disconnecting;
-using solbeto.Model.Responder;
 
 namespace solbeto.ViewModels
 {

@@ -3,7 +3,6 @@ using Dapper;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using solbeto.Error;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;

@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
-using solbeto.CustomUI;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.MyCheckBox;
 using solbeto.Views;
 using MaterialDesignThemes.Wpf;
 using Prism.Commands;

@@ -10,8 +10,6 @@ using System.Windows.Documents;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Model.API;
-using solbeto.Model.Backup;
 using solbeto.Model.Enum;
 using solbeto.Views;
 using Prism.Commands;

@@ -29,9 +29,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using HN.Controls.ImageEx;
 using Prism.Events;
-using solbeto.Bases;
 using solbeto.Views;
-using solbeto.Widgets;
 using RJCP.IO.Ports;
 using Serilog;
 

@@ -25,10 +25,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Reactive;
 using System.Reactive.Disposables;
-using solbeto.Andorid;
-using solbeto.ViewModels.Print;
-using solbeto.Helper.Bank;
-using solbeto.Services.Api;
 using solbeto.Model.Enum;
 using solbeto.Views.Print.PreBill;
 using GrpcDotNetNamedPipes;
@@ -36,14 +32,11 @@ using System.Threading.Channels;
 using Weakly;
 using System.Diagnostics.PerformanceData;
 using Microsoft.AppCenter.Analytics;
-using solbeto.Helper.UpsertBatch;
-using solbeto.Adapters;
 using System.Windows.Documents;
 using System.Data.Entity.Core.Metadata.Edm;
 using BankInfoFile = solbeto.Model.BankInfoFile;
 using solbeto.Views.DrawerWindow;
 using solbeto.Views.SettingWindow.Grouping;
-using solbeto.Grpc;
 
 namespace solbeto.ViewModels
 {

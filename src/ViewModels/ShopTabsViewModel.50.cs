@@ -8,17 +8,12 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Model.ESCPOS;
 using solbeto.Services;
-using solbeto.SocketAPI;
-using solbeto.barcode;
-using solbeto.Helpers;
 using solbeto.Properties;
 using System.Text.Json;
 using System.Printing;
 using CefSharp.Wpf;
 using nudetection;
-using solbeto.Model.Zkteco;
 using Microsoft.AppCenter.Crashes;
 using QRCoder;
 using RJCP.IO.Ports;
@@ -38,7 +33,6 @@ using Newtonsoft.Json;
 
 using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
-using solbeto.Repositories;
 using Prism.Commands;
 
 namespace solbeto.ViewModels

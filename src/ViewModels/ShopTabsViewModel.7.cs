@@ -3,16 +3,11 @@ using MQTTnet.Client.Connecting;
 using MQTTnet.Client.Disconnecting;
 using MQTTnet.Client.Options;
 using Newtonsoft.Json;
-using solbeto.CustomUI;
-using solbeto.Enums;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Published.EventsMessaging;
 using solbeto.Services;
-using solbeto.Services.MQTT;
-using solbeto.ViewModels.Dialog;
 using solbeto.Views.Dialog;
 using solbeto.Views.Reprint;
 using solbeto.Views.Shops.BookingTake;
@@ -43,7 +38,6 @@ using System.Drawing.Printing;
 using static System.Resources.ResXFileRef;
 using System.Threading.Tasks;
 using solbeto.Views;
-using solbeto.ViewModels.Dialog.ManagerProcess;
 
 namespace solbeto.ViewModels
 {

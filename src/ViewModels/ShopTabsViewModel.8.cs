@@ -3,7 +3,6 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Resources.Languages;
 using solbeto.Services;
 using CefSharp;
 using CefSharp.Wpf;

@@ -1,4 +1,3 @@
-using solbeto.Enums;
 using solbeto.Events;
 using solbeto.Extensions;
 using MaterialDesignThemes.Wpf;
@@ -18,7 +17,6 @@ using System.Windows;
 using System.Windows.Threading;
 using MenuItem = solbeto.Model.MenuItem;
 using System.Drawing.Printing;
-using solbeto.Controllers;
 using solbeto.Views;
 using Prism.Regions;
 using Serilog;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using SharedModel.Constants;
-using solbeto.Controller;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;

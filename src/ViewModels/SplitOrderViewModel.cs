@@ -3,7 +3,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Properties;
-using solbeto.Resources.Controls;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;

@@ -14,7 +14,6 @@ using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 
-using solbeto.Enums;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using solbeto.DatabaseServices;
-using solbeto.Enums;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;

@@ -10,7 +10,6 @@ using Prism.Services.Dialogs;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Messages;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Services;

@@ -1,5 +1,4 @@
 using Microsoft.AppCenter.Analytics;
-using solbeto.Config;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;

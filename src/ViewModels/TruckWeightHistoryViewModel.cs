@@ -2,7 +2,6 @@ using MaterialDesignThemes.Wpf;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using solbeto.DatabaseServices;
-using solbeto.Dialogs;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;

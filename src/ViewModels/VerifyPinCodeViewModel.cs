@@ -1,9 +1,7 @@
-using solbeto.Behaviors;
 using solbeto.Constants;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Interfaces;
 using solbeto.Localization;
 using solbeto.Model;
 using solbeto.Services;

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using solbeto.Resources;
 using static solbeto.Constants.OblaRexConstants;
 using UserControl = System.Windows.Controls.UserControl;
 

@@ -1,4 +1,3 @@
-using solbeto.Database;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.ViewModels;

@@ -1,7 +1,6 @@
 using Dapper.Contrib.Extensions;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Models;
 using solbeto.Properties;
 using solbeto.ViewModels;
 using QRCoder;
@@ -15,7 +14,6 @@ using System.Windows.Data;
 using System.Windows.Threading;
 using Image = System.Windows.Controls.Image;
 using solbeto.Services;
-using solbeto.DAL;
 using System.Xml.Serialization;
 using Requests = solbeto.Models.Requests;
 

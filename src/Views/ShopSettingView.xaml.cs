@@ -1,4 +1,3 @@
-using solbeto.Enums;
 using solbeto.Extensions;
 using solbeto.Properties;
 using solbeto.ViewModels;

@@ -1,5 +1,4 @@
 using CefSharp.DevTools.DOM;
-using solbeto.Utility;
 using solbeto.ViewModels;
 using System;
 using System.ComponentModel;

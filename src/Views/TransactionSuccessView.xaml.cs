@@ -1,5 +1,4 @@
 using CefSharp;
-using solbeto.Helpers;
 using solbeto.ViewModels;
 using System;
 using System.ComponentModel;
