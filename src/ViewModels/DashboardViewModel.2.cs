@@ -1,5 +1,4 @@
 using Accord.Video;
-using Clean.Data.Model;
 using Dapper.Contrib.Extensions;
 using libzkfpcsharp;
 using System;

@@ -17,8 +17,6 @@ using solbeto.Helper;
 using solbeto.Services;
 using solbeto.Model;
 using solbeto.Views;
-using yesPlay;
-using yesPlay.Helper;
 using MQTTnet.Protocol;
 namespace solbeto.ViewModels
 {

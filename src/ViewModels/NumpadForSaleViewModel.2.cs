@@ -33,7 +33,6 @@ using System.Windows.Media.Imaging;
 using ZXing;
 using System.Windows.Input;
 using CefSharp.DevTools.Runtime;
-using Common.Log;
 using System.Text.Json;
 using System.Collections.ObjectModel;
 using Realms;

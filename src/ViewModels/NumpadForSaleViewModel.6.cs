@@ -26,7 +26,6 @@ using System.Windows.Media.Imaging;
 using ZXing;
 using System.Net.Http;
 using solbeto.DatabaseServices;
-using BeamCheckout;
 using Newtonsoft.Json;
 using solbeto.View.PaymentTabs;
 using ZXing.Common;

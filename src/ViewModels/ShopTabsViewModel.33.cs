@@ -1,4 +1,3 @@
-using KeepAwake;
 using CefSharp;
 using CefSharp.Wpf;
 using LibVLCSharp.Shared;
@@ -42,7 +41,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Application = System.Windows.Application;
-using OperatingSystem = OperatingSystemEnum.OperatingSystem;
 using solbeto.Views.Android;
 using static solbeto.Constant.PrinterConfiguration;
 using Task = System.Threading.Tasks.Task;

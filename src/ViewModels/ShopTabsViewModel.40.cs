@@ -1,6 +1,5 @@
 using CefSharp;
 using Newtonsoft.Json;
-using OfflineInvoice;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;

@@ -37,7 +37,6 @@ using EntryPoint = solbeto.Model.EntryPoint;
 using Microsoft.VisualBasic;
 using System.Data;
 using OpenCvSharp.WpfExtensions;
-using IconPicker.Shared;
 using Slapper;
 using Dapper;
 using Dapper.Contrib.Extensions;

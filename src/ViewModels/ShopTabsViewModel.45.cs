@@ -18,7 +18,6 @@ using CefSharp.Wpf;
 using LibVLCSharp.Shared;
 using MaterialDesignThemes.Wpf;
 using OpenCvSharp;
-using ParkSquare.Gp3Lib;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;

@@ -29,7 +29,6 @@ using solbeto.Services;
 using solbeto.Views;
 using solbeto.Views.ItemViews;
 using solbeto.Views.ModelView;
-using OblaRex.Resource.Localization;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;

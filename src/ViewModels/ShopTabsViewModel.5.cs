@@ -1,4 +1,3 @@
-using CashDrawerOBLAREX;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,7 +26,6 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using solbeto.Model.Enum;
 using solbeto.Views.Print.PreBill;
-using GrpcDotNetNamedPipes;
 using System.Threading.Channels;
 using Weakly;
 using System.Diagnostics.PerformanceData;

@@ -13,7 +13,6 @@ using solbeto.Properties;
 using System.Text.Json;
 using System.Printing;
 using CefSharp.Wpf;
-using nudetection;
 using Microsoft.AppCenter.Crashes;
 using QRCoder;
 using RJCP.IO.Ports;

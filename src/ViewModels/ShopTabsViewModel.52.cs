@@ -13,7 +13,6 @@ using Microsoft.Extensions.Caching.Memory;
 using solbeto.Model;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using CommandEventPubSub;
 
 namespace solbeto.ViewModels
 {

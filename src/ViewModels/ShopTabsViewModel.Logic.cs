@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using SharedModel.Constants;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;
