@@ -1,3 +1,4 @@
+using solbeto.Helper;
 using System.Collections.Generic;
 
 namespace solbeto.Model
@@ -10,6 +11,6 @@ namespace solbeto.Model
         public string lastReasonCode { get; set; }
         public string lastNote { get; set; }
         public List<string> reasons { get; set; }
-        public string reasonDefaults { get; set; }
+        public Dictionary<string, WeightDeductionReasons.ReasonDefault> reasonDefaults { get; set; }
     }
 }
