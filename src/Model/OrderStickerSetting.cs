@@ -2,9 +2,10 @@ namespace solbeto.Model
 {
     public class OrderStickerSetting
     {
+        public string id { get; set; }
         public string printerMode { get; set; }
         public string usbPrinterName { get; set; }
-        public string dpi { get; set; }
+        public int dpi { get; set; }
         public bool isAutoPrint { get; set; }
         public bool isShowPreview { get; set; }
         public bool isAutoClose { get; set; }

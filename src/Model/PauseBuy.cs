@@ -1,8 +1,11 @@
 namespace solbeto.Model
 {
+    /// <summary>
+    /// A row of the PauseBuys table: the web shop's parked purchase, kept as the JSON text it sent.
+    /// </summary>
     public class PauseBuy
     {
         public string id { get; set; }
-        public BeamQrData data { get; set; }
+        public string data { get; set; }
     }
 }
