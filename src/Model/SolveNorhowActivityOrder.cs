@@ -7,13 +7,13 @@ namespace solbeto.Model
         public int version { get; set; }
         public bool interactive { get; set; }
         public string activity { get; set; }
-        public string total { get; set; }
+        public double total { get; set; }
         public double sub_total { get; set; }
         public double vat { get; set; }
         public double vat_percent { get; set; }
         public double rounding_amount { get; set; }
         public double discount { get; set; }
         public string currency { get; set; }
-        public List<OrderLines> order_lines { get; set; }
+        public List<SolveNorhowActivityOrderLines> order_lines { get; set; }
     }
 }
