@@ -1,7 +1,0 @@
-namespace solbeto.Model
-{
-    public class NetworkPrinterInfo
-    {
-
-    }
-}
