@@ -1,6 +1,6 @@
 namespace solbeto.Model
 {
-    public class SolveNorhowActivityChange
+    public class SolveNorhowActivityChange : ISolveNorhowActivity
     {
         public int version { get; set; }
         public bool interactive { get; set; }

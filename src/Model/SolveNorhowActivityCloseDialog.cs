@@ -1,6 +1,6 @@
 namespace solbeto.Model
 {
-    public class SolveNorhowActivityCloseDialog
+    public class SolveNorhowActivityCloseDialog : ISolveNorhowActivity
     {
         public int version { get; set; }
         public bool interactive { get; set; }

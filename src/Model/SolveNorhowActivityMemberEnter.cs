@@ -1,6 +1,6 @@
 namespace solbeto.Model
 {
-    public class SolveNorhowActivityMemberEnter
+    public class SolveNorhowActivityMemberEnter : ISolveNorhowActivity
     {
         public int version { get; set; }
         public bool interactive { get; set; }

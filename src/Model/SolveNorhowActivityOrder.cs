@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace solbeto.Model
 {
-    public class SolveNorhowActivityOrder
+    public class SolveNorhowActivityOrder : ISolveNorhowActivity
     {
         public int version { get; set; }
         public bool interactive { get; set; }

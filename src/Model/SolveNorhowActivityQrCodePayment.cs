@@ -1,6 +1,6 @@
 namespace solbeto.Model
 {
-    public class SolveNorhowActivityQrCodePayment
+    public class SolveNorhowActivityQrCodePayment : ISolveNorhowActivity
     {
         public int version { get; set; }
         public bool interactive { get; set; }
