@@ -53,11 +53,6 @@ namespace solbeto.Helper
             Serilog.Log.Information("[AICameraDiagnostics] {0} {1}", name, detail ?? "");
         }
 
-        public static long GetCount(string name)
-        {
-            return Counters.TryGetValue(name, out long n) ? n : 0;
-        }
-
         private sealed class SampleStats
         {
             private readonly object _gate = new object();
