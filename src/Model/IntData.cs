@@ -1,0 +1,8 @@
+namespace solbeto.Model
+{
+    public class IntData
+    {
+        public string name { get; set; }
+        public int value { get; set; }
+    }
+}

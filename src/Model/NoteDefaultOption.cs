@@ -1,0 +1,8 @@
+namespace solbeto.Model
+{
+    public class NoteDefaultOption
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+}
