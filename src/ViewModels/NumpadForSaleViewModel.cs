@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using solbeto.Api;
 using solbeto.EDCLib.Model.Enum;
 using solbeto.Events;
 using solbeto.Helper;

@@ -1,16 +1,11 @@
 using OpenCvSharp;
-using solbeto.Command;
-using solbeto.CustomerDisplay;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
-using solbeto.Interfaces;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.SOLVENORhow;
 using solbeto.Properties;
 using solbeto.Services;
-using solbeto.Services.UserProfileDatabase;
 using solbeto.Settings;
 using Prism.Events;
 using Prism.Ioc;

@@ -1,0 +1,8 @@
+namespace solbeto.Model
+{
+    public class VersionProgram
+    {
+        public string title { get; set; }
+        public string content { get; set; }
+    }
+}
