@@ -2,8 +2,13 @@ using System.Collections.Generic;
 
 namespace solbeto.Model
 {
-    public class PauseSaleForSearchOrder
+    public class PauseSaleForSearchOrder : PauseSale
     {
-        public List<string> match_orders { get; set; }
+        public List<ProductForSearch> match_orders { get; set; }
+    }
+
+    public class ProductForSearch
+    {
+        public string name { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace solbeto.Model
 {
     public class PrintPauseSale
     {
-        public string pauseSale { get; set; }
+        public PauseSale pauseSale { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace solbeto.Model
     public class QRCodeEMenu
     {
         public string title { get; set; }
-        public string tableNo { get; set; }
+        public int tableNo { get; set; }
         public BitmapImage QRCodeImage { get; set; }
         public string url { get; set; }
         public bool isShowLogoFull { get; set; }

@@ -308,6 +308,7 @@ namespace solbeto.Model
         public int PauseSaleTableActiveMax { get; set; }
         public Boolean isShowTableNameHistoryBill { get; set; }
         public Boolean isAutoOpenCustomerDisplay { get; set; }
+        public Boolean isAutoMoveTable { get; set; }
         public string FontFamily { get; set; }
         public Boolean isEnableEDC { get; set; }
         public string EDCBank { get; set; }

@@ -1,11 +1,11 @@
-namespace solbeto.Model
+namespace solbeto.Converter
 {
     public class TablePosition
     {
         public bool IsHidden { get; set; }
-        public int X { get; set; }
-        public int Y { get; set; }
-        public int Width { get; set; }
-        public int Height { get; set; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
     }
 }

@@ -164,11 +164,11 @@ namespace solbeto.ViewModels
         private void ConfirmRestart()
         {
             Utility.Instance.ShowConfirmDialog(
-                title: "การตั้งค่านี้จะมีผลเมื่อเปิดโปรแกรมใหม่",
-                message: "ต้องการรีสตาร์ทตอนนี้เลยหรือไม่?",
-                positiveLabel: "รีสตาร์ท",
-                negativeLabel: "ภายหลัง",
-                dialogHostName: "RootDialogHost",
+                header: "การตั้งค่านี้จะมีผลเมื่อเปิดโปรแกรมใหม่",
+                content: "ต้องการรีสตาร์ทตอนนี้เลยหรือไม่?",
+                yesButton: "รีสตาร์ท",
+                noButton: "ภายหลัง",
+                identifier: "RootDialogHost",
                 callback: confirmed =>
                 {
                     if (confirmed)

@@ -80,7 +80,7 @@ namespace solbeto.ViewModels
 
                             try
                             {
-                                _repository.MovePauseSaleAsync(actionMoveSaleSelected, pauseSaleFrom.name ?? pauseSaleFrom.table_no.ToString(), isMixMode: true);
+                                _repository.MovePauseSaleAsync(actionMoveSaleSelected, pauseSaleFrom.name ?? pauseSaleFrom.table_no.ToString(), isRestaurantMode: true);
                             }
                             catch (Exception) { }
 
@@ -192,9 +192,9 @@ namespace solbeto.ViewModels
                         ShowLoading();
 
                         //Delete all pause sale.
-                        await PauseSaleHelper.InstanceOBLAREX.DeleteAll(transaction: transaction);
+                        await PauseSaleHelper.InstanceOBLAREX.DeleteAll(trans: transaction);
                         // The edited list replaces every saved row.
-                        await PauseSaleHelper.InstanceOBLAREX.AddList(ActionPauseSaleList.ToList(), transaction: transaction);
+                        await PauseSaleHelper.InstanceOBLAREX.AddList(ActionPauseSaleList.ToList(), trans: transaction);
 
                         TitleTableList.Clear();
                         TitleTableList.AddRange(ActionPauseSaleList.ToList());
@@ -235,6 +235,82 @@ namespace solbeto.ViewModels
                     ShowAlertMessage(e.Message, StringExtenstions.Translate("DialogConfirmErrorCommonTitle"));
                 }
             }
+        }
+
+        /// <summary>
+        /// The envelope of GetPauseSaleDataForMQTT for several bills at once (a merge request: the
+        /// bill merged into is the last one of the list).
+        /// </summary>
+        private InfoResponseMQTTList<PauseSaleMQTT> GetPauseSaleListDataForMQTT(string topic, List<PauseSale> pauseSales)
+        {
+            return new InfoResponseMQTTList<PauseSaleMQTT>()
+            {
+                topic = topic,
+                success = 1,
+                platform = "windows",
+                version = Utility.Instance.Version,
+                device_name = SolveNorettings.DeviceName,
+                ticket_id = Utility.Instance.GetTicketID(),
+                transaction_id = Utility.Instance.GetTransactionID(),
+                data = pauseSales.Select(pauseSale => (PauseSaleMQTT)Utility.Instance.ConvertPauseSaleToPauseSaleLite(pauseSale, StaffData)).ToList(),
+                from = new List<int>(),
+                to = new List<int>(),
+                dbname = SolveNorettings.DBName
+            };
+        }
+
+        /// <summary>
+        /// Saves the group of every table in the action list: all rows are replaced in one
+        /// transaction. The list is taken before the first await, because the caller leaves the
+        /// action (and clears the list) as soon as this returns.
+        /// </summary>
+        private async void ApplyTableGroup()
+        {
+            var pauseSales = ActionPauseSaleList.ToList();
+            IDbTransaction transaction = PauseSaleHelper.InstanceOBLAREX.GetDBTransaction();
+            try
+            {
+                await PauseSaleHelper.InstanceOBLAREX.DeleteAll(trans: transaction);
+                await PauseSaleHelper.InstanceOBLAREX.AddList(pauseSales, trans: transaction);
+                transaction.Commit();
+
+                TitleTableList.Clear();
+                TitleTableList.AddRange(pauseSales);
+                MapingRenderPauseSaleList(PauseSaleList.ToList());
+                _ea.GetEvent<ManagePauseSaleGroupSettingsSentEvent>().Publish();
+                SendTrackAnlytics("AdjustPauseSaleGroup");
+            }
+            catch (Exception e)
+            {
+                transaction.TryRollback(_log);
+                _logError.Error(e, e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Prints one bill's invoice (print and close) and completes when the print dialog has
+        /// closed, so several bills print one after another.
+        /// </summary>
+        private Task MultiplePrintInvoice(PauseSale pauseSale)
+        {
+            var closed = new TaskCompletionSource<bool>();
+            var parameters = new DialogParameters
+            {
+                { "Title", "RestaurantTitlePay".Translate() },
+                { "PauseSale", ObjectCopier.Clone(pauseSale) },
+                { "PrintPauseSaleType", PrintPauseSaleType.Cashier },
+                { "isPrintAndClose", true },
+                { "RawSummaryReceipt", RawSummaryReceipt }
+            };
+            _dialogService.ShowDialogSafe("PrintPauseSaleView", parameters, r =>
+            {
+                if (r.Result == ButtonResult.OK)
+                {
+                    WriteLogFiles(pauseSale, "print/invoice");
+                }
+                closed.TrySetResult(r.Result == ButtonResult.OK);
+            });
+            return closed.Task;
         }
     }
 }

@@ -57,7 +57,7 @@ namespace solbeto.ViewModels
             // Passes an empty string when no sheet is current.
             parameters.Add("CurrentLayoutId", this.CurrentTableLayoutSheet?.id ?? "");
 
-            _dialogService.ShowDialogSafe("LayoutSheetDialogView", parameters, OnLayoutSheetDialogClosed);
+            _dialogService.ShowDialogSafe("LayoutSheetDialogView", parameters, OnDialogClosed);
         }
 
         private void SaveCurrentSheetData()

@@ -158,7 +158,7 @@ namespace solbeto.ViewModels
                 List<Product> productList = subTable.productList;
                 // Recalculates with the main order's settings and merchant fee, the current
                 // promotions, and no extra discounts.
-                RawSummaryReceipt rawSummaryReceipt = ShopHelper.Instance.GetRawSummaryReceipt(SelectedPauseSale, productList, RawSummaryReceipt.Promotions, new List<DiscountExtra>(), SolveNorettings, ShopSetting, RelationPriceParentDict: RawSummaryReceipt.RelationPriceParentDict, RelationPriceDict: RawSummaryReceipt.RelationPriceDict, MerchantFeeList: RawSummaryReceipt.MerchantFeeList, MerchantFeeData: merchantFee);
+                RawSummaryReceipt rawSummaryReceipt = ShopHelper.Instance.GetRawSummaryReceipt(SelectedPauseSale, productList, RawSummaryReceipt.Promotions, new List<DiscountExtra>(), SolveNorettings, ShopSetting, false, relationPriceParentDict: RawSummaryReceipt.RelationPriceParentDict, relationPriceDict: RawSummaryReceipt.RelationPriceDict, merchantFeeList: RawSummaryReceipt.MerchantFeeList, merchantFee: merchantFee);
                 SummaryReceipt summaryReceipt = ShopHelper.Instance.GetSummaryReceipt(rawSummaryReceipt);
                 PauseSale newPauseSale = ShopHelper.Instance.GetNewPauseSale(SelectedPauseSale, productList, summaryReceipt, true);
                 subTableList[i].total = newPauseSale.total;
@@ -173,7 +173,7 @@ namespace solbeto.ViewModels
             if (SelectedPauseSale == null) { return; }
             MerchantFeeData merchantFee = Utility.Instance.DeserializeObject<MerchantFeeData>(SelectedPauseSale.merchant_fee);
             List<Product> productList = Utility.Instance.DeserializeObjectList<Product>(value);
-            RawSummaryReceipt rawSummaryReceipt = ShopHelper.Instance.GetRawSummaryReceipt(SelectedPauseSale, productList, RawSummaryReceipt.Promotions, new List<DiscountExtra>(), SolveNorettings, ShopSetting, RelationPriceParentDict: RawSummaryReceipt.RelationPriceParentDict, RelationPriceDict: RawSummaryReceipt.RelationPriceDict, MerchantFeeList: RawSummaryReceipt.MerchantFeeList, MerchantFeeData: merchantFee);
+            RawSummaryReceipt rawSummaryReceipt = ShopHelper.Instance.GetRawSummaryReceipt(SelectedPauseSale, productList, RawSummaryReceipt.Promotions, new List<DiscountExtra>(), SolveNorettings, ShopSetting, false, relationPriceParentDict: RawSummaryReceipt.RelationPriceParentDict, relationPriceDict: RawSummaryReceipt.RelationPriceDict, merchantFeeList: RawSummaryReceipt.MerchantFeeList, merchantFee: merchantFee);
             SummaryReceipt summaryReceipt = ShopHelper.Instance.GetSummaryReceipt(rawSummaryReceipt);
             PauseSale newPauseSale = ShopHelper.Instance.GetNewPauseSale(SelectedPauseSale, productList, summaryReceipt, true);
 

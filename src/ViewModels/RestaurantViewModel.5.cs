@@ -1048,7 +1048,7 @@ namespace solbeto.ViewModels
             }
         }
 
-        public void StartMQttimeout(int seconds)
+        public void StartMQttimeout(int seconds = 5)
         {
             // The remaining count is set before Start, so the first tick already sees the new
             // value.

@@ -301,7 +301,7 @@ namespace solbeto.ViewModels
                 WriteLogFiles(PauseSaleAdd, "create/order/request");
             }
 
-            this.SendTrackAnlytics("SavePauseSale");
+            SendTrackAnlytics("SavePauseSale");
         }
 
         /// <summary>

@@ -231,7 +231,7 @@ namespace solbeto.ViewModels
                             // The printing copy is built from newOrderList only (isNew), so the
                             // kitchen receives just the items added in this round, not the whole
                             // table.
-                            var additionalPrintingPauseSale = GetNewPauseSale(pauseSale, newOrderList, isNew: true);
+                            var additionalPrintingPauseSale = GetNewPauseSale(pauseSale, newOrderList);
                             additionalPrintingPauseSale.title = pauseSale.name;
                             additionalPrintingPauseSale.queue_number = PauseSaleAdd.queue_number;
                             additionalPrintingPauseSale.timestamp = PauseSaleAdd.timestamp;
@@ -665,7 +665,7 @@ namespace solbeto.ViewModels
                 // stored on the new record.
                 newPauseSale.sub_table_list = Utility.Instance.SerializeObject(subTables);
 
-                var additionalPrintingPauseSale = GetNewPauseSale(pauseSale, newOrderList2, isNew: true);
+                var additionalPrintingPauseSale = GetNewPauseSale(pauseSale, newOrderList2);
                 additionalPrintingPauseSale.title = pauseSale.name;
                 additionalPrintingPauseSale.queue_number = PauseSaleAdd.queue_number;
                 additionalPrintingPauseSale.timestamp = PauseSaleAdd.timestamp;

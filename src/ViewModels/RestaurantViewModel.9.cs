@@ -732,7 +732,7 @@ namespace solbeto.ViewModels
                     ShowLoading();
                     // The target bill is the body, and the source table number is passed
                     // separately for the main terminal to apply.
-                    InfoResponseMQTTList<PauseSaleMQTT> infoResponseMQTT = GetPauseSaleDataForMQTT($"{SelectedPauseSale.table_no}/move/request", pauseSaleTo, new List<int>() { SelectedPauseSale.table_no });
+                    InfoResponseMQTTList<PauseSaleMQTT> infoResponseMQTT = GetPauseSaleDataForMQTT($"{SelectedPauseSale.table_no}/move/request", pauseSaleTo, new List<int>() { SelectedPauseSale.table_no }, new List<int>() { pauseSaleTo.table_no });
                     LastTopic = $"{SelectedPauseSale.table_no}/move/request";
                     LastDataForMQTT = infoResponseMQTT;
                     _ea.GetEvent<MQTTClientWithBodyRequestSentEvent>().Publish(infoResponseMQTT);

@@ -265,7 +265,7 @@ namespace solbeto.ViewModels
 				string printerName = printerConfigWarning.PrinterName;
 
 				// ✅ ใบเสร็จ Thermal
-				if (printerType == (int)EPrinterType.Thermal || printerType == (int)EPrinterType.MonochromeThermal)
+				if (printerType == (int)Model.Enum.PrinterType.Thermal || printerType == (int)Model.Enum.PrinterType.GSv0)
 				{
 					Bitmap rawImageBitmap = null;
 					try
@@ -275,22 +275,22 @@ namespace solbeto.ViewModels
 						int printWidth = printerConfigWarning.PrintWidth;
 						// Inside this branch the type is always thermal, so PrintScaleThermal is
 						// what gets parsed. A non-numeric scale or port throws and ends the print.
-						int printScale = printerConfigWarning.PrinterType == (int)EPrinterType.Thermal || printerConfigWarning.PrinterType == (int)EPrinterType.MonochromeThermal ? int.Parse(printerConfigWarning.PrintScaleThermal) : int.Parse(printerConfigWarning.PrintScaleAllDevice);
+						int printScale = printerConfigWarning.PrinterType == (int)Model.Enum.PrinterType.Thermal || printerConfigWarning.PrinterType == (int)Model.Enum.PrinterType.GSv0 ? int.Parse(printerConfigWarning.PrintScaleThermal) : int.Parse(printerConfigWarning.PrintScaleAllDevice);
 						string ipAddress = printerConfigWarning.IpAddress;
 						int port = int.Parse(printerConfigWarning.Port);
 						// 0 for Thermal, 1 for MonochromeThermal.
-						int printImageMode = printerType == (int)EPrinterType.Thermal ? 0 : 1;
+						int printImageMode = printerType == (int)Model.Enum.PrinterType.Thermal ? 0 : 1;
 
 						// Footer space is at least 200. Feed lines before the cut are
 						// ceil(space/100), e.g. 250 gives 3 and anything up to 200 gives 2.
 						int WhiteSpaceFooterReceipt = printerConfigWarning.WhiteSpaceFooterReceipt > 200 ? printerConfigWarning.WhiteSpaceFooterReceipt : 200;
 						int feedBeforeCut = Math.Ceiling(WhiteSpaceFooterReceipt / 100d).ToInt();
 
-						if (printerInterface == (int)EPrinterInterface.USB && !string.IsNullOrWhiteSpace(printerName))
+						if (printerInterface == (int)Model.Enum.PrinterInterface.USB && !string.IsNullOrWhiteSpace(printerName))
 						{
-							RawPrinterHelper.PrinterReceiptUSB(rawImageBitmap, printWidth, printScale, printerName, isCut: true, threshold: 24, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut);
+							RawPrinterHelper.PrinterReceiptUSB(rawImageBitmap, printWidth, printScale, printerName, isCutPaper: true, lineSpacing: 24, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut);
 						}
-						else if (printerInterface == (int)EPrinterInterface.Network && !string.IsNullOrWhiteSpace(ipAddress))
+						else if (printerInterface == (int)Model.Enum.PrinterInterface.IP && !string.IsNullOrWhiteSpace(ipAddress))
 						{
 							// The worker thread gets its own copy, so the finally below can
 							// dispose the original independently. The copy is disposed only after
@@ -301,8 +301,8 @@ namespace solbeto.ViewModels
 									RawPrinterHelper.PrinterReceiptNetwork(
 										cloned, printWidth, printScale,
 										ipAddress, port,
-										isCut: true, isNetworkCheck: false,
-										threshold: 24, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut
+										isCutPaper: true, isBeepSound: false,
+										lineSpacing: 24, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut
 									)
 								);
 							}
@@ -323,7 +323,7 @@ namespace solbeto.ViewModels
 						return element;
 					}, DispatcherPriority.Render);
 
-					if (printerInterface == (int)EPrinterInterface.USB && !string.IsNullOrWhiteSpace(printerName))
+					if (printerInterface == (int)Model.Enum.PrinterInterface.USB && !string.IsNullOrWhiteSpace(printerName))
 					{
 						PrintDialog printDialog = new PrintDialog();
 

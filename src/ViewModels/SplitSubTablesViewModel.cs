@@ -337,7 +337,7 @@ namespace solbeto.ViewModels
 
                 if (findProductFromList != null)
                 {
-                    findProductFromList.stock = findProductFromList.stock.Addition(1).ToDouble();
+                    findProductFromList.stock = findProductFromList.stock.Addition(1d).ToDouble();
                     if (findProductFromList.attribute_status)
                     {
                         if (findProductFromList.sku_list?.Count > 0)
@@ -359,7 +359,7 @@ namespace solbeto.ViewModels
 
                 // One unit leaves the main list for each unit added above. Example: main A=3 and
                 // an empty sub-table become main A=2 and sub-table A=1.
-                CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Subtract(1).ToDouble();
+                CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Subtract(1d).ToDouble();
                 if (CurrentProductList[indexOrder].attribute_status)
                 {
                     if (CurrentProductList[indexOrder].sku_list?.Count > 0)
@@ -534,7 +534,7 @@ namespace solbeto.ViewModels
             if (product.stock <= 1)
                 return;
 
-            var newStock = product.stock.Subtract(1).ToDouble();
+            var newStock = product.stock.Subtract(1d).ToDouble();
             product.stock = newStock;
             if (product.attribute_status)
             {
@@ -546,7 +546,7 @@ namespace solbeto.ViewModels
             if (indexOrder < 0)
                 return;
 
-            CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Addition(1).ToDouble();
+            CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Addition(1d).ToDouble();
             if (CurrentProductList[indexOrder].attribute_status)
             {
                 if (CurrentProductList[indexOrder].sku_list?.Count > 0)
@@ -565,7 +565,7 @@ namespace solbeto.ViewModels
             if (CurrentProductList[indexOrder].stock == 0)
                 return;
 
-            var newStock = product.stock.Addition(1).ToDouble();
+            var newStock = product.stock.Addition(1d).ToDouble();
             product.stock = newStock;
             if (product.attribute_status)
             {
@@ -573,7 +573,7 @@ namespace solbeto.ViewModels
                     product.sku_list[0].stock = product.stock;
             }
 
-            CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Subtract(1).ToDouble();
+            CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Subtract(1d).ToDouble();
             if (CurrentProductList[indexOrder].attribute_status)
             {
                 if (CurrentProductList[indexOrder].sku_list?.Count > 0)
@@ -606,7 +606,7 @@ namespace solbeto.ViewModels
                 // to zero.
                 if (findProduct.stock > 1)
                 {
-                    findProduct.stock = findProduct.stock.Subtract(1).ToDouble();
+                    findProduct.stock = findProduct.stock.Subtract(1d).ToDouble();
                     if (findProduct.attribute_status)
                     {
                         if (findProduct.sku_list?.Count > 0)
@@ -618,7 +618,7 @@ namespace solbeto.ViewModels
                     SelectedSubTable.productList.Remove(findProduct);
                 }
 
-                CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Addition(1).ToDouble();
+                CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Addition(1d).ToDouble();
                 if (CurrentProductList[indexOrder].attribute_status)
                 {
                     if (CurrentProductList[indexOrder].sku_list?.Count > 0)
@@ -916,7 +916,7 @@ namespace solbeto.ViewModels
                 else
                 {
                     // Just reduce the stock count
-                    CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Subtract(1).ToDouble();
+                    CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Subtract(1d).ToDouble();
                     if (CurrentProductList[indexOrder].attribute_status)
                     {
                         if (CurrentProductList[indexOrder].sku_list?.Count > 0)
@@ -998,7 +998,7 @@ namespace solbeto.ViewModels
 
                 if (findProductFromList != null)
                 {
-                    findProductFromList.stock = findProductFromList.stock.Addition(1).ToDouble();
+                    findProductFromList.stock = findProductFromList.stock.Addition(1d).ToDouble();
                     if (findProductFromList.attribute_status)
                     {
                         if (findProductFromList.sku_list?.Count > 0)
@@ -1016,7 +1016,7 @@ namespace solbeto.ViewModels
                     targetSubTable.productList.Add(productClone);
                 }
 
-                CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Subtract(1).ToDouble();
+                CurrentProductList[indexOrder].stock = CurrentProductList[indexOrder].stock.Subtract(1d).ToDouble();
                 if (CurrentProductList[indexOrder].attribute_status)
                 {
                     if (CurrentProductList[indexOrder].sku_list?.Count > 0)

@@ -280,7 +280,7 @@ namespace solbeto.ViewModels
         {
             DialogParameters d = new DialogParameters();
             d.Add("StaffList", new List<Staff>(StaffList));
-            _dialogService.ShowDialogSafe(nameof(Dialog.StaffPadView), d, (r) =>
+            _dialogService.ShowDialogSafe(nameof(Views.StaffPadView), d, (r) =>
             {
                 if (r.Result == ButtonResult.OK)
                 {

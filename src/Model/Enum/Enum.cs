@@ -233,7 +233,9 @@ namespace solbeto.Model.Enum
         Move,
         Merge,
         ManageGroup,
-        PrintInvoiceMultiple
+        PrintInvoiceMultiple,
+        Update,
+        FoundPauseSale
     }
 
     public enum PrintWidth
