@@ -10,7 +10,6 @@ using solbeto.Model;
 using solbeto.Helper;
 using System.Threading.Tasks;
 using solbeto.Model.Enum;
-using solbeto.Model.GoogleSpreadsheetModel;
 using System.Windows.Forms;
 using MaterialDesignThemes.Wpf.Transitions;
 using System.Data;

@@ -1,6 +1,3 @@
-using solbeto.Objects;
-using solbeto.Objects.Network;
-using solbeto.Printers;
 using solbeto.Services;
 using solbeto.ViewModels;
 using Realms;

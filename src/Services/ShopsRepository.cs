@@ -13,7 +13,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Services;
-using solbeto.View.Component;
 using Serilog;
 using Serilog.Exceptions;
 using Serilog.Sinks.File;
