@@ -11,7 +11,6 @@ using solbeto.Helper;
 using System.Threading.Tasks;
 using solbeto.Model.Enum;
 using System.Windows.Forms;
-using MaterialDesignThemes.Wpf.Transitions;
 using System.Data;
 
 namespace solbeto.DatabaseServices

@@ -1,5 +1,4 @@
 using Dapper;
-using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Caching.Abstractions;
 using Microsoft.Extensions.Caching.InMemory;
 using Microsoft.ML.OnnxRuntime.Tensors;

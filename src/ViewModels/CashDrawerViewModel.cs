@@ -20,7 +20,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using solbeto.Extensions;
-using ToastNotifications;
 using ToastNotifications.Lifetime;
 using ToastNotifications.Position;
 using Message = solbeto.Model.Message;

@@ -1,5 +1,4 @@
 using LibVLCSharp.Shared;
-using MaterialDesignThemes.Wpf;
 using MQTTnet.Client;
 using MQTTnet.Extensions.ManagedClient;
 using MQTTnet.Formatter;
@@ -33,8 +32,6 @@ namespace solbeto.ViewModels
 {
     public partial class DashboardViewModel : BindableBase, INavigationAware, IRegionMemberLifetime
     {
-        public bool isEnablePrivateConnect { get; set; }
-
         private Task _mqttRestaurantClient_DisconnectedAsync(MqttClientDisconnectedEventArgs arg)
         {
             try

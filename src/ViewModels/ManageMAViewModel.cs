@@ -1,5 +1,4 @@
 using BCrypt.Net;
-using MaterialDesignThemes.Wpf;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

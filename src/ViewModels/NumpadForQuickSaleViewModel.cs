@@ -1,5 +1,4 @@
 
-using MaterialDesignThemes.Wpf;
 
 using solbeto.Events;
 using solbeto.Extensions;

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Printing;
 using System.Windows.Interop;
 using Serilog;
-using MaterialDesignThemes.Wpf;
 using System.Windows.Controls;
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json.Linq;

@@ -1,5 +1,4 @@
 using LibVLCSharp.Shared;
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using solbeto.DatabaseServices;
 using solbeto.EDCLib.Services;

@@ -1,5 +1,4 @@
 using Dapper;
-using MaterialDesignThemes.Wpf;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using solbeto.Controls;
@@ -32,7 +31,6 @@ using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Unity;
-using WpfScreenHelper;
 using static solbeto.Model.ConsumableUnitList;
 using ZXing;
 using static solbeto.Helper.FileHelper;

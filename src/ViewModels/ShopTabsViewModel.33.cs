@@ -1,7 +1,6 @@
 using KeepAwake;
 using LibVLCSharp.Shared;
 using Makaretu.Dns;
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using solbeto.Constant;
@@ -57,7 +56,6 @@ using System.Data.Entity;
 using System.Net.Security;
 using static solbeto.Model.PrinterConfigV2;
 using Image = System.Drawing.Image;
-using HN.Controls.ImageEx;
 using Font = System.Drawing.Font;
 
 namespace solbeto.ViewModels

@@ -1,4 +1,3 @@
-using MaterialDesignThemes.Wpf;
 using OpenCvSharp;
 using solbeto.Command;
 using solbeto.CustomerDisplay;

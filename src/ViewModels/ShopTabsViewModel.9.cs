@@ -1,7 +1,6 @@
 using solbeto.Enums;
 using solbeto.Events;
 using solbeto.Extensions;
-using MaterialDesignThemes.Wpf;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.DatabaseServices;
