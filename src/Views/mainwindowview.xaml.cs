@@ -1,5 +1,4 @@
 using solbeto.Services;
-using solbeto.Utils;
 using solbeto.ViewModels;
 using System;
 using System.ComponentModel;
