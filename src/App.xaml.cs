@@ -50,7 +50,6 @@ namespace solbeto
                 .WriteTo.File(Path.Combine(BasePath, "Logs", "log.txt"), restrictedToMinimumLevel: LogEventLevel.Verbose, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                         fileSizeLimitBytes: 1073741824, shared: true, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: 14)
                 .CreateLogger();
-            Log.Information("OBLAREX start");
 
             // The language chosen in the settings, before the first screen asks for its texts.
             TranslationManager.Instance.CurrentLanguage = new CultureInfo(Settings.Default.LanguageTag);
@@ -74,7 +73,6 @@ namespace solbeto
         {
             if (Cef.IsInitialized)
                 Cef.Shutdown();
-            Log.Information("OBLAREX exit ({ExitCode})", e.ApplicationExitCode);
             Log.CloseAndFlush();
             base.OnExit(e);
         }
