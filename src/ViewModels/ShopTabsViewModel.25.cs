@@ -1,17 +1,12 @@
 using Dapper;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
-using solbeto.Controls;
 using solbeto.DatabaseServices;
-using solbeto.Dialogs.Shared;
-using solbeto.Enum;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Models.Response;
 using solbeto.Services;
-using solbeto.Services.Imin;
 using solbeto.Views;
 using solbeto.Views.Shop;
 using solbeto.Views.Shop.ContentListView;

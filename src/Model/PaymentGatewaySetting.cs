@@ -1,0 +1,7 @@
+namespace solbeto.Model
+{
+    public class PaymentGatewaySetting
+    {
+
+    }
+}
