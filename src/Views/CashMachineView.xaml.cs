@@ -6,7 +6,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Runtime.Remoting.Channels;
 using System.Text.Json;
 using System.Timers;
 using System.Windows;

@@ -1,8 +1,6 @@
-using solbeto.Database;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.ViewModels;
-using solbeto.Views.ShopTab.InnerDialog.PayDialog.Steps;
 using System;
 using System.ComponentModel;
 using System.Text.RegularExpressions;

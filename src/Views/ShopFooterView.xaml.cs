@@ -1,9 +1,7 @@
 using solbeto.ViewModels;
-using solbeto.Helpers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using solbeto.Models;
 
 namespace solbeto.Views
 {

@@ -1,12 +1,9 @@
 using solbeto.Helper;
 using solbeto.ViewModels;
-using solbeto.Views.ShopTab;
-using solbeto.Views.ShopTab.InnerDialog.SelectOrderType;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using solbeto.Views.ShopTab.InnerDialog.PayDialog.Steps.AdvancePaySteps;
 
 namespace solbeto.Views
 {

@@ -1,4 +1,3 @@
-using solbeto.Helpers;
 using solbeto.ViewModels;
 using System;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using solbeto.Entities;
 using solbeto.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
