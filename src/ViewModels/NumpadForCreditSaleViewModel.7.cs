@@ -6,19 +6,16 @@ using System.Threading.Tasks;
 using Microsoft.AppCenter.Analytics;
 using solbeto.EDCLib.Model;
 using solbeto.EDCLib.Model.Enum;
-using solbeto.EDCLib.Protocol.KLManager;
 using solbeto.EDCLib.Services;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Service;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using Serilog.Core;
 using static solbeto.Helper.Utility;
-using solbeto.Model.Responses;
 
 namespace solbeto.ViewModels
 {

@@ -6,8 +6,6 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using Serilog;
 using Serilog.Sinks.File;
-using solbeto.AICamera;
-using solbeto.Database;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;
@@ -15,8 +13,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Services;
-using solbeto.Shared;
-using solbeto.UserControls;
 using solbeto.Views;
 
 
@@ -48,7 +44,6 @@ using Decoder = solbeto.Helper.Decoder;
 
 using LibVLCSharp.Shared;
 using Cursors = System.Windows.Input.Cursors;
-using solbeto.Model.Responder;
 
 namespace solbeto.ViewModels
 {

@@ -23,9 +23,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using Prism.Events;
-using solbeto.Bases;
 using solbeto.Views;
-using solbeto.Widgets;
 using Serilog;
 
 namespace solbeto.ViewModels

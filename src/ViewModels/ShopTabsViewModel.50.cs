@@ -7,16 +7,10 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Model.ESCPOS;
 using solbeto.Services;
-using solbeto.SocketAPI;
-using solbeto.barcode;
-using solbeto.Helpers;
 using solbeto.Properties;
 using System.Text.Json;
 using System.Printing;
-using nudetection;
-using solbeto.Model.Zkteco;
 using QRCoder;
 using Unity;
 
@@ -34,7 +28,6 @@ using Newtonsoft.Json;
 
 using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
-using solbeto.Repositories;
 using Prism.Commands;
 
 namespace solbeto.ViewModels

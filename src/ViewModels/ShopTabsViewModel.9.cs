@@ -1,4 +1,3 @@
-using solbeto.Enums;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Model;
@@ -16,7 +15,6 @@ using System.Windows;
 using System.Windows.Threading;
 using MenuItem = solbeto.Model.MenuItem;
 using System.Drawing.Printing;
-using solbeto.Controllers;
 using solbeto.Views;
 using Prism.Regions;
 using Serilog;

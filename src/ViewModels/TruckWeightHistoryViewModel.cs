@@ -1,6 +1,5 @@
 using Microsoft.AppCenter.Analytics;
 using solbeto.DatabaseServices;
-using solbeto.Dialogs;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
