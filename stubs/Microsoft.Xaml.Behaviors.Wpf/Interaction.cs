@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 
 namespace System.Windows.Interactivity
 {
-    public static class Interaction
+    public static partial class Interaction
     {
         private static readonly DependencyProperty BehaviorsProperty = DependencyProperty.RegisterAttached(
             "ShadowBehaviors", typeof(BehaviorCollection), typeof(Interaction), new PropertyMetadata(null));

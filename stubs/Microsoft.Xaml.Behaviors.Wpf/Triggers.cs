@@ -1,0 +1,127 @@
+// Stand-in for the behaviours library (System.Windows.Interactivity): Interaction.Triggers with an
+// EventTrigger that runs its actions when the element raises the named routed event, and
+// InvokeCommandAction, which executes a bound command. Views use it to run a view model's load
+// command when the view is Loaded (e.g. the splash screen's LoadDataCommand).
+using System.Collections.Specialized;
+using System.Windows.Input;
+using System.Windows.Markup;
+
+namespace System.Windows.Interactivity
+{
+    public static partial class Interaction
+    {
+        private static readonly DependencyProperty TriggersProperty = DependencyProperty.RegisterAttached(
+            "ShadowTriggers", typeof(TriggerCollection), typeof(Interaction), new PropertyMetadata(null));
+
+        public static TriggerCollection GetTriggers(DependencyObject obj)
+        {
+            var triggers = (TriggerCollection)obj.GetValue(TriggersProperty);
+            if (triggers == null)
+            {
+                if (!(obj is FrameworkElement element))
+                    throw new NotSupportedException("Interaction.Triggers is supported on a FrameworkElement only.");
+                triggers = new TriggerCollection();
+                // Set as the element's property value, so the triggers and their actions take the
+                // element as inheritance context and their bindings see its DataContext.
+                obj.SetValue(TriggersProperty, triggers);
+                ((INotifyCollectionChanged)triggers).CollectionChanged += (s, e) =>
+                {
+                    if (e.NewItems == null) return;
+                    foreach (EventTrigger trigger in e.NewItems)
+                        trigger.Attach(element);
+                };
+            }
+            return triggers;
+        }
+    }
+
+    /// <summary>The triggers attached to one element; a trigger added here is attached to it.</summary>
+    public class TriggerCollection : FreezableCollection<EventTrigger>
+    {
+        protected override Freezable CreateInstanceCore()
+        {
+            return new TriggerCollection();
+        }
+    }
+
+    /// <summary>Runs its actions each time the element it is attached to raises the event named EventName.</summary>
+    [ContentProperty(nameof(Actions))]
+    public class EventTrigger : Freezable
+    {
+        public static readonly DependencyProperty ActionsProperty = DependencyProperty.Register(
+            "ShadowActions", typeof(FreezableCollection<InvokeCommandAction>), typeof(EventTrigger), new PropertyMetadata(null));
+
+        public EventTrigger()
+        {
+            SetValue(ActionsProperty, new FreezableCollection<InvokeCommandAction>());
+        }
+
+        public string EventName { get; set; }
+
+        public FreezableCollection<InvokeCommandAction> Actions => (FreezableCollection<InvokeCommandAction>)GetValue(ActionsProperty);
+
+        internal void Attach(FrameworkElement element)
+        {
+            var routedEvent = EventManager.GetRoutedEvents()
+                .FirstOrDefaultEvent(EventName, element.GetType());
+            if (routedEvent == null)
+                throw new ArgumentException($"'{element.GetType().Name}' has no routed event named '{EventName}'.");
+            element.AddHandler(routedEvent, new RoutedEventHandler((s, e) =>
+            {
+                foreach (var action in Actions)
+                    action.Invoke(e);
+            }));
+        }
+
+        protected override Freezable CreateInstanceCore()
+        {
+            return new EventTrigger();
+        }
+    }
+
+    /// <summary>Executes Command with CommandParameter when its trigger fires and the command can execute.</summary>
+    public class InvokeCommandAction : Freezable
+    {
+        public static readonly DependencyProperty CommandProperty = DependencyProperty.Register(
+            nameof(Command), typeof(ICommand), typeof(InvokeCommandAction), new PropertyMetadata(null));
+
+        public static readonly DependencyProperty CommandParameterProperty = DependencyProperty.Register(
+            nameof(CommandParameter), typeof(object), typeof(InvokeCommandAction), new PropertyMetadata(null));
+
+        public ICommand Command
+        {
+            get => (ICommand)GetValue(CommandProperty);
+            set => SetValue(CommandProperty, value);
+        }
+
+        public object CommandParameter
+        {
+            get => GetValue(CommandParameterProperty);
+            set => SetValue(CommandParameterProperty, value);
+        }
+
+        internal void Invoke(RoutedEventArgs e)
+        {
+            var command = Command;
+            if (command != null && command.CanExecute(CommandParameter))
+                command.Execute(CommandParameter);
+        }
+
+        protected override Freezable CreateInstanceCore()
+        {
+            return new InvokeCommandAction();
+        }
+    }
+
+    internal static class RoutedEventLookup
+    {
+        /// <summary>The routed event of that name that the element type owns or inherits.</summary>
+        internal static RoutedEvent FirstOrDefaultEvent(this RoutedEvent[] events, string name, Type elementType)
+        {
+            foreach (var routedEvent in events)
+                if (routedEvent.Name == name && routedEvent.OwnerType.IsAssignableFrom(elementType))
+                    return routedEvent;
+            return null;
+        }
+    }
+}
