@@ -1,5 +1,4 @@
 using solbeto.ViewModels;
-using solbeto.ViewModels.Utilities;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using solbeto.Utility;
 using solbeto.ViewModels;
 using System;
 using System.ComponentModel;
