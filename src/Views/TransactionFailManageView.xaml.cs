@@ -1,4 +1,3 @@
-using solbeto.ViewModels.ShopTab.InnerDialog.PayDialog.Steps.TransactionManageFail;
 using System.Windows.Controls;
 
 namespace solbeto.Views
