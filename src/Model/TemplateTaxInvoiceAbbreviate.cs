@@ -2,8 +2,6 @@
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using Realms;
-using solbeto.Controller;
-using solbeto.Utils;
 using System.Diagnostics;
 
 namespace solbeto.Model

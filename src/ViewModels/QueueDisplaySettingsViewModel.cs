@@ -2,7 +2,6 @@ using Dapper;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Extensions;
-using solbeto.Framework.Command;
 using solbeto.Helper;
 using solbeto.Services;
 using System;
@@ -24,7 +23,6 @@ using Serilog;
 using System.Windows.Media;
 using solbeto.Model;
 using OpenCvSharp.Flann;
-using solbeto.Managers;
 using System.Windows.Forms;
 
 namespace solbeto.ViewModels

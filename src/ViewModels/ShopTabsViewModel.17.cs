@@ -1,14 +1,10 @@
 using LibVLCSharp.Shared;
 using MathNet.Numerics;
 using Newtonsoft.Json;
-using solbeto.Database;
-using solbeto.Database.Migration;
 using solbeto.Events;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Service;
-using solbeto.ServiceInterface;
 using solbeto.Views;
 using Prism.Events;
 using Prism.Mvvm;
