@@ -8,5 +8,6 @@ namespace solbeto.Model
         public string currentPreparing { get; set; }
         public List<string> readyQueues { get; set; }
         public List<string> upcomingQueues { get; set; }
+        public string queueBarcodePrefix { get; set; }
     }
 }

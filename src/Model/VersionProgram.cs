@@ -4,5 +4,6 @@ namespace solbeto.Model
     {
         public string title { get; set; }
         public string content { get; set; }
+        public string timestamp { get; set; }
     }
 }
