@@ -6,5 +6,6 @@ namespace solbeto.Model
     public class UserPackageBalancesDBStatsData : RealmObject
     {
         public double dataSize { get; set; }
+        public string db { get; set; }
     }
 }
