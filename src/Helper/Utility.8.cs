@@ -214,7 +214,6 @@ namespace solbeto.Helper
         /// Lazy defaults to thread-safe creation, so only one Utility instance is ever built.
         /// </summary>
         private static readonly Lazy<Utility> lazy = new Lazy<Utility>(() => new Utility());
-        public static Utility Instance => lazy.Value;
         private static DateTime _lastRefreshAtUtc = DateTime.MinValue;
         private static readonly SemaphoreSlim _refreshLock = new SemaphoreSlim(1, 1);
 

@@ -1,62 +1,69 @@
-using Prism.Events;
-using Prism.Services.Dialogs;
-using solbeto.Model;
+using System;
 using System.Collections.Generic;
-using System.Reflection;
+using System.Diagnostics;
+using Prism.Services.Dialogs;
+using RJCP.IO.Ports;
+using solbeto.Model;
 
 namespace solbeto.Helper
 {
     /// <summary>
-    /// The shared state that the screens and helpers read and write through Utility.Instance.
+    /// The program-wide state that the screens keep on the one Utility instance: the loaded
+    /// settings, shop and staff, the package, the open serial ports and the session flags.
     /// </summary>
     public sealed partial class Utility
     {
-        /// <summary>
-        /// The program's version: the OBLAREX assembly version (System.Version can parse it back).
-        /// </summary>
-        public string Version => Assembly.GetExecutingAssembly().GetName().Version.ToString();
-
-        // Handed on by the shell (MainWindowViewModel) for code without constructor injection.
-        public IDialogService DialogService { get; set; }
-        public IEventAggregator EventAggregator { get; set; }
+        public static Utility Instance => lazy.Value;
 
         public SolveNorettings SolveNorettings { get; set; }
+        public IDialogService DialogService { get; set; }
+
+        /// <summary>
+        /// The program's version as it reports it to the server and in messages.
+        /// </summary>
+        public string Version { get; set; }
+
+        public string ShopInfo { get; set; }
+        public string StaffInfo { get; set; }
         public ShopCurrency ShopCurrency { get; set; }
         public UserPackageBalancesData PackageBalance { get; set; }
         public UserPackageCompactData ShopPackageInfo { get; set; }
         public OrderStickerSetting OrderStickerSetting { get; set; }
-        public List<ProductGroup> ProductGroupsFromRestaurantServer { get; set; }
-        public List<TableLayoutSheet> TableLayoutSheets { get; set; }
-
-        // "name (branch) [telephone]" and "code firstname lastname [phone]" for messages and logs.
-        public string ShopInfo { get; set; }
-        public string StaffInfo { get; set; }
+        public WeightInfo WeightInfo { get; set; }
         public string CurrentLanguageCode { get; set; }
-        public string SOLVENORhowId { get; set; }
         public string SOLVENORhowBasedTopic { get; set; }
-        public string latestTableNo { get; set; }
-        public string latestSubTableNo { get; set; }
-        public string extraNoteForRestBuffet { get; set; }
-        public int PauseSaleCount { get; set; }
 
-        public bool isKioskMode { get; set; }
+        public SerialPortStream SerialPortStream { get; set; }
+        public SerialPortStream SerialPortStreamForCashCounter { get; set; }
+
+        /// <summary>
+        /// When each queue number was called ready, by its shown number.
+        /// </summary>
+        public Dictionary<string, DateTime> ReadyQueueTimestamps { get; set; } = new Dictionary<string, DateTime>();
+
+        /// <summary>
+        /// The MQTT clients connected to the program's server, per platform, by client id.
+        /// </summary>
+        public Dictionary<string, Dictionary<string, string>> MQTTClientDict { get; set; } = new Dictionary<string, Dictionary<string, string>>();
+
+        public int ShopCategoryDialogLayoutType { get; set; }
+        public int SpecificPrintingCategoryLayoutType { get; set; }
+
         public bool isDebugMode { get; set; }
+        public bool isKioskMode { get; set; }
         public bool isDebuggingKioskMode { get; set; }
-        public bool isProcessingTransaction { get; set; }
+        public bool isDebugSimulateNewVersion { get; set; }
         public bool isInactivityPolicyTemporarilyDisabled { get; set; }
         public bool isTemporaryDisableAnimation { get; set; }
-        public bool foundTableHasTimeLimit { get; set; }
-        public bool isEnableSOLVENORhow { get; set; }
-        public bool isMQTTNewVersion { get; set; }
-        public bool isMQTTOldVersion { get; set; }
-        public bool isMqttClientStarted { get; set; }
-        public bool isMqttOBLAREXConected { get; set; }
-        public bool isMqttPrivateConected { get; set; }
-        public bool isMqttSOLVENORtarted { get; set; }
-        public bool isDebugSimulateNewVersion { get; set; }
-        public bool isDebugSimulateOfflinePayment { get; set; }
-        public bool isDebugSimulateTimeoutAfterSuccess { get; set; }
-        public bool isDebugSimulateTimeoutNotSent { get; set; }
-        public bool isDebugSimulateTimestampTimeout { get; set; }
+        public bool isCustomerDisplayLCDStarted { get; set; }
+        public bool autoOpenMemberPhonePad { get; set; }
+
+        /// <summary>
+        /// Opens the address in the user's default browser.
+        /// </summary>
+        public static void OpenUrl(string url)
+        {
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        }
     }
 }
