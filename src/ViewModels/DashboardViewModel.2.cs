@@ -323,7 +323,7 @@ namespace solbeto.ViewModels
                     {
                         // Retained, so the broker keeps this last message and hands it to clients
                         // that subscribe later.
-                        _restaurantService.PublishMessage<InfoResponseMQTTList<PauseSale>>("oblarex/order/all", response, MqttQualityOfServiceLevel.ExactlyOnce, retain: true, addNameSpace: true);
+                        _restaurantService.PublishMessage<InfoResponseMQTTList<PauseSale>>("oblarex/order/all", response, MqttQualityOfServiceLevel.ExactlyOnce, retain: true);
                     }
                 }
                 else if (SolveNorettings.isEnableMQTTPOSPOS)

@@ -11,8 +11,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using Printer = solbeto.Model.Printer;
-using Config = solbeto.Model.Config;
-using TableSeating = solbeto.Model.TableSeating;
 using solbeto.Services;
 using solbeto.DatabaseServices;
 

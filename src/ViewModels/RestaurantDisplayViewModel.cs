@@ -12,8 +12,6 @@ using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Services;
 using solbeto.Views;
-using solbeto.Views.Dialog;
-using solbeto.Views.Dialog.LocalNotification;
 using Realms;
 using Serilog;
 using System;
@@ -30,7 +28,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using ZXing;
-using solbeto.Views.Dialog.SelectStaff;
 
 namespace solbeto.ViewModels
 {
