@@ -3,6 +3,7 @@
 // InvokeCommandAction, which executes a bound command. Views use it to run a view model's load
 // command when the view is Loaded (e.g. the splash screen's LoadDataCommand).
 using System.Collections.Specialized;
+using System.Reflection;
 using System.Windows.Input;
 using System.Windows.Markup;
 
@@ -66,11 +67,16 @@ namespace System.Windows.Interactivity
                 .FirstOrDefaultEvent(EventName, element.GetType());
             if (routedEvent == null)
                 throw new ArgumentException($"'{element.GetType().Name}' has no routed event named '{EventName}'.");
-            element.AddHandler(routedEvent, new RoutedEventHandler((s, e) =>
-            {
-                foreach (var action in Actions)
-                    action.Invoke(e);
-            }));
+            // A handler of the event's own delegate type (e.g. MouseButtonEventHandler), bound to OnEvent.
+            var onEvent = typeof(EventTrigger).GetMethod(nameof(OnEvent), BindingFlags.Instance | BindingFlags.NonPublic);
+            var handler = Delegate.CreateDelegate(routedEvent.HandlerType, this, onEvent);
+            element.AddHandler(routedEvent, handler);
+        }
+
+        private void OnEvent(object sender, RoutedEventArgs e)
+        {
+            foreach (var action in Actions)
+                action.Invoke(e);
         }
 
         protected override Freezable CreateInstanceCore()
