@@ -1,0 +1,34 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace solbeto.Views
+{
+    /// <summary>
+    /// Shown over a payment or refund screen while the EDC terminal handles the amount.
+    /// </summary>
+    public partial class EDCLoadingView : UserControl
+    {
+        public static readonly DependencyProperty PaymentAmountProperty =
+            DependencyProperty.Register(nameof(PaymentAmount), typeof(double), typeof(EDCLoadingView), new PropertyMetadata(0d));
+
+        public static readonly DependencyProperty IsCloudVoidProperty =
+            DependencyProperty.Register(nameof(IsCloudVoid), typeof(bool), typeof(EDCLoadingView), new PropertyMetadata(false));
+
+        public double PaymentAmount
+        {
+            get => (double)GetValue(PaymentAmountProperty);
+            set => SetValue(PaymentAmountProperty, value);
+        }
+
+        public bool IsCloudVoid
+        {
+            get => (bool)GetValue(IsCloudVoidProperty);
+            set => SetValue(IsCloudVoidProperty, value);
+        }
+
+        public EDCLoadingView()
+        {
+            InitializeComponent();
+        }
+    }
+}

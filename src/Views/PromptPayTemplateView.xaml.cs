@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace solbeto.Views
+{
+    public partial class PromptPayTemplateView : UserControl
+    {
+        public PromptPayTemplateView()
+        {
+            InitializeComponent();
+        }
+    }
+}
