@@ -1,7 +1,6 @@
 using Dapper;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using solbeto.Error;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;

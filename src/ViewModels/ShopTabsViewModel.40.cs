@@ -1,14 +1,10 @@
 using Newtonsoft.Json;
-using OfflineInvoice;
 using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Interface;
-using solbeto.Listeners;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Model.REST;
-using solbeto.Print;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;

@@ -1,9 +1,6 @@
 #region using
 
 using Serilog;
-using solbeto.APICommunication.Base;
-using solbeto.APIs;
-using solbeto.DAO;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
@@ -31,12 +28,9 @@ using Bitmap = System.Drawing.Bitmap;
 using PrinterTypeEnum = solbeto.Model.Enum.PrinterType;
 using solbeto.Extensions;
 using System.Windows.Controls.Primitives;
-using solbeto.Model.Keyboard;
 using System.Windows.Media;
 using System.Data.Common;
 using solbeto.Views.Printer;
-using solbeto.APICommunication.Models;
-using solbeto.APICommunication.Controllers;
 using System.Text.Json;
 using System.Windows.Media.Animation;
 #endregion

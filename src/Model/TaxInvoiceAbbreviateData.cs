@@ -1,0 +1,8 @@
+namespace solbeto.Model
+{
+    public class TaxInvoiceAbbreviateData
+    {
+        public TransactionData transaction { get; set; }
+        public string note { get; set; }
+    }
+}
