@@ -9,7 +9,6 @@ namespace solbeto.Model
         [PrimaryKey]
         public string _id { get; set; }
         public string barcode_code { get; set; }
-        public RelationPrice combo_threshold { get; set; }
         public double cost { get; set; }
         public double cost_discount_price { get; set; }
         public bool discount_status { get; set; }

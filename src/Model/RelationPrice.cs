@@ -9,6 +9,5 @@ namespace solbeto.Model
         public string _id { get; set; }
         public string parent_product_id { get; set; }
         public RelationPriceProduct product { get; set; }
-        public RelationPrice promotion_price_list { get; set; }
     }
 }

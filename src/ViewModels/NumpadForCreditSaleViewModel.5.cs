@@ -22,8 +22,6 @@ using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Properties;
 using solbeto.Services;
-using static solbeto.EDCLib.Model.Constant;
-using static solbeto.Model.Constant;
 using solbeto.Extensions;
 using QRCoder;
 

@@ -16,7 +16,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using static solbeto.Constants.Common;
 using System.Dynamic;
 using solbeto.Extensions;
 using solbeto.EDCLib.Services;

@@ -27,7 +27,6 @@ using ZXing;
 using System.Net.Http;
 using solbeto.DatabaseServices;
 using Newtonsoft.Json;
-using solbeto.View.PaymentTabs;
 using ZXing.Common;
 using DialogHost = MaterialDesignThemes.Wpf.DialogHost;
 

@@ -6,7 +6,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Views;
-using solbeto.Views.Offline;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;

@@ -19,7 +19,6 @@ using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using System.Net.Http;
 using MQTTnet.Server;
-using SystemClock = solbeto.Model.SystemClock;
 using DrawingImage = System.Drawing.Image;
 
 namespace solbeto.ViewModels

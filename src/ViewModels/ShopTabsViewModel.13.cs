@@ -21,19 +21,8 @@ using solbeto.Helper;
 using solbeto.Interface;
 using solbeto.Model;
 using solbeto.Properties;
-using solbeto.View;
-using solbeto.View.Components;
-using solbeto.View.Dialog;
-using solbeto.View.GeneralSetting;
-using solbeto.View.GeneralSetting.OthersSetting;
-using solbeto.View.PaymentMethod;
-using solbeto.View.ShopTaps;
-using solbeto.View.ShopTaps.OwnerOnly;
-using solbeto.View.ShopTaps.PopupSection;
-using solbeto.View.ShopTaps.VatPrintout.NonVAT;
 using Unity;
 using Serilog;
-using solbeto.View.ShopTaps.PopupAITraining;
 
 namespace solbeto.ViewModels
 {

@@ -24,7 +24,6 @@ using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Services;
 using solbeto.Views;
-using solbeto.Views.Growls;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using solbeto.Model;
 using solbeto.Helper;
 using MaterialDesignThemes.Wpf;
-using solbeto.Views.Dialog;
 using MQTTnet.Server;
 using solbeto.Converter;
 using solbeto.Views;

@@ -1,5 +1,4 @@
 using solbeto.DatabaseServices;
-using solbeto.Events.Message;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;

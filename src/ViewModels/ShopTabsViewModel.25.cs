@@ -8,8 +8,6 @@ using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Services;
 using solbeto.Views;
-using solbeto.Views.Shop;
-using solbeto.Views.Shop.ContentListView;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
@@ -26,10 +24,7 @@ using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Unity;
-using static solbeto.Model.ConsumableUnitList;
 using ZXing;
-using static solbeto.Helper.FileHelper;
-using Customers = solbeto.DatabaseServices.Customers;
 
 namespace solbeto.ViewModels
 {
@@ -305,17 +300,10 @@ namespace solbeto.ViewModels
                 ProductSKUShops.ForEach(sku =>
                 {
                     // Only SKUs with a resource and a real referenced product are grouped, keyed
-                    // by combo threshold id. A "-1" reference is excluded.
+                    // by product id. A "-1" reference is excluded.
                     if (sku.has_resource && sku.ref_product_id != null && !sku.ref_product_id.Equals("-1"))
                     {
-                        if (ProductSKUDict.ContainsKey(sku.combo_threshold._id))
-                        {
-                            ProductSKUDict[sku.combo_threshold._id].Add(sku);
-                        }
-                        else
-                        {
-                            ProductSKUDict[sku.combo_threshold._id] = new List<ProductSKUList>() { sku };
-                        }
+                        AddProductSKUToDict(sku);
                     }
                 });
 
@@ -335,17 +323,7 @@ namespace solbeto.ViewModels
                 {
                     RelationPriceParentDict.Clear();
                     RelationPriceDict.Clear();
-                    RelationPriceList.ForEach(relation =>
-                    {
-                        if (RelationPriceDict.ContainsKey(relation.promotion_price_list._id))
-                        {
-                            RelationPriceDict[relation.promotion_price_list._id].Add(relation);
-                        }
-                        else
-                        {
-                            RelationPriceDict[relation.promotion_price_list._id] = new List<RelationPrice>() { relation };
-                        }
-                    });
+                    RelationPriceList.ForEach(AddRelationPriceToDict);
                 }
                 else 
                 {
@@ -377,9 +355,7 @@ namespace solbeto.ViewModels
                 CategoryTreeList = GenericHelpers.GenerateTree(exceptWithHiddenSellShopCategory, item => item._id, item => item.parent_id);
                 ToppingList = new List<ProductTopping>(result.toppingList);
                 ToppingDict.Clear();
-                // Add throws on a duplicate topping id. That exception goes to the catch below and
-                // fails the whole load.
-                result.toppingList.ForEach(topping => ToppingDict.Add(topping._id, topping));
+                result.toppingList.ForEach(AddToppingToDict);
 
                 if (result.productResponse != null && result.productResponse.success == 1)
                 {

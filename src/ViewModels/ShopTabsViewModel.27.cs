@@ -27,7 +27,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Notification = solbeto.Model.Notification;
 
 
 
@@ -35,12 +34,10 @@ using Notification = solbeto.Model.Notification;
 using CashRegister = solbeto.Model.CashRegister;
 
 
-using Cache = solbeto.Helper.Cache;
 using Exception = System.Exception;
 using Model = solbeto.Model;
 using Services = solbeto.Services;
 using Shop = solbeto.Model.Shop;
-using Decoder = solbeto.Helper.Decoder;
 
 using LibVLCSharp.Shared;
 using Cursors = System.Windows.Input.Cursors;

@@ -24,13 +24,10 @@ using Realms;
 using Prism.Services.Dialogs;
 using Prism.Regions;
 using Serilog;
-using static solbeto.Helper.SettlementManager;
-using static solbeto.DatabaseServices.Services.MQTT;
 using System.Timers;
 using System.Diagnostics;
 using System.Windows.Media.Animation;
 using solbeto.Services;
-using solbeto.Views.Shops;
 using System.Windows.Threading;
 
 namespace solbeto.ViewModels

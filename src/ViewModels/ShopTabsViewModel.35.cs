@@ -15,7 +15,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Views;
-using solbeto.Views.Component.BilingualCommon;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Mvvm;

@@ -6,7 +6,6 @@ using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Properties;
 using solbeto.Services;
-using solbeto.Settings;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Mvvm;

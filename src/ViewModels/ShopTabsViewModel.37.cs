@@ -21,7 +21,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using static solbeto.Model.Enum.MappingFilter;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace solbeto.ViewModels

@@ -6,7 +6,6 @@ using System.Printing;
 using solbeto.Model.Enum;
 using System.Threading.Tasks;
 using Sentry;
-using static solbeto.Helper.Constant;
 using Microsoft.AppCenter.Analytics;
 using solbeto.Events;
 using QRCoder;

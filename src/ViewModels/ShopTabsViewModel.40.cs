@@ -14,7 +14,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using static solbeto.Model.InventoryChangeLog;
 
 namespace solbeto.ViewModels
 {

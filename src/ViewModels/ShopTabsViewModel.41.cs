@@ -16,9 +16,7 @@ using Prism.Services.Dialogs;
 using Serilog;
 using MessageBox = System.Windows.MessageBox;
 using solbeto.Converter;
-using static solbeto.Helper.ZKPrintMessageQueue;
 using System.Diagnostics.Eventing;
-using static solbeto.Helper.Constants;
 
 namespace solbeto.ViewModels
 {

@@ -27,7 +27,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Resources;
 using System.Windows.Xps;
-using static solbeto.Services.ISyncService;
 using System.IO.Ports;
 
 namespace solbeto.ViewModels

@@ -17,15 +17,6 @@ using solbeto.Helper;
 using solbeto.LabelPrinter;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.View.Login;
-using solbeto.View.Login.VerifyCode;
-using solbeto.View.PageItemViewModels;
-using solbeto.View.Shop_Tabs.Bill.SplitBill;
-using solbeto.View.Shop_Tabs.Bill.SplitPayment;
-using solbeto.View.Shop_Tabs.BillReceipt;
-using solbeto.View.Shop_Tabs.Cart;
-using solbeto.View.Shop_Tabs.Product;
-using solbeto.View.Shop_Tabs.Product.Popup.ProductBarcodeScan;
 using solbeto.Views;
 using solbeto.Views.ItemViews;
 

@@ -27,7 +27,6 @@ using solbeto.Model.Enum;
 using solbeto.Services;
 using solbeto.Views;
 using solbeto.Views.ItemViews;
-using solbeto.Views.ModelView;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;

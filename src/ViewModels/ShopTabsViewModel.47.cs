@@ -4,7 +4,6 @@ using Serilog;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.Views.Shop;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
@@ -30,7 +29,6 @@ using solbeto.Extensions;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Data.Common;
-using solbeto.Views.Printer;
 using System.Text.Json;
 using System.Windows.Media.Animation;
 #endregion

@@ -11,7 +11,6 @@ using Prism.Regions;
 using solbeto.Services;
 using System.DirectoryServices;
 using System.Windows.Controls;
-using Microsoft.Scripting.Utils;
 using solbeto.Helper;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
@@ -24,16 +23,12 @@ using System.Windows.Threading;
 using System.Reactive;
 using System.Reactive.Disposables;
 using solbeto.Model.Enum;
-using solbeto.Views.Print.PreBill;
 using System.Threading.Channels;
 using Weakly;
 using System.Diagnostics.PerformanceData;
 using Microsoft.AppCenter.Analytics;
 using System.Windows.Documents;
 using System.Data.Entity.Core.Metadata.Edm;
-using BankInfoFile = solbeto.Model.BankInfoFile;
-using solbeto.Views.DrawerWindow;
-using solbeto.Views.SettingWindow.Grouping;
 
 namespace solbeto.ViewModels
 {

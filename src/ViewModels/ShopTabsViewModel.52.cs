@@ -9,7 +9,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using Microsoft.Extensions.Caching.Abstractions;
-using Microsoft.Extensions.Caching.Memory;
 using solbeto.Model;
 using System.Collections.Generic;
 using System.Threading.Tasks;

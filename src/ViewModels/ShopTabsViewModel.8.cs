@@ -21,7 +21,6 @@ using System.Data.Entity;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Management;
-using System.Management.Instrumentation;
 using System.Net.Http;
 using System.Printing;
 using System.Reflection;

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
-using MenuItem = solbeto.Model.MenuItem;
 using System.Drawing.Printing;
 using solbeto.Views;
 using Prism.Regions;

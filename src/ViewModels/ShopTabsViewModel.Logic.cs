@@ -11,9 +11,7 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Views;
-using solbeto.Views.Components;
 using Prism.Events;
-using static solbeto.Constant.OBLAREXConstants;
 
 namespace solbeto.ViewModels
 {
