@@ -7,7 +7,7 @@ namespace solbeto.Extensions
     /// significant digits. Example: 0.1.Addition(0.2) returns exactly 0.3, while 0.1 + 0.2 in
     /// double is 0.30000000000000004.
     /// </summary>
-    public static class DoubleExtension
+    public static partial class DoubleExtension
     {
         /* Addition */
         public static decimal Addition(this double v1, double v2)

@@ -1,4 +1,4 @@
-using System.Windows.Input;
+using Prism.Commands;
 
 namespace solbeto.Model
 {
@@ -8,7 +8,7 @@ namespace solbeto.Model
     /// </summary>
     public class PaymentOption
     {
-        public PaymentOption(string name, string imagePath, ICommand command, bool isEnabled)
+        public PaymentOption(string name, string imagePath, DelegateCommand command, bool isEnabled)
         {
             Name = name;
             ImagePath = imagePath;
@@ -18,7 +18,7 @@ namespace solbeto.Model
 
         public string Name { get; set; }
         public string ImagePath { get; set; }
-        public ICommand Command { get; set; }
+        public DelegateCommand Command { get; set; }
         public bool IsEnabled { get; set; }
     }
 }

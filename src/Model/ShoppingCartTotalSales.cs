@@ -2,6 +2,6 @@ namespace solbeto.Model
 {
     public class ShoppingCartTotalSales
     {
-
+        public int total_sales { get; set; }
     }
 }

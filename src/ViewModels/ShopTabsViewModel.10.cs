@@ -390,7 +390,7 @@ namespace solbeto.ViewModels
         /// count reaches zero. With seconds = 5, ticks 1 to 5 count down from 5 to 0, and tick 6
         /// raises the dialog, about 6 seconds after start.
         /// </summary>
-        public void StartMqttTimeout(int seconds)
+        public void StartMqttTimeout(int seconds = 5)
         {
             this._log.Information($"StartMqttTimeout: {seconds} sec.");
             this.remainingMqttTimeout = seconds;

@@ -562,6 +562,10 @@ namespace solbeto.ViewModels
                     Utility.Instance.isSubmitOnlineClientInfo = true;
                     SubmitOnlineClientInfo();
                 }
+
+                // Payment, bank, branch and staff lists load after the products, off the UI thread
+                // (PrepareDataAsync marshals its assignments to the dispatcher itself).
+                _ = Task.Run(() => PrepareDataAsync(result.productResponse, _cachingEnable, cachingEnable, cacheKey, isEnableSyncOffline, forceSaveCache));
             }
             catch (Exception ex)
             {

@@ -161,7 +161,7 @@ namespace solbeto.ViewModels
         private static bool IsSameProductLite(ProductLite a, ProductLite b)
             => ReferenceEquals(a, b) || (a != null && b != null && a._id == b._id);
 
-        private void ShowProductWindow(IEnumerable<Product> filtered, string sortKey, bool isLite)
+        private void ShowProductWindow(IEnumerable<Product> filtered, string sortKey, bool isLite = false)
         {
             // The list is materialised once so the count and the later sort do not enumerate the
             // filter twice.

@@ -23,20 +23,21 @@ namespace solbeto.ViewModels
         /// pushes it to the screen, then copies it to Realm when a sync is due. Any failure is
         /// logged and shown as an alert.
         /// </summary>
-        private async Task PrepareDataAsync()
+        private async Task PrepareDataAsync(InfoResponseList<Product> productResponse, bool _cachingEnable, bool cachingEnable, string cacheKey, bool isEnableSyncOffline, bool forceSaveCache)
         {
+            var viewModel = this;
             try
             {
                 // Additional products load only when the product response carries no message. The
                 // loading flag is cleared either way.
-                if (string.IsNullOrWhiteSpace(this.result.productResponse.message))
+                if (string.IsNullOrWhiteSpace(productResponse.message))
                 {
-                    await this.viewModel.LoadAdditionalProductInBackgroundThreadAsync(this.result.productResponse, this.viewModel.isFetchDataFromServer, this._cachingEnable);
+                    await viewModel.LoadAdditionalProductInBackgroundThreadAsync(productResponse, viewModel.isFetchDataFromServer, _cachingEnable);
                 }
-                this.viewModel.isLoadingAdditionalProduct = false;
+                viewModel.isLoadingAdditionalProduct = false;
                 // Restaurant child tills request a summary over MQTT instead of reading parked
                 // sales, and they skip the serial-number publish.
-                var isRestaurantChild = this.viewModel.SolveNorettings.isEnableRestaurant && (viewModel.isOBLAREXChildMode() || viewModel.isPrivateChildMode());
+                var isRestaurantChild = viewModel.SolveNorettings.isEnableRestaurant && (viewModel.isOBLAREXChildMode() || viewModel.isPrivateChildMode());
                 if (isRestaurantChild)
                 {
                     var details = new MQTTClientRequest
@@ -68,14 +69,14 @@ namespace solbeto.ViewModels
                 }
                 // The loads run one after another. Any exception jumps to the catch, so none of
                 // the lists reach the screen.
-                List<BankAccount> bankAccountList = await this.viewModel._repository.LoadBankAccountListAsync(this.viewModel.isFetchDataFromServer, this.cachingEnable);
-                List<OnlinePayment> onlinePaymentList = await this.viewModel._repository.LoadOnlinePaymentListAsync(this.viewModel.isFetchDataFromServer, this.cachingEnable);
+                List<BankAccount> bankAccountList = await viewModel._repository.LoadBankAccountListAsync(viewModel.isFetchDataFromServer, cachingEnable);
+                List<OnlinePayment> onlinePaymentList = await viewModel._repository.LoadOnlinePaymentListAsync(viewModel.isFetchDataFromServer, cachingEnable);
                 // EDC payments take no server-fetch flag, and exchange rates take no caching flag.
-                List<EDCPayment> edcPaymentList = await this.viewModel._repository.LoadEDCPaymentListAsync(this.cachingEnable);
-                List<CreditCard> creditCardList = await this.viewModel._repository.LoadCreditCardTypeListAsync(this.viewModel.isFetchDataFromServer, this.cachingEnable);
-                List<Bank> bankList = await this.viewModel._repository.LoadBankListAsync(this.viewModel.isFetchDataFromServer, this.cachingEnable);
-                List<FoodDelivery> foodDeliveryList = await this.viewModel._repository.LoadFoodDeliveryListAsync(this.viewModel.isFetchDataFromServer, this.cachingEnable);
-                List<ExchangeRateData> exchangeRates = await this.viewModel._repository.LoadExchangeRateAsync(this.viewModel.isFetchDataFromServer);
+                List<EDCPayment> edcPaymentList = await viewModel._repository.LoadEDCPaymentListAsync(cachingEnable);
+                List<CreditCard> creditCardList = await viewModel._repository.LoadCreditCardTypeListAsync(viewModel.isFetchDataFromServer, cachingEnable);
+                List<Bank> bankList = await viewModel._repository.LoadBankListAsync(viewModel.isFetchDataFromServer, cachingEnable);
+                List<FoodDelivery> foodDeliveryList = await viewModel._repository.LoadFoodDeliveryListAsync(viewModel.isFetchDataFromServer, cachingEnable);
+                List<ExchangeRateData> exchangeRates = await viewModel._repository.LoadExchangeRateAsync(viewModel.isFetchDataFromServer);
                 List<Shop> branchList = new List<Shop>();
                 if (viewModel.isOwner)
                 {
@@ -112,7 +113,7 @@ namespace solbeto.ViewModels
                     }
                 }
                 List<Staff> staffList = await viewModel._repository.LoadStaffListAsync(viewModel.isFetchDataFromServer);
-                List<MQTTNotification> notificationList = await this.viewModel._repository.LoadCachesAsync(this.cacheKey);
+                List<MQTTNotification> notificationList = await viewModel._repository.LoadCachesAsync(cacheKey);
                 // The default account is the first marked is_default, else the first in the list,
                 // else null when there are no accounts.
                 BankAccount defaultBackAccount = bankAccountList.Where(item => item.is_default).FirstOrDefault();
@@ -124,25 +125,25 @@ namespace solbeto.ViewModels
                 // the UI thread together.
                 Application.Current.Dispatcher.Invoke(delegate ()
                 {
-                    this.viewModel.BranchList = branchList;
-                    this.viewModel.BankAccountList = bankAccountList;
-                    this.viewModel.DefaultBankAccount = defaultBackAccount;
-                    this.viewModel.OnlinePaymentList = onlinePaymentList;
-                    this.viewModel.edcPaymentList = edcPaymentList;
-                    this.viewModel.CreditCardList = creditCardList;
-                    this.viewModel.BankList = bankList;
-                    this.viewModel.FoodDeliveryList = foodDeliveryList;
-                    this.viewModel.StaffList = staffList;
-                    this.viewModel.ExchangeRates = exchangeRates;
-                    this.viewModel.notificationList = notificationList;
+                    viewModel.BranchList = branchList;
+                    viewModel.BankAccountList = bankAccountList;
+                    viewModel.DefaultBankAccount = defaultBackAccount;
+                    viewModel.OnlinePaymentList = onlinePaymentList;
+                    viewModel.edcPaymentList = edcPaymentList;
+                    viewModel.CreditCardList = creditCardList;
+                    viewModel.BankList = bankList;
+                    viewModel.FoodDeliveryList = foodDeliveryList;
+                    viewModel.StaffList = staffList;
+                    viewModel.ExchangeRates = exchangeRates;
+                    viewModel.notificationList = notificationList;
                 });
 
-                await this.viewModel.LoadNotificationEcommerceAsync();
+                await viewModel.LoadNotificationEcommerceAsync();
                 await viewModel.AddCategoryListForKitchenDisplay();
                 await viewModel.AddCategoryListForKitchenDisplayHistory();
                 // Offline data is written only when fetching from the server with offline sync
                 // enabled. Otherwise the screen is filled from Realm.
-                if (this.viewModel.isFetchDataFromServer & this.isEnableSyncOffline)
+                if (viewModel.isFetchDataFromServer & isEnableSyncOffline)
                 {
                     // With no recorded last sync, a sync is due. Otherwise it is due once the
                     // hours since the last sync reach DAY_TIME_AUTO_SYNC: with a limit of 24, a

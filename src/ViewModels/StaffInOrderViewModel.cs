@@ -368,7 +368,7 @@ namespace solbeto.ViewModels
             catch (Exception ex)
             {
                 await Task.Delay(300);
-                Utility.Instance.ShowAlertDialogWithForegroundAsync(messageBoxText: "DialogConfirmErrorCommonTitle".Translate(), caption: ex.Message, button: "", typeHost: STAFF_IN_ORDER_DIALOG_HOST);
+                Utility.Instance.ShowAlertDialogWithForegroundAsync(header: "DialogConfirmErrorCommonTitle".Translate(), content: ex.Message, textButton: "", identifier: STAFF_IN_ORDER_DIALOG_HOST);
             }
         }
 
