@@ -19,7 +19,7 @@ namespace solbeto.ViewModels
 {
     public partial class DashboardViewModel : BindableBase, INavigationAware, IRegionMemberLifetime
     {
-        private async Task OnLoadData()
+        public async Task OnLoadData()
         {
             Stopwatch sw = Stopwatch.StartNew();
             Serilog.Log.Information("OnLoadData: start");
