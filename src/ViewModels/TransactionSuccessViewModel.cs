@@ -500,7 +500,7 @@ namespace solbeto.ViewModels
                 try
                 {
                     // A null NavigatedFrom gives the default receipt type.
-                    var printType = NavigatedFrom != null && NavigatedFrom.Equals("SellOnCreditView") ? PrintReceiptType.ReceiptFromSellOnCredit : PrintReceiptType.Default;
+                    var printType = NavigatedFrom != null && NavigatedFrom.Equals("SellOnCreditView") ? PrintReceiptType.ReceiptSellOnCredit : PrintReceiptType.Receipt;
                     string argsId = !string.IsNullOrWhiteSpace(Transaction.codeTmp) ? Transaction.codeTmp : Transaction.code;
                     PrintReceipt args = new PrintReceipt { id = argsId, transaction = Transaction, type = printType, isForcePrint = true, queueNumber = QueueNumber };
 
