@@ -17,6 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using Nanoid = NanoidDotNet;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
