@@ -34,7 +34,13 @@ namespace solbeto.Helper
         /// </summary>
         public string GetDateTimeCurrent()
         {
-            return DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+            return GetDateTimeCurrent(DateTime.Now);
+        }
+
+        /// <summary>A chosen date and time (e.g. a payment date picked on the numpad) in the same text.</summary>
+        public string GetDateTimeCurrent(DateTime dateTime)
+        {
+            return dateTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         }
     }
 }

@@ -1,4 +1,3 @@
-using solbeto.Events;
 using System.Collections.Generic;
 
 namespace solbeto.Model
@@ -7,8 +6,8 @@ namespace solbeto.Model
     {
         public string action { get; set; }
         public string _id { get; set; }
-        public string currentPauseSale { get; set; }
-        public List<MQTTOrderDisplay> orders { get; set; }
+        public PauseSale currentPauseSale { get; set; }
+        public List<Product> orders { get; set; }
         public string queue { get; set; }
         public PauseSale newPauseSale { get; set; }
         public bool showId { get; set; }

@@ -303,7 +303,7 @@ namespace solbeto.ViewModels
             {
                 _logError.Error(e, e.Message);
                 HideLoading();
-                await Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, dialogHost: ShopTabsViewModel.SHOP_DIALOG_HOST);
+                await Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, identifier: ShopTabsViewModel.SHOP_DIALOG_HOST);
             }
         }
 
@@ -334,7 +334,7 @@ namespace solbeto.ViewModels
             catch (Exception e)
             {
                 _logError.Error(e, e.Message);
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, dialogHost: ShopTabsViewModel.SHOP_DIALOG_HOST);
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, identifier: ShopTabsViewModel.SHOP_DIALOG_HOST);
             }
         }
 
@@ -363,7 +363,7 @@ namespace solbeto.ViewModels
             catch (Exception e)
             {
                 _logError.Error(e, e.Message);
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, dialogHost: ShopTabsViewModel.SHOP_DIALOG_HOST);
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, identifier: ShopTabsViewModel.SHOP_DIALOG_HOST);
             }
         }
 
@@ -407,7 +407,7 @@ namespace solbeto.ViewModels
             catch (Exception e)
             {
                 _logError.Error(e, e.Message);
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, dialogHost: ShopTabsViewModel.SHOP_DIALOG_HOST);
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, identifier: ShopTabsViewModel.SHOP_DIALOG_HOST);
             }
         }
 
@@ -565,7 +565,7 @@ namespace solbeto.ViewModels
             catch (Exception e)
             {
                 _logError.Error(e, e.Message);
-                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, dialogHost: ShopTabsViewModel.SHOP_DIALOG_HOST);
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), e.Message, identifier: ShopTabsViewModel.SHOP_DIALOG_HOST);
             }
         }
 

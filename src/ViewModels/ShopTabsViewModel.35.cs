@@ -147,7 +147,7 @@ namespace solbeto.ViewModels
                         {
                             _logError.Error(ex, ex.Message + "\n" + product.code + ": " + product.name);
                             Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(),
-                                ex.Message, "", hostDialogName: SHOP_DIALOG_HOST);
+                                ex.Message, "", identifier: SHOP_DIALOG_HOST);
                         }
                     }
                     else
@@ -249,7 +249,7 @@ namespace solbeto.ViewModels
                         {
                             _logError.Error(ex, ex.Message + "\n" + product.code + ": " + product.name);
                             Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(),
-                                ex.Message, "", hostDialogName: SHOP_DIALOG_HOST);
+                                ex.Message, "", identifier: SHOP_DIALOG_HOST);
                         }
                     }
                     else
@@ -534,7 +534,7 @@ namespace solbeto.ViewModels
             {
                 _logError.Error(ex, ex.Message + "\n" + product.code + ": " + product.name);
                 Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, "",
-                    hostDialogName: SHOP_DIALOG_HOST);
+                    identifier: SHOP_DIALOG_HOST);
             }
         }
 
