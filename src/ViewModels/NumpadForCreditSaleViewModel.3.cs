@@ -698,7 +698,7 @@ namespace solbeto.ViewModels
                 HideLoading();
                 EDCReferenceCode = "";
                 EDCUniqueID = "";
-                Utility.Instance.ShowEDCConfirmDialogAsync("หมดเวลาการเชื่อมต่อ", "กรุณาตรวจสอบเครื่องรูดบัตร EDC ว่าชำระเงินสำเร็จหรือไม่", "กรอกข้อมูลเอง", "ปิด", "", NUMPAD_FOR_CREATE_SALE_DIALOG_HOST, npb);
+                Utility.Instance.ShowEDCConfirmDialogAsync("หมดเวลาการเชื่อมต่อ", "กรุณาตรวจสอบเครื่องรูดบัตร EDC ว่าชำระเงินสำเร็จหรือไม่", "กรอกข้อมูลเอง", "ปิด", "", NUMPAD_FOR_CREATE_SALE_DIALOG_HOST, OnEDCAddMoreDialogResult);
                 
             }
         }

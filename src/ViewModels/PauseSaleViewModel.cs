@@ -254,7 +254,7 @@ namespace solbeto.ViewModels
               .Enrich.WithExceptionDetails(new Serilog.Exceptions.Core.DestructuringOptionsBuilder()
                   .WithDefaultDestructurers())
               .WriteTo
-              .File(new JsonFormatter(newLine: "\n\n", renderMessage: true), Path.Combine(folderPath, "error.txt"),
+              .File(new JsonFormatter(closingDelimiter: "\n\n", renderMessage: true), Path.Combine(folderPath, "error.txt"),
                   fileSizeLimitBytes: 1024 * 1024 * 1024,
                   rollingInterval: RollingInterval.Day,
                   rollOnFileSizeLimit: true,
@@ -411,8 +411,8 @@ namespace solbeto.ViewModels
                 var tempResponse = JsonConvert.DeserializeObject<InfoResponseMQTTList<PauseSale>>(JsonConvert.SerializeObject(response));
                 var converPauseSale = (PauseSaleLite: pauseSaleLite, StaffList, MemberList, BaseProductList, ToppingList);
                 var resultConvert = Utility.Instance.ConvertPauseSaleLiteToPauseSale(converPauseSale.PauseSaleLite, converPauseSale.StaffList, converPauseSale.MemberList, converPauseSale.BaseProductList, converPauseSale.ToppingList);
-                PauseSale pauseSale = resultConvert.pauseSale;
-                var orderProductFilterMasterList = resultConvert.orderProductFilterMasterList;
+                PauseSale pauseSale = resultConvert.newPauseSale;
+                var orderProductFilterMasterList = resultConvert.orderErrorList;
                 // A null sale means the order's products could not be matched against
                 // BaseProductList and ToppingList. The unmatched items are listed from 1, e.g. "1.
                 // Tea\n2. Cake\n".

@@ -422,7 +422,7 @@ namespace solbeto.ViewModels
             else if (e.Key == Key.Return)
             {
                 var enterKeyAction = SolveNorettings.EnterKeyAction;
-                if (enterKeyAction == (int)EnterKeyActionType.PrintAndCloseOnThePopupSuccessTransaction)
+                if (enterKeyAction == (int)EnterKeyActionType.PrintAndClose)
                 {
                     if (isShowPrintReceiptButton) OnClickPrintReceipt();
                     else OnPrintReceiptDelivery();
