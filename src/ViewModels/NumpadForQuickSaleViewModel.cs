@@ -1446,7 +1446,7 @@ namespace solbeto.ViewModels
                 DialogParameters param = new DialogParameters();
                 SegmentDetail segmentDetail = new SegmentDetail()
                 {
-                    pay_type = (int)PaymentType.QRBeam,
+                    pay_type = (int)PaymentType.BeamQR,
                     price = chargedAmount,
                     timestamp = Utility.Instance.GetDateTimeCurrent(),
                     reference_number = chargeId,
@@ -1946,7 +1946,7 @@ namespace solbeto.ViewModels
                             };
                             SegmentDetail promtPayDetail = new SegmentDetail()
                             {
-                                pay_type = (int)PaymentType.QRPromptPay,
+                                pay_type = (int)PaymentType.QRCode,
                                 price = GrandTotal,
                                 timestamp = transferDateTIme,
                                 reference_number = Transaction,
@@ -1999,7 +1999,7 @@ namespace solbeto.ViewModels
                         };
                         SegmentDetail cardDetail = new SegmentDetail()
                         {
-                            pay_type = CardType.Equals("Credit") ? (int)PaymentType.CreditCard : (int)PaymentType.DebitCard,
+                            pay_type = CardType.Equals("Credit") ? (int)PaymentType.Credit : (int)PaymentType.Debit,
                             price = GrandTotal,
                             credit_type_id = SelectedCreditCard._id,
                             bank_id = SelectedBank._id,
