@@ -6,9 +6,7 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
-using solbeto.Model.Printer;
 using solbeto.Services;
-using solbeto.View.Dialogs.Models;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
@@ -700,7 +698,7 @@ namespace solbeto.ViewModels
                 HideLoading();
                 EDCReferenceCode = "";
                 EDCUniqueID = "";
-                Utility.Instance.ShowEDCConfirmDialogAsync("หมดเวลาการเชื่อมต่อ", "กรุณาตรวจสอบเครื่องรูดบัตร EDC ว่าชำระเงินสำเร็จหรือไม่", "กรอกข้อมูลเอง", "ปิด", "", NUMPAD_FOR_CREATE_SALE_DIALOG_HOST, npb);
+                Utility.Instance.ShowEDCConfirmDialogAsync("หมดเวลาการเชื่อมต่อ", "กรุณาตรวจสอบเครื่องรูดบัตร EDC ว่าชำระเงินสำเร็จหรือไม่", "กรอกข้อมูลเอง", "ปิด", "", NUMPAD_FOR_CREATE_SALE_DIALOG_HOST, OnEDCAddMoreDialogResult);
                 
             }
         }
