@@ -640,9 +640,9 @@ namespace solbeto.DatabaseServices
             await _dbConnection.ExecuteAsync(sql, data, transaction: trans);
         }
 
-        public async Task DeleteCCTVHistoryTable(int id)
+        public async Task DeleteCCTVHistoryTable(long id)
         {
-            // id is an int, so the formatted SQL can only contain a number.
+            // id is a number, so the formatted SQL can only contain a number.
             string queryStr = string.Format(@"DELETE FROM CCTVHistory WHERE id = {0}", id);
             await _dbConnection.ExecuteAsync(queryStr);
         }

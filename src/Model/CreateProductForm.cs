@@ -6,7 +6,7 @@ namespace solbeto.Model
         public double price { get; set; }
         public double special_price { get; set; }
         public string category { get; set; }
-        public double unit { get; set; }
+        public string unit { get; set; }
         public int discount_type { get; set; }
         public int cost_discount_price { get; set; }
         public string lastupdate { get; set; }

@@ -6,7 +6,7 @@ namespace solbeto.Model
         public string model { get; set; }
         public string comPort { get; set; }
         public int baudRate { get; set; }
-        public int timeoutRequest { get; set; }
+        public string timeoutRequest { get; set; }
         public bool isTestPass { get; set; }
         public bool supportCreditDebit { get; set; }
         public bool supportQRCredit { get; set; }

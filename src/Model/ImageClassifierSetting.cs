@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace solbeto.Model
 {
     public class ImageClassifierSetting
@@ -6,7 +8,7 @@ namespace solbeto.Model
         public int ZoomCenterX { get; set; }
         public int ZoomCenterY { get; set; }
         public bool isCheckInBoundaries { get; set; }
-        public string CheckBoundaries { get; set; }
+        public List<List<int>> CheckBoundaries { get; set; }
         public int PcaDim { get; set; }
         public int MaxSamplesPerClass { get; set; }
         public int KNeighbors { get; set; }
@@ -31,5 +33,6 @@ namespace solbeto.Model
         public string previewIntervalMs { get; set; }
         public int trainedProductCount { get; set; }
         public string previewRotate180 { get; set; }
+        public double trainingPreviewPanelWidth { get; set; }
     }
 }

@@ -2,7 +2,7 @@ namespace solbeto.Model
 {
     public class InventoryEnvelope_cauley
     {
-        public BeamQrData data { get; set; }
+        public InventoryData_cauley data { get; set; }
         public bool success { get; set; }
         public ErrorInfo_cauley error { get; set; }
     }

@@ -2,7 +2,7 @@ namespace solbeto.Model
 {
     public class PaginationConfig
     {
-        public string page { get; set; }
+        public int page { get; set; }
         public int limit { get; set; }
         public string sort_key { get; set; }
         public string sort_state { get; set; }

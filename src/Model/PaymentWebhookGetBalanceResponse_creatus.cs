@@ -1,8 +1,11 @@
+using System.Collections.Generic;
+
 namespace solbeto.Model
 {
     public class PaymentWebhookGetBalanceResponse_creatus
     {
-        public BeamQrData data { get; set; }
-        public int success { get; set; }
+        public List<PaymentWebhookGetBalanceData_creatus> data { get; set; }
+        public bool success { get; set; }
+        public string error { get; set; }
     }
 }

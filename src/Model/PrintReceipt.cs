@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using solbeto.Model.Enum;
 
 namespace solbeto.Model
 {
@@ -6,8 +8,8 @@ namespace solbeto.Model
     {
         public string id { get; set; }
         public TransactionData transaction { get; set; }
-        public string type { get; set; }
-        public string installmentsHistory { get; set; }
+        public PrintReceiptType type { get; set; }
+        public List<Installment> installmentsHistory { get; set; }
         public bool isForcePrint { get; set; }
         public string logger { get; set; }
         public bool isOpenCashdrawer { get; set; }
@@ -18,7 +20,7 @@ namespace solbeto.Model
         public string transactionID { get; set; }
         public string numberOfCopy { get; set; }
         public bool isRunQueueNumber { get; set; }
-        public string installmentReceiptOverride { get; set; }
+        public InstallmentData installmentReceiptOverride { get; set; }
         public string receiptDateTimeOverride { get; set; }
         public bool isViaWebview { get; set; }
     }

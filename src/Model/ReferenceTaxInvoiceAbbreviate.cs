@@ -6,5 +6,6 @@ namespace solbeto.Model
     public class ReferenceTaxInvoiceAbbreviate : RealmObject
     {
         public string code { get; set; }
+        public string etax_code { get; set; }
     }
 }

@@ -9,7 +9,7 @@ namespace solbeto.Model
         public double grand_total { get; set; }
         public SegmentDetail segment_detail_type { get; set; }
         public double tax_percent { get; set; }
-        public IList<Order> order_list { get; set; }
+        public List<Order> order_list { get; set; }
         public double service_charge_total { get; set; }
         public double service_charge_percent { get; set; }
         public double total_vat { get; set; }
@@ -33,7 +33,7 @@ namespace solbeto.Model
         public Staff staff_detail { get; set; }
         public string timestamp { get; set; }
         public IList<SegmentDetail> segment_detail_type_list { get; set; }
-        public IList<Promotion> promotions { get; set; }
+        public List<Promotion> promotions { get; set; }
         public Staff actual_staff_detail { get; set; }
         public TransactionDeliveryInvoice reference_credit_delivery { get; set; }
         public bool installment_status { get; set; }

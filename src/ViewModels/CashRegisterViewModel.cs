@@ -13,7 +13,6 @@ using Realms;
 using System.Collections.ObjectModel;
 using solbeto.Helper;
 using System.Threading.Tasks;
-using solbeto.View.Dialog;
 
 namespace solbeto.ViewModels
 {

@@ -2764,7 +2764,7 @@ namespace solbeto.ViewModels
                 // Filter KTC brands to only 3 supported models
                 var itemsKTCModel = new List<StringData>()
                 {
-                    new StringData { name = "APOS A8",  value = $"{(int)EDCModelType.APOSA8}" },
+                    new StringData { name = "APOS A8",  value = $"{(int)EDCModelType.APOS_A8}" },
                     new StringData { name = "NEW 9830",  value = $"{(int)EDCModelType.NEW_9830}" },
                     new StringData { name = "SUNMI P3",  value = $"{(int)EDCModelType.SUNMI_P3}" },
                 };

@@ -4,6 +4,7 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
+using solbeto.Model.Enum;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
@@ -159,7 +160,7 @@ namespace solbeto.ViewModels
         /// </summary>
         private string GetPrinterName(Printer printer)
         {
-            if (printer.PrinterInterface != default(PrinterInterface))
+            if (printer.PrinterInterface != (int)default(PrinterInterface))
             {
                 return printer.IpAddress;
             }
@@ -181,7 +182,7 @@ namespace solbeto.ViewModels
                     // default value, otherwise by PrinterName, the same rule GetPrinterName uses.
                     // With no match nothing is written or published, but the transaction is still
                     // committed.
-                    var index = this.PrinterList.ToList().FindIndex(item => item.PrinterInterface != default(PrinterInterface) ? item.IpAddress.Equals(newPrinter.IpAddress) : item.PrinterName.Equals(newPrinter.PrinterName));
+                    var index = this.PrinterList.ToList().FindIndex(item => item.PrinterInterface != (int)default(PrinterInterface) ? item.IpAddress.Equals(newPrinter.IpAddress) : item.PrinterName.Equals(newPrinter.PrinterName));
                     if (index > -1)
                     {
                         // The row is swapped for a copy at the same index with RemoveAt and

@@ -1,6 +1,5 @@
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
-using solbeto.Event;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;

@@ -16,7 +16,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Views;
-using solbeto.Views.Dialogs;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;

@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace solbeto.Extensions
+{
+    public static class ObservableCollectionExtensions
+    {
+        /// <summary>
+        /// Adds the items to the end of the collection in their order, one change event each.
+        /// </summary>
+        public static void AddRange<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (var item in items)
+            {
+                collection.Add(item);
+            }
+        }
+    }
+}
