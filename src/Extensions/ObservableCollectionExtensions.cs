@@ -5,9 +5,6 @@ namespace solbeto.Extensions
 {
     public static class ObservableCollectionExtensions
     {
-        /// <summary>
-        /// Adds the items to the end of the collection in their order, one change event each.
-        /// </summary>
         public static void AddRange<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
         {
             foreach (var item in items)
