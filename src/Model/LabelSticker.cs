@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Windows.Media.Imaging;
 
 namespace solbeto.Model
 {
@@ -6,7 +6,7 @@ namespace solbeto.Model
     {
         public string Name { get; set; }
         public string Sku { get; set; }
-        public double Price { get; set; }
+        public string Price { get; set; }
         public string Datetime { get; set; }
         public string Queue { get; set; }
         public string Code { get; set; }
@@ -14,13 +14,13 @@ namespace solbeto.Model
         public string Detail { get; set; }
         public string Note { get; set; }
         public string LabelStyle { get; set; }
-        public string ShowQueueBarcode { get; set; }
+        public bool ShowQueueBarcode { get; set; }
         public string QueueBarcode { get; set; }
-        public string QueueBarcodeImage { get; set; }
+        public BitmapImage QueueBarcodeImage { get; set; }
         public string Weight { get; set; }
-        public double TotalPrice { get; set; }
+        public string TotalPrice { get; set; }
         public string UnitName { get; set; }
-        public List<string> Barcode { get; set; }
-        public string BarcodeImage { get; set; }
+        public string Barcode { get; set; }
+        public BitmapImage BarcodeImage { get; set; }
     }
 }

@@ -4,18 +4,18 @@ namespace solbeto.Model
 {
     public class SummaryClockSchedule
     {
-        public string sale { get; set; }
-        public string rounding { get; set; }
-        public List<string> online_payment_list { get; set; }
-        public List<string> edc_payment_list { get; set; }
-        public List<string> food_delivery_list { get; set; }
-        public List<string> summary_order_list { get; set; }
-        public string summary_category { get; set; }
-        public string online_payment { get; set; }
-        public string edc { get; set; }
-        public string food_delivery { get; set; }
-        public string sale_exclude_cancel { get; set; }
+        public double sale { get; set; }
+        public double rounding { get; set; }
+        public List<SummaryOnlinePayment> online_payment_list { get; set; }
+        public List<SummaryEDCPayment> edc_payment_list { get; set; }
+        public List<SummaryFoodDeliveryPayment> food_delivery_list { get; set; }
+        public List<SummaryQuantity> summary_order_list { get; set; }
+        public List<SummaryQuantity> summary_category { get; set; }
+        public double online_payment { get; set; }
+        public double edc { get; set; }
+        public double food_delivery { get; set; }
+        public double sale_exclude_cancel { get; set; }
         public double discount { get; set; }
-        public string staff_detail { get; set; }
+        public Staff staff_detail { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace solbeto.Model
 {
     public class SummaryFoodDeliveryPayment
     {
-
+        public double grand_total { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using solbeto.Extensions;
+using solbeto.DatabaseServices;
 using solbeto.Model;
 using solbeto.Services;
 using Prism.Commands;

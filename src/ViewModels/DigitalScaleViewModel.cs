@@ -638,7 +638,7 @@ namespace solbeto.ViewModels
 
             _logError = new LoggerConfiguration().Enrich.WithExceptionDetails(
                             new DestructuringOptionsBuilder().WithDefaultDestructurers())
-                        .WriteTo.File(new JsonFormatter(newLine: "\n\n"), Path.Combine(logFolderPath, "error.txt"),
+                        .WriteTo.File(new JsonFormatter(closingDelimiter: "\n\n"), Path.Combine(logFolderPath, "error.txt"),
                             Serilog.Events.LogEventLevel.Error, 1073741824, retainedFileCountLimit: 7).CreateLogger();
 
             RelationPriceParentDict = new Dictionary<string, string>();

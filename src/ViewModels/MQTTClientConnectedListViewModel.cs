@@ -177,7 +177,7 @@ namespace solbeto.ViewModels
             try
             {
                 string ipAddress = Utility.Instance.GetLocalIPAddress();
-                QRCodeImage = Utility.Instance.GenerateQRcodeURL(ipAddress, failSafe: false);
+                QRCodeImage = Utility.Instance.GenerateQRcodeURL(ipAddress);
 
                 StackPanel container = new StackPanel
                 {
@@ -255,7 +255,7 @@ namespace solbeto.ViewModels
 
         private void ShowAlertMessage(string message, string title)
         {
-            Utility.Instance.ShowAlertDialogAsync(title, message, "", dialogHost: MQTT_CLIENT_LIST_DIALOG_HOST);
+            Utility.Instance.ShowAlertDialogAsync(title, message, "", identifier: MQTT_CLIENT_LIST_DIALOG_HOST);
         }
 
         static private void SendTrackAnlytics(string eventAction)

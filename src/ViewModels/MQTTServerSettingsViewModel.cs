@@ -1138,7 +1138,7 @@ namespace solbeto.ViewModels
             {
                 ShowLoading();
 
-                ShopSetting = await _repository.LoadShopAsync(showPartners: true, showAllProvider: true);
+                ShopSetting = await _repository.LoadShopAsync(true, true);
 
                 PackageBalance = Utility.Instance.PackageBalance;
 

@@ -291,7 +291,7 @@ namespace solbeto.ViewModels
             {
                 SolveNorettings.isOpenMemberViewAutomatic = value;
                 Utility.Instance.SolveNorettings = SolveNorettings;
-                var result = await SQLiteHelper.Instance.UpdateField("isOpenMemberViewAutomatic", value);
+                await SQLiteHelper.Instance.UpdateField("isOpenMemberViewAutomatic", value);
                 SendTrackAnlytics("ToggleOpenMemberViewAuto");
             }
             catch (Exception ex)
@@ -3126,7 +3126,7 @@ namespace solbeto.ViewModels
                 isOpenMemberViewAutomatic = !isOpenMemberViewAutomatic;
                 SolveNorettings.isOpenMemberViewAutomatic = isOpenMemberViewAutomatic;
                 Utility.Instance.SolveNorettings = SolveNorettings;
-                var result = await SQLiteHelper.Instance.UpdateField("isOpenMemberViewAutomatic", isOpenMemberViewAutomatic);
+                await SQLiteHelper.Instance.UpdateField("isOpenMemberViewAutomatic", isOpenMemberViewAutomatic);
             }
             catch (Exception ex)
             {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Prism.Mvvm;
 using Prism.Commands;
 using solbeto.Model;
+using solbeto.Model.Enum;
 using solbeto.Helper;
 using solbeto.Extensions;
 using solbeto.Services;

@@ -1386,7 +1386,7 @@ namespace solbeto.ViewModels
 
                 // Staff data is only replaced on a successful response with data; otherwise the
                 // previous value stays.
-                var staffResponse = await _repository.LoadStaffAsync(includeRole: true);
+                var staffResponse = await _repository.LoadStaffAsync(true);
                 if (staffResponse.success == 1 && staffResponse.data != null)
                 {
                     StaffData = staffResponse.data;
@@ -1773,7 +1773,7 @@ namespace solbeto.ViewModels
             // Alerts go to this dialog's own host, so they appear over the dialog. The call is not
             // awaited.
             Utility.Instance
-                .ShowAlertDialogWithForegroundAsync(title, message, "", hostDialogName: REPORT_SALE_PRODUCT_DAILY_DIALOG_HOST);
+                .ShowAlertDialogWithForegroundAsync(title, message, "", identifier: REPORT_SALE_PRODUCT_DAILY_DIALOG_HOST);
         }
 
         private static void SendTrackAnlytics(string eventAction)

@@ -55,7 +55,7 @@ namespace solbeto.ViewModels
         SafeNotifier notifier = new SafeNotifier(cfg =>
             {
                 cfg.PositionProvider = new SafeWindowPositionProvider(
-                    window: Application.Current.MainWindow,
+                    parentWindow: Application.Current.MainWindow,
                     corner: ToastNotifications.Position.Corner.BottomRight,
                     offsetX: 10,
                     offsetY: 10);

@@ -2802,7 +2802,7 @@ namespace solbeto.ViewModels
         {
             try
             {
-                await Utility.Instance.ShowAlertDialogAsync(title, content, hostName: SHOP_SETTINGS_DIALOG_HOST);
+                await Utility.Instance.ShowAlertDialogAsync(title, content, identifier: SHOP_SETTINGS_DIALOG_HOST);
             }
             catch (Exception) { }
         }

@@ -817,8 +817,8 @@ namespace solbeto.ViewModels
             {
                 ShowLoading();
                 SolveNorettings = Utility.Instance.SolveNorettings;
-                ShopSetting = await _repository.LoadShopAsync(networkAccess: true, storeAccess: true, waitForNetworkAccess: false);
-                StaffList = await _repository.LoadStaffListAsync(networkAccess: true);
+                ShopSetting = await _repository.LoadShopAsync(true, true, false);
+                StaffList = await _repository.LoadStaffListAsync(true);
                 Permission = PermissionHelper.Instance.permission;
                 UpdateCodeBehide();
                 isHaveNewVersion = Properties.Settings.Default.isHaveNewVersion || Utility.Instance.isDebugSimulateNewVersion;

@@ -356,7 +356,7 @@ namespace solbeto.ViewModels
 
             try
             {
-                var summaryClockScheduleAsync = await _repository.LoadSummaryClockScheduleAsync(id);
+                var summaryClockScheduleAsync = await _repository.LoadSummaryClockScheduleAsync(id, true);
 
                 var summaryClockSchedule = summaryClockScheduleAsync.data;
 

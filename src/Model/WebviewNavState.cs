@@ -1,8 +1,0 @@
-namespace solbeto.Model
-{
-    public class WebviewNavState
-    {
-        public string CanGoBack { get; set; }
-        public string CanGoForward { get; set; }
-    }
-}
