@@ -25,6 +25,7 @@ using Newtonsoft.Json;
 using System.Collections.ObjectModel;
 using solbeto.Extensions;
 using SkiaSharp;
+using Nanoid = NanoidDotNet;
 
 namespace solbeto.ViewModels
 {
