@@ -65,6 +65,8 @@ namespace solbeto.Model
         public RestaurantVisibilitySettings restaurantVisibility { get; set; } = new RestaurantVisibilitySettings();
         public string scheduledQueueResetTime { get; set; }
         public bool showAllCategoryInKiosk { get; set; }
+        public bool showMemberPointWidgetInKiosk { get; set; }
+        public bool showSearchProductWidgetInKiosk { get; set; }
         public bool showMainProductQtyInTopping { get; set; }
         public bool showMemoryUsage { get; set; }
         public bool showQueueBarCodeInOrderLabel { get; set; }
