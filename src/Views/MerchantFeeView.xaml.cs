@@ -8,7 +8,6 @@ using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System;
-using static solbeto.Services.WebSocketClient;
 using System.Net.WebSockets;
 
 namespace solbeto.Views

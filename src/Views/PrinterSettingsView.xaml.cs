@@ -1,5 +1,4 @@
 using solbeto.ViewModels;
-using solbeto.Views.ShopTabs;
 using System;
 using System.Windows;
 using System.Windows.Controls;
