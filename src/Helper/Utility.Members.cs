@@ -65,5 +65,33 @@ namespace solbeto.Helper
         {
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
+
+        /// <summary>
+        /// A Unix time in milliseconds (as the program stores its timestamps) in local time.
+        /// </summary>
+        public DateTime UnixTimeStampToDateTime(double unixTimeStamp)
+        {
+            return DateTime.UnixEpoch.AddMilliseconds(unixTimeStamp).ToLocalTime();
+        }
+
+        /// <summary>
+        /// The cash machine set up in the settings (WebHookJSONConfig); null when none is set up or
+        /// the stored configuration does not read, as isEnableCashMachine decides.
+        /// </summary>
+        public CashMachineConfiguration GetCashMachineConfiguration()
+        {
+            try
+            {
+                if (!string.IsNullOrWhiteSpace(SolveNorettings?.WebHookJSONConfig))
+                {
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<CashMachineConfiguration>(SolveNorettings.WebHookJSONConfig);
+                }
+                return null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
     }
 }
