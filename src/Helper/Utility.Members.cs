@@ -65,5 +65,25 @@ namespace solbeto.Helper
         {
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
+
+        /// <summary>
+        /// The cash machine set up in the settings (WebHookJSONConfig); null when none is set up or
+        /// the stored configuration does not read, as isEnableCashMachine decides.
+        /// </summary>
+        public CashMachineConfiguration GetCashMachineConfiguration()
+        {
+            try
+            {
+                if (!string.IsNullOrWhiteSpace(SolveNorettings?.WebHookJSONConfig))
+                {
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<CashMachineConfiguration>(SolveNorettings.WebHookJSONConfig);
+                }
+                return null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
     }
 }
