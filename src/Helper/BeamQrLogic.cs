@@ -78,7 +78,7 @@ namespace solbeto.Helper
         /// <item><description><see cref="SettleStep.Unknown"/> — the status check itself failed.</description></item>
         /// </list>
         /// </summary>
-        public static SettleStep DecideSettle(Outcome? outcome, bool afterCancel)
+        public static SettleStep DecideSettle(Outcome? outcome, bool cancelled)
         {
             // Null means the status check failed. It must stay apart from Pending, which means
             // Beam answered but nothing is settled yet.
@@ -86,7 +86,7 @@ namespace solbeto.Helper
             if (outcome == Outcome.Succeeded) return SettleStep.Paid;
             // Once a cancel has been sent, a Pending answer becomes NotPaid rather than another
             // Cancel. This keeps a second cancel from being asked for.
-            if (outcome == Outcome.Pending && !afterCancel) return SettleStep.Cancel;
+            if (outcome == Outcome.Pending && !cancelled) return SettleStep.Cancel;
             return SettleStep.NotPaid;
         }
 

@@ -247,7 +247,7 @@ namespace solbeto.Helper
         {
             try
             {
-                if (printer.PrinterInterface == (int)INTERFACE.LAN && !string.IsNullOrWhiteSpace(printer.IpAddress))
+                if (printer.PrinterInterface == (int)solbeto.Model.Enum.PrinterInterface.IP && !string.IsNullOrWhiteSpace(printer.IpAddress))
                 {
                     var ipAddress = IPAddress.Parse(printer.IpAddress);
                     var port = int.Parse(printer.Port);

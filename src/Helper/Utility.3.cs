@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using solbeto.Extensions;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.View;
 using Prism.Services.Dialogs;
 using Serilog;
 using System;

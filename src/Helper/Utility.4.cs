@@ -3,7 +3,6 @@ using solbeto.DatabaseServices;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.ViewModels;
-using solbeto.Views.Dialogs;
 using Prism.Events;
 using Realms;
 using Serilog;
@@ -25,7 +24,6 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using static solbeto.ViewModels.BillHistoryViewModel;
 using static QRCoder.PayloadGenerator;
 
 namespace solbeto.Helper

@@ -1,14 +1,12 @@
 using Microsoft.ML.OnnxRuntime;
 using Newtonsoft.Json;
-using Nanoid;
+using Nanoid = NanoidDotNet;
 using Prism.Regions;
-using solbeto.AppConfig;
 using solbeto.DatabaseServices;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.ServiceConnector;
 using PropertyChanged;
 using Serilog;
 using System;

@@ -412,10 +412,10 @@ namespace solbeto.Helper
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     ShowConfirmDialog(
-                        title: "CannotConnentToPrinter".Translate(),
-                        message: message,
-                        okButton: "Yes".Translate(),
-                        cancelButton: "No".Translate(),
+                        header: "CannotConnentToPrinter".Translate(),
+                        content: message,
+                        yesButton: "Yes".Translate(),
+                        noButton: "No".Translate(),
                         identifier: actualDialogHostName,
                         callback: async (result) =>
                         {

@@ -12,7 +12,6 @@ using solbeto.ViewModels;
 using solbeto.Model;
 using solbeto.Properties;
 using solbeto.DatabaseServices;
-using solbeto.DataServices;
 
 namespace solbeto.Helper
 {

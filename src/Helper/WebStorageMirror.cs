@@ -115,10 +115,10 @@ namespace solbeto.Helper
         /// <summary>
         /// The logout clear set: every listed key marked ClearOnLogout.
         /// </summary>
-        public static IEnumerable<string> KeysToClearOnLogout()
+        public static string[] KeysToClearOnLogout()
         {
-            // ToList takes a snapshot so callers can enumerate it more than once.
-            return Specs.Where(s => s.ClearOnLogout).Select(s => s.Key).ToList();
+            // ToArray takes a snapshot so callers can enumerate it more than once.
+            return Specs.Where(s => s.ClearOnLogout).Select(s => s.Key).ToArray();
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using solbeto.EDCLib.Model.Enum;
 using Weakly;
 using solbeto.Extensions;
 using solbeto.EDCLib.Services;
+using Nanoid = NanoidDotNet;
 
 namespace solbeto.EDCLib.Helper
 {

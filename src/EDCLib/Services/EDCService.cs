@@ -591,8 +591,8 @@ namespace solbeto.EDCLib.Services
 					innerCommandHex, 
 					transactionCode, 
 					connectTimeoutMs: 6000, 
-					readTimeoutMs: readTimeoutMs, 
-					onIntermediateControlByte: (controlSignal) =>
+					responseTimeoutMs: readTimeoutMs, 
+					onControlSignal: (controlSignal) =>
 					{
 						// A stale task abandoned by a new request must not relay ACK/progress
 						// into the consumer (it would corrupt the new transaction's UI state).
@@ -607,8 +607,7 @@ namespace solbeto.EDCLib.Services
 						{
 							try { Log.Warning("[EDCWifi] Received: " + controlSignal); } catch { }
 						}
-					}, 
-					sendAckAfterResponse: false);
+					});
 
 				// A request was superseded while this transaction ran detached — its
 				// result belongs to an abandoned attempt. Drop it so the stale data can

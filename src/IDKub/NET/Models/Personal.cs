@@ -3,7 +3,9 @@ using System;
 namespace solbeto.IDKub.NET.Models
 {
     /// <summary>
-    /// The fields read from a Thai national ID card.
+    /// What the Thai national ID card holds about its owner. The *Optional fields keep the raw
+    /// text of a date the card gives only in part (e.g. year only); they stay null when the date
+    /// is complete.
     /// </summary>
     public class Personal
     {
@@ -18,7 +20,6 @@ namespace solbeto.IDKub.NET.Models
         public string Sex { get; set; }
         public AddressInfo AddressInfo { get; set; }
 
-        public string IssueCode { get; set; }
         public DateTime IssueDate { get; set; }
         public string IssueDateOptional { get; set; }
         public DateTime ExpireDate { get; set; }
