@@ -1,5 +1,4 @@
 using LibVLCSharp.Shared;
-using solbeto.Dialog;
 using solbeto.EDCLib;
 using solbeto.EDCLib.Helper;
 using solbeto.EDCLib.Model;
