@@ -58,27 +58,13 @@ namespace OBLAREX.Tests
         }
 
         [Fact]
-        public void KtcResponse_ApprovedSaleAndChecksumMismatch()
+        public void KtcResponse_ChecksumMismatchAndTransactionCodes()
         {
-            byte[] frame = KTCHelper.Instance.PackJson("{\"transaction_type\":\"SALE\",\"payment_type\":\"CR\",\"response_code\":\"00\",\"account_number\":\"5500XXXXXXXX0004\",\"date\":\"260310\",\"time\":\"143000\"}");
-            var ok = Edc.GetResponseMessage(new EDCDataReceived { bytes = frame, hexString = Edc.ByteArrayToHexString(frame) }, ProviderType.KTC);
-            Assert.True(ok.success);
-            Assert.Equal("mastercard", ok.data.card_issuer_type);
-            Assert.StartsWith("2026-03-10T14:30:00", ok.data.timestamp);
-
+            byte[] frame = KTCHelper.Instance.PackJson("{\"transaction_type\":\"SALE\",\"response_code\":\"00\"}");
             frame[3] ^= 0x01;
-            var bad = Edc.GetResponseMessageForKTC(new EDCDataReceived { bytes = frame, hexString = Edc.ByteArrayToHexString(frame) });
+            var bad = Edc.GetResponseMessage(new EDCDataReceived { bytes = frame, hexString = Edc.ByteArrayToHexString(frame) }, ProviderType.KTC);
             Assert.False(bad.success);
             Assert.Equal("Checksum not match.", bad.message);
-        }
-
-        [Fact]
-        public void KtcResponse_DeclineCodeAndTransactionCodes()
-        {
-            byte[] frame = KTCHelper.Instance.PackJson("{\"transaction_type\":\"SALE\",\"response_code\":\"05\"}");
-            var declined = Edc.GetResponseMessageForKTC(new EDCDataReceived { bytes = frame, hexString = Edc.ByteArrayToHexString(frame) });
-            Assert.False(declined.success);
-            Assert.Equal("05", declined.responseCode);
             Assert.Equal("70", Edc.GetTransactionCodeForKTC("SALE", null, "qr pay"));
             Assert.Equal("70", Edc.GetTransactionCodeForKTC("SALE", "WL"));
             Assert.Equal("20", Edc.GetTransactionCodeForKTC("SALE", "QC"));

@@ -24,7 +24,7 @@ namespace PelteVo.Services
         public CameraService()
         {
             // Loads the native libvlc before the first LibVLC object is constructed.
-            Core.Initialize();
+            LibVLCSharp.Shared.Core.Initialize();
             _libVlc = new LibVLC("--no-audio", "--no-xlib");
         }
 

@@ -3,13 +3,9 @@ using System;
 namespace solbeto.IDKub.NET.Models
 {
     /// <summary>
-<<<<<<< REVIEW
     /// What the Thai national ID card holds about its owner. The *Optional fields keep the raw
     /// text of a date the card gives only in part (e.g. year only); they stay null when the date
     /// is complete.
-=======
-    /// The fields read from a Thai national ID card.
->>>>>>> REVIEW
     /// </summary>
     public class Personal
     {
@@ -24,10 +20,7 @@ namespace solbeto.IDKub.NET.Models
         public string Sex { get; set; }
         public AddressInfo AddressInfo { get; set; }
 
-<<<<<<< REVIEW
-=======
         public string IssueCode { get; set; }
->>>>>>> REVIEW
         public DateTime IssueDate { get; set; }
         public string IssueDateOptional { get; set; }
         public DateTime ExpireDate { get; set; }
