@@ -17,15 +17,6 @@ using solbeto.Helper;
 using solbeto.LabelPrinter;
 using solbeto.Model;
 using solbeto.Model.Enum;
-using solbeto.View.Login;
-using solbeto.View.Login.VerifyCode;
-using solbeto.View.PageItemViewModels;
-using solbeto.View.Shop_Tabs.Bill.SplitBill;
-using solbeto.View.Shop_Tabs.Bill.SplitPayment;
-using solbeto.View.Shop_Tabs.BillReceipt;
-using solbeto.View.Shop_Tabs.Cart;
-using solbeto.View.Shop_Tabs.Product;
-using solbeto.View.Shop_Tabs.Product.Popup.ProductBarcodeScan;
 using solbeto.Views;
 using solbeto.Views.ItemViews;
 
@@ -374,7 +365,7 @@ namespace solbeto.ViewModels
                     else
                         SegmentDetailTypeList = new ObservableCollection<SegmentDetail> { TransactionReceipt.segment_detail_type };
 
-                    var deliveryConfig = SegmentDetailTypeList.FirstOrDefault(item => item.pay_type == (int)PaymentMethodTypeEnum.FOODDELIVERY);
+                    var deliveryConfig = SegmentDetailTypeList.FirstOrDefault(item => item.pay_type == (int)PaymentMethodType.delivery);
                     // This stays null unless a food-delivery segment has a non-blank reference
                     // number.
                     FoodDeliveryNumber = deliveryConfig != null && !string.IsNullOrWhiteSpace(deliveryConfig.reference_number)
