@@ -106,11 +106,15 @@ namespace System.Windows.Interactivity
             set => SetValue(CommandParameterProperty, value);
         }
 
+        /// <summary>When true, the command receives the event's arguments instead of CommandParameter.</summary>
+        public bool PassEventArgsToCommand { get; set; }
+
         internal void Invoke(RoutedEventArgs e)
         {
             var command = Command;
-            if (command != null && command.CanExecute(CommandParameter))
-                command.Execute(CommandParameter);
+            var parameter = PassEventArgsToCommand ? e : CommandParameter;
+            if (command != null && command.CanExecute(parameter))
+                command.Execute(parameter);
         }
 
         protected override Freezable CreateInstanceCore()
