@@ -1,6 +1,6 @@
 using Microsoft.ML.OnnxRuntime;
 using Newtonsoft.Json;
-using Nanoid;
+using Nanoid = NanoidDotNet;
 using Prism.Regions;
 using solbeto.DatabaseServices;
 using solbeto.Extensions;

@@ -21,7 +21,7 @@ namespace solbeto.Model
         public string transactionID { get; set; }
         public int numberOfCopy { get; set; }
         public bool isRunQueueNumber { get; set; }
-        public string installmentReceiptOverride { get; set; }
+        public InstallmentData installmentReceiptOverride { get; set; }
         public string receiptDateTimeOverride { get; set; }
         public bool isViaWebview { get; set; }
     }
