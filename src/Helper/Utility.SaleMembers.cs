@@ -15,7 +15,6 @@ namespace solbeto.Helper
         public string latestKbankPartnerTxnUid { get; set; }
         public string latestKbankQRCode { get; set; }
         public double latestKbankAmount { get; set; }
-        public bool isCustomerDisplayLCDStarted { get; set; }
         public BankAccount BankAccountDefault { get; set; }
         public bool isSubmitOnlineClientInfo { get; set; }
         public bool isSendNotificationOffline { get; set; }
@@ -41,40 +40,6 @@ namespace solbeto.Helper
         public string GetDateTimeCurrent(DateTime dateTime)
         {
             return dateTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>Culture name of each language option code, as GetFilteredLanguageOptions maps them.</summary>
-        private static readonly Dictionary<string, string> CultureNameByLanguageCode = new Dictionary<string, string>
-        {
-            { "TH", "th-TH" },
-            { "EN", "en" },
-            { "CN", "zh-CN" },
-            { "RU", "ru-RU" },
-            { "JP", "ja-JP" },
-            { "LA", "lo-LA" },
-            { "MM", "my-MM" }
-        };
-
-        /// <summary>
-        /// The culture name for a language option code in any case ("TH" or "th" gives "th-TH");
-        /// an unknown code gives the program's default, "th-TH".
-        /// </summary>
-        public string GetCultureInfoBy(string languageCode)
-        {
-            string cultureName;
-            return languageCode != null && CultureNameByLanguageCode.TryGetValue(languageCode.ToUpper(), out cultureName) ? cultureName : "th-TH";
-        }
-
-        /// <summary>
-        /// The lowercase language code for a culture name ("zh-CN" gives "cn"); an unknown name gives "th".
-        /// </summary>
-        public string GetLangCodeByCultureInfo(string cultureName)
-        {
-            foreach (var pair in CultureNameByLanguageCode)
-            {
-                if (string.Equals(pair.Value, cultureName, StringComparison.OrdinalIgnoreCase)) return pair.Key.ToLower();
-            }
-            return "th";
         }
     }
 }
