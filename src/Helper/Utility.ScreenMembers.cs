@@ -1,5 +1,6 @@
 using MaterialDesignThemes.Wpf;
 using Prism.Events;
+using solbeto.DatabaseServices;
 using solbeto.Extensions;
 using solbeto.Model;
 using solbeto.ViewModels;
@@ -49,6 +50,26 @@ namespace solbeto.Helper
         public bool isDebugSimulateTimeoutAfterSuccess { get; set; }
         public bool isDebugSimulateTimeoutNotSent { get; set; }
         public bool isDebugSimulateTimestampTimeout { get; set; }
+
+        /// <summary>
+        /// Keeps the session's access and refresh tokens with their expiry times in the settings and
+        /// in the local database, as SetDbNameAsync does for the database name.
+        /// </summary>
+        public async Task SetTokenAsync(string token, long token_expired_at, string refresh_token, long refresh_token_expired_at)
+        {
+            this.SolveNorettings.Token = token;
+            this.SolveNorettings.TokenExpiredAt = token_expired_at;
+            this.SolveNorettings.RefreshToken = refresh_token;
+            this.SolveNorettings.RefreshTokenExpiredAt = refresh_token_expired_at;
+
+            await SQLiteHelper.Instance.UpdateFields(new Dictionary<string, object>
+            {
+                { nameof(SolveNorettings.Token), token },
+                { nameof(SolveNorettings.TokenExpiredAt), token_expired_at },
+                { nameof(SolveNorettings.RefreshToken), refresh_token },
+                { nameof(SolveNorettings.RefreshTokenExpiredAt), refresh_token_expired_at }
+            });
+        }
 
         /// <summary>
         /// A Unix time in milliseconds (as the program stores its sync and message times) as local
