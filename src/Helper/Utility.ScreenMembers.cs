@@ -7,6 +7,7 @@ using solbeto.ViewModels;
 using solbeto.Views;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 
@@ -69,6 +70,33 @@ namespace solbeto.Helper
                 { nameof(SolveNorettings.RefreshToken), refresh_token },
                 { nameof(SolveNorettings.RefreshTokenExpiredAt), refresh_token_expired_at }
             });
+        }
+
+        /// <summary>
+        /// The held orders with a product whose name holds every word of the search term (case and
+        /// spacing ignored): each as a copy of its PauseSale carrying those products.
+        /// </summary>
+        public List<PauseSaleForSearchOrder> GetPauseSaleForSearchOrders(List<PauseSale> pauseSales, string searchTerm)
+        {
+            string[] keywords = (searchTerm ?? "").ToLower().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            var results = new List<PauseSaleForSearchOrder>();
+            foreach (var pauseSale in pauseSales)
+            {
+                var matches = DeserializeObjectList<Product>(pauseSale.product_list)
+                    .Where(product =>
+                    {
+                        string name = string.Join(" ", (product.name ?? "").ToLower().Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+                        return keywords.All(keyword => name.Contains(keyword));
+                    })
+                    .Select(product => new ProductForSearch { name = product.name })
+                    .ToList();
+                if (matches.Count == 0) continue;
+
+                var found = DeserializeObject<PauseSaleForSearchOrder>(SerializeObject(pauseSale));
+                found.match_orders = matches;
+                results.Add(found);
+            }
+            return results;
         }
 
         /// <summary>
