@@ -7,6 +7,7 @@ using solbeto.ViewModels;
 using solbeto.Views;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -24,6 +25,11 @@ namespace solbeto.Helper
             // The program's version as the OBLAREX assembly carries it (System.Version parses it).
             Version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
+
+        /// <summary>
+        /// The date of this version: the day the OBLAREX assembly was built, as dd/MM/yyyy.
+        /// </summary>
+        public string DateUpdateVersion => System.IO.File.GetLastWriteTime(Assembly.GetExecutingAssembly().Location).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
         // Handed on by the shell (MainWindowViewModel) for code without constructor injection.
         public IEventAggregator EventAggregator { get; set; }
