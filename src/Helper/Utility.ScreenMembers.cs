@@ -11,6 +11,9 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows;
+using ToastNotifications.Lifetime;
+using ToastNotifications.Position;
 
 namespace solbeto.Helper
 {
@@ -103,6 +106,46 @@ namespace solbeto.Helper
                 results.Add(found);
             }
             return results;
+        }
+
+        private SafeNotifier _toastNotifier;
+
+        /// <summary>
+        /// The program-wide toast notifier (bottom right of the main window, 3 s, at most five at
+        /// once, as the screens configure their own), made on first use.
+        /// </summary>
+        public SafeNotifier ToastNotifier => _toastNotifier ?? (_toastNotifier = new SafeNotifier(cfg =>
+        {
+            cfg.PositionProvider = new SafeWindowPositionProvider(
+                parentWindow: Application.Current.MainWindow,
+                corner: Corner.BottomRight,
+                offsetX: 10,
+                offsetY: 10);
+
+            cfg.LifetimeSupervisor = new TimeAndCountBasedLifetimeSupervisor(
+                notificationLifetime: TimeSpan.FromSeconds(3),
+                maximumNotificationCount: MaximumNotificationCount.FromCount(5));
+
+            cfg.Dispatcher = Application.Current.Dispatcher;
+        }));
+
+        public void ShowToast(string message, ToastMessageType type)
+        {
+            switch (type)
+            {
+                case ToastMessageType.Success:
+                    ToastNotifier.ShowSuccess(message);
+                    break;
+                case ToastMessageType.Warning:
+                    ToastNotifier.ShowWarning(message);
+                    break;
+                case ToastMessageType.Info:
+                    ToastNotifier.ShowInformation(message);
+                    break;
+                default:
+                    ToastNotifier.ShowError(message);
+                    break;
+            }
         }
 
         /// <summary>
