@@ -1,7 +1,6 @@
 using MaterialDesignThemes.Wpf;
 using Prism.Events;
 using solbeto.DatabaseServices;
-using solbeto.Extensions;
 using solbeto.Model;
 using solbeto.ViewModels;
 using solbeto.Views;
@@ -158,12 +157,11 @@ namespace solbeto.Helper
         }
 
         /// <summary>
-        /// How long ago a time was, in whole minutes ("12 minutes").
+        /// How long ago a time was, in the days/hours/minutes text of GetDurationBetweenDateTime.
         /// </summary>
         public string GetTimeMiniteAgo(DateTime dateTime)
         {
-            int minutes = (int)Math.Floor((DateTime.Now - dateTime).TotalMinutes);
-            return $"{minutes} {"Minutes".Translate()}";
+            return GetDurationBetweenDateTime(dateTime, DateTime.Now);
         }
 
         /// <summary>
