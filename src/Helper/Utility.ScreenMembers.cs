@@ -60,6 +60,39 @@ namespace solbeto.Helper
         public bool isDebugSimulateTimeoutNotSent { get; set; }
         public bool isDebugSimulateTimestampTimeout { get; set; }
 
+        // Culture names of the display languages and the option codes the language menus use
+        // (the same pairs as GetFilteredLanguageOptions).
+        private static readonly Dictionary<string, string> LanguageCodeByCulture = new Dictionary<string, string>
+        {
+            { "th-TH", "TH" },
+            { "en", "EN" },
+            { "zh-CN", "CN" },
+            { "ru-RU", "RU" },
+            { "ja-JP", "JP" },
+            { "lo-LA", "LA" },
+            { "my-MM", "MM" }
+        };
+
+        /// <summary>
+        /// The culture name of a language option code, any case ("th" or "TH" gives "th-TH").
+        /// </summary>
+        public string GetCultureInfoBy(string code)
+        {
+            return LanguageCodeByCulture.FirstOrDefault(pair => string.Equals(pair.Value, code, StringComparison.OrdinalIgnoreCase)).Key;
+        }
+
+        /// <summary>
+        /// The language option code of a culture name ("th-TH" gives "TH"); a regional name such as
+        /// "en-US" falls to its language ("EN").
+        /// </summary>
+        public string GetLangCodeByCultureInfo(string cultureName)
+        {
+            if (string.IsNullOrEmpty(cultureName)) return null;
+            if (LanguageCodeByCulture.TryGetValue(cultureName, out var code)) return code;
+            string language = cultureName.Split('-')[0];
+            return LanguageCodeByCulture.FirstOrDefault(pair => pair.Key.Split('-')[0].Equals(language, StringComparison.OrdinalIgnoreCase)).Value;
+        }
+
         /// <summary>
         /// Keeps the session's access and refresh tokens with their expiry times in the settings and
         /// in the local database, as SetDbNameAsync does for the database name.
