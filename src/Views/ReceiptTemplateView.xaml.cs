@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using Image = System.Windows.Controls.Image;
 using solbeto.Services;
 using System.Xml.Serialization;
-using Requests = solbeto.Models.Requests;
 
 namespace solbeto.Views
 {
