@@ -67,14 +67,6 @@ namespace solbeto.Helper
         }
 
         /// <summary>
-        /// A Unix time in milliseconds (as the program stores its timestamps) in local time.
-        /// </summary>
-        public DateTime UnixTimeStampToDateTime(double unixTimeStamp)
-        {
-            return DateTime.UnixEpoch.AddMilliseconds(unixTimeStamp).ToLocalTime();
-        }
-
-        /// <summary>
         /// The cash machine set up in the settings (WebHookJSONConfig); null when none is set up or
         /// the stored configuration does not read, as isEnableCashMachine decides.
         /// </summary>

@@ -10,7 +10,7 @@ namespace solbeto.Model
         public string start_date { get; set; }
         public string end_date { get; set; }
         public string term { get; set; }
-        public string segment { get; set; }
+        public bool segment { get; set; }
         public string period { get; set; }
         public string shipment_status { get; set; }
     }

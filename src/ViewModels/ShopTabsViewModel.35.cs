@@ -15,7 +15,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Views;
-using solbeto.Views.Component.BilingualCommon;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Mvvm;
@@ -148,7 +147,7 @@ namespace solbeto.ViewModels
                         {
                             _logError.Error(ex, ex.Message + "\n" + product.code + ": " + product.name);
                             Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(),
-                                ex.Message, "", hostDialogName: SHOP_DIALOG_HOST);
+                                ex.Message, "", identifier: SHOP_DIALOG_HOST);
                         }
                     }
                     else
@@ -250,7 +249,7 @@ namespace solbeto.ViewModels
                         {
                             _logError.Error(ex, ex.Message + "\n" + product.code + ": " + product.name);
                             Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(),
-                                ex.Message, "", hostDialogName: SHOP_DIALOG_HOST);
+                                ex.Message, "", identifier: SHOP_DIALOG_HOST);
                         }
                     }
                     else
@@ -535,7 +534,7 @@ namespace solbeto.ViewModels
             {
                 _logError.Error(ex, ex.Message + "\n" + product.code + ": " + product.name);
                 Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, "",
-                    hostDialogName: SHOP_DIALOG_HOST);
+                    identifier: SHOP_DIALOG_HOST);
             }
         }
 

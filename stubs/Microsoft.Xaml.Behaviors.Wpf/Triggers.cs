@@ -3,6 +3,7 @@
 // InvokeCommandAction, which executes a bound command. Views use it to run a view model's load
 // command when the view is Loaded (e.g. the splash screen's LoadDataCommand).
 using System.Collections.Specialized;
+using System.Reflection;
 using System.Windows.Input;
 using System.Windows.Markup;
 
@@ -66,11 +67,16 @@ namespace System.Windows.Interactivity
                 .FirstOrDefaultEvent(EventName, element.GetType());
             if (routedEvent == null)
                 throw new ArgumentException($"'{element.GetType().Name}' has no routed event named '{EventName}'.");
-            element.AddHandler(routedEvent, new RoutedEventHandler((s, e) =>
-            {
-                foreach (var action in Actions)
-                    action.Invoke(e);
-            }));
+            // A handler of the event's own delegate type (e.g. MouseButtonEventHandler), bound to OnEvent.
+            var onEvent = typeof(EventTrigger).GetMethod(nameof(OnEvent), BindingFlags.Instance | BindingFlags.NonPublic);
+            var handler = Delegate.CreateDelegate(routedEvent.HandlerType, this, onEvent);
+            element.AddHandler(routedEvent, handler);
+        }
+
+        private void OnEvent(object sender, RoutedEventArgs e)
+        {
+            foreach (var action in Actions)
+                action.Invoke(e);
         }
 
         protected override Freezable CreateInstanceCore()
@@ -100,11 +106,15 @@ namespace System.Windows.Interactivity
             set => SetValue(CommandParameterProperty, value);
         }
 
+        /// <summary>When true, the command receives the event's arguments instead of CommandParameter.</summary>
+        public bool PassEventArgsToCommand { get; set; }
+
         internal void Invoke(RoutedEventArgs e)
         {
             var command = Command;
-            if (command != null && command.CanExecute(CommandParameter))
-                command.Execute(CommandParameter);
+            var parameter = PassEventArgsToCommand ? e : CommandParameter;
+            if (command != null && command.CanExecute(parameter))
+                command.Execute(parameter);
         }
 
         protected override Freezable CreateInstanceCore()
