@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Prism.Services.Dialogs;
 using RJCP.IO.Ports;
+using solbeto.Extensions;
 using solbeto.Model;
 
 namespace solbeto.Helper
@@ -83,6 +84,23 @@ namespace solbeto.Helper
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The cash machines that hold the cash and give change, whose balance the time-stamping
+        /// screens read from the machine (creatus, tiger standalone, cauley).
+        /// </summary>
+        public bool isCashRecyclingMachineVendor(string vendorId)
+        {
+            return vendorId == "creatuscashbox" || vendorId == "tigerstandalone" || vendorId == "cauley";
+        }
+
+        /// <summary>
+        /// A denomination's kind as shown: type 1 is a coin, any other a bank note.
+        /// </summary>
+        public string GetDenominationTypeString(int type)
+        {
+            return type == 1 ? "Coin".Translate() : "BankNote".Translate();
         }
     }
 }
