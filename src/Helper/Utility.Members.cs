@@ -56,6 +56,7 @@ namespace solbeto.Helper
         public bool isDebugSimulateNewVersion { get; set; }
         public bool isInactivityPolicyTemporarilyDisabled { get; set; }
         public bool isTemporaryDisableAnimation { get; set; }
+        public bool isCustomerDisplayLCDStarted { get; set; }
         public bool autoOpenMemberPhonePad { get; set; }
 
         /// <summary>
