@@ -9,14 +9,14 @@ namespace solbeto.Model
         public int index { get; set; }
         public string image { get; set; }
         public string name { get; set; }
-        public double price { get; set; }
+        public string price { get; set; }
         public double stock { get; set; }
-        public string attribute_status { get; set; }
+        public bool attribute_status { get; set; }
         public string color_code { get; set; }
-        public string display_mode { get; set; }
-        public string not_ready_for_sale { get; set; }
+        public int display_mode { get; set; }
+        public bool not_ready_for_sale { get; set; }
         public bool isTempPauseSale { get; set; }
-        public string best_selling_product { get; set; }
+        public bool best_selling_product { get; set; }
         public string selected_stock { get; set; }
         public bool show_view_selected { get; set; }
         public string note_in_order { get; set; }

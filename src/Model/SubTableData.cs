@@ -11,7 +11,7 @@ namespace solbeto.Model
         public double serviceChargeRate { get; set; }
         public double serviceChargeValue { get; set; }
         public List<Product> productList { get; set; }
-        public double merchantFee { get; set; }
+        public MerchantFeeData merchantFee { get; set; }
         public double merchantFeeDisplay { get; set; }
     }
 }

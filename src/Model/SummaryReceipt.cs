@@ -8,7 +8,7 @@ namespace solbeto.Model
         public double TotalPaid { get; set; }
         public double ServiceChargeRate { get; set; }
         public double ServiceChargeValue { get; set; }
-        public decimal MerchantFeeAmountExcludeVat { get; set; }
+        public double MerchantFeeAmountExcludeVat { get; set; }
         public double MerchantFeeAmount { get; set; }
         public string DiscountCoupons { get; set; }
         public List<DiscountExtra> DiscountPromotionList { get; set; }

@@ -504,7 +504,7 @@ namespace solbeto.ViewModels
             }
         }
 
-        public (PauseSale, List<Product>) GeneratePauseSale(TransactionData transaction, int queue, string note = null)
+        public (PauseSale pauseSale, List<Product> productList) GeneratePauseSale(TransactionData transaction, int queue, string note = null)
         {
             // The order list is passed through JSON to turn it back into Product objects that are
             // separate from the transaction.

@@ -298,7 +298,7 @@ namespace solbeto.ViewModels
             // An AMOUNT bill discount is reset to 0 for the split order, while a percentage rate
             // is kept. For example, a 10 percent discount stays 10, but a 50 amount discount
             // becomes 0.
-            rawSummaryReceipt.DiscountBillValue = updatedPauseSale.discount_type == (int)DiscountType.AMOUNT ? 0 : updatedPauseSale.discount_rate;
+            rawSummaryReceipt.DiscountBillValue = updatedPauseSale.discount_type == (int)DiscountType.Baht ? 0 : updatedPauseSale.discount_rate;
             rawSummaryReceipt.isUseServiceCharge = updatedPauseSale.is_use_service_charge;
             rawSummaryReceipt.isEnableAvoidVat = updatedPauseSale.enable_avoid_vat;
 
