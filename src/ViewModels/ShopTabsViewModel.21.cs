@@ -289,7 +289,7 @@ namespace solbeto.ViewModels
                     if (indexSelectedMember > -1)
                     {
                         SelectedMember = membersData[indexSelectedMember];
-                        UpdateTotalPaidAllToOrderView(isReCalDiscount: true);
+                        UpdateTotalPaidAllToOrderView(isDefaultOriginalPrice: true);
                         UpdateTotalPaidToPaymentView();
                         UpdateOrderCustomerDisplay(null);
                     }
@@ -354,7 +354,7 @@ namespace solbeto.ViewModels
                     // prices are not tax inclusive, and avoid-VAT is off. Example: registered,
                     // exclusive prices, avoid-VAT on gives false.
                     isTaxExclusive = ShopSetting.register_vat && !ShopSetting.product_tax_inclusive && !isEnableAvoidVat;
-                    UpdateTotalPaidAllToOrderView(isReCalDiscount: true);
+                    UpdateTotalPaidAllToOrderView(isDefaultOriginalPrice: true);
 
                     UpdateTotalPaidToPaymentView();
                     UpdateOrderCustomerDisplay(null);

@@ -659,7 +659,7 @@ namespace solbeto.ViewModels
                     SelectedCategory = category;
                 }
 
-                SendTrackAnlytics("SelectedCategoryXItem", nameof(HeaderView));
+                SendTrackAnlytics("SelectedCategoryXItem", "HeaderView");
             }
         }
         private void OnBackToParentCategory()
@@ -725,7 +725,7 @@ namespace solbeto.ViewModels
         private void OnOpenCheckVersionUpdate()
         {
             _ea.GetEvent<MessageSentEvent>().Publish("CheckVersionUpdate");
-            SendTrackAnlytics("CheckVersionUpdate", nameof(HeaderView));
+            SendTrackAnlytics("CheckVersionUpdate", "HeaderView");
         }
 
         private void OnCloseTimeStamp()
@@ -769,7 +769,7 @@ namespace solbeto.ViewModels
                 }
             });
 
-            SendTrackAnlytics("CloseTimeStamping", nameof(StaffProfileView));
+            SendTrackAnlytics("CloseTimeStamping", "StaffProfileView");
         }
 
 
@@ -780,7 +780,7 @@ namespace solbeto.ViewModels
             if (isViewStaffProfile)
             {
                 HideFooterMenuPopup();
-                SendTrackAnlytics("OpenStaffProfilePopup", nameof(StaffProfileView));
+                SendTrackAnlytics("OpenStaffProfilePopup", "StaffProfileView");
             }
         }
     }

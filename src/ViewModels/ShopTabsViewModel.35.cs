@@ -131,7 +131,7 @@ namespace solbeto.ViewModels
                                         // missing or other TYPE adds nothing.
                                         if (typeScale.Equals("normal"))
                                         {
-                                            OnAddProductBase(product, isUpdatePrice: isUpdatePrice);
+                                            OnAddProductBase(product, isUpdatePriceForDigitalScale: isUpdatePrice);
                                         }
 
                                         if (typeScale.Equals("digitalScale"))
@@ -233,7 +233,7 @@ namespace solbeto.ViewModels
                                     var typeScale = r.Parameters.GetValue<string>("TYPE");
                                     if (typeScale.Equals("normal"))
                                     {
-                                        OnAddProductBase(product, isUpdatePrice: isUpdatePrice);
+                                        OnAddProductBase(product, isUpdatePriceForDigitalScale: isUpdatePrice);
                                     }
 
                                     if (typeScale.Equals("digitalScale"))

@@ -152,7 +152,7 @@ namespace solbeto.ViewModels
             _appendRequested = true;
             LimitDisplayCount += LIMIT_DISPLAY;
             OnFilterChangedAsync();
-            this.SendTrackAnlytics("LimitDisplayCount", "FooterView");
+            SendTrackAnlytics("LimitDisplayCount", "FooterView");
         }
 
         private static bool IsSameProduct(Product a, Product b)

@@ -673,7 +673,7 @@ namespace solbeto.ViewModels
         private void AddQueuePrinterList(
             PauseSale pauseSale,
             List<Product> printOrderList,
-            string clientId,
+            string clientId = "",
             PrintPauseSaleType _printType = PrintPauseSaleType.Kitchen,
             bool _isShowPriceProduct = false,
             bool _isShowPricePerUnit = false,
