@@ -137,7 +137,7 @@ namespace solbeto.ViewModels
 				// ready for sale.
 				CloseAllDialogs();
 				OnClearOrderAllInKioskMode();
-				UpdateSaleReadyForKioskStatus(status: false);
+				UpdateSaleReadyForKioskStatus(value: false);
 				int idleCountDownMinutesLockScreen = Utility.Instance.SolveNorettings.idleCountDownMinutesLockScreen;
 				// A setting at or above CACHE_EXPIRE is labelled in seconds, and below it in
 				// minutes. The number shown is the same either way.

@@ -276,7 +276,7 @@ namespace solbeto.ViewModels
                             newProduct.discount_status = productSKU.discount_status;
                             newProduct.discount_type = productSKU.discount_type;
 
-                            AdjustStockBalanceForSKU(newProduct, productSKUList, type: "sell");
+                            AdjustStockBalanceForSKU(newProduct, productSKUList, action: "sell");
 
                             newProduct.sku_list.Add(productSKUList);
                         }
