@@ -10,7 +10,7 @@ namespace solbeto.Model
         public List<Product> orders { get; set; }
         public string queue { get; set; }
         public PauseSale newPauseSale { get; set; }
-        public bool showId { get; set; }
+        public string showId { get; set; }
         public List<int> from { get; set; }
         public List<int> to { get; set; }
         public List<string> alert { get; set; }

@@ -4,5 +4,6 @@ namespace solbeto.Model
     {
         public string topping_in_order { get; set; }
         public double stock { get; set; }
+        public string name { get; set; }
     }
 }

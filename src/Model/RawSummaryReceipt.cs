@@ -9,7 +9,7 @@ namespace solbeto.Model
         public int UsePointValue { get; set; }
         public int DiscountPointValue { get; set; }
         public int DiscountBillType { get; set; }
-        public decimal DiscountBillValue { get; set; }
+        public double DiscountBillValue { get; set; }
         public bool isUseServiceCharge { get; set; }
         public bool isEnableAvoidVat { get; set; }
         public MerchantFeeData MerchantFee { get; set; }
