@@ -3,7 +3,7 @@ namespace solbeto.Model
     public class DeliveryInvoice
     {
         public TransactionData transaction { get; set; }
-        public double paid { get; set; }
+        public bool paid { get; set; }
         public string reference_id { get; set; }
         public string status { get; set; }
         public string member { get; set; }

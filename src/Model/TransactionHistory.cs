@@ -52,6 +52,9 @@ namespace solbeto.Model
         public string comment { get; set; }
         public string status { get; set; }
         public Staff staff_return_product { get; set; }
+        public SegmentDetail return_segment_detail_type { get; set; }
+        public double installment_balance { get; set; }
+        public TransactionQuotation reference_quotation { get; set; }
         public string return_date { get; set; }
         public TaxInvoice reference_tax_invoice { get; set; }
         public ReceiptInvoiceExcludeTransaction reference_receipt { get; set; }
