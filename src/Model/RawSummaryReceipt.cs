@@ -6,8 +6,8 @@ namespace solbeto.Model
     {
         public Member Member { get; set; }
         public List<Product> Orders { get; set; }
-        public int UsePointValue { get; set; }
-        public int DiscountPointValue { get; set; }
+        public double UsePointValue { get; set; }
+        public double DiscountPointValue { get; set; }
         public int DiscountBillType { get; set; }
         public double DiscountBillValue { get; set; }
         public bool isUseServiceCharge { get; set; }
@@ -16,9 +16,9 @@ namespace solbeto.Model
         public Dictionary<string, string> RelationPriceParentDict { get; set; }
         public Dictionary<string, List<RelationPriceProduct>> RelationPriceDict { get; set; }
         public Shop ShopSetting { get; set; }
-        public string Promotions { get; set; }
+        public List<Promotion> Promotions { get; set; }
         public SolveNorettings SolveNorettings { get; set; }
         public List<MerchantFeeData> MerchantFeeList { get; set; }
-        public string DiscountCoupons { get; set; }
+        public List<DiscountExtra> DiscountCoupons { get; set; }
     }
 }
