@@ -898,7 +898,7 @@ namespace solbeto.ViewModels
         private void OnPrintOrderListOffScreen()
         {
             // ✅ Debounce — กัน print 2 ครั้งเวลาผู้ใช้กดรัว ๆ ภายใน 300ms
-            printOrderDT.Debounce(() => TryPrintOrderListOffScreen(), TimeSpan.FromMilliseconds(300), leading: false);
+            printOrderDT.Debounce(() => TryPrintOrderListOffScreen(), TimeSpan.FromMilliseconds(300), immediate: false);
         }
 
         /// <summary>
@@ -999,9 +999,9 @@ namespace solbeto.ViewModels
                     // The service is built lazily and reused for every print in this dialog. The
                     // retry callback routes connection failures to the prompt in this dialog.
                     _orderListPrintService = new OrderListPrintService(
-                        errorLogger: BuildPrinterErrorLogger(),
-                        historyLogger: BuildPrinterHistoryLogger(),
-                        printerCheckCallback: HandlePrinterConnectionErrorAsync);
+                        logError: BuildPrinterErrorLogger(),
+                        logPrinter: BuildPrinterHistoryLogger(),
+                        handlePrinterError: HandlePrinterConnectionErrorAsync);
                 }
 
                 await _orderListPrintService.PrintOrderListOffScreenAsync(
@@ -1068,12 +1068,12 @@ namespace solbeto.ViewModels
         private void NotifyPrinterError(TaskCompletionSource<bool> tcs, Printer printer, Func<Task> retryAction, string actionType, PrintJobLogger logger, string receiptInfo, string message)
         {
             Utility.Instance.ShowConfirmDialog(
-                    title: "เชื่อมต่อเครื่องพิมพ์ไม่ได้",
-                    message: message,
-                    yes: "Yes".Translate(),
-                    no: "No".Translate(),
-                    dialogHost: PRINT_PAUSE_SALE_DIALOG_HOST,
-                    completion: async result =>
+                    header: "เชื่อมต่อเครื่องพิมพ์ไม่ได้",
+                    content: message,
+                    yesButton: "Yes".Translate(),
+                    noButton: "No".Translate(),
+                    identifier: PRINT_PAUSE_SALE_DIALOG_HOST,
+                    callback: async result =>
                     {
                         try
                         {
@@ -1480,7 +1480,7 @@ namespace solbeto.ViewModels
                         OnPrintOrderListOffScreen();
                     }
 
-                }, TimeSpan.FromMilliseconds(500), leading: false);
+                }, TimeSpan.FromMilliseconds(500), immediate: false);
                 }), DispatcherPriority.Normal);
 
                 if (Utility.Instance.SolveNorettings.isEnableAutoPrintInPreview)
