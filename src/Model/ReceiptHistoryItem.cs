@@ -1,11 +1,13 @@
+using System.Collections.Generic;
+
 namespace solbeto.Model
 {
     public class ReceiptHistoryItem
     {
-        public TransactionData transaction { get; set; }
-        public string installments_history { get; set; }
-        public string installment { get; set; }
-        public string staff_detail { get; set; }
+        public TransactionHistory transaction { get; set; }
+        public List<Installment> installments_history { get; set; }
+        public Installment installment { get; set; }
+        public Staff staff_detail { get; set; }
         public string code { get; set; }
         public string create { get; set; }
     }
