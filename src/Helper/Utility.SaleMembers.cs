@@ -43,6 +43,20 @@ namespace solbeto.Helper
             return dateTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// A timestamp text (ISO 8601, e.g. DateTimeOffset.Now.ToString("o"), or a payment's time)
+        /// in the UTC text the server takes; a text that does not read as a date gives now.
+        /// </summary>
+        public string GetDateTimeCurrentForServer(string timestamp)
+        {
+            DateTimeOffset parsed;
+            if (DateTimeOffset.TryParse(timestamp, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out parsed))
+            {
+                return parsed.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+            }
+            return GetDateTimeCurrent();
+        }
+
         /// <summary>Culture name of each language option code, as GetFilteredLanguageOptions maps them.</summary>
         private static readonly Dictionary<string, string> CultureNameByLanguageCode = new Dictionary<string, string>
         {
