@@ -1,4 +1,5 @@
 using solbeto.Extensions;
+using solbeto.DatabaseServices;
 using solbeto.Model;
 using solbeto.Services;
 using Prism.Commands;
@@ -13,7 +14,6 @@ using Realms;
 using System.Collections.ObjectModel;
 using solbeto.Helper;
 using System.Threading.Tasks;
-using solbeto.View.Dialog;
 
 namespace solbeto.ViewModels
 {

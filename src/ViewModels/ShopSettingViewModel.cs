@@ -16,7 +16,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Views;
-using solbeto.Views.Dialogs;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
@@ -2803,7 +2802,7 @@ namespace solbeto.ViewModels
         {
             try
             {
-                await Utility.Instance.ShowAlertDialogAsync(title, content, hostName: SHOP_SETTINGS_DIALOG_HOST);
+                await Utility.Instance.ShowAlertDialogAsync(title, content, identifier: SHOP_SETTINGS_DIALOG_HOST);
             }
             catch (Exception) { }
         }
