@@ -7,7 +7,7 @@ namespace solbeto.Helper
 {
     /// <summary>
     /// Shared state of the sale and payment screens that they read and write through
-    /// Utility.Instance: the last KBank QR, the customer display, the default bank account, the
+    /// Utility.Instance: the last KBank QR, the default bank account, the
     /// buffet being joined, MQTT client count and a few once-per-session flags.
     /// </summary>
     public sealed partial class Utility
@@ -15,7 +15,6 @@ namespace solbeto.Helper
         public string latestKbankPartnerTxnUid { get; set; }
         public string latestKbankQRCode { get; set; }
         public double latestKbankAmount { get; set; }
-        public bool isCustomerDisplayLCDStarted { get; set; }
         public BankAccount BankAccountDefault { get; set; }
         public bool isSubmitOnlineClientInfo { get; set; }
         public bool isSendNotificationOffline { get; set; }
@@ -55,40 +54,6 @@ namespace solbeto.Helper
                 return parsed.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             }
             return GetDateTimeCurrent();
-        }
-
-        /// <summary>Culture name of each language option code, as GetFilteredLanguageOptions maps them.</summary>
-        private static readonly Dictionary<string, string> CultureNameByLanguageCode = new Dictionary<string, string>
-        {
-            { "TH", "th-TH" },
-            { "EN", "en" },
-            { "CN", "zh-CN" },
-            { "RU", "ru-RU" },
-            { "JP", "ja-JP" },
-            { "LA", "lo-LA" },
-            { "MM", "my-MM" }
-        };
-
-        /// <summary>
-        /// The culture name for a language option code in any case ("TH" or "th" gives "th-TH");
-        /// an unknown code gives the program's default, "th-TH".
-        /// </summary>
-        public string GetCultureInfoBy(string languageCode)
-        {
-            string cultureName;
-            return languageCode != null && CultureNameByLanguageCode.TryGetValue(languageCode.ToUpper(), out cultureName) ? cultureName : "th-TH";
-        }
-
-        /// <summary>
-        /// The lowercase language code for a culture name ("zh-CN" gives "cn"); an unknown name gives "th".
-        /// </summary>
-        public string GetLangCodeByCultureInfo(string cultureName)
-        {
-            foreach (var pair in CultureNameByLanguageCode)
-            {
-                if (string.Equals(pair.Value, cultureName, StringComparison.OrdinalIgnoreCase)) return pair.Key.ToLower();
-            }
-            return "th";
         }
     }
 }
