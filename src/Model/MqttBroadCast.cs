@@ -1,0 +1,12 @@
+namespace solbeto.Model
+{
+    /// <summary>
+    /// A test message broadcast to one connected device over MQTT: the device id that names the
+    /// topic, and the text sent.
+    /// </summary>
+    public class MqttBroadCast
+    {
+        public string id { get; set; }
+        public string message { get; set; }
+    }
+}
