@@ -22,6 +22,11 @@ namespace solbeto.Helper
         public int reloadCount { get; set; }
         public int MQTTClientCount { get; set; }
 
+        // The print and kitchen-display jobs in progress; each queue waits while its job is active.
+        public StatusPrinterReceipt StatusPrinterReceipt { get; set; }
+        public StatusPrinterQRCodeEMenu StatusPrinterQRCodeEMenu { get; set; }
+        public StatusKitchenPauseSale StatusKitchenDisplay { get; set; }
+
         /// <summary>Buffet product id to its code, for the buffet promotion being joined; null when none.</summary>
         public Dictionary<string, string> JoiningBuffetProductsDict { get; set; }
 
