@@ -526,7 +526,7 @@ namespace solbeto.ViewModels
 			// callback below.
 			if (isShowRestaurantDisplay)
 			{
-				ToastMessage("เปิดค้างอยู่", isTranslate: true, "success");
+				ToastMessage("เปิดค้างอยู่", allowDuplicate: true, "success");
 				return;
 			}
 			Utility.Instance.ShowConfirmDialog("", "ต้องการเปิดหน้าจอโต๊ะหรือไม่?", "Yes".Translate(), "No".Translate(), SHOP_DIALOG_HOST, delegate(bool result)
