@@ -1,3 +1,4 @@
+<<<<<<< REVIEW
 namespace solbeto.Model
 {
     /// <summary>
@@ -9,3 +10,17 @@ namespace solbeto.Model
         public string message { get; set; }
     }
 }
+=======
+namespace solbeto.Model
+{
+    /// <summary>
+    /// A test message broadcast to one connected device over MQTT: the device id that names the
+    /// topic, and the text sent.
+    /// </summary>
+    public class MqttBroadCast
+    {
+        public string id { get; set; }
+        public string message { get; set; }
+    }
+}
+>>>>>>> REVIEW
