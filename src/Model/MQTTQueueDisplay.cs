@@ -1,4 +1,3 @@
-<<<<<<< REVIEW
 namespace solbeto.Model
 {
     /// <summary>
@@ -10,17 +9,3 @@ namespace solbeto.Model
         public string status { get; set; }
     }
 }
-=======
-namespace solbeto.Model
-{
-    /// <summary>
-    /// A queue display's status update (update_status_request topic): the queue number shown and
-    /// its status ("ready" moves it to ready).
-    /// </summary>
-    public class MQTTQueueDisplay
-    {
-        public string queue { get; set; }
-        public string status { get; set; }
-    }
-}
->>>>>>> REVIEW

@@ -1,4 +1,3 @@
-<<<<<<< REVIEW
 namespace solbeto.Model
 {
     /// <summary>
@@ -10,17 +9,3 @@ namespace solbeto.Model
         public string message { get; set; }
     }
 }
-=======
-namespace solbeto.Model
-{
-    /// <summary>
-    /// A test message broadcast to one connected device over MQTT: the device id that names the
-    /// topic, and the text sent.
-    /// </summary>
-    public class MqttBroadCast
-    {
-        public string id { get; set; }
-        public string message { get; set; }
-    }
-}
->>>>>>> REVIEW

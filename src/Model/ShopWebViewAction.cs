@@ -1,4 +1,3 @@
-<<<<<<< REVIEW
 namespace solbeto.Model
 {
     /// <summary>
@@ -10,17 +9,3 @@ namespace solbeto.Model
         public string data { get; set; }
     }
 }
-=======
-namespace solbeto.Model
-{
-    /// <summary>
-    /// A request from the sale-success screen to the shop web view (ShopWebViewSentEvent); the shop
-    /// screen answers by opening its documents page.
-    /// </summary>
-    public class ShopWebViewAction
-    {
-        public string action { get; set; }
-        public string data { get; set; }
-    }
-}
->>>>>>> REVIEW
