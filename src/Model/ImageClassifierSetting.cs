@@ -22,17 +22,31 @@ namespace solbeto.Model
         public string mode { get; set; }
         public bool EnableSmartAugmentation { get; set; }
         public bool EnableOutlierDetection { get; set; }
-        public string SilhouetteMaxWhiteFraction { get; set; }
+        public double SilhouetteMaxWhiteFraction { get; set; }
         public double SilhouetteSaturationWeight { get; set; }
         public bool autoInit { get; set; }
         public bool autoAddDetectedProduct { get; set; }
         public bool autoAddSkipIfAlreadyInOrder { get; set; }
-        public string suggestionCompactMode { get; set; }
-        public string suggestionPanelHeightFull { get; set; }
-        public string suggestionPanelHeightCompact { get; set; }
-        public string previewIntervalMs { get; set; }
+        public bool suggestionCompactMode { get; set; }
+        public int suggestionPanelHeightFull { get; set; }
+        public int suggestionPanelHeightCompact { get; set; }
+        public int previewIntervalMs { get; set; }
         public int trainedProductCount { get; set; }
-        public string previewRotate180 { get; set; }
+        public bool previewRotate180 { get; set; }
         public double trainingPreviewPanelWidth { get; set; }
+        public string suggestionImageAspect { get; set; }
+
+        /// <summary>
+        /// Back to the engine's own defaults: no zoom (centred on the 640x480 frame), 128 PCA
+        /// components and 3 neighbours.
+        /// </summary>
+        public void ResetToDefaults()
+        {
+            ZoomLevel = 1.0;
+            ZoomCenterX = 320;
+            ZoomCenterY = 240;
+            PcaDim = 128;
+            KNeighbors = 3;
+        }
     }
 }
