@@ -1,14 +1,18 @@
 using MaterialDesignThemes.Wpf;
 using Prism.Events;
-using solbeto.Extensions;
+using solbeto.DatabaseServices;
 using solbeto.Model;
 using solbeto.ViewModels;
 using solbeto.Views;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows;
+using ToastNotifications.Lifetime;
+using ToastNotifications.Position;
 
 namespace solbeto.Helper
 {
@@ -23,6 +27,11 @@ namespace solbeto.Helper
             // The program's version as the OBLAREX assembly carries it (System.Version parses it).
             Version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
+
+        /// <summary>
+        /// The date of this version: the day the OBLAREX assembly was built, as dd/MM/yyyy.
+        /// </summary>
+        public string DateUpdateVersion => System.IO.File.GetLastWriteTime(Assembly.GetExecutingAssembly().Location).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
         // Handed on by the shell (MainWindowViewModel) for code without constructor injection.
         public IEventAggregator EventAggregator { get; set; }
@@ -85,6 +94,93 @@ namespace solbeto.Helper
         }
 
         /// <summary>
+        /// Keeps the session's access and refresh tokens with their expiry times in the settings and
+        /// in the local database, as SetDbNameAsync does for the database name.
+        /// </summary>
+        public async Task SetTokenAsync(string token, long token_expired_at, string refresh_token, long refresh_token_expired_at)
+        {
+            this.SolveNorettings.Token = token;
+            this.SolveNorettings.TokenExpiredAt = token_expired_at;
+            this.SolveNorettings.RefreshToken = refresh_token;
+            this.SolveNorettings.RefreshTokenExpiredAt = refresh_token_expired_at;
+
+            await SQLiteHelper.Instance.UpdateFields(new Dictionary<string, object>
+            {
+                { nameof(SolveNorettings.Token), token },
+                { nameof(SolveNorettings.TokenExpiredAt), token_expired_at },
+                { nameof(SolveNorettings.RefreshToken), refresh_token },
+                { nameof(SolveNorettings.RefreshTokenExpiredAt), refresh_token_expired_at }
+            });
+        }
+
+        /// <summary>
+        /// The held orders with a product whose name holds every word of the search term (case and
+        /// spacing ignored): each as a copy of its PauseSale carrying those products.
+        /// </summary>
+        public List<PauseSaleForSearchOrder> GetPauseSaleForSearchOrders(List<PauseSale> pauseSales, string searchTerm)
+        {
+            string[] keywords = (searchTerm ?? "").ToLower().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            var results = new List<PauseSaleForSearchOrder>();
+            foreach (var pauseSale in pauseSales)
+            {
+                var matches = DeserializeObjectList<Product>(pauseSale.product_list)
+                    .Where(product =>
+                    {
+                        string name = string.Join(" ", (product.name ?? "").ToLower().Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+                        return keywords.All(keyword => name.Contains(keyword));
+                    })
+                    .Select(product => new ProductForSearch { name = product.name })
+                    .ToList();
+                if (matches.Count == 0) continue;
+
+                var found = DeserializeObject<PauseSaleForSearchOrder>(SerializeObject(pauseSale));
+                found.match_orders = matches;
+                results.Add(found);
+            }
+            return results;
+        }
+
+        private SafeNotifier _toastNotifier;
+
+        /// <summary>
+        /// The program-wide toast notifier (bottom right of the main window, 3 s, at most five at
+        /// once, as the screens configure their own), made on first use.
+        /// </summary>
+        public SafeNotifier ToastNotifier => _toastNotifier ?? (_toastNotifier = new SafeNotifier(cfg =>
+        {
+            cfg.PositionProvider = new SafeWindowPositionProvider(
+                parentWindow: Application.Current.MainWindow,
+                corner: Corner.BottomRight,
+                offsetX: 10,
+                offsetY: 10);
+
+            cfg.LifetimeSupervisor = new TimeAndCountBasedLifetimeSupervisor(
+                notificationLifetime: TimeSpan.FromSeconds(3),
+                maximumNotificationCount: MaximumNotificationCount.FromCount(5));
+
+            cfg.Dispatcher = Application.Current.Dispatcher;
+        }));
+
+        public void ShowToast(string message, ToastMessageType type)
+        {
+            switch (type)
+            {
+                case ToastMessageType.Success:
+                    ToastNotifier.ShowSuccess(message);
+                    break;
+                case ToastMessageType.Warning:
+                    ToastNotifier.ShowWarning(message);
+                    break;
+                case ToastMessageType.Info:
+                    ToastNotifier.ShowInformation(message);
+                    break;
+                default:
+                    ToastNotifier.ShowError(message);
+                    break;
+            }
+        }
+
+        /// <summary>
         /// A Unix time in milliseconds (as the program stores its sync and message times) as local
         /// time.
         /// </summary>
@@ -94,12 +190,11 @@ namespace solbeto.Helper
         }
 
         /// <summary>
-        /// How long ago a time was, in whole minutes ("12 minutes").
+        /// How long ago a time was, in the days/hours/minutes text of GetDurationBetweenDateTime.
         /// </summary>
         public string GetTimeMiniteAgo(DateTime dateTime)
         {
-            int minutes = (int)Math.Floor((DateTime.Now - dateTime).TotalMinutes);
-            return $"{minutes} {"Minutes".Translate()}";
+            return GetDurationBetweenDateTime(dateTime, DateTime.Now);
         }
 
         /// <summary>
