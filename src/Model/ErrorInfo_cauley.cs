@@ -4,6 +4,6 @@ namespace solbeto.Model
     {
         public string code { get; set; }
         public string message { get; set; }
-        public string id { get; set; }
+        public long? id { get; set; }
     }
 }

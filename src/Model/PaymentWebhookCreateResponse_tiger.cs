@@ -3,6 +3,6 @@ namespace solbeto.Model
     public class PaymentWebhookCreateResponse_tiger
     {
         public int success { get; set; }
-        public BeamQrData data { get; set; }
+        public PaymentWebhookData_tiger data { get; set; }
     }
 }

@@ -3055,14 +3055,14 @@ namespace solbeto.ViewModels
                         string printerName = defPrinter.PrinterName;
                         string ipAddress = defPrinter.IpAddress;
                         int port = int.Parse(defPrinter.Port);
-                        int printImageMode = printerType == (int)PrinterType.Thermal ? (int)PrintImageMode.Monochrome : (int)PrintImageMode.Dither;
+                        int printImageMode = printerType == (int)PrinterType.Thermal ? (int)PrintModeEnum.ESCPosThermal : (int)PrintModeEnum.ESCPosAllDevice;
                         int cutMM = Math.Max(defPrinter.WhiteSpaceFooterReceipt, 200);
                         int feedBeforeCut = DoubleExtension.ToInt(Math.Ceiling(cutMM / 100d));
                         if (printerInterface == (int)PrinterInterface.USB && !string.IsNullOrWhiteSpace(printerName))
                         {
                             RawPrinterHelper.PrinterReceiptUSB(RawImageBitmap, printWidth, printScale, printerName, isEnableCutPaper, 24, printImageMode, feedBeforeCut);
                         }
-                        else if (printerInterface == (int)PrinterInterface.Network && !string.IsNullOrWhiteSpace(ipAddress))
+                        else if (printerInterface == (int)PrinterInterface.IP && !string.IsNullOrWhiteSpace(ipAddress))
                         {
                             // The network print gets its own copy, so the bitmap is disposed only once below.
                             using (System.Drawing.Bitmap cloned = (System.Drawing.Bitmap)RawImageBitmap.Clone())

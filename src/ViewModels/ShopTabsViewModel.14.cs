@@ -478,6 +478,7 @@ namespace solbeto.ViewModels
 
             _ea.GetEvent<KioskMessageSentEvent>().Subscribe(OnKioskEventHandler);
             _ea.GetEvent<LanguageSettingsSentEvent>().Subscribe(OnLanguageSettingsChanged);
+            _ea.GetEvent<ShopTabsSentEvent>().Subscribe(data => { if (data?.name == "isLoadingWebview") isLoadingWebview = data.value == "true"; }, ThreadOption.UIThread);
             Localization.TranslationManager.Instance.LanguageChanged += OnTranslationLanguageChanged;
 
             // AI events — ThreadOption.UIThread because handler opens dialogs / mutates VMs.

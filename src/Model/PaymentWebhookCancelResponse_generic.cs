@@ -1,0 +1,9 @@
+namespace solbeto.Model
+{
+    public class PaymentWebhookCancelResponse_generic
+    {
+        public bool success { get; set; }
+        public string message { get; set; }
+        public string error { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace solbeto.Model
+{
+    public class PaymentWebhookGetStatusResponse_creatus
+    {
+        public bool success { get; set; }
+        public string error { get; set; }
+        public PaymentWebhookData_creatus data { get; set; }
+    }
+}
