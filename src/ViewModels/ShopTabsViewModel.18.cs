@@ -394,7 +394,7 @@ namespace solbeto.ViewModels
 			{
 				if (data is global::solbeto.Model.Product data2)
 				{
-					OnCheckBeforeAddProductToOrderLine(data2, showDialogQuantity: false);
+					OnCheckBeforeAddProductToOrderLine(data2, isGridTemplate: false);
 				}
 			});
 			ShowCategoryDialogCommand = new DelegateCommand(OnShowCategoryDialog);

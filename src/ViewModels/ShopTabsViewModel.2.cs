@@ -145,10 +145,10 @@ namespace solbeto.ViewModels
                     SummaryReceipt receipt = ShopHelper.Instance.GetSummaryReceipt(summaryReceipt);
 
                     PauseSale newPauseSale = ShopHelper.Instance.GetNewPauseSale(
-                   setPauseSale: pauseSaleClient,
-                   newOrderList: newOrderList,
-                   receipt: receipt,
-                   isOpenTableNew: false,
+                   pauseSale: pauseSaleClient,
+                   productToList: newOrderList,
+                   summaryReceipt: receipt,
+                   ignoreIncrement: false,
                    pauseSaleDB: pauseSaleDB);
 
                     if (orderUpdateList.Count > 0)

@@ -289,7 +289,7 @@ namespace solbeto.ViewModels
                                     if (kitchenPauseSale.action.Equals(ActionKitchenType.MoveOrder.Value))
                                     {
                                         var moveOrders = Utility.Instance.DeserializeObjectList<Product>(kitchenPauseSale.newPauseSale.product_list);
-                                        HandleKitchenDisplayOrderTables(kitchenPauseSale.newPauseSale, moveOrders, isMoveOrder: true, moveTableNo: kitchenPauseSale.currentPauseSale.table_no, queue: kitchenPauseSale.queue);
+                                        HandleKitchenDisplayOrderTables(kitchenPauseSale.newPauseSale, moveOrders, isAppendParentQueue: true, parentTableNo: kitchenPauseSale.currentPauseSale.table_no, queue: kitchenPauseSale.queue);
                                     }
 
                                     // Update Data

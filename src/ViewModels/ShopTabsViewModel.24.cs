@@ -482,13 +482,13 @@ namespace solbeto.ViewModels
             try
             {
                 InfoResponseList<Product> response = await _repository.LoadProductsWithPaginationAsync(
-                    load: true,
-                    isShowPriceAvg: true,
-                    showColumns: "",
-                    show_product_stocked: true,
-                    pageType: "",
-                    isShowOutOfStock: ShopSetting.show_out_of_stock,
-                    isRefreshSellPrice: false);
+                    isFetchDataFromServer: true,
+                    cachingEnable: true,
+                    term: "",
+                    ignoreRealm: true,
+                    type: "",
+                    showOutOfStock: ShopSetting.show_out_of_stock,
+                    forceSaveCache: false);
                 if (response.success == 1)
                 {
                     List<Product> productList = response.data;

@@ -85,13 +85,13 @@ namespace solbeto.ViewModels
             // The thermal scale applies to 58 mm and 80 mm receipt printers and the all-device
             // scale to the rest. Both are strings, and int.Parse throws on a null or non-numeric
             // value.
-            int printScale = ((printer.PrinterType == (int)PrinterTypeEnum.Receipt58mm || printer.PrinterType == (int)PrinterTypeEnum.Receipt80mm)) ? int.Parse(printer.PrintScaleThermal) : int.Parse(printer.PrintScaleAllDevice);
+            int printScale = ((printer.PrinterType == (int)PrinterTypeEnum.Thermal || printer.PrinterType == (int)PrinterTypeEnum.GSv0)) ? int.Parse(printer.PrintScaleThermal) : int.Parse(printer.PrintScaleAllDevice);
             string ipAddress = printer.IpAddress;
             // Port must parse as an integer even for USB printers, or the method throws before
             // anything is printed.
             int port = int.Parse(printer.Port);
             // Only Receipt58mm uses image mode 0. Every other printer type uses 1.
-            int printImageMode = (printerType != (int)PrinterTypeEnum.Receipt58mm) ? 1 : 0;
+            int printImageMode = (printerType != (int)PrinterTypeEnum.Thermal) ? 1 : 0;
             // The footer whitespace is never below 200, and feedBeforeCut is that value divided by
             // 100 and rounded up. For example, 150 is raised to 200 and gives 2, 200 gives 2, and
             // 250 gives 3.
@@ -101,7 +101,7 @@ namespace solbeto.ViewModels
             {
                 RawPrinterHelper.PrinterReceiptUSB(rawImageBitmap, printWidth, printScale, printerName, true, 24, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut);
             }
-            else if (printerInterface == (int)PrinterInterface.Network && !String.IsNullOrWhiteSpace(ipAddress))
+            else if (printerInterface == (int)PrinterInterface.IP && !String.IsNullOrWhiteSpace(ipAddress))
             {
                 // The network send runs on a background thread with its own clone of the bitmap.
                 // The await sits inside the using, so the clone is disposed only after the send
@@ -226,7 +226,7 @@ namespace solbeto.ViewModels
             int printerInterface = printer.PrinterInterface;
             int printWidth = printer.PrintWidth;
             int printerType = printer.PrinterType;
-            int printScale = ((printer.PrinterType == (int)PrinterTypeEnum.Receipt58mm || printer.PrinterType == (int)PrinterTypeEnum.Receipt80mm)) ? int.Parse(printer.PrintScaleThermal) : int.Parse(printer.PrintScaleAllDevice);
+            int printScale = ((printer.PrinterType == (int)PrinterTypeEnum.Thermal || printer.PrinterType == (int)PrinterTypeEnum.GSv0)) ? int.Parse(printer.PrintScaleThermal) : int.Parse(printer.PrintScaleAllDevice);
             string printerName = printer.PrinterName;
             string ipAddress = printer.IpAddress;
             int port = int.Parse(printer.Port);
@@ -236,7 +236,7 @@ namespace solbeto.ViewModels
             bool isEnableBeepSound = printer.isEnableBeepSound;
             var cashDrawerType = SolveNorettings.CashDrawerType;
             var serialOpenCashDrawer = SolveNorettings.PortCOMCashDrawer;
-            int printImageMode = (printerType != (int)PrinterTypeEnum.Receipt58mm) ? 1 : 0;
+            int printImageMode = (printerType != (int)PrinterTypeEnum.Thermal) ? 1 : 0;
             int printWhiteSpaceFooter = (printer.WhiteSpaceFooterReceipt < 200 ? 200 : printer.WhiteSpaceFooterReceipt);
             int feedBeforeCut = Math.Ceiling((double)printWhiteSpaceFooter / 100).ToInt();
             var swBitmap = Stopwatch.StartNew();
@@ -302,7 +302,7 @@ namespace solbeto.ViewModels
                 _jobLogger?.AddStepWithDuration("PRINTER_SEND", swPrintUsb.ElapsedMilliseconds, printerName, _pType, "USB",
                     extras: new Dictionary<string, string> { { "copies", numberOfCopy.ToString() } });
             }
-            else if (printerInterface == (int)PrinterInterface.Network && !String.IsNullOrWhiteSpace(ipAddress))
+            else if (printerInterface == (int)PrinterInterface.IP && !String.IsNullOrWhiteSpace(ipAddress))
             {
                 if (isEnableCashDrawer && !isForcePrint && isForceOpenceCashDrawer)
                 {
@@ -389,7 +389,7 @@ namespace solbeto.ViewModels
                         // thread and then return a completed task.
                         return Task.Run(() => RawPrinterHelper.OpenCashDrawerUSB(printerName, SolveNorettings.CustomCommandOpenCashDrawer));
                     }
-                    else if (interfaceType == (int)PrinterInterface.Network && !String.IsNullOrWhiteSpace(ipAddress))
+                    else if (interfaceType == (int)PrinterInterface.IP && !String.IsNullOrWhiteSpace(ipAddress))
                     {
                         _log.Information($"[CashDrawer] dispatch IP printer branch => {ipAddress}:{port}");
                         return Task.Run(() => RawPrinterHelper.OpenCashDrawerNetwork(ipAddress, port, ConnectCallback));
@@ -471,7 +471,7 @@ namespace solbeto.ViewModels
             int printerInterface = printer.PrinterInterface;
             int printWidth = printer.PrintWidth;
             int printerType = printer.PrinterType;
-            int printScale = ((printer.PrinterType == (int)PrinterTypeEnum.Receipt58mm || printer.PrinterType == (int)PrinterTypeEnum.Receipt80mm)) ? int.Parse(printer.PrintScaleThermal) : int.Parse(printer.PrintScaleAllDevice);
+            int printScale = ((printer.PrinterType == (int)PrinterTypeEnum.Thermal || printer.PrinterType == (int)PrinterTypeEnum.GSv0)) ? int.Parse(printer.PrintScaleThermal) : int.Parse(printer.PrintScaleAllDevice);
             string printerName = printer.PrinterName;
             string ipAddress = printer.IpAddress;
             int port = int.Parse(printer.Port);
@@ -480,7 +480,7 @@ namespace solbeto.ViewModels
             bool isEnableBeepSound = printer.isEnableBeepSound;
             int numberCopyOrder = printer.NumberCopyOrder;
             int numberCopy = Math.Max(numberCopyPauseSale, numberCopyOrder);
-            int printImageMode = (printerType != (int)PrinterTypeEnum.Receipt58mm) ? 1 : 0;
+            int printImageMode = (printerType != (int)PrinterTypeEnum.Thermal) ? 1 : 0;
             int printWhiteSpaceFooter = (printer.WhiteSpaceFooterReceipt < 200 ? 200 : printer.WhiteSpaceFooterReceipt);
             int feedBeforeCut = Math.Ceiling((double)printWhiteSpaceFooter / 100).ToInt();
             if (printerInterface == (int)PrinterInterface.USB && !String.IsNullOrWhiteSpace(printerName))
@@ -499,7 +499,7 @@ namespace solbeto.ViewModels
                     }
                 }
             }
-            else if (printerInterface == (int)PrinterInterface.Network && !String.IsNullOrWhiteSpace(ipAddress))
+            else if (printerInterface == (int)PrinterInterface.IP && !String.IsNullOrWhiteSpace(ipAddress))
             {
                 if (isForcePrint)
                 {
