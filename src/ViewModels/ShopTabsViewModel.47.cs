@@ -134,7 +134,7 @@ namespace solbeto.ViewModels
             bool isEnableCutPaper = printer.isEnableCutPaper;
             var cashDrawerType = SolveNorettings.CashDrawerType;
             var serialOpenCashDrawer = SolveNorettings.PortCOMCashDrawer;
-            int microsDelay = _technicalPrinterConfiguration.microDelay;
+            double microsDelay = _technicalPrinterConfiguration.microDelay;
             if (printerInterface == (int)PrinterInterface.USB && !String.IsNullOrWhiteSpace(printerName))
             {
                 // The drawer opens before printing, and only when it is enabled on this printer,

@@ -125,11 +125,11 @@ namespace solbeto.ViewModels
                 // the UI thread together.
                 Application.Current.Dispatcher.Invoke(delegate ()
                 {
-                    viewModel.BranchList = branchList;
+                    viewModel.BranchList = new System.Collections.ObjectModel.ObservableCollection<Shop>(branchList);
                     viewModel.BankAccountList = bankAccountList;
                     viewModel.DefaultBankAccount = defaultBackAccount;
                     viewModel.OnlinePaymentList = onlinePaymentList;
-                    viewModel.edcPaymentList = edcPaymentList;
+                    viewModel.EDCPaymentList = edcPaymentList;
                     viewModel.CreditCardList = creditCardList;
                     viewModel.BankList = bankList;
                     viewModel.FoodDeliveryList = foodDeliveryList;
@@ -251,11 +251,11 @@ namespace solbeto.ViewModels
 
 
                     // This runs after every server fetch, whether or not a sync was due.
-                    Application.Current.Dispatcher.Invoke(() => { viewModel.LoadCachingDataSuccess(); });
+                    Application.Current.Dispatcher.Invoke(() => { viewModel.LoadDataComplete(); });
                 }
                 else
                 {
-                    Application.Current.Dispatcher.Invoke(() => { viewModel.GetDataFromRealm(); });
+                    Application.Current.Dispatcher.Invoke(() => { viewModel.LoadDataFailed(); });
                 }
             }
             catch (Exception ex)
