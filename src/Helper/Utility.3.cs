@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using solbeto.Extensions;
 using solbeto.Model;
 using solbeto.Model.Enum;
+using solbeto.Views;
 using Prism.Services.Dialogs;
 using Serilog;
 using System;

@@ -45,7 +45,7 @@ namespace solbeto.Helper
                         }
                     }
 
-                    var jwt = TigerStandAloneAuth.CreateJwt(config.client_id, config.client_secret, path: null);
+                    var jwt = TigerStandAloneAuth.CreateJwt(config.client_id, config.client_secret, messageDigest: null);
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
 
                     var url = config.host + config.get_balances_path;
@@ -88,7 +88,7 @@ namespace solbeto.Helper
                         }
                     }
 
-                    var jwt = TigerStandAloneAuth.CreateJwt(config.client_id, config.client_secret, path: null);
+                    var jwt = TigerStandAloneAuth.CreateJwt(config.client_id, config.client_secret, messageDigest: null);
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
 
                     var url = config.host + config.get_status_path + "/change_status";

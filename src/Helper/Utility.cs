@@ -759,25 +759,25 @@ namespace solbeto.Helper
             // ระบุเป็น Payment onsite
             switch (payType)
             {
-                case (int)Segment.PaymentType.Credit:
+                case (int)Model.Enum.PaymentType.SellOnCredit:
                     payment_name = abb.sell_on_credit.value;
                     break;
-                case (int)Segment.PaymentType.Cash:
+                case (int)Model.Enum.PaymentType.Cash:
                     payment_name = abb.cash.value;
                     break;
-                case (int)Segment.PaymentType.CreditCard:
+                case (int)Model.Enum.PaymentType.Credit:
                     payment_name = abb.credit_card.value;
                     break;
-                case (int)Segment.PaymentType.Transfer:
+                case (int)Model.Enum.PaymentType.Transfer:
                     payment_name = abb.transfer.value;
                     break;
-                case (int)Segment.PaymentType.QRCode:
+                case (int)Model.Enum.PaymentType.QRCode:
                     payment_name = abb.qrcode.value;
                     break;
-                case (int)Segment.PaymentType.DebitCard:
+                case (int)Model.Enum.PaymentType.Debit:
                     payment_name = abb.debit_card.value;
                     break;
-                case (int)Segment.PaymentType.Online:
+                case (int)Model.Enum.PaymentType.Online:
                     if (segmentDetail.online_pay_detail == null || segmentDetail.online_pay_detail.name.Equals("Other"))
                     {
                         payment_name = abb.online.value;
@@ -787,7 +787,7 @@ namespace solbeto.Helper
                         payment_name = segmentDetail.online_pay_detail.th_name;
                     }
                     break;
-                case (int)Segment.PaymentType.FoodDelivery:
+                case (int)Model.Enum.PaymentType.FoodDelivery:
                     if (segmentDetail.food_delivery_detail == null || segmentDetail.food_delivery_detail.name.Equals("Other"))
                     {
                         payment_name = "เดลิเวอรี่";
@@ -797,16 +797,16 @@ namespace solbeto.Helper
                         payment_name = segmentDetail.food_delivery_detail.name;
                     }
                     break;
-                case (int)Segment.PaymentType.Shopee:
+                case (int)Model.Enum.PaymentType.SHOPEE:
                     payment_name = "Shopee";
                     break;
-                case (int)Segment.PaymentType.Lazada:
+                case (int)Model.Enum.PaymentType.LAZADA:
                     payment_name = "Lazada";
                     break;
-                case (int)Segment.PaymentType.TikTok:
+                case (int)Model.Enum.PaymentType.Tiktok:
                     payment_name = "TikTok";
                     break;
-                case (int)Segment.PaymentType.EDC:
+                case (int)Model.Enum.PaymentType.EDC:
                     if (segmentDetail.edc_detail == null)
                     {
                         payment_name = "EDC";
@@ -816,13 +816,13 @@ namespace solbeto.Helper
                         payment_name = segmentDetail.GetEDCShortPaymentName();
                     }
                     break;
-                case (int)Segment.PaymentType.QRKBANK:
+                case (int)Model.Enum.PaymentType.QRCodeKbank:
                     payment_name = abb.qrcode_kbank.value;
                     break;
-                case (int)Segment.PaymentType.QRBEAM:
+                case (int)Model.Enum.PaymentType.BeamQR:
                     payment_name = "คิวอาร์ (BEAM)";
                     break;
-                case (int)Segment.PaymentType.TapToPay:
+                case (int)Model.Enum.PaymentType.TapToPay:
                     payment_name = "Tap to Pay";
                     break;
             }
@@ -843,25 +843,25 @@ namespace solbeto.Helper
             // ระบุเป็น Payment onsite
             switch (payType)
             {
-                case (int)Segment.PaymentType.Credit:
+                case (int)Model.Enum.PaymentType.SellOnCredit:
                     payment_name = abb.sell_on_credit.value;
                     break;
-                case (int)Segment.PaymentType.Cash:
+                case (int)Model.Enum.PaymentType.Cash:
                     payment_name = abb.cash.value;
                     break;
-                case (int)Segment.PaymentType.CreditCard:
+                case (int)Model.Enum.PaymentType.Credit:
                     payment_name = abb.credit_card.value;
                     break;
-                case (int)Segment.PaymentType.Transfer:
+                case (int)Model.Enum.PaymentType.Transfer:
                     payment_name = abb.transfer.value;
                     break;
-                case (int)Segment.PaymentType.QRCode:
+                case (int)Model.Enum.PaymentType.QRCode:
                     payment_name = abb.qrcode.value;
                     break;
-                case (int)Segment.PaymentType.DebitCard:
+                case (int)Model.Enum.PaymentType.Debit:
                     payment_name = abb.debit_card.value;
                     break;
-                case (int)Segment.PaymentType.Online:
+                case (int)Model.Enum.PaymentType.Online:
                     if (segmentDetail.online_pay_detail == null || segmentDetail.online_pay_detail.name.Equals("Other"))
                     {
                         payment_name = abb.online.value;
@@ -871,7 +871,7 @@ namespace solbeto.Helper
                         payment_name = segmentDetail.online_pay_detail.th_name;
                     }
                     break;
-                case (int)Segment.PaymentType.FoodDelivery:
+                case (int)Model.Enum.PaymentType.FoodDelivery:
                     if (segmentDetail.food_delivery_detail == null || segmentDetail.food_delivery_detail.name.Equals("Other"))
                     {
                         payment_name = "เดลิเวอรี่";
@@ -881,16 +881,16 @@ namespace solbeto.Helper
                         payment_name = segmentDetail.food_delivery_detail.name;
                     }
                     break;
-                case (int)Segment.PaymentType.Shopee:
+                case (int)Model.Enum.PaymentType.SHOPEE:
                     payment_name = "Shopee";
                     break;
-                case (int)Segment.PaymentType.Lazada:
+                case (int)Model.Enum.PaymentType.LAZADA:
                     payment_name = "Lazada";
                     break;
-                case (int)Segment.PaymentType.TikTok:
+                case (int)Model.Enum.PaymentType.Tiktok:
                     payment_name = "TikTok";
                     break;
-                case (int)Segment.PaymentType.EDC:
+                case (int)Model.Enum.PaymentType.EDC:
                     if (segmentDetail.edc_detail == null)
                     {
                         payment_name = "EDC";
@@ -900,13 +900,13 @@ namespace solbeto.Helper
                         payment_name = segmentDetail.GetEDCShortPaymentName();
                     }
                     break;
-                case (int)Segment.PaymentType.QRKBANK:
+                case (int)Model.Enum.PaymentType.QRCodeKbank:
                     payment_name = abb.qrcode_kbank.value;
                     break;
-                case (int)Segment.PaymentType.QRBEAM:
+                case (int)Model.Enum.PaymentType.BeamQR:
                     payment_name = "คิวอาร์ (BEAM)";
                     break;
-                case (int)Segment.PaymentType.TapToPay:
+                case (int)Model.Enum.PaymentType.TapToPay:
                     payment_name = "Tap to Pay";
                     break;
             }

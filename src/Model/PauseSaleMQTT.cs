@@ -17,9 +17,9 @@ namespace solbeto.Model
         public string product_list { get; set; }
         public int discount_type { get; set; }
         public double discount_rate { get; set; }
-        public bool use_point_value { get; set; }
+        public double use_point_value { get; set; }
         public double discount_point { get; set; }
-        public string discount_all { get; set; }
+        public double discount_all { get; set; }
         public int increment_number { get; set; }
         public int queue_number { get; set; }
         public double service_charge_rate { get; set; }
@@ -31,11 +31,11 @@ namespace solbeto.Model
         public double sub_total_include_vat { get; set; }
         public double sub_total_exclude_vat { get; set; }
         public double rounding_amount { get; set; }
-        public string total { get; set; }
+        public double total { get; set; }
         public int customer_amount { get; set; }
         public bool enable_avoid_vat { get; set; }
         public string discount_coupon { get; set; }
-        public string amount { get; set; }
+        public int amount { get; set; }
         public double bill_discount { get; set; }
         public double promotion_discount { get; set; }
         public double new_point { get; set; }

@@ -6,6 +6,7 @@ namespace solbeto.Model
     public class ReferenceTaxInvoiceAbbreviate : RealmObject
     {
         public string code { get; set; }
+        public string codeTmp { get; set; }
         public string etax_code { get; set; }
     }
 }

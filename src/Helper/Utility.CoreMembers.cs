@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
+using solbeto.Model;
+using solbeto.Model.Enum;
+using solbeto.Properties;
+
+namespace solbeto.Helper
+{
+    /// <summary>
+    /// The state that the Utility parts keep between calls, the program's server addresses, and
+    /// the time form the held bills carry for the other devices.
+    /// </summary>
+    public sealed partial class Utility
+    {
+        // The program's own servers; the admin menu's private connect replaces them.
+        private const string DefaultBaseURL = "https://api.oblarex.example/api/v1/";
+        private const string DefaultBaseImageURL = "https://api.oblarex.example/api/v1/images/";
+        private const string DefaultBaseUrlWebview = "https://app.oblarex.example/auth/login?token={0}&device={1}&shop={2}{3}{4}";
+        private const string DefaultMqttURL = "mqtt.oblarex.example";
+        private const string DefaultMqttPORT = "443";
+
+        // Taller elements are rendered in tiles this tall, well under RenderTargetBitmap's
+        // 32K-pixel limit.
+        private const int SAFE_RTB_HEIGHT = 8192;
+
+        // Files larger than this go to Telegram in parts (the Bot API takes uploads up to 50 MB).
+        private const long MAX_TELEGRAM_FILE_SIZE = 45L * 1024 * 1024;
+
+        // Properties a held bill gets anew on every save, so they do not count as an edit.
+        private readonly List<string> ignoreComparisonKeys = new List<string> { "timestamp", "timestamp_android" };
+
+        private DiscountRoundingCache _discountRoundingCache;
+        private UnauthorizedTokenSnapshot _lastUnauthorized;
+        private CancellationTokenSource _debounceCts;
+        private bool _isSendingDebugFile;
+
+        /// <summary>
+        /// Which part of a multi-language product/category name to show on screen, on the
+        /// receipt and on the kitchen order (index in the visible languages); -1 shows the whole
+        /// name.
+        /// </summary>
+        public int UserDisplayLanguageIndex { get; set; } = -1;
+        public int ReceiptLanguageIndex { get; set; } = -1;
+        public int KitchenOrderLanguageIndex { get; set; } = -1;
+
+        /// <summary>The receipt the print queue is printing now; null when none.</summary>
+        public StatusPrinterReceipt StatusPrinterReceipt { get; set; }
+
+        /// <summary>
+        /// The calculation version this program stamps on its transactions (version_code); the
+        /// receipts lay out by it.
+        /// </summary>
+        public int VersionCalculate => (int)ReceiptCalculateVersionCode.VervionCode2;
+
+        /// <summary>The API address, ending in "/".</summary>
+        public string GetBaseURL()
+        {
+            return IsPrivateConnect() ? Settings.Default.BaseURLPrivateConnect : DefaultBaseURL;
+        }
+
+        public string GetBaseImageURL()
+        {
+            return IsPrivateConnect() ? Settings.Default.BaseImageURLPrivateConnect : DefaultBaseImageURL;
+        }
+
+        /// <summary>
+        /// The web back office's login address as a format: {0} token, {1} device, {2} shop,
+        /// {3} and {4} extra query parts.
+        /// </summary>
+        public string GetBaseUrlWebview()
+        {
+            return IsPrivateConnect() ? Settings.Default.BaseUrlWebviewPrivateConnect : DefaultBaseUrlWebview;
+        }
+
+        public string GetMqttURL()
+        {
+            return IsPrivateConnect() ? Settings.Default.MqttURLPrivateConnect : DefaultMqttURL;
+        }
+
+        public string GetMqttPORT()
+        {
+            return IsPrivateConnect() ? Settings.Default.MqttPORTPrivateConnect : DefaultMqttPORT;
+        }
+
+        private bool IsPrivateConnect()
+        {
+            return SolveNorettings != null && SolveNorettings.isEnablePrivateConnect;
+        }
+
+        /// <summary>
+        /// Now as the held bills carry it for the phone apps: Unix time in milliseconds, as text.
+        /// </summary>
+        public string GetDateTimeCurrentForAndroid()
+        {
+            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// A bill's timestamp (GetDateTimeCurrent's text) in the same form; now when it does not
+        /// read.
+        /// </summary>
+        public string GetDateTimeCurrentForAndroid(string timestamp)
+        {
+            if (DateTimeOffset.TryParse(timestamp, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time))
+            {
+                return time.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
+            }
+            return GetDateTimeCurrentForAndroid();
+        }
+    }
+}
