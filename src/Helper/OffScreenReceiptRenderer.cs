@@ -138,11 +138,11 @@ namespace solbeto.Helper
             var isEnableBeepSound = printer.isEnableBeepSound;
             var cashDrawerType = solveNorettings.CashDrawerType;
             var portCOMCashDrawer = solveNorettings.PortCOMCashDrawer;
-            var jobDestination = printerInterface == (int)Printer.InterfaceType.USB ? "USB" : "Network";
+            var jobDestination = printerInterface == (int)Model.Enum.PrinterInterfaceEnum.USB ? "USB" : "Network";
 
             // If the interface matches neither branch, or the name or IP is blank, nothing is sent
             // and nothing is reported.
-            if (printerInterface == (int)Printer.InterfaceType.USB && !string.IsNullOrWhiteSpace(printerName))
+            if (printerInterface == (int)Model.Enum.PrinterInterfaceEnum.USB && !string.IsNullOrWhiteSpace(printerName))
             {
                 var usbKey = UsbKey(printerName);
                 var usbLock = GetPrinterLock(usbKey);
@@ -229,7 +229,7 @@ namespace solbeto.Helper
                 }
             }
 
-            if (printerInterface == (int)Printer.InterfaceType.Network && !string.IsNullOrWhiteSpace(ipAddress))
+            if (printerInterface == (int)Model.Enum.PrinterInterfaceEnum.NETWORK && !string.IsNullOrWhiteSpace(ipAddress))
             {
                 var netKey = NetKey(ipAddress, port);
                 var netLock = GetPrinterLock(netKey);

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using solbeto.Extensions;
+using solbeto.Helper.RefundChannels;
 using solbeto.Model;
 using solbeto.ViewModels;
 

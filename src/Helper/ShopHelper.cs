@@ -1025,7 +1025,7 @@ namespace solbeto.Helper
                 var memberPoint = new MemberPointHistory()
                 {
                     timestamp = Utility.Instance.GetDateTimeCurrent(),
-                    type = (int)PointHistoryType.redeem,
+                    type = (int)Model.Enum.PointType.UsePoint,
                     get_point = false,
                     value = usePointValue.ToDouble(),
                     balance = newPointBalance.ToDouble()
@@ -2080,9 +2080,9 @@ namespace solbeto.Helper
             int receiptWidth;
             double receiptFontSize, receiptSummaryFontSize, headerFontSize, subHeaderFontSize, orderFontSize, summaryFontSize, grandTotalFontSize, footerFontSize, receiptWidthStock, fontSizeScale, scaleCheckBox;
 
-            if (printer.PrinterType == (int)PrinterType.Thermal || printer.PrinterType == (int)PrinterType.USB)
+            if (printer.PrinterType == (int)Model.Enum.PrinterType.Thermal || printer.PrinterType == (int)Model.Enum.PrinterType.GSv0)
             {
-                if (printer.PrintWidth == (int)PrintWidth.sm)
+                if (printer.PrintWidth == (int)Model.Enum.PrintWidth._58mm)
                 {
                     receiptWidth = 360;
                     receiptFontSize = Math.Max(1, 19);
@@ -2113,7 +2113,7 @@ namespace solbeto.Helper
             }
             else
             {
-                if (printer.PrintWidth == (int)PrintWidth.sm)
+                if (printer.PrintWidth == (int)Model.Enum.PrintWidth._58mm)
                 {
                     receiptFontSize = Math.Max(1, 10);
                     receiptSummaryFontSize = Math.Max(1, 15);

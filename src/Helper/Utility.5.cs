@@ -126,17 +126,17 @@ namespace solbeto.Helper
         /// <example>
         /// this.GetInsertSql("Product", typeof(Entity.Product));
         /// </example>
-        public string GetInsertSql(string tableName, System.Type type, List<string> ignores = null, string conflictClause = null)
+        public string GetInsertSql(string tableName, System.Type type, List<string> ignores = null, string ignoreValues = null)
         {
             // Columns and parameters pair up by position, so GetSelectKeys and GetValueKeys must
-            // build from the same GetProperties order and the same ignores. With conflictClause
+            // build from the same GetProperties order and the same ignores. With ignoreValues
             // "REPLACE" the result is "INSERT OR REPLACE INTO Product (code, name) VALUES (@code,
             // @name)".
             var selectKeys = this.GetSelectKeys(type, ignores);
 
             var valueKeys = this.GetValueKeys(type, ignores);
 
-            string replaceString = conflictClause != null ? " OR " + conflictClause : "";
+            string replaceString = ignoreValues != null ? " OR " + ignoreValues : "";
 
             return "INSERT" + replaceString + " INTO " + tableName + " (" + selectKeys + ") VALUES (" + valueKeys + ")";
         }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
 using solbeto.Model;
 using solbeto.Model.Enum;
 using solbeto.Properties;
@@ -53,6 +55,64 @@ namespace solbeto.Helper
         /// receipts lay out by it.
         /// </summary>
         public int VersionCalculate => (int)ReceiptCalculateVersionCode.VervionCode2;
+
+        public bool isMqttServerStarted { get; set; }
+
+        /// <summary>
+        /// The program's version as one growing number (1.2.3.4 gives 1020304), as the release
+        /// check and the last-run record compare it.
+        /// </summary>
+        public int VersionCode
+        {
+            get
+            {
+                var version = System.Version.Parse(Version);
+                return version.Major * 1000000 + version.Minor * 10000 + Math.Max(version.Build, 0) * 100 + Math.Max(version.Revision, 0);
+            }
+        }
+
+        /// <summary>
+        /// One token refresh at a time: a caller waits while another refresh is on its way.
+        /// </summary>
+        public async Task<InfoResponse<RefreshTokenData>> RefreshTokenAsync(string refreshToken)
+        {
+            await _refreshLock.WaitAsync();
+            try
+            {
+                return await RefreshTokenInnerAsync(refreshToken);
+            }
+            finally
+            {
+                _refreshLock.Release();
+            }
+        }
+
+        /// <summary>The same Telegram notice as NotifyTelegramValneLix, under the name the callers use.</summary>
+        public void NotifyTelegramCodeMobiles(string msg, TelegramChannel channel, string shopName = "")
+        {
+            NotifyTelegramValneLix(msg, channel, shopName);
+        }
+
+        /// <summary>
+        /// The technical printing settings (SolveNorettings.TechnicalPrinterDebounceTimes); the
+        /// defaults when none are stored or the stored text does not read.
+        /// </summary>
+        public PrinterTechnicalConfiguration GetPrinterTechnicalConfiguration()
+        {
+            try
+            {
+                var json = SolveNorettings?.TechnicalPrinterDebounceTimes;
+                if (!string.IsNullOrWhiteSpace(json))
+                {
+                    return JsonConvert.DeserializeObject<PrinterTechnicalConfiguration>(json) ?? new PrinterTechnicalConfiguration();
+                }
+            }
+            catch (Exception)
+            {
+                // falls to the defaults
+            }
+            return new PrinterTechnicalConfiguration();
+        }
 
         /// <summary>The API address, ending in "/".</summary>
         public string GetBaseURL()

@@ -5,7 +5,7 @@ namespace solbeto.Model
         public TransactionData transaction { get; set; }
         public double paid { get; set; }
         public string reference_id { get; set; }
-        public string status { get; set; }
+        public int status { get; set; }
         public string member { get; set; }
         public Member member_detail { get; set; }
         public int create_from { get; set; }

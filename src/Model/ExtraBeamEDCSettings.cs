@@ -16,5 +16,6 @@ namespace solbeto.Model
         public string merchantId { get; set; }
         public string apiKey { get; set; }
         public string baseUrl { get; set; }
+        public string lastReferenceId { get; set; }
     }
 }

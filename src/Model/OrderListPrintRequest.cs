@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Windows.Media.Imaging;
+using solbeto.Helper;
+using solbeto.Model.Enum;
 
 namespace solbeto.Model
 {
@@ -7,7 +9,7 @@ namespace solbeto.Model
     {
         public PauseSale PauseSale { get; set; }
         public List<Product> ProductList { get; set; }
-        public int PrintType { get; set; }
+        public PrintPauseSaleType PrintType { get; set; }
         public bool isShowPriceProduct { get; set; }
         public bool isShowPricePerUnit { get; set; }
         public bool isShowDiscountPerUnit { get; set; }
@@ -16,8 +18,8 @@ namespace solbeto.Model
         public BitmapImage QRCodePromtPayImage { get; set; }
         public bool hideZeroPriceOrders { get; set; }
         public bool isForcePrint { get; set; }
-        public string Logger { get; set; }
-        public int ViewPrintPauseSaleType { get; set; }
+        public PrintJobLogger Logger { get; set; }
+        public PrintPauseSaleType? ViewPrintPauseSaleType { get; set; }
         public bool isReceiptCopied { get; set; }
         public int PrintCounter { get; set; }
     }

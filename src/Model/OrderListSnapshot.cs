@@ -8,11 +8,11 @@ namespace solbeto.Model
     public class OrderListSnapshot
     {
         public ObservableCollection<Product> PauseSaleProductList { get; set; }
-        public string PrintPauseSaleType { get; set; }
+        public solbeto.Model.Enum.PrintPauseSaleType PrintPauseSaleType { get; set; }
         public List<Printer> PrinterList { get; set; }
         public bool isShowQRCodePromtPay { get; set; }
         public BitmapImage QRCodePromtPayImage { get; set; }
-        public string Templates { get; set; }
+        public List<ReceiptTemplate> Templates { get; set; }
         public PauseSale PauseSaleForPrint { get; set; }
         public int PrintCounter { get; set; }
         public string TableName { get; set; }
@@ -41,7 +41,7 @@ namespace solbeto.Model
         public double RoundingAmountDisplayForPauseSale { get; set; }
         public MerchantFeeData MerchantFeeForPauseSale { get; set; }
         public double MerchantFeeDisplayForPauseSale { get; set; }
-        public ObservableCollection<DiscountExtra> DiscountPromotions { get; set; }
+        public List<DiscountExtra> DiscountPromotions { get; set; }
         public Member PauseSaleMember { get; set; }
         public Staff PauseSaleStaff { get; set; }
         public Staff RequestPauseSaleStaff { get; set; }

@@ -8,5 +8,6 @@ namespace solbeto.Model
         [PrimaryKey]
         public string _id { get; set; }
         public string PROVINCE_NAME_EN { get; set; }
+        public string PROVINCE_NAME_TH { get; set; }
     }
 }

@@ -8,10 +8,13 @@ namespace solbeto.Model
 {
     public class ReceiptSnapshot
     {
+        public Shop ShopSetting { get; set; }
         public TemplateReceiptAbbreviate Template { get; set; }
         public SolveNorettings SolveNorettings { get; set; }
+        public CashRegister SelectedCashRegister { get; set; }
         public TransactionData TransactionReceipt { get; set; }
         public int CalculateVersionCode { get; set; }
+        public bool isUseRegisterVat { get; set; }
         public bool isTaxExclusive { get; set; }
         public bool isKioskMode { get; set; }
         public bool isReceiptCopied { get; set; }
@@ -32,7 +35,7 @@ namespace solbeto.Model
         public double VatPercentDisplay { get; set; }
         public InstallmentData InstallmentReceipt { get; set; }
         public int QueueNumber { get; set; }
-        public ObservableCollection<Order> OrderListReceipt { get; set; }
+        public List<Order> OrderListReceipt { get; set; }
         public List<SegmentDetail> SegmentDetailTypeList { get; set; }
         public double StockOrderMax { get; set; }
         public double SubTotalExcludeVatValue { get; set; }

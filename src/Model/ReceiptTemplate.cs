@@ -2,7 +2,7 @@ namespace solbeto.Model
 {
     public class ReceiptTemplate
     {
-        public string CategorizedPrintings { get; set; }
+        public System.Collections.Generic.List<Category> CategorizedPrintings { get; set; }
         public int ReceiptWidth { get; set; }
         public double HeaderImageSize { get; set; }
         public string PrinterName { get; set; }
@@ -25,7 +25,7 @@ namespace solbeto.Model
         public double SummaryFontSize { get; set; }
         public double GrandTotalFontSize { get; set; }
         public double FooterFontSize { get; set; }
-        public string ScaleCheckbox { get; set; }
+        public double ScaleCheckbox { get; set; }
         public string PrintPauseSaleFirstPosition { get; set; }
         public int VatLayout { get; set; }
         public bool isEnableShopName { get; set; }

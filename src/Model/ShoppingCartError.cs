@@ -2,7 +2,7 @@ namespace solbeto.Model
 {
     public class ShoppingCartError
     {
-        public string product { get; set; }
+        public Product product { get; set; }
         public string message { get; set; }
     }
 }

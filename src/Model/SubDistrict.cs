@@ -8,5 +8,6 @@ namespace solbeto.Model
         [PrimaryKey]
         public string _id { get; set; }
         public string ZIP_CODE { get; set; }
+        public string SUB_DISTRICT_NAME_TH { get; set; }
     }
 }

@@ -30,7 +30,7 @@ namespace solbeto.Model
         public double VatValue { get; set; }
         public double RoundingAmount { get; set; }
         public double RoundingAmountExcludeVat { get; set; }
-        public ObservableCollection<DiscountExtra> DiscountExtraList { get; set; }
+        public List<DiscountExtra> DiscountExtraList { get; set; }
         public double DiscountExtraValue { get; set; }
         public double TotalStock { get; set; }
     }

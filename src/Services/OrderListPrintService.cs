@@ -71,7 +71,7 @@ namespace solbeto.Services
                 jobLogger.LogStep("DATA_PREPARE");
                 OrderListSnapshot snapshot = OrderListSnapshotBuilder.Build(
                     request, printerList, shopSetting, solveNorettings, rawSummaryReceipt, templatePauseSale);
-                jobLogger.EndCurrentStep(data: new Dictionary<string, string>
+                jobLogger.EndCurrentStep(metadata: new Dictionary<string, string>
                 {
                     { "orderCount", snapshot.PauseSaleProductList?.Count.ToString() ?? "0" },
                     { "printType", snapshot.PrintPauseSaleType.ToString() },
@@ -127,7 +127,7 @@ namespace solbeto.Services
                     {
                         // A failed image save is recorded on its step only, and printing
                         // continues.
-                        jobLogger.EndCurrentStep(result: "error", errorMessage: ex.Message);
+                        jobLogger.EndCurrentStep(status: "error", detail: ex.Message);
                     }
                 }
 
@@ -139,8 +139,8 @@ namespace solbeto.Services
                 // BothPrinter goes through the thermal lane. AllDevice and LabelPrint go through
                 // Lane B below. Printers of any other type are printed by neither lane.
                 List<Printer> thermalPrinters = snapshot.PrinterList
-                    .Where(p => p.PrinterType == (int)PrinterDevice.ThermalPrint
-                             || p.PrinterType == (int)PrinterDevice.BothPrinter)
+                    .Where(p => p.PrinterType == (int)PrinterType.Thermal
+                             || p.PrinterType == (int)PrinterType.GSv0)
                     .ToList();
 
                 // Lane A: Thermal — partition once on UI thread, then N parallel worker chains
@@ -157,7 +157,7 @@ namespace solbeto.Services
                             continue;
 
                         // BothPrinter renders with image mode 1, plain ThermalPrint with mode 0.
-                        int printImageMode = printer.PrinterType != (int)PrinterDevice.ThermalPrint ? 1 : 0;
+                        int printImageMode = printer.PrinterType != (int)PrinterType.Thermal ? 1 : 0;
                         // The footer white space is floored at 200 and converted to feed units by
                         // rounding up per 100. For example, 150 gives 200 and then 2, and 250
                         // gives 3.
@@ -257,7 +257,7 @@ namespace solbeto.Services
                                         OffScreenReceiptRenderer.SendToPrinter(
                                             imageBytes, captured.Printer,
                                             captured.PrintImageMode, captured.FeedBeforeCut,
-                                            request.isForcePrint, copies: 1, headless: false,
+                                            request.isForcePrint, numberOfCopy: 1, isForceOpenCashDrawer: false,
                                             solveNorettings: solveNorettings, jobLogger: jobLogger);
                                     }
                                     catch (Exception ex)
@@ -276,7 +276,7 @@ namespace solbeto.Services
                                                 OffScreenReceiptRenderer.SendToPrinter(
                                                     retryBytes, captured.Printer,
                                                     captured.PrintImageMode, captured.FeedBeforeCut,
-                                                    request.isForcePrint, copies: 1, headless: false,
+                                                    request.isForcePrint, numberOfCopy: 1, isForceOpenCashDrawer: false,
                                                     solveNorettings: solveNorettings, jobLogger: jobLogger);
                                                 // SendToPrinter is synchronous, so the retry
                                                 // delegate returns a completed task.
@@ -291,7 +291,7 @@ namespace solbeto.Services
                             }));
                         }
                         bmpSw.Stop();
-                        jobLogger.EndCurrentStep(data: new Dictionary<string, string>
+                        jobLogger.EndCurrentStep(metadata: new Dictionary<string, string>
                             { { "printerCount", thermalParams.Count.ToString() },
                               { "durationMs", bmpSw.ElapsedMilliseconds.ToString() } });
                     }
@@ -299,8 +299,8 @@ namespace solbeto.Services
 
                 // Lane B: AllDevice — per-printer dispatcher-batched render + WPF print.
                 List<Printer> alldevicePrinters = snapshot.PrinterList
-                    .Where(p => p.PrinterType == (int)PrinterDevice.AllDevice
-                             || p.PrinterType == (int)PrinterDevice.LabelPrint)
+                    .Where(p => p.PrinterType == (int)PrinterType.AllDevice
+                             || p.PrinterType == (int)PrinterType.DotMatrix)
                     .ToList();
 
                 foreach (Printer printer in alldevicePrinters)
@@ -399,7 +399,7 @@ namespace solbeto.Services
             if (String.IsNullOrWhiteSpace(printer.PrinterName)) return;
 
             PrintDialog printDialog = new PrintDialog();
-            if (printer.PrinterType == (int)PrinterDevice.AllDevice || printer.PrinterType == (int)PrinterDevice.LabelPrint)
+            if (printer.PrinterType == (int)PrinterType.AllDevice || printer.PrinterType == (int)PrinterType.DotMatrix)
             {
                 // The page size is taken from the element's laid-out size, so the element must
                 // already have been measured and arranged.

@@ -318,7 +318,7 @@ namespace solbeto.Model.Enum
 
     public enum PrintPauseSaleType
     {
-        Cashier = 0, Kitchen = 1, TakeHome = 2, Order = 3
+        Cashier = 0, Kitchen = 1, TakeHome = 2, Order = 3, Payment = 4
     }
 
     public enum MQTTType
