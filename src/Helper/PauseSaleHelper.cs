@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
 using Dapper.Contrib.Extensions;
+using solbeto.Extensions;
 using solbeto.Model;
 using Weakly;
 namespace solbeto.Helper
@@ -285,6 +286,75 @@ namespace solbeto.Helper
             }
          }
     
+        // Merges the held bills of a list into its last bill (the caller adds the bill being
+        // merged into last). The other bills' orders are folded into it and they are deleted.
+        public async Task UpdateOrderListByTableNo(List<PauseSale> pauseSales) {
+            if (pauseSales == null || pauseSales.Count < 2) return;
+            var pauseSaleTo = pauseSales[pauseSales.Count - 1];
+            var pauseSaleFromList = pauseSales.Take(pauseSales.Count - 1).Where((item) => item.table_no != pauseSaleTo.table_no).ToList();
+            await MergeByTableNo(pauseSaleTo, pauseSaleFromList);
+        }
+
+        // Merges the held bills of the given tables into pauseSaleTo: their orders are folded
+        // into it, it is saved by its table number and the merged bills are deleted.
+        public async Task MergePauseSaleBill(PauseSale pauseSaleTo, List<int> tableNoList, string token, string staff) {
+            var pauseSaleFromList = (await GetByTableNoList(tableNoList)).Where((item) => item.table_no != pauseSaleTo.table_no).ToList();
+            await MergeByTableNo(pauseSaleTo, pauseSaleFromList);
+        }
+
+        // The target's order list gets every source line: a line it already has (same match as
+        // Utility.FindIndexOrder) has its quantity added, any other line is appended. Customers
+        // and the bills' amounts are added up; the target keeps its own rates, member and name.
+        private async Task MergeByTableNo(PauseSale pauseSaleTo, List<PauseSale> pauseSaleFromList) {
+            if (pauseSaleFromList.Count == 0) return;
+            var productToList = Utility.Instance.DeserializeObjectList<Product>(pauseSaleTo.product_list);
+            pauseSaleFromList.ForEach((pauseSaleFrom) => {
+                MergeOrderList(productToList, Utility.Instance.DeserializeObjectList<Product>(pauseSaleFrom.product_list));
+                pauseSaleTo.customer_amount += pauseSaleFrom.customer_amount;
+                pauseSaleTo.sub_total = pauseSaleTo.sub_total.Addition(pauseSaleFrom.sub_total).ToDouble();
+                pauseSaleTo.sub_total_include_vat = pauseSaleTo.sub_total_include_vat.Addition(pauseSaleFrom.sub_total_include_vat).ToDouble();
+                pauseSaleTo.sub_total_exclude_vat = pauseSaleTo.sub_total_exclude_vat.Addition(pauseSaleFrom.sub_total_exclude_vat).ToDouble();
+                pauseSaleTo.total_vat = pauseSaleTo.total_vat.Addition(pauseSaleFrom.total_vat).ToDouble();
+                pauseSaleTo.before_service_charge = pauseSaleTo.before_service_charge.Addition(pauseSaleFrom.before_service_charge).ToDouble();
+                pauseSaleTo.service_charge_total = pauseSaleTo.service_charge_total.Addition(pauseSaleFrom.service_charge_total).ToDouble();
+                pauseSaleTo.promotion_discount = pauseSaleTo.promotion_discount.Addition(pauseSaleFrom.promotion_discount).ToDouble();
+                pauseSaleTo.bill_discount = pauseSaleTo.bill_discount.Addition(pauseSaleFrom.bill_discount).ToDouble();
+                pauseSaleTo.discount_all = pauseSaleTo.discount_all.Addition(pauseSaleFrom.discount_all).ToDouble();
+                pauseSaleTo.rounding_amount = pauseSaleTo.rounding_amount.Addition(pauseSaleFrom.rounding_amount).ToDouble();
+                pauseSaleTo.total = pauseSaleTo.total.Addition(pauseSaleFrom.total).ToDouble();
+            });
+            pauseSaleTo.product_list = Utility.Instance.SerializeObject(productToList);
+            pauseSaleTo.amount = productToList.Count;
+            pauseSaleTo.increment_number = pauseSaleTo.increment_number + 1;
+            pauseSaleTo.timestamp = Utility.Instance.GetDateTimeCurrent();
+            // The merged bills are deleted and the target saved in one transaction.
+            var trans = GetDBTransaction();
+            try {
+                await DeleteList(pauseSaleFromList, trans);
+                await UpdateByTableNo(pauseSaleTo, trans);
+                trans.Commit();
+            } catch (Exception) {
+                trans.Rollback();
+                throw;
+            }
+        }
+
+        // Folds productFromList into productToList. For example 2 on the target plus 3 merged in
+        // gives 5; for attribute products the first SKU follows the line quantity.
+        public static void MergeOrderList(List<Product> productToList, List<Product> productFromList) {
+            productFromList.ForEach((productFrom) => {
+                var index = Utility.Instance.FindIndexOrder(productFrom, productToList);
+                if (index > -1) {
+                    productToList[index].stock = productToList[index].stock.Addition(productFrom.stock).ToDouble();
+                    if (productToList[index].attribute_status && productToList[index].sku_list?.Count > 0) {
+                        productToList[index].sku_list[0].stock = productToList[index].stock;
+                    }
+                } else {
+                    productToList.Add(productFrom);
+                }
+            });
+        }
+
         // Method to delete a PauseSale object by its ID
         public async Task Delete(PauseSale pauseSale, IDbTransaction trans = null) {
             // Dapper.Contrib deletes by the key it maps on PauseSale.
