@@ -319,10 +319,10 @@ namespace solbeto.Helper
                 pauseSaleTo.service_charge_total = pauseSaleTo.service_charge_total.Addition(pauseSaleFrom.service_charge_total).ToDouble();
                 pauseSaleTo.promotion_discount = pauseSaleTo.promotion_discount.Addition(pauseSaleFrom.promotion_discount).ToDouble();
                 pauseSaleTo.bill_discount = pauseSaleTo.bill_discount.Addition(pauseSaleFrom.bill_discount).ToDouble();
-                pauseSaleTo.discount_all = pauseSaleTo.discount_all.Addition(pauseSaleFrom.discount_all).ToDouble();
                 pauseSaleTo.rounding_amount = pauseSaleTo.rounding_amount.Addition(pauseSaleFrom.rounding_amount).ToDouble();
                 pauseSaleTo.total = pauseSaleTo.total.Addition(pauseSaleFrom.total).ToDouble();
             });
+            pauseSaleTo.discount_all = pauseSaleTo.bill_discount.Addition(pauseSaleTo.promotion_discount).Addition(pauseSaleTo.discount_point).ToDouble();
             pauseSaleTo.product_list = Utility.Instance.SerializeObject(productToList);
             pauseSaleTo.amount = productToList.Count;
             pauseSaleTo.increment_number = pauseSaleTo.increment_number + 1;
