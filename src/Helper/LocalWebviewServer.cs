@@ -134,7 +134,7 @@ namespace solbeto.Helper
                 var relative = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/');
                 var path = Path.GetFullPath(Path.Combine(root, relative));
                 // Only files inside WebContent are served.
-                if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                if (path != root && !path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     response.StatusCode = 404;
                     return;
