@@ -135,7 +135,9 @@ namespace solbeto.Model.Enum
         FoodDelivery,
         Tiktok,
         TapToPay,
-        BeamQR
+        BeamQR,
+        CreditCard = Credit,
+        QRCheckOut = BeamQR
     }
 
     /// <summary>
