@@ -1,24 +1,21 @@
 namespace solbeto.Model
 {
     /// <summary>
-    /// The technical printer settings kept as JSON in SolveNorettings.TechnicalPrinterDebounceTimes
-    /// (delays in seconds, network printer timeout in milliseconds).
+    /// The technical printing settings stored as JSON in SolveNorettings.TechnicalPrinterDebounceTimes.
+    /// Each member starts at the value of the default JSON, so a stored text written before a key
+    /// existed still gives that key's default.
     /// </summary>
     public class PrinterTechnicalConfiguration
     {
-        public bool hideReceiptView { get; set; }
-        public bool disableDelays { get; set; }
-        public double initialDelay { get; set; }
-        public double mediumDelay { get; set; }
-        public double microDelay { get; set; }
-        public double debounce { get; set; }
-        public bool optimizedDocument { get; set; }
-        public int restQos { get; set; }
-        public int webAPI { get; set; }
-        public bool restEnableMQTTLog { get; set; }
-        public bool enableLogToPOSPOSX { get; set; }
-        public double timeoutLoaded { get; set; }
-        public double ramUsageAlertGB { get; set; }
-        public int networkPrinterTimeoutMs { get; set; }
+        public bool hideReceiptView { get; set; } = true;
+        public bool disableDelays { get; set; } = false;
+        public double initialDelay { get; set; } = 1.0;
+        public double microDelay { get; set; } = 0.3;
+        public double debounce { get; set; } = 1.0;
+        public int restQos { get; set; } = 3;
+        public int webAPI { get; set; } = 0;
+        public bool restEnableMQTTLog { get; set; } = false;
+        public bool enableLogToPOSPOSX { get; set; } = false;
+        public int networkPrinterTimeoutMs { get; set; } = 5000;
     }
 }
