@@ -1,8 +1,10 @@
+using System.Collections.Generic;
+
 namespace solbeto.Model
 {
     public class ReceiptTemplate
     {
-        public System.Collections.Generic.List<Category> CategorizedPrintings { get; set; }
+        public List<Category> CategorizedPrintings { get; set; }
         public int ReceiptWidth { get; set; }
         public double HeaderImageSize { get; set; }
         public string PrinterName { get; set; }

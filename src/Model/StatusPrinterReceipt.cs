@@ -1,8 +1,8 @@
 namespace solbeto.Model
 {
     /// <summary>
-    /// The receipt being printed from the print queue: active while it prints, its job logger on
-    /// printReceipt.
+    /// The receipt print in progress: the print request (with its job logger), and whether
+    /// printing is still running.
     /// </summary>
     public class StatusPrinterReceipt
     {

@@ -137,7 +137,7 @@ namespace solbeto.ViewModels
 				// ready for sale.
 				CloseAllDialogs();
 				OnClearOrderAllInKioskMode();
-				UpdateSaleReadyForKioskStatus(status: false);
+				UpdateSaleReadyForKioskStatus(value: false);
 				int idleCountDownMinutesLockScreen = Utility.Instance.SolveNorettings.idleCountDownMinutesLockScreen;
 				// A setting at or above CACHE_EXPIRE is labelled in seconds, and below it in
 				// minutes. The number shown is the same either way.
@@ -394,7 +394,7 @@ namespace solbeto.ViewModels
 			{
 				if (data is global::solbeto.Model.Product data2)
 				{
-					OnCheckBeforeAddProductToOrderLine(data2, showDialogQuantity: false);
+					OnCheckBeforeAddProductToOrderLine(data2, isGridTemplate: false);
 				}
 			});
 			ShowCategoryDialogCommand = new DelegateCommand(OnShowCategoryDialog);
@@ -526,7 +526,7 @@ namespace solbeto.ViewModels
 			// callback below.
 			if (isShowRestaurantDisplay)
 			{
-				ToastMessage("เปิดค้างอยู่", isTranslate: true, "success");
+				ToastMessage("เปิดค้างอยู่", allowDuplicate: true, "success");
 				return;
 			}
 			Utility.Instance.ShowConfirmDialog("", "ต้องการเปิดหน้าจอโต๊ะหรือไม่?", "Yes".Translate(), "No".Translate(), SHOP_DIALOG_HOST, delegate(bool result)
