@@ -47,9 +47,6 @@ namespace solbeto.Helper
         public int ReceiptLanguageIndex { get; set; } = -1;
         public int KitchenOrderLanguageIndex { get; set; } = -1;
 
-        /// <summary>The receipt the print queue is printing now; null when none.</summary>
-        public StatusPrinterReceipt StatusPrinterReceipt { get; set; }
-
         /// <summary>
         /// The calculation version this program stamps on its transactions (version_code); the
         /// receipts lay out by it.
