@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using solbeto.Helper;
+using solbeto.Model;
+using solbeto.Services;
+using Xunit;
+
+namespace OBLAREX.Tests
+{
+    public class RealmManagerTests
+    {
+        [Fact]
+        public void SaleLowersStockAndRemovesSoldSerialNumbers_AndTheStoreKeepsItAcrossCalls()
+        {
+            var dbName = "test-" + Guid.NewGuid().ToString("N");
+            Utility.Instance.SolveNorettings = new SolveNorettings { DBName = dbName };
+            var manager = new RealmManager();
+            try
+            {
+                var product = new Product { _id = "p1", stock = 10, status_serial_number = true };
+                product.serial_numbers.Add(new SerialNumber { _id = "s1" });
+                product.serial_numbers.Add(new SerialNumber { _id = "s2" });
+                manager.AddProductList(new List<Product> { product, new Product { _id = "p2", stock = 3 } });
+
+                var line = new Order { _id = "p1", stock = 4, status_serial_number = true };
+                line.serial_numbers.Add(new SerialNumber { _id = "s1" });
+                manager.UpdateProductList(new List<Order> { line, new Order { _id = "unknown", stock = 1 } });
+
+                var stored = manager.GetProductAll().Find(p => p._id == "p1");
+                Assert.Equal(6, stored.stock);
+                Assert.Equal(new[] { "s2" }, new List<SerialNumber>(stored.serial_numbers).ConvertAll(s => s._id).ToArray());
+                Assert.Equal(2, manager.GetProductListCount());
+
+                manager.DeleteProductAll();
+                Assert.Equal(0, manager.GetProductListCount());
+            }
+            finally
+            {
+                // The store's path as RealmManager builds it (Windows separators).
+                var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\OBLAREX\\" + dbName + ".realm";
+                foreach (var f in Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(path)))) if (f.Contains(dbName)) File.Delete(f);
+            }
+        }
+    }
+}
