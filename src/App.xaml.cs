@@ -10,6 +10,7 @@ using Serilog.Events;
 using solbeto.Helper;
 using solbeto.Localization;
 using solbeto.Properties;
+using solbeto.Services;
 using System;
 using System.Globalization;
 using System.IO;
@@ -63,6 +64,9 @@ namespace solbeto
             _container = new UnityContainerExtension();
             _container.RegisterSingleton<IEventAggregator, EventAggregator>();
             _container.RegisterSingleton<IRegionManager, RegionManager>();
+            // The data repository and the restaurant service (MQTT server and clients), one each.
+            _container.RegisterSingleton<IShopsRepository, ShopsRepository>();
+            _container.RegisterSingleton<IRestaurantService, RestaurantService>();
             RegisterServices(_container);
             RegisterViews(_container);
 
