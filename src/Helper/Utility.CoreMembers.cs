@@ -111,6 +111,22 @@ namespace solbeto.Helper
             return new PrinterTechnicalConfiguration();
         }
 
+        // The cash machines that take the whole payment through the cash machine screen
+        // (CashMachineViewModel drives these vendors); the others only count cash.
+        private static readonly List<string> CashMachineFullPaymentVendors = new List<string> { "tigercashbox", "creatuscashbox", "genericcashbox", "tigerstandalone", "cauley" };
+
+        public bool IsCashMachineFullPaymentVendor(string vendorId)
+        {
+            return vendorId != null && CashMachineFullPaymentVendors.Contains(vendorId);
+        }
+
+        /// <summary>Whether the set-up cash machine is to take every cash payment.</summary>
+        public bool IsCashMachinePaymentOnly()
+        {
+            var config = GetCashMachineConfiguration();
+            return config != null && config.pay_with_machine_only;
+        }
+
         /// <summary>The API address, ending in "/".</summary>
         public string GetBaseURL()
         {
