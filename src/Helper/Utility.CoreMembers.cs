@@ -16,12 +16,13 @@ namespace solbeto.Helper
     /// </summary>
     public sealed partial class Utility
     {
-        // The program's own servers; the admin menu's private connect replaces them.
-        private const string DefaultBaseURL = "https://api.oblarex.example/api/v1/";
-        private const string DefaultBaseImageURL = "https://api.oblarex.example/api/v1/images/";
-        private const string DefaultBaseUrlWebview = "https://app.oblarex.example/auth/login?token={0}&device={1}&shop={2}{3}{4}";
-        private const string DefaultMqttURL = "mqtt.oblarex.example";
-        private const string DefaultMqttPORT = "443";
+        // The code holds no address of the program's own servers: until the admin menu's private
+        // connect sets one, there is no server to reach.
+        private const string DefaultBaseURL = "";
+        private const string DefaultBaseImageURL = "";
+        private const string DefaultBaseUrlWebview = "";
+        private const string DefaultMqttURL = "";
+        private const string DefaultMqttPORT = "";
 
         // Taller elements are rendered in tiles this tall, well under RenderTargetBitmap's
         // 32K-pixel limit.
