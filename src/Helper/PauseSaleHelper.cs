@@ -327,6 +327,7 @@ namespace solbeto.Helper
             pauseSaleTo.amount = productToList.Count;
             pauseSaleTo.increment_number = pauseSaleTo.increment_number + 1;
             pauseSaleTo.timestamp = Utility.Instance.GetDateTimeCurrent();
+            pauseSaleTo.timestamp_android = Utility.Instance.GetDateTimeCurrentForAndroid();
             // The merged bills are deleted and the target saved in one transaction.
             var trans = GetDBTransaction();
             try {
