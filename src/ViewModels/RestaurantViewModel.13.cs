@@ -169,6 +169,7 @@ namespace solbeto.ViewModels
                     // bill untouched.
                     await Utility.Instance.ShowConfirmDialogAsync("", string.Format(StringExtenstions.Translate("DialogConfirmRestaurantMergeBill"), tableNamesDisplay, SelectedPauseSale.name), StringExtenstions.Translate("DialogConfirmBtn"), StringExtenstions.Translate("DialogCancelBtn"), RESTAURANT_DIALOG_HOST, async (e) =>
                     {
+                        if (!e) return;
                         await PauseSaleHelper.InstanceOBLAREX.MergePauseSaleBill(SelectedPauseSale, tableNoList, StaffData.token, $"{StaffData._id}_{StaffData.username}");
                         SendTrackAnlytics("TableMerge");
                         _ea.GetEvent<MergePauseSaleSentEvent>().Publish(SelectedPauseSale);
