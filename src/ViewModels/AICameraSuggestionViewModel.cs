@@ -489,7 +489,7 @@ namespace solbeto.ViewModels
             }
         }
 
-        public ProductCategory ProductCategory { get; set; }
+        public Category ProductCategory { get; set; }
         public Product SuggestedProduct { get => _suggestedProduct; set => SetProperty(ref _suggestedProduct, value); }
         public List<Product> SuggestedProducts { get => _suggestedProducts; set => SetProperty(ref _suggestedProducts, value); }
 

@@ -26,6 +26,13 @@ namespace solbeto.Views
             set => SetValue(IsCloudVoidProperty, value);
         }
 
+        // Set by the void dialogs before the view is shown.
+        public string TitleText { get; set; }
+        public string TitleTextLocal { get; set; }
+        public string InstructionText { get; set; }
+        public string InstructionTextLocal { get; set; }
+        public bool IsVoidMode { get; set; }
+
         public EDCLoadingView()
         {
             InitializeComponent();

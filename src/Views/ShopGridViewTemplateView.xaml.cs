@@ -505,7 +505,7 @@ namespace solbeto.Views
                     if (DataContext is ShopTabsViewModel viewModel && Utility.Instance.isDebugMode)
                     {
                         string message = $"Rendered in {_stopwatch.ElapsedMilliseconds} ms";
-                        viewModel.ToastMessage(message, isError: false, messageType: "success");
+                        viewModel.ToastMessage(message, type: "success");
                     }
 
                     // Detach event handler after measurement

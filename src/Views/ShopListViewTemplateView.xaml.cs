@@ -500,7 +500,7 @@ public partial class ShopListViewTemplateView : UserControl
                     MoveProductSearchCaret(toStart: true);
                     break;
                 }
-                viewModel.MoveProductHighlightToEdge(toEnd: false);
+                viewModel.MoveProductHighlightToEdge(toLast: false);
                 ScrollProductHighlightIntoView(viewModel.HighlightedProductIndex);
                 break;
             case Key.End:     
@@ -511,7 +511,7 @@ public partial class ShopListViewTemplateView : UserControl
                     MoveProductSearchCaret(toStart: false);
                     break;
                 }
-                viewModel.MoveProductHighlightToEdge(toEnd: true);
+                viewModel.MoveProductHighlightToEdge(toLast: true);
                 ScrollProductHighlightIntoView(viewModel.HighlightedProductIndex);
                 break;
             case Key.Right:
@@ -630,13 +630,13 @@ public partial class ShopListViewTemplateView : UserControl
             // With no pinned products, Home and End fall to the default branch, which only logs.
             case Key.Home when viewModel.HasPinProducts:    // Home to card 1
                 e.Handled = true;
-                viewModel.MovePinProductHighlightToEdge(toEnd: false);
+                viewModel.MovePinProductHighlightToEdge(toLast: false);
                 ScrollPinProductHighlightIntoView(viewModel.HighlightedPinProductIndex);
                 break;
 
             case Key.End when viewModel.HasPinProducts:     // End to last card
                 e.Handled = true;
-                viewModel.MovePinProductHighlightToEdge(toEnd: true);
+                viewModel.MovePinProductHighlightToEdge(toLast: true);
                 ScrollPinProductHighlightIntoView(viewModel.HighlightedPinProductIndex);
                 break;
 
