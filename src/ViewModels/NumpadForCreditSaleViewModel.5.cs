@@ -821,11 +821,11 @@ namespace solbeto.ViewModels
                     }
                     else
                     {
-                        // BEAM is handled above. KBANK takes the model from settings, or SHOW_BILL
+                        // BEAM is handled above. KBANK takes the model from settings, or DIGIO_A80
                         // when that setting is blank; every other provider uses GetKTCEDCModel. A
                         // non-numeric EDCModel setting throws into the catch.
                         edcModel = _activeEDCProvider == ProviderType.KBANK
-                            ? (!string.IsNullOrWhiteSpace(SolveNorettings.EDCModel) ? (EDCModelType)int.Parse(SolveNorettings.EDCModel) : EDCModelType.SHOW_BILL)
+                            ? (!string.IsNullOrWhiteSpace(SolveNorettings.EDCModel) ? (EDCModelType)int.Parse(SolveNorettings.EDCModel) : EDCModelType.DIGIO_A80)
                             : GetKTCEDCModel();
 
                         ShowLoading();

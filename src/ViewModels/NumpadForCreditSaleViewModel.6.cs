@@ -283,7 +283,7 @@ namespace solbeto.ViewModels
                         else
                         {
                             // For KBANK, a non-empty EDCModel setting is parsed as the enum's
-                            // integer value, and an empty one falls back to KBANK_KEPLER_PLUS. A
+                            // integer value, and an empty one falls back to DIGIO_A80. A
                             // non-numeric setting throws FormatException, which
                             // OnSubmitSingleChannelPayment catches, also clearing
                             // _edcSaleInProgress.
@@ -291,7 +291,7 @@ namespace solbeto.ViewModels
                             {
                                 ProviderType.KBANK => !string.IsNullOrWhiteSpace(SolveNorettings.EDCModel)
                                     ? (EDCModelType)int.Parse(SolveNorettings.EDCModel)
-                                    : EDCModelType.KBANK_KEPLER_PLUS,
+                                    : EDCModelType.DIGIO_A80,
                                 _ => GetKTCEDCModel()
                             };
                             ShowLoading();

@@ -815,11 +815,11 @@ namespace solbeto.ViewModels
                 return;
             }
 
-            // Closes with OK but builds no payment. The segment is MultiplePay with GrandTotal,
+            // Closes with OK but builds no payment. The segment is Cart (10) with GrandTotal,
             // and SelectedProduct is not added to the orders, unlike OnSubmitPayment.
             solbeto.Model.SegmentDetail segmentDetail = new SegmentDetail()
             {
-                pay_type = (int)PaymentType.MultiplePay,
+                pay_type = (int)PaymentType.Cart,
                 price = GrandTotal,
             };
 
