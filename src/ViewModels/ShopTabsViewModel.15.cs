@@ -861,7 +861,7 @@ namespace solbeto.ViewModels
                                 }
 
                                 var product = ObjectCopier.Clone<Product>(item);
-                                OnAddProductDigitalScaleToOrder(product, resumeData: data);
+                                OnAddProductDigitalScaleToOrder(product, weightingPause: data);
                             }
                         }
 

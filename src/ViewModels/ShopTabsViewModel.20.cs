@@ -372,7 +372,7 @@ namespace solbeto.ViewModels
             // used.
             decimal merchantFee = MerchantFeeAmountExcludeVat != 0 ? MerchantFeeAmountExcludeVat : MerchantFeeAmount;
 
-            string[] data = Utility.Instance.GetTextOrders(StaffData, SelectedMember, OrderProductList.ToList(), TotalPaid.ToDouble(), VatValue.ToDouble(), DiscountAll.ToDouble(), ServiceChargeRate, ServiceChargeValue.ToDouble(), _selectedMerchantFeeData, merchantFee.ToDouble(), RoundingAmountDisplay, RoundingAmount, NewPointText, ReceiptComment, Template, ShopSetting: ShopSetting, isTaxExclusive: isTaxExclusive);
+            string[] data = Utility.Instance.GetTextOrders(StaffData, SelectedMember, OrderProductList.ToList(), TotalPaid.ToDouble(), VatValue.ToDouble(), DiscountAll.ToDouble(), ServiceChargeRate, ServiceChargeValue.ToDouble(), _selectedMerchantFeeData, merchantFee.ToDouble(), RoundingAmountDisplay, RoundingAmount, NewPointText, ReceiptComment, Template, shopSetting: ShopSetting, isTaxExclusive: isTaxExclusive);
             OnCopyText(String.Join("\n", data));
             await Utility.Instance.ShowAlertDialogAsync("", String.Format("DialogConfirmShareReceiptToLineTitle".Translate()), "", SHOP_DIALOG_HOST);
         }

@@ -112,7 +112,7 @@ namespace solbeto.ViewModels
             if (response.code == 460)
             {
                 HideLoading();
-                await Utility.Instance.ShowAlertDialogAsync(Extensions.StringExtenstions.Translate("DialogConfirmPackageLimit"), "Tel : +(66)80-000-0000", "", SHOP_DIALOG_HOST, executeApi: null);
+                await Utility.Instance.ShowAlertDialogAsync(Extensions.StringExtenstions.Translate("DialogConfirmPackageLimit"), "Tel : +(66)80-000-0000", "", SHOP_DIALOG_HOST, onCloseDialog: null);
                 return;
             }
             // Insufficient stock stops the sale only outside restaurant mode and only when no

@@ -45,7 +45,7 @@ namespace solbeto.ViewModels
 
                 _jobLogger?.LogStep("DATA_PREPARE");
                 var snapshot = ReceiptSnapshotBuilder.Build(receipt, this);
-                _jobLogger?.EndCurrentStep(meta: new Dictionary<string, string>
+                _jobLogger?.EndCurrentStep(metadata: new Dictionary<string, string>
                 {
                     ["orderCount"] = snapshot.OrderListReceipt != null ? snapshot.OrderListReceipt.Count.ToString() : "0",
                     ["hasInstallments"] = (snapshot.InstallmentsHistory != null).ToString()

@@ -211,7 +211,7 @@ namespace solbeto.ViewModels
                 }
                 swPrint.Stop();
                 _jobLogger?.AddStepWithDuration("PRINTER_SEND", swPrint.ElapsedMilliseconds, printerName, _pType, "USB",
-                    extras: new Dictionary<string, string> { { "copies", numberOfCopy.ToString() } });
+                    metadata: new Dictionary<string, string> { { "copies", numberOfCopy.ToString() } });
             }
         }
 
@@ -251,7 +251,7 @@ namespace solbeto.ViewModels
                 var result = await Dispatcher.CurrentDispatcher.InvokeAsync(() =>
                 {
                     var bmpData = RawPrinterHelper.GetBitmapDataFromElement(element, printWidth, printScale);
-                    var bytes = RawPrinterHelper.GetImageBytesFromBitmapData(bmpData, defaultHeight: 24, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut);
+                    var bytes = RawPrinterHelper.GetImageBytesFromBitmapData(bmpData, lineSpacing: 24, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut);
                     return (Data: bmpData, Bytes: bytes);
                 }, DispatcherPriority.Render);
                 bitmapData = result.Data;
@@ -265,8 +265,8 @@ namespace solbeto.ViewModels
                 captureError = ex.Message;
             }
             swBitmap.Stop();
-            _jobLogger?.AddStepWithDuration("BITMAP_CAPTURE", swBitmap.ElapsedMilliseconds, printerName, _pType, _pInterface, status: captureError != null ? "error" : null, errorMessage: captureError,
-                extras: new Dictionary<string, string> { { "width", bitmapData?.Width.ToString() ?? "0" }, { "height", bitmapData?.Height.ToString() ?? "0" }, { "imageBytes", imageBytes?.Length.ToString() ?? "0" } });
+            _jobLogger?.AddStepWithDuration("BITMAP_CAPTURE", swBitmap.ElapsedMilliseconds, printerName, _pType, _pInterface, status: captureError != null ? "error" : null, detail: captureError,
+                metadata: new Dictionary<string, string> { { "width", bitmapData?.Width.ToString() ?? "0" }, { "height", bitmapData?.Height.ToString() ?? "0" }, { "imageBytes", imageBytes?.Length.ToString() ?? "0" } });
             // Empty image bytes end the call too. The BITMAP_CAPTURE step has already been logged,
             // with "0" for any size that could not be read.
             if (imageBytes == null || imageBytes.Length == 0) return;
@@ -287,20 +287,20 @@ namespace solbeto.ViewModels
                 var swPrintUsb = Stopwatch.StartNew();
                 if (isForcePrint)
                 {
-                    RawPrinterHelper.PrinterReceiptUSB(imageBytes, printerName, isSelectCutPaper: isEnableCutPaper, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut);
+                    RawPrinterHelper.PrinterReceiptUSB(imageBytes, printerName, isCutPaper: isEnableCutPaper, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut);
                 }
                 else if (isEnableReceipt)
                 {
                     for (int i = 0; i < numberOfCopy; i++)
                     {
-                        RawPrinterHelper.PrinterReceiptUSB(imageBytes, printerName, isSelectCutPaper: isEnableCutPaper, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut);
+                        RawPrinterHelper.PrinterReceiptUSB(imageBytes, printerName, isCutPaper: isEnableCutPaper, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut);
                         // There is a 300 ms pause between copies sent to the same USB printer.
                         await Task.Delay(300);
                     }
                 }
                 swPrintUsb.Stop();
                 _jobLogger?.AddStepWithDuration("PRINTER_SEND", swPrintUsb.ElapsedMilliseconds, printerName, _pType, "USB",
-                    extras: new Dictionary<string, string> { { "copies", numberOfCopy.ToString() } });
+                    metadata: new Dictionary<string, string> { { "copies", numberOfCopy.ToString() } });
             }
             else if (printerInterface == (int)PrinterInterface.IP && !String.IsNullOrWhiteSpace(ipAddress))
             {
@@ -326,19 +326,19 @@ namespace solbeto.ViewModels
                 {
                     // The network send runs on the thread pool so the dispatcher thread is not
                     // blocked while the socket writes.
-                    await Task.Run(() => RawPrinterHelper.PrinterReceiptNetwork(imageBytes, ipAddress, port, isSelectCutPaper: isEnableCutPaper, isSelectBeepSound: isEnableBeepSound, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut, limitPerRequest: LIMIT_PER_REQUEST));
+                    await Task.Run(() => RawPrinterHelper.PrinterReceiptNetwork(imageBytes, ipAddress, port, isCutPaper: isEnableCutPaper, isBeepSound: isEnableBeepSound, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut, limitPerRequest: LIMIT_PER_REQUEST));
                 }
                 else if (isEnableReceipt)
                 {
                     for (int i = 0; i < numberOfCopy; i++)
                     {
-                        await Task.Run(() => RawPrinterHelper.PrinterReceiptNetwork(imageBytes, ipAddress, port, isSelectCutPaper: isEnableCutPaper, isSelectBeepSound: isEnableBeepSound, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut, limitPerRequest: LIMIT_PER_REQUEST));
+                        await Task.Run(() => RawPrinterHelper.PrinterReceiptNetwork(imageBytes, ipAddress, port, isCutPaper: isEnableCutPaper, isBeepSound: isEnableBeepSound, printImageMode: printImageMode, feedBeforeCut: feedBeforeCut, limitPerRequest: LIMIT_PER_REQUEST));
                         await Task.Delay(300);
                     }
                 }
                 swPrintNet.Stop();
                 _jobLogger?.AddStepWithDuration("PRINTER_SEND", swPrintNet.ElapsedMilliseconds, printerName, _pType, "Network",
-                    extras: new Dictionary<string, string> { { "copies", numberOfCopy.ToString() }, { "ipAddress", ipAddress } });
+                    metadata: new Dictionary<string, string> { { "copies", numberOfCopy.ToString() }, { "ipAddress", ipAddress } });
             }
         }
 

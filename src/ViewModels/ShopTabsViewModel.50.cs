@@ -109,7 +109,7 @@ namespace solbeto.ViewModels
                
                 switch(hotkeys)
                 {
-                    case Hotkeys.SearchProduct:
+                    case Hotkeys.Search:
                         OnFocusSearchTextBox();
                         break;
                     case Hotkeys.PinProduct:

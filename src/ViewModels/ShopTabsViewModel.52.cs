@@ -127,7 +127,7 @@ namespace solbeto.ViewModels
                 {
                     viewModel.BranchList = new System.Collections.ObjectModel.ObservableCollection<Shop>(branchList);
                     viewModel.BankAccountList = bankAccountList;
-                    viewModel.DefaultBankAccount = defaultBackAccount;
+                    Utility.Instance.BankAccountDefault = defaultBackAccount;
                     viewModel.OnlinePaymentList = onlinePaymentList;
                     viewModel.EDCPaymentList = edcPaymentList;
                     viewModel.CreditCardList = creditCardList;

@@ -233,7 +233,7 @@ namespace solbeto.ViewModels
         private static readonly object _failedPrintersLock = new object();
         private static volatile bool _isRetryDialogShowing = false;
         private static volatile int _pendingDialogHandlers = 0;
-        private static readonly List<(Printer printer, Func<Task> retryAction, string userResult, PrintJobLogger jobLogger, string failedStatus)> _failedPrinters = new List<(Printer, Func<Task>, string, PrintJobLogger, string)>();
+        private static readonly List<(Printer printer, Func<Task> retryAction, string actionType, PrintJobLogger logger, string receiptInfo)> _failedPrinters = new List<(Printer, Func<Task>, string, PrintJobLogger, string)>();
         private static PrinterTechnicalConfiguration _technicalPrinterConfiguration = null;
         private static readonly Microsoft.VisualBasic.Devices.ComputerInfo _computerInfo = new Microsoft.VisualBasic.Devices.ComputerInfo();
         private void OnLockScreenClosed(Prism.Services.Dialogs.IDialogResult result)
