@@ -6,6 +6,9 @@ using solbeto.Model;
 using solbeto.Services;
 using Xunit;
 
+// The program keeps its state on the one Utility instance, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace OBLAREX.Tests
 {
     public class RealmManagerTests
