@@ -37,7 +37,7 @@ namespace OBLAREX.Tests
 
         // Merchant fee choice: a fixed fee is offered as is, a percentage fee as that share of the
         // amount paid; inactive fees are left out and "no fee" comes first.
-        [Fact(Skip = TranslateBlocked.Reason)]
+        [Fact]
         public void MerchantFee_PercentFeeIsAShareOfTheAmountPaid()
         {
             var vm = new MerchantFeeViewModel();

@@ -16,7 +16,7 @@ namespace OBLAREX.Tests
         // Split a table's order: whatever is moved to the chosen list is taken off the current
         // one, so both lists always add up to the quantity held, and confirm returns only the
         // lines that still have units left.
-        [Fact(Skip = TranslateBlocked.Reason)]
+        [Fact]
         public void SplitOrder_MovedUnitsLeaveTheCurrentList()
         {
             var vm = new SplitOrderViewModel(null);
@@ -40,7 +40,7 @@ namespace OBLAREX.Tests
 
         // Reopening a table split into sub-tables: the main list shows the order quantity less
         // what the saved sub-tables already hold.
-        [Fact(Skip = TranslateBlocked.Reason)]
+        [Fact]
         public void SplitSubTables_ReopenTakesSavedSubTablesOffTheMainList()
         {
             var saved = new List<SubTableData>

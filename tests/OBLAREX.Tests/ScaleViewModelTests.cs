@@ -8,7 +8,7 @@ namespace OBLAREX.Tests
     {
         // Weight deduction: a percentage is taken of the gross weight, a kg amount is taken off
         // as it is; switching the unit starts the amount over.
-        [Fact(Skip = TranslateBlocked.Reason)]
+        [Fact]
         public void WeightDeduction_NetWeightForPercentAndKg()
         {
             var vm = new WeightDeductionDialogViewModel();
