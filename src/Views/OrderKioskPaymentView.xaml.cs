@@ -25,6 +25,7 @@ namespace solbeto.Views
             if (!Utility.Instance.isInitialSoftKeyboardEventRegistered)
             {
                 EventManager.RegisterClassHandler(typeof(TextBoxBase), TextBoxBase.GotFocusEvent, new RoutedEventHandler(SoftKeyboardManager.OnAnyTextBoxFocused));
+                Utility.Instance.isInitialSoftKeyboardEventRegistered = true;
             }
         }
 

@@ -2,7 +2,8 @@ namespace solbeto.Model.Enum
 {
     public enum PreviewPageType
     {
-        TaxInvoice, Delivery, Receipt, Quotation, MultiplePay
+        // Bill (PreviewPageView) keeps the default page height, as Delivery does; the two others go to PreviewPageSellOnCreditView.
+        TaxInvoice, Delivery, Receipt, Quotation, MultiplePay, Bill, ReceiptSellOnCredit, Tax
     }
 
     /// <summary>
