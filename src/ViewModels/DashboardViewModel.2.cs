@@ -72,6 +72,7 @@ namespace solbeto.ViewModels
             // Raises a property change on the UI binding only. The notification settings
             // themselves are not reloaded here.
             _ea.GetEvent<MessageSentEvent>().Subscribe(_ => RaisePropertyChanged("SolveNorettings"), ThreadOption.PublisherThread, false, filter => filter.Contains("RefreshNotificationSetting"));
+            _ea.GetEvent<MessageSentEvent>().Subscribe(_ => OpenKioskMode(), ThreadOption.PublisherThread, false, filter => filter.Contains("OpenKioskMode"));
             _ea.GetEvent<BannerSettingsChangedEvent>().Subscribe(() =>
             {
                 LoadBannerSettings();
