@@ -302,11 +302,11 @@ namespace solbeto.Helper
         /// </summary>
         /// <param name="host">IP-адрес принтера</param>
         /// <param name="port">Порт принтера</param>
-        /// <param name="connectTimeoutMs">Таймаут соединения, мс. По умолчанию 5000</param>
-        public static int PrinterReceiptNetwork(Bitmap bitmap, int printWidth, int printScale, string host, int port, bool isCutPaper, bool isBeepSound, int lineSpacing = 24, int printImageMode = 0, int feedBeforeCut = 2, int connectTimeoutMs = 5000)
+        /// <param name="limitPerRequest">Таймаут соединения, мс. По умолчанию 5000</param>
+        public static int PrinterReceiptNetwork(Bitmap bitmap, int printWidth, int printScale, string host, int port, bool isCutPaper, bool isBeepSound, int lineSpacing = 24, int printImageMode = 0, int feedBeforeCut = 2, int limitPerRequest = 5000)
         {
             byte[] bytesValue = GetByteFromBitmapESC(bitmap, printWidth, printScale, lineSpacing, printImageMode, feedBeforeCut);
-            return PrinterReceiptNetwork(bytesValue, host, port, isCutPaper, isBeepSound, printImageMode, feedBeforeCut, connectTimeoutMs);
+            return PrinterReceiptNetwork(bytesValue, host, port, isCutPaper, isBeepSound, printImageMode, feedBeforeCut, limitPerRequest);
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace solbeto.Helper
         /// При ошибке повторяет вызов до NetworkAutoRetryCount раз с паузой NetworkRetryDelayMs
         /// (по умолчанию 500 мс) из настроек. Возвращает число использованных повторов.
         /// </summary>
-        public static int PrinterReceiptNetwork(byte[] imageBytes, string host, int port, bool isCutPaper, bool isBeepSound, int printImageMode = 0, int feedBeforeCut = 2, int connectTimeoutMs = 5000)
+        public static int PrinterReceiptNetwork(byte[] imageBytes, string host, int port, bool isCutPaper, bool isBeepSound, int printImageMode = 0, int feedBeforeCut = 2, int limitPerRequest = 5000)
         {
             var settings = Utility.Instance.SolveNorettings;
             // Per-call override: вызывающий может запросить только одну попытку.
@@ -328,13 +328,13 @@ namespace solbeto.Helper
             var attemptsUsed = 0;
             // maxRetries counts extra attempts, so the loop runs maxRetries + 1 times. Example
             // with NetworkAutoRetryCount 2 and the default delay: up to 3 attempts and 2 × 500 ms
-            // of sleep. Each attempt can also wait up to connectTimeoutMs, about 16 s in the worst
+            // of sleep. Each attempt can also wait up to limitPerRequest, about 16 s in the worst
             // case at 5000 ms.
             for (var attempt = 0; attempt <= maxRetries; attempt++)
             {
                 try
                 {
-                    PrinterReceiptNetworkOnce(imageBytes, host, port, isCutPaper, isBeepSound, printImageMode, feedBeforeCut, connectTimeoutMs);
+                    PrinterReceiptNetworkOnce(imageBytes, host, port, isCutPaper, isBeepSound, printImageMode, feedBeforeCut, limitPerRequest);
                     // Final outcome: 0 если первая попытка succeeded, иначе число retries.
                     LastAutoRetryAttempts.Value = attemptsUsed;
                     return attemptsUsed;

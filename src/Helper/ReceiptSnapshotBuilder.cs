@@ -77,7 +77,8 @@ namespace solbeto.Helper
 
                 // Installment state copied from user action (avoid re-querying historical data)
                 InstallmentsHistory = receipt.installmentsHistory,
-                InstallmentReceipt = receipt.installmentReceiptOverride
+                InstallmentReceipt = receipt.installmentReceiptOverride,
+                ReceiptContentList = vm.ReceiptTemplates?.ToList()
             };
 
             // Reprints via the webview get no queue number (-1) and show the transaction's own

@@ -126,6 +126,11 @@ namespace solbeto.Model
         public  Boolean isEnablePrintTableEvent { get; set; } = false;
 
         public Boolean isShowOrderDivider { get; set; } = true;
+
+        /// <summary>
+        /// The paper the WPF printer path lays each receipt page on: "A5", or A4 for any other value.
+        /// </summary>
+        public String PrinterPaperSize { get; set; } = "A4";
     }
 
 

@@ -47,5 +47,10 @@ namespace solbeto.Model
         public string PromptPayBankName { get; set; }
         public BitmapImage PromptPayQRCodeImage { get; set; }
         public List<Installment> InstallmentsHistory { get; set; }
+        /// <summary>
+        /// The receipt templates (one per receipt printer) at the time of the snapshot; the WPF/A5
+        /// print path lays these out off screen as the shop view lays out its ReceiptTemplates.
+        /// </summary>
+        public List<ReceiptTemplate> ReceiptContentList { get; set; }
     }
 }

@@ -104,7 +104,7 @@ namespace solbeto.ViewModels
                 
                 // 1) Pre-load ALL thermal printer bitmaps in parallel using PrintEscPosContentAsync
                 var thermalPrinters = printers
-                    .Where(p => p.isEnablePrinter && (p.PrinterType == (int)PrinterType.NativePrinter || p.PrinterType == (int)PrinterType.AdapterPrinter))
+                    .Where(p => p.isEnablePrinter && (p.PrinterType == (int)Model.Enum.PrinterType.NativePrinter || p.PrinterType == (int)Model.Enum.PrinterType.AdapterPrinter))
                     .ToList();
 
                 if (thermalPrinters.Count > 0)
@@ -120,7 +120,7 @@ namespace solbeto.ViewModels
                         // tasks already started for earlier printers.
                         var capturedPrintScale      = int.Parse(printer.PrintScaleThermal);
                         // Native printers use image mode 1, and adapter printers use 0.
-                        var capturedPrintImageMode  = printer.PrinterType == (int)PrinterType.NativePrinter ? 1 : 0;
+                        var capturedPrintImageMode  = printer.PrinterType == (int)Model.Enum.PrinterType.NativePrinter ? 1 : 0;
                         // The footer value is never below 200: 150 becomes 200, while 350 stays
                         // 350.
                         var minEscPosFooter5mm      = printer.WhiteSpaceFooterReceipt > 200 ? printer.WhiteSpaceFooterReceipt : 200;
@@ -147,7 +147,7 @@ namespace solbeto.ViewModels
                                     capturedFeedBeforeCut,
                                     capturedNumberOfCopy,
                                     capturedPInterface,
-                                    null);
+                                    capturedPrinter);
                             }
                             catch (Exception escEx)
                             {
@@ -168,7 +168,7 @@ namespace solbeto.ViewModels
                     var p = printer;
 
                     // WPF These must run on the OffScreen STA thread.
-                    if (p.PrinterType == (int)PrinterType.WpfPrinter || p.PrinterType == (int)PrinterType.A5Printer)
+                    if (p.PrinterType == (int)Model.Enum.PrinterType.WpfPrinter || p.PrinterType == (int)Model.Enum.PrinterType.A5Printer)
                     {
                         var capturedNumberOfCopy = isDeliveryReceipt ? p.NumberCopyReceiptDelivery : p.NumberCopyReceipt;
                         if (capturedNumberOfCopy <= 0) capturedNumberOfCopy = 1;
@@ -197,7 +197,7 @@ namespace solbeto.ViewModels
                                 // Wait for WPF layout to emit its first pulse before rasterizing.
                                 try { await Task.Delay(16); } catch { }
 
-                                    if (p.PrinterType == (int)PrinterType.WpfPrinter)
+                                    if (p.PrinterType == (int)Model.Enum.PrinterType.WpfPrinter)
                                     {
                                         var bmps = Utility.Instance.RenderPrintContentsToBitmaps(printContentsForPrinter, 72, 3508, 2480, p.PrinterPaperSize, true);
                                         // Pages are printed one after another, and null bitmaps

@@ -3,6 +3,7 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
+using PrintType = solbeto.Model.Enum.PrintTypeEnum;
 using Prism.Events;
 using System;
 using System.Collections.Generic;

@@ -42,7 +42,9 @@ namespace solbeto.Model.Enum
     }
     public enum PrinterType
     {
-        Thermal = 0, AllDevice = 1, DotMatrix = 2, GSv0 = 3
+        Thermal = 0, AllDevice = 1, DotMatrix = 2, GSv0 = 3,
+        // Names of the off-screen receipt path: its thermal pair takes image mode 1 for Native and 0 for Adapter as the older paths do for GSv0 and Thermal (mode = type == 0 ? 0 : 1); its other pair is the PrintDialog types.
+        AdapterPrinter = Thermal, NativePrinter = GSv0, WpfPrinter = AllDevice, A5Printer = DotMatrix
     }
 
     public enum PrinterInterface

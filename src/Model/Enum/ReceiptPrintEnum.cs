@@ -6,7 +6,9 @@ namespace solbeto.Model.Enum
     /// </summary>
     public enum PrintTypeEnum
     {
-        Thermal = 0, Tearoff = 1, KickSlip = 2, Normal = 3
+        Thermal = 0, Tearoff = 1, KickSlip = 2, Normal = 3,
+        // The QR e-menu print sends Thermal and Sticker to the thermal path, which the other paths take for types 0 and 3.
+        Sticker = 3
     }
 
     /// <summary>
