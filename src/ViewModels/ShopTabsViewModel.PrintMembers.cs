@@ -11,19 +11,30 @@ namespace solbeto.ViewModels
     public partial class ShopTabsViewModel
     {
         /// <summary>
-        /// The receipt contents laid out off screen, built once per snapshot content list on the
-        /// thread that first reads them (the off-screen render thread).
+        /// The receipt contents built off screen for one print job: the elements and whether one
+        /// of them has been set up.
         /// </summary>
-        private static readonly ConditionalWeakTable<List<ReceiptTemplate>, List<FrameworkElement>> _offScreenPrintContents =
-            new ConditionalWeakTable<List<ReceiptTemplate>, List<FrameworkElement>>();
+        private sealed class OffScreenContentSet
+        {
+            public List<FrameworkElement> Elements;
+            public bool IsSetUp;
+        }
+
+        /// <summary>
+        /// The content set last built for each snapshot content list, on the thread that reads it
+        /// (the off-screen render thread).
+        /// </summary>
+        private readonly ConditionalWeakTable<List<ReceiptTemplate>, OffScreenContentSet> _offScreenPrintContents =
+            new ConditionalWeakTable<List<ReceiptTemplate>, OffScreenContentSet>();
 
         /// <summary>
         /// Off-screen form of ExtractPrintContentsFromListView: instead of reading the shop view's
         /// list (which belongs to the UI thread), it builds on the calling thread the elements that
         /// list shows for contentList. The only list read this way is ReceiptContentListView, whose
         /// item is a ReceiptTemplateView named templateElementName with Tag = the template's printer
-        /// name and the template as DataContext (ShopTabsView.xaml). The elements are built once per
-        /// content list, so a second read returns the same elements, with what a setup did to them.
+        /// name and the template as DataContext (ShopTabsView.xaml). The read right after a setup
+        /// returns the set-up elements (so the printed views carry the snapshot); any other read
+        /// builds new ones, so two printers' jobs on one snapshot never share elements.
         /// </summary>
         private List<T> ExtractPrintContentsFromListView<T>(string listViewName, string templateElementName, List<ReceiptTemplate> contentList) where T : FrameworkElement
         {
@@ -33,10 +44,20 @@ namespace solbeto.ViewModels
                 return new List<T>();
             }
 
-            var elements = _offScreenPrintContents.GetValue(contentList, templates => templates
-                .Select(template => (FrameworkElement)new ReceiptTemplateView { Name = templateElementName, Tag = template.PrinterName, DataContext = template })
-                .ToList());
-            return elements.OfType<T>().ToList();
+            if (_offScreenPrintContents.TryGetValue(contentList, out var setUpContents) && setUpContents.IsSetUp)
+            {
+                _offScreenPrintContents.Remove(contentList);
+                return setUpContents.Elements.OfType<T>().ToList();
+            }
+
+            var contents = new OffScreenContentSet
+            {
+                Elements = contentList
+                    .Select(template => (FrameworkElement)new ReceiptTemplateView { Name = templateElementName, Tag = template.PrinterName, DataContext = template })
+                    .ToList()
+            };
+            _offScreenPrintContents.AddOrUpdate(contentList, contents);
+            return contents.Elements.OfType<T>().ToList();
         }
 
         /// <summary>
@@ -62,6 +83,9 @@ namespace solbeto.ViewModels
             container.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
             container.Arrange(new Rect(container.DesiredSize));
             container.UpdateLayout();
+
+            if (snapshot.ReceiptContentList != null && _offScreenPrintContents.TryGetValue(snapshot.ReceiptContentList, out var contents) && contents.Elements.Contains(view))
+                contents.IsSetUp = true;
         }
     }
 }
