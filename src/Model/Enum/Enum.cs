@@ -43,7 +43,7 @@ namespace solbeto.Model.Enum
     public enum PrinterType
     {
         Thermal = 0, AllDevice = 1, DotMatrix = 2, GSv0 = 3,
-        // Names of the off-screen receipt path: its thermal pair takes image mode 1 for Native and 0 for Adapter as the older paths do for GSv0 and Thermal (mode = type == 0 ? 0 : 1); its other pair is the PrintDialog types.
+        // Names the off-screen receipt path uses: its thermal pair is types 0 and 3 with image mode (type == 0 ? 0 : 1), so Native (mode 1) = GSv0 and Adapter (mode 0) = Thermal; Windows printing (1) takes the A4 page path, Dot Matrix (2) the A5 document path.
         AdapterPrinter = Thermal, NativePrinter = GSv0, WpfPrinter = AllDevice, A5Printer = DotMatrix
     }
 
