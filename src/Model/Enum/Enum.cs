@@ -43,7 +43,9 @@ namespace solbeto.Model.Enum
     }
     public enum PrinterType
     {
-        Thermal = 0, AllDevice = 1, DotMatrix = 2, GSv0 = 3
+        Thermal = 0, AllDevice = 1, DotMatrix = 2, GSv0 = 3,
+        // Names the off-screen receipt path uses: its thermal pair is types 0 and 3 with image mode (type == 0 ? 0 : 1), so Native (mode 1) = GSv0 and Adapter (mode 0) = Thermal; Windows printing (1) takes the A4 page path, Dot Matrix (2) the A5 document path.
+        AdapterPrinter = Thermal, NativePrinter = GSv0, WpfPrinter = AllDevice, A5Printer = DotMatrix
     }
 
     public enum PrinterInterface
