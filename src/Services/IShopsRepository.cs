@@ -99,6 +99,11 @@ namespace solbeto.Services
             CancellationTokenSource cancellationToken = null,
             bool forceSaveCache = false);
         /// <summary>
+        /// Fetches the shop's product list again and stores it in the memory cache in place of the
+        /// cached pages, so later cached loads show the current stock.
+        /// </summary>
+        Task ReloadProductCachedListAsync();
+        /// <summary>
         /// term and type default to an empty string, not null.
         /// </summary>
         Task<InfoResponseList<Product>> LoadProductsWithPaginationAsync(bool isFetchDataFromServer = true, bool cachingEnable = true, string term = "", bool ignoreRealm = false, string type = "", bool showOutOfStock = false, bool forceSaveCache = false);

@@ -1727,6 +1727,20 @@ namespace solbeto.Services
             }
         }
 
+        /// <summary>
+        /// Fetches the product pages the way the sale screen loads them (page 1 of 100, then pages
+        /// of 5000 when there are more, the loaders' defaults) past the cache and stores each
+        /// fresh page in the cache under its usual key. A failed fetch leaves the cache as it was.
+        /// </summary>
+        public async Task ReloadProductCachedListAsync()
+        {
+            var firstPage = await LoadProductWithTotalSize(true, false, true, forceSaveCache: true);
+            if (firstPage != null && firstPage.total > 100)
+            {
+                await LoadProductsInParallel(true, false, true, Math.Max(1, Math.Ceiling(firstPage.total / 5000.0)), forceSaveCache: true);
+            }
+        }
+
         public async Task<InfoResponseList<Product>> LoadProductsWithPaginationAsync(bool isFetchDataFromServer = true, bool cachingEnable = true, string term = "", bool ignoreRealm = false, string type = "", bool showOutOfStock = false, bool forceSaveCache = false)
         {
             if (!isFetchDataFromServer)

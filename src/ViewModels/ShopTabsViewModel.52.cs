@@ -9,9 +9,11 @@ using System;
 using System.Linq;
 using System.Windows;
 using Microsoft.Extensions.Caching.Abstractions;
+using Microsoft.Extensions.Caching.InMemory;
 using solbeto.Model;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using CommandEventPubSub;
 
 namespace solbeto.ViewModels
 {

@@ -203,7 +203,7 @@ namespace solbeto.ViewModels
                 {
                     // A failed cache reload is only logged, so the bill is still cleared and the
                     // device still gets a response.
-                    await Task.Run(() => _repo.ReloadProductCachedListAsync());
+                    await Task.Run(() => _repository.ReloadProductCachedListAsync());
                 }
                 catch (Exception ex)
                 {
