@@ -35,13 +35,13 @@ namespace solbeto.ViewModels
 
         /// <summary>
         /// A whole-bill update from a client device. Empty data is ignored because the handler
-        /// reads data[0].
+        /// reads data[0]. The kitchen entry is keyed by the message's _id, as in the item update.
         /// </summary>
         private void ReceiveOrderUpdateAll(InfoResponseMQTTList<PauseSale> responseList, string topic = "")
         {
             if (responseList.data.Count > 0)
             {
-                HandleReceiveOrderUpdateAllAsync(responseList, ActionKitchenType.Update.Value, "", topic);
+                HandleReceiveOrderUpdateAllAsync(responseList, ActionKitchenType.Update.Value, "", topic, responseList._id);
             }
         }
 
@@ -294,12 +294,13 @@ namespace solbeto.ViewModels
 
         #region Lock screen
         /// <summary>
-        /// Opens the lock screen dialog; OnLockScreenClosed takes the result. A second request
-        /// while the lock screen is open is dropped.
+        /// Opens the lock screen dialog; OnLockScreenClosed takes the result. Locking is ignored
+        /// while payment is disabled, and a second request while the lock screen is open is
+        /// dropped.
         /// </summary>
         private void OnLockScreenProcess()
         {
-            if (LockScreenViewModel.IsDialogOpen)
+            if (!isEnablePayment || LockScreenViewModel.IsDialogOpen)
             {
                 return;
             }
