@@ -1728,16 +1728,22 @@ namespace solbeto.Services
         }
 
         /// <summary>
-        /// Fetches the product pages the way the sale screen loads them (page 1 of 100, then pages
-        /// of 5000 when there are more, the loaders' defaults) past the cache and stores each
-        /// fresh page in the cache under its usual key. A failed fetch leaves the cache as it was.
+        /// Fetches the product pages again under the keys the sale screen loads them by (page 1 of
+        /// 100, then pages of 5000 when there are more: the loaders' defaults), past the cache,
+        /// and stores each fresh page in the cache. A failed fetch throws, as GetAsyncWithCache
+        /// does; the pages already stored stay.
         /// </summary>
         public async Task ReloadProductCachedListAsync()
         {
-            var firstPage = await LoadProductWithTotalSize(true, false, true, forceSaveCache: true);
-            if (firstPage != null && firstPage.total > 100)
+            var firstPage = await GetAsyncWithCache<InfoResponseList<Product>>("product/shop/pagination?page=1&limit=100", TimeSpan.FromMinutes(30), false, null, true);
+            if (firstPage.total > 100)
             {
-                await LoadProductsInParallel(true, false, true, Math.Max(1, Math.Ceiling(firstPage.total / 5000.0)), forceSaveCache: true);
+                var tasks = new List<Task<InfoResponseList<Product>>>();
+                for (int i = 1; i <= Math.Ceiling(firstPage.total / 5000.0); i++)
+                {
+                    tasks.Add(GetAsyncWithCache<InfoResponseList<Product>>($"product/shop/pagination?page={i}&limit=5000", TimeSpan.FromMinutes(30), false, null, true));
+                }
+                await Task.WhenAll(tasks);
             }
         }
 
