@@ -1727,6 +1727,26 @@ namespace solbeto.Services
             }
         }
 
+        /// <summary>
+        /// Fetches the product pages again under the keys the sale screen loads them by (page 1 of
+        /// 100, then pages of 5000 when there are more: the loaders' defaults), past the cache,
+        /// and stores each fresh page in the cache. A failed fetch throws, as GetAsyncWithCache
+        /// does; the pages already stored stay.
+        /// </summary>
+        public async Task ReloadProductCachedListAsync()
+        {
+            var firstPage = await GetAsyncWithCache<InfoResponseList<Product>>("product/shop/pagination?page=1&limit=100", TimeSpan.FromMinutes(30), false, null, true);
+            if (firstPage.total > 100)
+            {
+                var tasks = new List<Task<InfoResponseList<Product>>>();
+                for (int i = 1; i <= Math.Ceiling(firstPage.total / 5000.0); i++)
+                {
+                    tasks.Add(GetAsyncWithCache<InfoResponseList<Product>>($"product/shop/pagination?page={i}&limit=5000", TimeSpan.FromMinutes(30), false, null, true));
+                }
+                await Task.WhenAll(tasks);
+            }
+        }
+
         public async Task<InfoResponseList<Product>> LoadProductsWithPaginationAsync(bool isFetchDataFromServer = true, bool cachingEnable = true, string term = "", bool ignoreRealm = false, string type = "", bool showOutOfStock = false, bool forceSaveCache = false)
         {
             if (!isFetchDataFromServer)
