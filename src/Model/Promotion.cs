@@ -25,7 +25,7 @@ namespace solbeto.Model
         public string title { get; set; }
         public PromotionType type { get; set; }
         public double discount_max { get; set; }
-        public int qty { get; set; }
+        public double qty { get; set; }
         public double qty_max { get; set; }
     }
 }

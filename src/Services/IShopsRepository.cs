@@ -300,7 +300,7 @@ namespace solbeto.Services
         /// <summary>
         /// isRestaurantMode defaults to false for all three pause-sale operations.
         /// </summary>
-        Task<PauseSale> DeleteSomeOrderInPauseSaleAsync(PauseSale pauseSale, bool isRestaurantMode = false);
+        Task<PauseSale> DeleteSomeOrderInPauseSaleAsync(PauseSale pauseSale, bool isRestaurantMode = false, bool ignoreCheckTopText = false);
         Task<PauseSale> DeletePauseSaleAsync(PauseSale pauseSale, bool isRestaurantMode = false);
         /// <summary>
         /// toTableName is the destination table name; the PauseSale argument is the entry being

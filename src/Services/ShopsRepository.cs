@@ -3324,7 +3324,10 @@ namespace solbeto.Services
             }
         }
 
-        public async Task<PauseSale> DeleteSomeOrderInPauseSaleAsync(PauseSale pauseSale, bool isRestaurantMode = false)
+        /// <summary>
+        /// No top-text check is made here, so ignoreCheckTopText has nothing to skip.
+        /// </summary>
+        public async Task<PauseSale> DeleteSomeOrderInPauseSaleAsync(PauseSale pauseSale, bool isRestaurantMode = false, bool ignoreCheckTopText = false)
         {
             try
             {

@@ -518,7 +518,7 @@ namespace solbeto.ViewModels
             {
                 CloseAICameraSuggestion();
                 DialogParameters parameters = new DialogParameters();
-                _dialogService.ShowDialogSafe(nameof(solbeto.Views.Settings.ImageClassifierSettingsView), parameters, async (r) =>
+                _dialogService.ShowDialogSafe(nameof(solbeto.Views.ImageClassifierSettingsView), parameters, async (r) =>
                 {
                     await ResumeAICameraSuggestionAfterSettingsAsync();
                 });

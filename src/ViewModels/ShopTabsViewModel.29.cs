@@ -4,6 +4,7 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
+using solbeto.Views;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;

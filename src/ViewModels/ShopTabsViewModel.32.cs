@@ -4,6 +4,7 @@ using solbeto.Events;
 using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
+using solbeto.Model.Enum;
 using solbeto.Views;
 using Prism.Commands;
 using Prism.Events;

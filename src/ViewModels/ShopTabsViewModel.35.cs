@@ -624,7 +624,9 @@ namespace solbeto.ViewModels
             Product product,
             int indexProductAdd = -2,
             double orderStock = 1,
-            bool isUpdatePrice = false
+            bool isUpdatePrice = false,
+            // No numpad is opened here: the quantity is always orderStock.
+            bool isOpenNumpad = false
         )
         {
             // This runs before the readiness check, so a buffet can be selected even when the

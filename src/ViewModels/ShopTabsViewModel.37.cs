@@ -489,17 +489,17 @@ namespace solbeto.ViewModels
                 .ToList();
         }
 
-        private (List<Product> products, string sortKey) ApplyPinProductDisplay(List<Product> products, string sortKey, bool fallbackWhenEmpty = false)
+        private (List<Product> products, string sortKey) ApplyPinProductDisplay(List<Product> products, string sortKey, bool scopedSort = false)
         {
             // Pinning is never applied in kiosk mode or when best sellers are turned off.
             if (!ShopSetting.enable_best_seller || isKioskMode) return (products, sortKey);
 
-            // Display type 0 shows only best sellers. With fallbackWhenEmpty, an empty pinned set
-            // falls back to the full list so the grid does not go blank.
+            // Display type 0 shows only best sellers. With scopedSort (a list scoped to a category),
+            // an empty pinned set falls back to the full list so the grid does not go blank.
             if (PinProductDisplayType == 0)
             {
                 var pinned = products.Where(product => product.best_selling_product).ToList();
-                if (fallbackWhenEmpty && pinned.Count == 0)
+                if (scopedSort && pinned.Count == 0)
                 {
                     return (products, sortKey);
                 }

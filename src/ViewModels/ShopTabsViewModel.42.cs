@@ -3,6 +3,7 @@ using solbeto.Events;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Model.Enum;
+using solbeto.Views;
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;

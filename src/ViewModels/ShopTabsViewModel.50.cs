@@ -678,7 +678,9 @@ namespace solbeto.ViewModels
             bool _isShowPriceProduct = false,
             bool _isShowPricePerUnit = false,
             bool _isShowDiscountPerUnit = false,
-            BitmapImage _qrCodePromtPayImage = null)
+            BitmapImage _qrCodePromtPayImage = null,
+            // No queue-printer check is made here: every job is handed to the print service.
+            bool isCheckQueuePrinter = false)
         {
             // Null or empty lists return before any logging or print job.
             if (printOrderList == null || printOrderList.Count == 0)
@@ -812,7 +814,7 @@ namespace solbeto.ViewModels
             return kitchenDislayGroupingItemDict;
         }
 
-        private void HandleKitchenDisplayOrderTables(PauseSale pauseSale, List<Product> orderProductList, bool isSentEvent = true, bool isAppendParentQueue = false, int parentTableNo = -1, string queue = "")
+        private void HandleKitchenDisplayOrderTables(PauseSale pauseSale, List<Product> orderProductList, bool isSentEvent = true, bool isAppendParentQueue = false, int parentTableNo = -1, string queue = "", bool reset = false)
         {
             // Built once per call, so every display with the same category set gets the same
             // grouping id for this order.
@@ -823,6 +825,12 @@ namespace solbeto.ViewModels
                 KitchenDisplayData kitchenDisplayData = this.KitchenDisplayList[j];
                 List<string> catgoryIdList = kitchenDisplayData.SpecificPrintingCatelgoies.Select(item => item._id).ToList();
                 var concatId = string.Join(" ,", catgoryIdList);
+
+                // reset: this sale's earlier rows are dropped, so the rows below replace them.
+                if (reset)
+                {
+                    kitchenDisplayData.KitchenDisplayOrderTables.RemoveAll(orderTable => orderTable.table_id == pauseSale._id);
+                }
 
                 List<Product> orderList = solbeto.Helper.ShopHelper.Instance.GetCategorizedOrders(orderProductList, kitchenDisplayData.SpecificPrintingCatelgoies);
                 // Displays with no products in their categories get nothing published.

@@ -199,7 +199,9 @@ namespace solbeto.Model.Enum
 
     public enum PointType
     {
-        NewPoint = 0, UsePoint = 1
+        NewPoint = 0, UsePoint = 1,
+        // The earn entry of a sale (get_point true, value NewPointValue): the new-point code.
+        Import = NewPoint
     }
 
     public enum DecoratorType
