@@ -36,16 +36,16 @@ namespace solbeto.Helper
         }
 
         /// <summary>
-        /// Warns that the feature needs the upgraded package. The warning is skipped only when the
-        /// package data the program holds (the shop's package, or the package of the balance)
-        /// shows the extra features enabled; with no package data it is shown. OK on the dialog
-        /// opens the package page. The caller decides whether the feature is then refused.
+        /// Warns that the feature needs the upgraded package. The shop's package is read from the
+        /// package balance last loaded (the dashboard refreshes it), else from the package the
+        /// sale screen stored; the warning is skipped only when that package has the extra
+        /// features enabled, and with no package data it is shown. OK on the dialog opens the
+        /// package page. The caller decides whether the feature is then refused.
         /// </summary>
         public void AlertUpgradePackageWarning(string dialogHost, string featureName)
         {
-            bool extraEnabled = ShopPackageInfo?.oblarex_extra_enable == true
-                || PackageBalance?.package_info?.oblarex_extra_enable == true;
-            if (extraEnabled)
+            UserPackageCompactData package = PackageBalance?.package_info ?? ShopPackageInfo;
+            if (package != null && package.oblarex_extra_enable)
             {
                 return;
             }

@@ -826,8 +826,9 @@ namespace solbeto.ViewModels
                 List<string> catgoryIdList = kitchenDisplayData.SpecificPrintingCatelgoies.Select(item => item._id).ToList();
                 var concatId = string.Join(" ,", catgoryIdList);
 
-                // reset: this sale's earlier rows are dropped, so the rows below replace them.
-                if (reset)
+                // reset: this sale's earlier rows are dropped, so the rows below replace them. A
+                // sale without an id (one made from a receipt) has no earlier rows to find.
+                if (reset && !string.IsNullOrWhiteSpace(pauseSale._id))
                 {
                     kitchenDisplayData.KitchenDisplayOrderTables.RemoveAll(orderTable => orderTable.table_id == pauseSale._id);
                 }
