@@ -333,6 +333,8 @@ namespace PelteVo.Services
                 ec.suggestionPanelHeightCompact = setting.suggestionPanelHeightCompact;
                 ec.previewIntervalMs = setting.previewIntervalMs;
                 ec.trainedProductCount = setting.trainedProductCount;
+                ec.previewRotate180 = setting.previewRotate180;
+                ec.suggestionImageAspect = setting.suggestionImageAspect;
             }
             catch (Exception ex)
             {
