@@ -3,7 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using solbeto.DatabaseServices;
+using solbeto.Events;
+using solbeto.Helper;
 using solbeto.Model;
+using solbeto.ViewModels;
+using Prism.Events;
 using Xunit;
 
 namespace OBLAREX.Tests
@@ -34,6 +38,35 @@ namespace OBLAREX.Tests
             Assert.Equal("n1", stored[0].id);
             Assert.Equal("Order ready", stored[0].title);
             Assert.Null(stored[0].ver);
+        }
+
+        [Fact]
+        public async Task TempPauseSaleSave_ReplacesStoredRowsAndUpdatesThePausedCodes()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "oblarex-sqlite-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            Utility.Instance.SolveNorettings ??= new SolveNorettings { DBName = "test-" + Guid.NewGuid().ToString("N") };
+            var db = SQLiteHelper.InstanceCustoms;
+            await db.CreatePauseSaleProductsTable();
+            await db.AddPauseSaleProductList(new List<TempPauseSaleProduct> { new TempPauseSaleProduct { productId = "old", productName = "Old", code = "P0", createdAt = "2026-01-01 00:00:00" } });
+
+            var ea = new EventAggregator();
+            var saved = new TaskCompletionSource<bool>();
+            ea.GetEvent<TempPauseSaleProductsChangedEvent>().Subscribe(() => saved.TrySetResult(true));
+            var vm = new TempPauseSaleProductSettingViewModel(ea);
+            vm.AddProductCommand.Execute(new Product { _id = "p1", code = "P1", name = "Tea" });
+            vm.AddProductCommand.Execute(new Product { _id = "p2", code = "P2", name = "Cake" });
+            vm.AddProductCommand.Execute(new Product { _id = "p1", code = "P1", name = "Tea" });
+            vm.PausedProducts[1].startTime = "10:00";
+            vm.PausedProducts[1].endTime = "14:00";
+            vm.SaveCommand.Execute();
+            await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            List<TempPauseSaleProduct> stored = await db.GetPauseSaleProducts();
+            Assert.Equal(new[] { "P1", "P2" }, stored.ConvertAll(r => r.code).ToArray());
+            Assert.Equal("14:00", stored[1].endTime);
+            Assert.Equal(new[] { "P1", "P2" }, Utility.Instance.PausedProductCodes.ToArray());
         }
     }
 }
