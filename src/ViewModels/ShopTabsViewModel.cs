@@ -263,7 +263,7 @@ namespace solbeto.ViewModels
             try
             {
                 _httpListener = new HttpListener();
-                _httpListener.Prefixes.Add("http://+:3333/");
+                _httpListener.Prefixes.Add($"http://+:{port}/");
                 _httpListener.Start();
 
                 _cancellationTokenSource = new CancellationTokenSource();

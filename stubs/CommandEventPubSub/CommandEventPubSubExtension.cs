@@ -1,3 +1,4 @@
+// Stand-in for the CommandEventPubSub library: only the members the program calls.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+// Stand-in for the CommandEventPubSub library: only the members the program calls.
 namespace CommandEventPubSub
 {
     /// <summary>
