@@ -63,8 +63,7 @@ namespace System.Windows.Interactivity
 
         internal void Attach(FrameworkElement element)
         {
-            var routedEvent = EventManager.GetRoutedEvents()
-                .FirstOrDefaultEvent(EventName, element.GetType());
+            var routedEvent = RoutedEventLookup.FindRoutedEvent(EventName, element.GetType());
             if (routedEvent == null)
                 throw new ArgumentException($"'{element.GetType().Name}' has no routed event named '{EventName}'.");
             // A handler of the event's own delegate type (e.g. MouseButtonEventHandler), bound to OnEvent.
@@ -125,12 +124,19 @@ namespace System.Windows.Interactivity
 
     internal static class RoutedEventLookup
     {
-        /// <summary>The routed event of that name that the element type owns or inherits.</summary>
-        internal static RoutedEvent FirstOrDefaultEvent(this RoutedEvent[] events, string name, Type elementType)
+        /// <summary>The routed event of that name that the element type or a base type owns, including
+        /// events it took as an added owner (UIElement.KeyDown is Keyboard's KeyDown, whose OwnerType
+        /// stays Keyboard).</summary>
+        internal static RoutedEvent FindRoutedEvent(string name, Type elementType)
         {
-            foreach (var routedEvent in events)
-                if (routedEvent.Name == name && routedEvent.OwnerType.IsAssignableFrom(elementType))
-                    return routedEvent;
+            for (var type = elementType; type != null; type = type.BaseType)
+            {
+                var events = EventManager.GetRoutedEventsForOwner(type);
+                if (events == null) continue;
+                foreach (var routedEvent in events)
+                    if (routedEvent.Name == name)
+                        return routedEvent;
+            }
             return null;
         }
     }
