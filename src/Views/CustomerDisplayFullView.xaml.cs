@@ -7,6 +7,8 @@ namespace solbeto.Views
         public CustomerDisplayFullView()
         {
             InitializeComponent();
+            // The view model restarts a looping clip through the player it is handed here.
+            DataContextChanged += (s, e) => { if (e.NewValue is ViewModels.CustomerDisplayFullViewModel vm) vm.VideoMediaElement = VideoPlayer; };
         }
     }
 }
