@@ -177,6 +177,7 @@ namespace solbeto.ViewModels
             _ea.GetEvent<ChangeLanguageToFrontEndEvent>().Subscribe(ChangeLanguageToFrontEnd);
             _ea.GetEvent<OpenDigitalScaleModalSendEvent>().Subscribe(OnOpenDigitalScale, ThreadOption.PublisherThread, false, null);
             _ea.GetEvent<EditDigitalScaleModalSendEvent>().Subscribe(OnEditDigitalScaleWeightInfo, ThreadOption.PublisherThread, false, null);
+            _ea.GetEvent<ExcuteScriptDigitalScaleSendEvent>().Subscribe(ExcuteScriptDigitalScale, ThreadOption.PublisherThread, false, null);
             _ea.GetEvent<RequestSmartCardSentEvent>().Subscribe(OnRequestSmartCard, ThreadOption.PublisherThread, false, null);
             // Delivered on the UI thread, so the _isOpeningSummarySchedule flag is only read and
             // written from one thread.
