@@ -508,6 +508,10 @@ namespace solbeto.Views
             vm.ZoomChanged += OnViewModelZoomChanged;
 
             vm.Initialize();
+            // The saved boundary and its mode go to the view model once Initialize has loaded the
+            // setting and its zoom. A copy, so zooming and Clear change the setting only on Save.
+            if (vm.Setting?.CheckBoundaries != null) check_in_boundries = vm.Setting.isCheckInBoundaries;
+            boundries = vm.Setting?.CheckBoundaries?.ConvertAll(p => new System.Collections.Generic.List<int>(p));
 
             // The first render waits 400 ms after Initialize. RenderBoundaries scales points by
             // the canvas's actual size.
