@@ -512,6 +512,7 @@ namespace solbeto.Views
             // setting and its zoom. A copy, so zooming and Clear change the setting only on Save.
             if (vm.Setting?.CheckBoundaries != null) check_in_boundries = vm.Setting.isCheckInBoundaries;
             boundries = vm.Setting?.CheckBoundaries?.ConvertAll(p => new System.Collections.Generic.List<int>(p));
+            StartCamera(vm.Setting);
 
             // The first render waits 400 ms after Initialize. RenderBoundaries scales points by
             // the canvas's actual size.
@@ -532,6 +533,63 @@ namespace solbeto.Views
             vm.ZoomChanged -= OnViewModelZoomChanged;
             vm.SnapshotProvider = null;
             StopZoomPreviewTimer();
+            StopCamera();
+        }
+
+        private LibVLC _libVLC;
+
+        /// <summary>
+        /// Plays the configured camera in vlcPlayer, from the same sources as the training view,
+        /// unrotated: the boundary and the snapshots stay in the engine's frame.
+        /// </summary>
+        private void StartCamera(solbeto.Model.ImageClassifierSetting setting)
+        {
+            try
+            {
+                if (setting == null || !setting.isEnable) return;
+                _libVLC = new LibVLC("--no-snapshot-preview", "--no-osd");
+                Media media = null;
+                if (setting.mode == "IPCam" && !string.IsNullOrWhiteSpace(setting.address)
+                    && (setting.address.StartsWith("http:") || setting.address.StartsWith("https:") || setting.address.StartsWith("rtsp:")))
+                {
+                    media = new Media(_libVLC, new Uri(setting.address));
+                }
+                else if (setting.mode == "WebCam" && !string.IsNullOrWhiteSpace(setting.name))
+                {
+                    media = new Media(_libVLC, "dshow://", FromType.FromLocation);
+                    media.AddOption(":dshow-vdev=" + setting.name);
+                    media.AddOption(":dshow-adev=none");
+                    media.AddOption(":dshow-size=640x480");
+                }
+                if (media == null) return;
+                vlcPlayer.MediaPlayer = new LibVLCSharp.Shared.MediaPlayer(_libVLC);
+                vlcPlayer.MediaPlayer.Play(media);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Failed to start camera in boundary view: " + ex.Message);
+            }
+        }
+
+        private void StopCamera()
+        {
+            try
+            {
+                var mp = vlcPlayer.MediaPlayer;
+                // The view lets go of the player before it is disposed.
+                vlcPlayer.MediaPlayer = null;
+                if (mp != null)
+                {
+                    mp.Stop();
+                    mp.Dispose();
+                }
+                _libVLC?.Dispose();
+                _libVLC = null;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Failed to stop camera in boundary view: " + ex.Message);
+            }
         }
 
         private void OnViewModelCloseRequested(object sender, EventArgs e)
