@@ -1440,6 +1440,8 @@ namespace solbeto.Services
                 case var s when s.Contains("oblarex/order/all"):
                     Utility.Instance.isMQTTOldVersion = true;
                     _ea.GetEvent<MQTTReceiveOrderAllSentEvent>().Publish(payload);
+                    if (!_regionManager.Regions["ContentRegion"].NavigationService.Region.Views.ToList().Any(item => item.ToString().Equals("solbeto.Views.ShopTabsView")))
+                        _ea.GetEvent<MQTTReceiveOrderAllForDashboardSentEvent>().Publish(payload);
                     break;
 
                 case "oblarex/order/create":

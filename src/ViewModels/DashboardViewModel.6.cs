@@ -536,6 +536,7 @@ namespace solbeto.ViewModels
                         Utility.Instance.SetSOLVENORhowID(message);
                         OnMQTTSOLVENORhowInitialActivity();
                         Utility.Instance.ShowToast($"Connected to SOLVENORhow Id: {message}", ToastMessageType.Success);
+                        _ea.GetEvent<SOLVENORhowTypedToastMessageSentEvent>().Publish(new ToastMessage { Message = $"Connected to SOLVENORhow Id: {message}", Type = ToastMessageType.Success });
                         // Initialising also answers with a pong, the same event a testLinkPing
                         // gets.
                         _ea.GetEvent<SOLVENORhowTestLinkPongActivitySentEvent>().Publish();
