@@ -15,8 +15,6 @@ namespace solbeto
             ["CashMachineSettingView"] = "CashMachineSettingsViewModel",
             ["ProductSKUSmallView"] = "ProductSKUViewModel",
             ["ProductToppingSmallView"] = "ProductToppingViewModel",
-            // The PLU pad reads IsTextMode/IsObfuscated of the numpad's view model.
-            ["PLUPadView"] = "NumpadViewModel",
         };
 
         /// <summary>Screens of the ContentRegion: the splash screen first, then login, branch
