@@ -21,18 +21,7 @@ namespace solbeto.Helper
         /// </summary>
         public static async Task PrintA4BitmapWithSystemDialogAsync(BitmapSource bitmap, string printerName, int numberOfCopy)
         {
-            var printDialog = new PrintDialog();
-            printDialog.PrintTicket.PageMediaSize = new PageMediaSize(PageMediaSizeName.ISOA4);
-
-            PrintQueueCollection printQueues;
-            using (var printServer = new PrintServer())
-            {
-                printQueues = printServer.GetPrintQueues();
-            }
-            var printQueue = printQueues.FirstOrDefault(item => item.Name.Equals(printerName));
-            if (printQueue != null)
-                printDialog.PrintQueue = printQueue;
-
+            var printDialog = CreatePrintDialog(printerName, PageMediaSizeName.ISOA4);
             await Task.Delay(300);
 
             double pageWidth = printDialog.PrintableAreaWidth;
@@ -54,6 +43,26 @@ namespace solbeto.Helper
 
                 printDialog.PrintDocument(document.DocumentPaginator, "OBLAREX Receipt");
             }
+        }
+
+        /// <summary>
+        /// A print dialog (not shown) for paper of the given size on the print queue named
+        /// printerName; the default queue when no queue has that name.
+        /// </summary>
+        internal static PrintDialog CreatePrintDialog(string printerName, PageMediaSizeName mediaSize)
+        {
+            var printDialog = new PrintDialog();
+            printDialog.PrintTicket.PageMediaSize = new PageMediaSize(mediaSize);
+
+            PrintQueueCollection printQueues;
+            using (var printServer = new PrintServer())
+            {
+                printQueues = printServer.GetPrintQueues();
+            }
+            var printQueue = printQueues.FirstOrDefault(item => item.Name.Equals(printerName));
+            if (printQueue != null)
+                printDialog.PrintQueue = printQueue;
+            return printDialog;
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Printing;
 using System.Threading.Tasks;
 using System.Windows;
@@ -21,24 +20,13 @@ namespace solbeto.Helper
         public static async Task PrintOrderContentsWithStyle(IEnumerable<FrameworkElement> contents, string printerName, int numberOfCopy)
         {
             int copies = numberOfCopy > 0 ? numberOfCopy : 1;
+            var printDialog = A4Printer.CreatePrintDialog(printerName, PageMediaSizeName.ISOA5);
+            await Task.Delay(300);
             foreach (var content in contents)
             {
                 if (content == null || content.ActualWidth <= 0 || content.ActualHeight <= 0)
                     continue;
 
-                var printDialog = new PrintDialog();
-                printDialog.PrintTicket.PageMediaSize = new PageMediaSize(PageMediaSizeName.ISOA5);
-
-                PrintQueueCollection printQueues;
-                using (var printServer = new PrintServer())
-                {
-                    printQueues = printServer.GetPrintQueues();
-                }
-                var printQueue = printQueues.FirstOrDefault(item => item.Name.Equals(printerName));
-                if (printQueue != null)
-                    printDialog.PrintQueue = printQueue;
-
-                await Task.Delay(300);
                 for (int copy = 0; copy < copies; copy++)
                 {
                     var fixedDocument = PrinterHelper.GetFixedDocumentForA4(content, printDialog, new Thickness(0), 0);

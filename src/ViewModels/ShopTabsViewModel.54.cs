@@ -18,7 +18,7 @@ namespace solbeto.ViewModels
     public partial class ShopTabsViewModel : BindableBase, INavigationAware, IRegionMemberLifetime
     {
         #region DoLogout Command
-        async private void LogoutTab()
+        async private void OnLockScreenProcess()
         {
             // Locking is ignored while payment is disabled.
             if (!isEnablePayment)

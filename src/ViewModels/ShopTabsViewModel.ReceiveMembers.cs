@@ -106,29 +106,9 @@ namespace solbeto.ViewModels
                 // A new bill starts its count here; GetNewPauseSale below makes it 1.
                 pauseSaleClient.increment_number = 0;
 
-                // Blank topping or quick-sale codes fall back to order_id, and an unset price or
-                // cost before update is taken from the current value, as in the update path.
+                // HandleUpdateOrderList also fills blank topping or quick-sale codes from order_id
+                // and an unset price or cost before update from the current value.
                 List<Product> newOrderList = Utility.Instance.DeserializeObjectList<Product>(pauseSaleClient.product_list);
-                newOrderList.ForEach(order =>
-                {
-                    if (order.enable_topping)
-                    {
-                        order.topping_code = string.IsNullOrWhiteSpace(order.topping_code) ? order.order_id : order.topping_code;
-                    }
-                    else if (order.quick_sale_status)
-                    {
-                        order.quick_sale_code = string.IsNullOrWhiteSpace(order.quick_sale_code) ? order.order_id : order.quick_sale_code;
-                    }
-                    if (order.price_before_update <= 0)
-                    {
-                        order.price_before_update = order.price;
-                    }
-                    if (order.cost_before_update <= 0)
-                    {
-                        order.cost_before_update = order.cost;
-                    }
-                });
-
                 Member member = Utility.Instance.DeserializeObject<Member>(pauseSaleClient.member);
                 MerchantFeeData merchantFee = Utility.Instance.DeserializeObject<MerchantFeeData>(pauseSaleClient.merchant_fee);
                 ShopHelper.Instance.HandleUpdateOrderList(newOrderList, member, SolveNorettings, ShopSetting, isTaxExclusive, RelationPriceParentDict, RelationPriceDict);
@@ -289,38 +269,6 @@ namespace solbeto.ViewModels
         {
             UpdatePauseSaleCount();
             UpdateTransactionOfflineCount();
-        }
-        #endregion
-
-        #region Lock screen
-        /// <summary>
-        /// Opens the lock screen dialog; OnLockScreenClosed takes the result. Locking is ignored
-        /// while payment is disabled, and a second request while the lock screen is open is
-        /// dropped.
-        /// </summary>
-        private void OnLockScreenProcess()
-        {
-            if (!isEnablePayment || LockScreenViewModel.IsDialogOpen)
-            {
-                return;
-            }
-
-            HideFooterMenuPopup();
-            HidePopup();
-
-            DialogParameters p = new DialogParameters();
-            if (isShopMode)
-            {
-                p.Add("InitialPage", "NativeShopPage");
-                p.Add("SelectedTabIndex", SelectedTabIndex);
-            }
-            else
-            {
-                p.Add("InitialPage", "WebviewPage");
-            }
-
-            _dialogService.ShowDialogSafe("LockScreenView", p, OnLockScreenClosed);
-            SendTrackAnlytics("LockScreen", "LeftView");
         }
         #endregion
     }
