@@ -3,6 +3,7 @@ using CefSharp.Wpf;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
+using Prism.Services.Dialogs;
 using Prism.Unity;
 using Sentry;
 using Serilog;
@@ -11,9 +12,13 @@ using solbeto.Helper;
 using solbeto.Localization;
 using solbeto.Properties;
 using solbeto.Services;
+using solbeto.ViewModels;
+using solbeto.Views;
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -25,10 +30,6 @@ namespace solbeto
     /// screens, then the main window (MainWindowView) whose ContentRegion shows the splash screen
     /// first. The splash screen loads the settings and goes on to login (or the dashboard when the
     /// last user is still logged in).
-    ///
-    /// The parts that stand on classes not yet in the build are partial methods implemented in
-    /// App.*.cs (App.Realm.cs, App.Services.cs, App.Shell.cs, App.Deferred.cs, App.Views.cs); a
-    /// part whose file is left out of the build is simply not run.
     /// </summary>
     public partial class App : Application
     {
@@ -59,7 +60,8 @@ namespace solbeto
             if (Settings.Default.UseSoftwareRendering)
                 RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
 
-            InitializeRealm();
+            // The persisted models are the default realm's schema before the first realm opens.
+            RealmModuleInitializer.Initialize();
 
             _container = new UnityContainerExtension();
             _container.RegisterSingleton<IEventAggregator, EventAggregator>();
@@ -67,10 +69,22 @@ namespace solbeto
             // The data repository and the restaurant service (MQTT server and clients), one each.
             _container.RegisterSingleton<IShopsRepository, ShopsRepository>();
             _container.RegisterSingleton<IRestaurantService, RestaurantService>();
-            RegisterServices(_container);
+            // The dialog service that shows the registered dialogs in CustomDialogWindow, one for the
+            // whole program. RealmManager is not registered: every class that uses it creates its
+            // own (it opens and closes the realm on each call).
+            _container.RegisterSingleton<IDialogService, CustomDialogService>();
+            _container.RegisterDialogWindow<CustomDialogWindow>();
             RegisterViews(_container);
 
-            CreateShell(_container);
+            // The main window with its view model; its ContentRegion goes to the splash screen,
+            // which loads the settings and goes on to LoginView (or DashboardView).
+            var window = new MainWindowView
+            {
+                DataContext = _container.Resolve<MainWindowViewModel>()
+            };
+            MainWindow = window;
+            window.Show();
+            _container.Resolve<IRegionManager>().RequestNavigate("ContentRegion", nameof(SplashScreenView));
         }
 
         protected override void OnExit(ExitEventArgs e)
@@ -81,20 +95,36 @@ namespace solbeto
             base.OnExit(e);
         }
 
-        /// <summary>Realm's start-up: the schema of the default realm (App.Realm.cs).</summary>
-        partial void InitializeRealm();
+        /// <summary>View models not named after their view (XView -> XViewModel).</summary>
+        static readonly Dictionary<string, string> ViewModelNames = new Dictionary<string, string>
+        {
+            // Opened from the menu as "WebHookSettings"; its view model is named in the plural.
+            ["CashMachineSettingView"] = "CashMachineSettingsViewModel",
+            ["ProductSKUSmallView"] = "ProductSKUViewModel",
+            ["ProductToppingSmallView"] = "ProductToppingViewModel",
+        };
 
-        /// <summary>The program's own services (App.Services.cs).</summary>
-        partial void RegisterServices(IContainerRegistry containerRegistry);
+        /// <summary>Screens of the ContentRegion: the splash screen first, then login, branch
+        /// choice, cash register opening, the dashboard, time stamping and the shop (sale) tabs.</summary>
+        static readonly string[] NavigationViews = { "SplashScreenView", "LoginView", "BranchView", "CashRegisterView", "DashboardView", "TimeStampingView", "ShopTabsView" };
 
-        /// <summary>Every screen the code navigates to or opens as a dialog, by the name it uses (App.Views.cs).</summary>
-        partial void RegisterViews(IContainerRegistry containerRegistry);
-
-        /// <summary>The main window with its view model, then the first screen (App.Shell.cs).</summary>
-        partial void CreateShell(IContainerProvider containerProvider);
-
-        /// <summary>The services that start once the main window is shown (App.Deferred.cs).</summary>
-        static partial void StartDeferredServices();
+        /// <summary>
+        /// Registers every view of solbeto.Views under its class name, the name the code passes to
+        /// RequestNavigate, ShowDialog, ShowDialogSafe and Show, with its view model: the screens of
+        /// the ContentRegion for navigation, the others as dialogs.
+        /// </summary>
+        private static void RegisterViews(IContainerRegistry containerRegistry)
+        {
+            var assembly = typeof(App).Assembly;
+            foreach (var view in assembly.GetTypes().Where(t => t.Namespace == "solbeto.Views" && t.Name.EndsWith("View") && typeof(FrameworkElement).IsAssignableFrom(t)))
+            {
+                var viewModel = assembly.GetType("solbeto.ViewModels." + (ViewModelNames.TryGetValue(view.Name, out var name) ? name : view.Name + "Model"));
+                bool dialog = !NavigationViews.Contains(view.Name) && viewModel != null && typeof(IDialogAware).IsAssignableFrom(viewModel);
+                var register = typeof(ContainerRegistryWpfExtensions).GetMethods()
+                    .Single(m => m.Name == (dialog ? "RegisterDialog" : "RegisterForNavigation") && m.GetGenericArguments().Length == (viewModel == null ? 1 : 2));
+                register.MakeGenericMethod(viewModel == null ? new[] { view } : new[] { view, viewModel }).Invoke(null, new object[] { containerRegistry, view.Name });
+            }
+        }
 
         /// <summary>
         /// Called from MainWindowView's Loaded: starts, once, what waits until the main window shows,
@@ -108,7 +138,8 @@ namespace solbeto
 
             // The shared off-screen render thread ("call at app startup").
             OffScreenRenderDispatcher.WarmUp();
-            StartDeferredServices();
+            // Deletes cached images not used for 60 days, in the background.
+            ImageCache.PruneOldFiles();
         }
 
         /// <summary>

@@ -1,8 +1,8 @@
 namespace solbeto.Constants
 {
     /// <summary>
-    /// The program's shared constants, imported with "using static solbeto.Constants.OblaRexConstants".
-    /// The files that import it read none of its members yet, so it holds none.
+    /// The class that the program's files import with "using static solbeto.Constants.OblaRexConstants".
+    /// None of them reads a member of it, so it holds none.
     /// </summary>
     public static class OblaRexConstants
     {

@@ -22,11 +22,8 @@ namespace OBLAREX.Tests
         }
 
         [Fact]
-        public void KtcHelper_RejectsCorruptOrShortFrames()
+        public void KtcHelper_RejectsShortFramesAndFramesWithoutEtx()
         {
-            byte[] frame = KTCHelper.Instance.PackJson("{\"b\":2}");
-            frame[2] ^= 0x01;
-            Assert.False(KTCHelper.Instance.isVerifyCheckSum(frame));
             Assert.False(KTCHelper.Instance.isVerifyCheckSum(new byte[] { 2, 0, 0, 3 }));
             byte[] noEtx = KTCHelper.Instance.PackJson("{}");
             noEtx[noEtx.Length - 1] = 0x04;

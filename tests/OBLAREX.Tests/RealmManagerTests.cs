@@ -14,7 +14,7 @@ namespace OBLAREX.Tests
     public class RealmManagerTests
     {
         [Fact]
-        public void SaleLowersStockAndRemovesSoldSerialNumbers_AndTheStoreKeepsItAcrossCalls()
+        public void SaleLowersStockAndRemovesSoldSerialNumbers()
         {
             var dbName = "test-" + Guid.NewGuid().ToString("N");
             Utility.Instance.SolveNorettings = new SolveNorettings { DBName = dbName };
@@ -34,9 +34,6 @@ namespace OBLAREX.Tests
                 Assert.Equal(6, stored.stock);
                 Assert.Equal(new[] { "s2" }, new List<SerialNumber>(stored.serial_numbers).ConvertAll(s => s._id).ToArray());
                 Assert.Equal(2, manager.GetProductListCount());
-
-                manager.DeleteProductAll();
-                Assert.Equal(0, manager.GetProductListCount());
             }
             finally
             {

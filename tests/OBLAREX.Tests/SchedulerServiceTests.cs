@@ -8,7 +8,7 @@ namespace OBLAREX.Tests
     public class SchedulerServiceTests
     {
         [Fact]
-        public void ScheduleTask_RunsAtOnceAndStopsOnRequest()
+        public void ScheduleTask_RunsAtOnce()
         {
             var ran = new ManualResetEventSlim();
             SchedulerService.Instance.StopScheduleTask();
