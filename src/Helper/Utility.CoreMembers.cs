@@ -141,10 +141,13 @@ namespace solbeto.Helper
 
         /// <summary>
         /// The web back office's login address as a format: {0} token, {1} device, {2} shop,
-        /// {3} and {4} extra query parts.
+        /// {3} and {4} extra query parts. While the local web server runs (the web view starts it
+        /// for a fresh local copy) the page comes from it, on the login path private connect uses.
         /// </summary>
         public string GetBaseUrlWebview()
         {
+            if (!IsPrivateConnect() && LocalWebviewServer.Instance.IsRunning)
+                return LocalWebviewServer.Instance.BaseUrl + "auth/login?token={0}&device={1}&shop={2}{3}{4}";
             return IsPrivateConnect() ? Settings.Default.BaseUrlWebviewPrivateConnect : DefaultBaseUrlWebview;
         }
 

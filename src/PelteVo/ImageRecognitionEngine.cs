@@ -40,6 +40,7 @@ namespace PelteVo
 
         private CameraService _camera;
         private int _cameraId = -1;
+        private string _cameraUri;
         private int _predictLength = 1;
         private CancellationTokenSource _streamCts;
         private Task _streamTask;
@@ -114,29 +115,51 @@ namespace PelteVo
         }
 
         /// <summary>
-        /// Opens the camera and classifies each still scene (after motion stops), publishing the
-        /// result: one DetectionResult, or the top <paramref name="predictLength"/> as a list.
+        /// The IP camera's address when the settings choose one (mode IPCam with an http, https or
+        /// rtsp address, as training plays it); null for a local device, opened by number.
+        /// </summary>
+        private string ConfiguredCameraUri()
+        {
+            var address = Config.address;
+            if (Config.mode != "IPCam" || string.IsNullOrWhiteSpace(address)) return null;
+            return address.StartsWith("http:") || address.StartsWith("https:") || address.StartsWith("rtsp:") ? address : null;
+        }
+
+        /// <summary>
+        /// Opens the camera the settings name (the IP camera's address, else the local device
+        /// <paramref name="cameraId"/>) and classifies each still scene (after motion stops),
+        /// publishing the result: one DetectionResult, or the top <paramref name="predictLength"/> as a list.
         /// </summary>
         public void StartDetection(int cameraId, int predictLength = 1)
         {
             StopStream();
             _cameraId = cameraId;
+            var uri = _cameraUri = ConfiguredCameraUri();
             _predictLength = Math.Max(1, predictLength);
             if (_camera == null)
                 _camera = new CameraService();
-            _camera.GetOrOpenStream(cameraId);
+            if (uri != null) _camera.GetOrOpenStream(uri);
+            else _camera.GetOrOpenStream(cameraId);
             _motion.Reset();
 
             var cts = new CancellationTokenSource();
             _streamCts = cts;
-            _streamTask = Task.Run(() => StreamLoop(cameraId, cts.Token));
+            _streamTask = Task.Run(() => StreamLoop(cameraId, uri, cts.Token));
         }
 
         public void StopStreamAndReleaseCamera()
         {
             StopStream();
-            if (_camera != null)
-                _camera.ReleaseCamera(_cameraId);
+            if (_camera == null) return;
+            // The service keeps no release by address; it holds only this engine's streams.
+            if (_cameraUri != null) _camera.ReleaseAll();
+            else _camera.ReleaseCamera(_cameraId);
+        }
+
+        /// <summary>Non-destructive read of the open camera's latest frame.</summary>
+        private Mat PeekFrame()
+        {
+            return _cameraUri != null ? _camera.PeekLatestFrame(_cameraUri) : _camera.PeekLatestFrame(_cameraId);
         }
 
         private void StopStream()
@@ -151,14 +174,14 @@ namespace PelteVo
             _streamTask = null;
         }
 
-        private void StreamLoop(int cameraId, CancellationToken ct)
+        private void StreamLoop(int cameraId, string uri, CancellationToken ct)
         {
             bool classifiedStillScene = false;
             while (!ct.IsCancellationRequested)
             {
                 try
                 {
-                    using (var frame = _camera.GetLatestFrame(cameraId))
+                    using (var frame = uri != null ? _camera.GetLatestFrame(uri) : _camera.GetLatestFrame(cameraId))
                     {
                         if (frame == null)
                         {
@@ -199,8 +222,8 @@ namespace PelteVo
         }
 
         /// <summary>
-        /// Classifies one frame of the camera. Null when no frame could be taken or the model is
-        /// not ready.
+        /// Classifies one frame of the camera the settings name (as StartDetection). Null when no
+        /// frame could be taken or the model is not ready.
         /// </summary>
         public List<DetectionResult> DetectOnce(int cameraId)
         {
@@ -209,7 +232,10 @@ namespace PelteVo
             {
                 if (_camera == null)
                     _camera = new CameraService();
-                using (var frame = _camera.PeekLatestFrame(cameraId) ?? _camera.CaptureFrame(cameraId))
+                var uri = ConfiguredCameraUri();
+                using (var frame = uri != null
+                    ? _camera.PeekLatestFrame(uri) ?? _camera.CaptureFrame(uri)
+                    : _camera.PeekLatestFrame(cameraId) ?? _camera.CaptureFrame(cameraId))
                 {
                     return ClassifyFrame(frame, _predictLength, true) ?? NoProduct();
                 }
@@ -225,7 +251,7 @@ namespace PelteVo
         public long GetFrameStamp()
         {
             if (_camera == null || !IsStreamPredicting()) return 0L;
-            return _camera.GetFrameStamp(_cameraId);
+            return _cameraUri != null ? _camera.GetFrameStamp(_cameraUri) : _camera.GetFrameStamp(_cameraId);
         }
 
         /// <summary>JPEG of the frame last classified by the stream, or null.</summary>
@@ -241,7 +267,7 @@ namespace PelteVo
         public byte[] CaptureRawFrame(bool applyZoom)
         {
             if (_camera == null) return null;
-            using (var frame = _camera.PeekLatestFrame(_cameraId))
+            using (var frame = PeekFrame())
             {
                 if (frame == null || frame.Empty()) return null;
                 if (!applyZoom) return EncodeJpeg(frame);
@@ -259,11 +285,11 @@ namespace PelteVo
         public PreviewFrameData CapturePreviewFrame(int maxWidth, int waitMs, byte[] reusable)
         {
             if (_camera == null) return null;
-            Mat frame = _camera.PeekLatestFrame(_cameraId);
+            Mat frame = PeekFrame();
             for (int waited = 0; frame == null && waited < waitMs; waited += 5)
             {
                 Thread.Sleep(5);
-                frame = _camera.PeekLatestFrame(_cameraId);
+                frame = PeekFrame();
             }
             if (frame == null) return null;
 

@@ -1,6 +1,7 @@
 using Accord.Video.DirectShow;
 using PelteVo.Services;
 using Prism.Commands;
+using Prism.Events;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using Serilog;
@@ -10,12 +11,14 @@ using solbeto.Model;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading.Tasks;
 
 namespace solbeto.ViewModels
 {
     /// <summary>
     /// Dialog for the AI camera classifier settings: the camera, the start and auto-add switches
-    /// and the suggestion panel. Training and the detection boundaries open their own dialogs.
+    /// and the suggestion panel. Training and the detection boundaries open their own dialogs;
+    /// these use the shared recognition engine, so it is created first, as the sale screen does.
     /// Saving writes the edited fields onto the file as it is stored then, so the boundaries, zoom
     /// and counts those dialogs saved meanwhile are kept.
     /// </summary>
@@ -27,6 +30,7 @@ namespace solbeto.ViewModels
         private const string IMAGE_CLASSIFIER_SETTINGS_DIALOG_HOST = "ImageClassifierSettingsDialogHost";
 
         private readonly IDialogService _dialogService;
+        private readonly IEventAggregator _ea;
 
         private string _title = "ตั้งค่ากล้อง AI";
         public string Title
@@ -66,22 +70,25 @@ namespace solbeto.ViewModels
 
         public event Action<IDialogResult> RequestClose;
 
-        public ImageClassifierSettingsViewModel(IDialogService dialogService)
+        public ImageClassifierSettingsViewModel(IDialogService dialogService, IEventAggregator ea)
         {
             _dialogService = dialogService;
+            _ea = ea;
             SaveCommand = new DelegateCommand(OnSave);
             CancelCommand = new DelegateCommand(OnCancel);
             TrainCommand = new DelegateCommand(OnTrain);
             SetBoundriesCommand = new DelegateCommand(OnSetBoundries);
         }
 
-        private void OnTrain()
+        private async void OnTrain()
         {
+            await Task.Run(() => PelteVo.ImageRecognitionEngine.Initialize(_ea));
             _dialogService.ShowDialog("ImageClassifierTrainingView", new DialogParameters(), r => { });
         }
 
-        private void OnSetBoundries()
+        private async void OnSetBoundries()
         {
+            await Task.Run(() => PelteVo.ImageRecognitionEngine.Initialize(_ea));
             _dialogService.ShowDialog("ImageClassifierTestingView", new DialogParameters(), r => { });
         }
 

@@ -39,5 +39,23 @@ namespace OBLAREX.Tests
             }
             Assert.False(server.IsRunning);
         }
+
+        [Fact]
+        public void WebviewAddress_WhileTheServerRuns_ComesFromIt()
+        {
+            var server = LocalWebviewServer.Instance;
+            server.Host = "127.0.0.1";
+            server.Port = 0;
+            server.StartServer();
+            try
+            {
+                var address = string.Format(Utility.Instance.GetBaseUrlWebview(), "t", "windows", "db", "&clear=true", "");
+                Assert.Equal(server.BaseUrl + "auth/login?token=t&device=windows&shop=db&clear=true", address);
+            }
+            finally
+            {
+                server.StopServer();
+            }
+        }
     }
 }
