@@ -3,23 +3,23 @@ using System.Threading.Tasks;
 namespace solbeto.Helper
 {
     /// <summary>
-    /// The checks and warnings of the sale screen's lock: locking needs the login passcode that
-    /// the lock screen unlocks with.
+    /// The checks and warnings of the sale screen's lock: the lock screen's pass code belongs to
+    /// the login (logging out clears it).
     /// </summary>
     public partial class Utility
     {
         /// <summary>
-        /// True when a login passcode is stored in the settings, so the lock screen can be
-        /// unlocked again. Without one the screen must not be locked.
+        /// True while a login is held, so the pass code is in reach: OnLockScreenProcess then offers
+        /// to create one when none is stored, else locks the screen with it.
         /// </summary>
         public Task<bool> ConfirmLoginPasscodeAccess()
         {
-            return Task.FromResult(!string.IsNullOrWhiteSpace(SolveNorettings?.PassCode));
+            return Task.FromResult(SolveNorettings?.isLogin == true);
         }
 
         /// <summary>
-        /// Shows a warning dialog for the given error. 1: no login passcode is set, so the screen
-        /// cannot be locked. Any other number is shown as it is.
+        /// Shows a warning dialog for the given error. 1: no login is held, so the screen cannot
+        /// be locked. Any other number is shown as it is.
         /// </summary>
         public void ShowAlertWarningWithError(int error)
         {
@@ -27,7 +27,7 @@ namespace solbeto.Helper
             switch (error)
             {
                 case 1:
-                    message = "ยังไม่ได้ตั้งรหัสผ่านสำหรับล็อคหน้าจอ กรุณาตั้งรหัสผ่านก่อนล็อคหน้าจอ";
+                    message = "ยังไม่ได้เข้าสู่ระบบ กรุณาเข้าสู่ระบบก่อนล็อคหน้าจอ";
                     break;
                 default:
                     message = $"Error {error}";

@@ -91,7 +91,13 @@ namespace solbeto.ViewModels
         }
 
 
-        public bool haveParameterContext { get; set; }
+        // Notifies, as OnDialogOpened sets it after the view is bound: it hides "Close lock screen".
+        private bool _haveParameterContext;
+        public bool haveParameterContext
+        {
+            get => _haveParameterContext;
+            set => SetProperty(ref _haveParameterContext, value);
+        }
         public bool isInitial { get; set; }
         public string initialpage { get; set; }
         public int selectedTabIndex { get; set; }
