@@ -6,7 +6,6 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Services;
-using solbeto.Views;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -21,7 +20,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
-using System.Windows.Documents;
 
 namespace solbeto.ViewModels
 {

@@ -338,3 +338,34 @@ namespace solbeto.Model.Enum
         OnlyPinned = 0, PinnedFirst = 1
     }
 }
+
+namespace solbeto.Model
+{
+    /// <summary>
+    /// Compared with the int page type (PreviewPageType) a credit-sale preview is opened with:
+    /// NORMAL is the tax-invoice page (0), WITHHOLDING_TAX the installment receipt page (2).
+    /// </summary>
+    public enum ReceiptType
+    {
+        NORMAL = 0,
+        WITHHOLDING_TAX = 2,
+        // No page type opens a customer copy; -1 matches none.
+        CUSTOMER_COPY = -1
+    }
+
+    /// <summary>
+    /// Compared with an installment's segment_type, the pay_type codes of PaymentType: Cash 1,
+    /// Transfer 3; OnlineBanking fills the credit-card line (Credit 2), Crypto the online line (Online 6).
+    /// </summary>
+    public enum SegmentType
+    {
+        Cash = 1,
+        OnlineBanking = 2,
+        Transfer = 3,
+        Crypto = 6,
+        // No pay type for a cheque; -1 matches none.
+        Cheque = -1,
+        // No pay type for a deferred payment; -2 matches none.
+        Deferred = -2
+    }
+}
