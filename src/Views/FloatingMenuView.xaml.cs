@@ -223,6 +223,17 @@ namespace solbeto.Views
             }
         }
 
+        private void GoHome_ButtonClicked(object sender, RoutedEventArgs e)
+        {
+            var vm = this.DataContext as FloatingMenuViewModel;
+            if (vm is not null)
+            {
+                vm.OnGotoKioskHome();
+
+                vm.showHiddenMenu(false);
+            }
+        }
+
         private void KioskSetting_ButtonClicked(object sender, RoutedEventArgs e)
         {
             var vm = this.DataContext as FloatingMenuViewModel;

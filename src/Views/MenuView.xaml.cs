@@ -30,5 +30,15 @@ namespace solbeto.Views
                 vm.MainMenu = MainMenu;
             }
         }
+
+        /// <summary>
+        /// The menu loads its settings, permission and languages each time it shows, that is on
+        /// reaching the dashboard, once login has loaded the settings it reads.
+        /// </summary>
+        private void MainMenu_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if ((bool)e.NewValue && DataContext is MenuViewModel vm)
+                vm.LoadDataAsyncCommand.Execute();
+        }
     }
 }

@@ -2,4 +2,5 @@
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Regions")]
+[assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Mvvm")]
 [assembly: XmlnsPrefix("http://prismlibrary.com/", "prism")]

@@ -18,7 +18,7 @@ namespace Prism.Ioc
 
         public static IContainerRegistry RegisterForNavigation<TView, TViewModel>(this IContainerRegistry registry, string name = null)
         {
-            ViewModelBinder.Register(typeof(TView), typeof(TViewModel));
+            ViewModelBinder.Register(typeof(TView), typeof(TViewModel), registry);
             return registry.RegisterForNavigation<TView>(name);
         }
 
@@ -29,7 +29,7 @@ namespace Prism.Ioc
 
         public static IContainerRegistry RegisterDialog<TView, TViewModel>(this IContainerRegistry registry, string name = null) where TViewModel : IDialogAware
         {
-            ViewModelBinder.Register(typeof(TView), typeof(TViewModel));
+            ViewModelBinder.Register(typeof(TView), typeof(TViewModel), registry);
             return registry.RegisterDialog<TView>(name);
         }
 

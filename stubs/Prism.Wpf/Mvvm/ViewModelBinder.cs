@@ -2,7 +2,8 @@
 // views created by navigation and by the dialog service. A view model registered with the view
 // (RegisterForNavigation<TView, TViewModel> / RegisterDialog<TView, TViewModel>) wins; otherwise the
 // view model is found by name: solbeto.Views.XView -> solbeto.ViewModels.XViewModel. The container
-// builds it and it becomes the view's DataContext.
+// builds it and it becomes the view's DataContext. A view wired by ViewModelLocator.AutoWireViewModel
+// keeps the view model it was wired with.
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -14,17 +15,25 @@ namespace Prism.Mvvm
     {
         private static readonly Dictionary<Type, Type> RegisteredViewModels = new Dictionary<Type, Type>();
 
-        internal static void Register(Type viewType, Type viewModelType)
+        /// <summary>The container the views were registered in; it builds the autowired view models.</summary>
+        internal static IContainerProvider Container { get; private set; }
+
+        internal static void Register(Type viewType, Type viewModelType, IContainerRegistry registry)
         {
+            Container = registry as IContainerProvider;
             lock (RegisteredViewModels)
                 RegisteredViewModels[viewType] = viewModelType;
         }
 
         internal static void Bind(object view, IContainerProvider container)
         {
-            if (!(view is FrameworkElement element))
-                return;
-            var viewModelType = FindViewModelType(view.GetType());
+            if (view is FrameworkElement element && ViewModelLocator.GetAutoWireViewModel(element) == null)
+                Wire(element, container);
+        }
+
+        internal static void Wire(FrameworkElement element, IContainerProvider container)
+        {
+            var viewModelType = FindViewModelType(element.GetType());
             if (viewModelType != null)
                 element.DataContext = container.Resolve(viewModelType);
         }
