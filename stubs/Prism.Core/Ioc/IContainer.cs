@@ -15,8 +15,6 @@ namespace Prism.Ioc
 
     public interface IContainerRegistry
     {
-        IContainerRegistry RegisterInstance(Type type, object instance);
-
         IContainerRegistry RegisterSingleton(Type from, Type to);
 
         IContainerRegistry Register(Type from, Type to);
@@ -43,11 +41,6 @@ namespace Prism.Ioc
 
     public static class ContainerRegistryExtensions
     {
-        public static IContainerRegistry RegisterInstance<TInterface>(this IContainerRegistry registry, TInterface instance)
-        {
-            return registry.RegisterInstance(typeof(TInterface), instance);
-        }
-
         public static IContainerRegistry RegisterSingleton<TFrom, TTo>(this IContainerRegistry registry) where TTo : TFrom
         {
             return registry.RegisterSingleton(typeof(TFrom), typeof(TTo));

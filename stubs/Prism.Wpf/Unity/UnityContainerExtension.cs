@@ -34,12 +34,6 @@ namespace Prism.Unity
             return Instance.Resolve(type, name);
         }
 
-        public IContainerRegistry RegisterInstance(Type type, object instance)
-        {
-            Instance.RegisterInstance(type, instance);
-            return this;
-        }
-
         public IContainerRegistry RegisterSingleton(Type from, Type to)
         {
             Instance.RegisterSingleton(from, to);
