@@ -28,7 +28,7 @@ namespace solbeto.Helper
         public string StaffInfo { get; set; }
         public ShopCurrency ShopCurrency { get; set; }
         public UserPackageBalancesData PackageBalance { get; set; }
-        public UserPackageCompactData ShopPackageInfo { get; set; }
+        public PackageData ShopPackageInfo { get; set; }
         public OrderStickerSetting OrderStickerSetting { get; set; }
         public WeightInfo WeightInfo { get; set; }
         public string CurrentLanguageCode { get; set; }

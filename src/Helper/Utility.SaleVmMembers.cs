@@ -44,7 +44,7 @@ namespace solbeto.Helper
         /// </summary>
         public void AlertUpgradePackageWarning(string dialogHost, string featureName)
         {
-            UserPackageCompactData package = PackageBalance?.package_info ?? ShopPackageInfo;
+            PackageData package = PackageBalance?.package_info ?? ShopPackageInfo;
             if (package != null && package.oblarex_extra_enable)
             {
                 return;

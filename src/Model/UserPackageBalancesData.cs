@@ -10,6 +10,6 @@ namespace solbeto.Model
         public IList<ShopMainPackageData> extra_packages { get; } = new List<ShopMainPackageData>();
         public double folder_size { get; set; }
         public ShopMainPackageData main_package { get; set; }
-        public UserPackageCompactData package_info { get; set; }
+        public PackageData package_info { get; set; }
     }
 }

@@ -274,7 +274,7 @@ namespace solbeto.ViewModels
                     if (data.isMQTTPrivateParentMode == true)
                     {
                         // 1. Off Parent -> On Parent (turn on mqtt-private as parent)
-                        await _restaurantService.StartMQTTPrivateServer(Helper.Utility.Instance.PackageBalance?.main_package?.package);
+                        await _restaurantService.StartMQTTPrivateServer(Helper.Utility.Instance.PackageBalance?.package_info);
                         // The one-second pause gives the private server time to start before this
                         // device connects to it through its own local IP.
                         await Task.Delay(1000);
@@ -415,7 +415,7 @@ namespace solbeto.ViewModels
                     }
                     else if (SolveNorettings.isMQTTPrivateParentMode || useQueueSystem)
                     {
-                        await _restaurantService.StartMQTTPrivateServer(Helper.Utility.Instance.PackageBalance?.main_package?.package);
+                        await _restaurantService.StartMQTTPrivateServer(Helper.Utility.Instance.PackageBalance?.package_info);
                         await Task.Delay(1000);
 
                         string selfIP = Helper.Utility.Instance.GetLocalIPAddress();

@@ -366,6 +366,14 @@ namespace solbeto.ViewModels
 
                     if (isOBLAREXParentMode() || isPrivateParentMode() || isEnableNormalMode())
                     {
+                        // A table holding a bill with no action pending: the view opens its detail
+                        // popup on FoundPauseSale, read as soon as the command returns (before the
+                        // first await below); the popup's closing sets None again.
+                        if (ActionType == ActionPauseSaleType.None)
+                        {
+                            ActionType = ActionPauseSaleType.FoundPauseSale;
+                        }
+
                         var merchantFeeData = Utility.Instance.DeserializeObject<MerchantFeeData>(pauseSale.merchant_fee);
                         var productList = Utility.Instance.DeserializeObjectList<Product>(pauseSale.product_list);
                         var member = Utility.Instance.DeserializeObject<Member>(pauseSale.member);

@@ -51,6 +51,8 @@ namespace solbeto.Views
                 PauseSale pauseSale = vm.PauseSaleList
                     .Where(item => item.table_no == (int)button.Tag)
                     .FirstOrDefault();
+                // As in HandleTableClick, the command runs before ActionType is read.
+                vm.SelectedPauseSaleCommand.Execute(pauseSale);
                 ActionPauseSaleType action = vm.ActionType;
 
 
@@ -270,6 +272,10 @@ namespace solbeto.Views
                 }
 
                 vm.isOpenPopup = false;
+                if (vm.ActionType == ActionPauseSaleType.FoundPauseSale)
+                {
+                    vm.ActionType = ActionPauseSaleType.None;
+                }
             }
         }
 
