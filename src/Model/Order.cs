@@ -37,5 +37,9 @@ namespace solbeto.Model
         public string digital_weight_code { get; set; }
         public bool quick_sale_status { get; set; }
         public string quick_sale_code { get; set; }
+        public string name { get; set; }
+        public string code { get; set; }
+        public Unit unit { get; set; }
+        public string topping_display { get; set; }
     }
 }

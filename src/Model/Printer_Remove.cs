@@ -253,5 +253,7 @@ namespace solbeto.Model
         public Boolean isEnablePrintTableEvent { get; set; } = false;
 
         public Boolean isShowOrderDivider { get; set; } = true;
+
+        public String PrinterPaperSize { get; set; }
     }
 }

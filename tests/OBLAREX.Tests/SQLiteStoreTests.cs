@@ -68,5 +68,27 @@ namespace OBLAREX.Tests
             Assert.Equal("14:00", stored[1].endTime);
             Assert.Equal(new[] { "P1", "P2" }, Utility.Instance.PausedProductCodes.ToArray());
         }
+
+        [Fact]
+        public async Task PrinterPaperSize_IsStoredWithThePrinter()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "oblarex-sqlite-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            var db = SQLiteHelper.Instance;
+            // The start creates the tables and adds the columns PrinterLite names (SplashScreenViewModel).
+            await db.CreatePrinterTable();
+            await db.CreateCategoryTable();
+            await db.CreateSpecificPrintingCategoryTable();
+            await db.RepairColumns<PrinterLite>("Printers");
+
+            string id = Guid.NewGuid().ToString("N");
+            var trans = db.GetDBTransaction();
+            await db.AddPrinter(new Printer { _id = id, PrinterName = "Office", PrinterType = 1, PrinterPaperSize = "A5" }, trans);
+            trans.Commit();
+
+            List<Printer> stored = await db.GetPrinterAllAsync();
+            Assert.Equal("A5", stored.Find(p => p._id == id).PrinterPaperSize);
+        }
     }
 }
