@@ -26,6 +26,7 @@ namespace solbeto.Model
         public string client_id { get; set; }
         public string client_secret { get; set; }
         public bool pay_with_machine_only { get; set; }
+        public bool allow_payment_only_webhook_success { get; set; }
         public string pos_id { get; set; }
         public string machine_status_path { get; set; }
     }

@@ -152,6 +152,8 @@ namespace solbeto.ViewModels
 
         public DelegateCommand OpenBuyingKioskLinkCommand { get; private set; }
 
+        public DelegateCommand SaveAndOpenKioskCommand { get; private set; }
+
         private UserPackageBalancesData _packageBalance;
         public UserPackageBalancesData PackageBalance
         {
@@ -173,6 +175,7 @@ namespace solbeto.ViewModels
             Utility.Instance.isInactivityPolicyTemporarilyDisabled = true;
             SaveCommand = new DelegateCommand(async () => await OnSave());
             ApplyCommand = new DelegateCommand(async () => await OnSave(false));
+            SaveAndOpenKioskCommand = new DelegateCommand(OnSaveAndOpenKiosk);
             CancelCommand = new DelegateCommand(OnCancel);
             ToggleEnableQRCodeKbankCommand = new DelegateCommand(OnToggleEnableQRCodeKbank);
             ToggleEnableQRCodeBeamCommand = new DelegateCommand(OnToggleEnableQRCodeBeam);

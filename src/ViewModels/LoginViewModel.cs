@@ -166,7 +166,11 @@ namespace solbeto.ViewModels
         public bool isEnableModeAdmin
         {
             get { return _isEnableModeAdmin; }
-            set { SetProperty(ref _isEnableModeAdmin, value); }
+            set
+            {
+                SetProperty(ref _isEnableModeAdmin, value);
+                LoginCommand.RaiseCanExecuteChanged();
+            }
         }
 
         private string _version;
