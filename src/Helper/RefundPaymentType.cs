@@ -2,17 +2,17 @@ namespace solbeto.Helper.RefundChannels
 {
     /// <summary>
     /// The refund channel names RefundChannelBuilder gives a segment's pay_type. The ones with a
-    /// pay type of this program carry its number (Model.Enum.PaymentType: Cash 1, card on the KBank
-    /// terminal 2, EDC handled at the cashier 9, KBank QR 11, Beam QR 15); the others name
-    /// channels that no segment of this program carries, numbered apart from its pay types.
+    /// pay type of this program carry its number (Model.Enum.PaymentType: Cash 1, EDC handled at the
+    /// cashier 9, KBank QR 11 with its same-day void checks, Beam QR 15); the others name channels
+    /// that no segment of this program carries, numbered apart from its pay types.
     /// </summary>
     public enum PaymentType
     {
         UNDEFINED = -1,
         CASH = 1,
-        KBANK_PAYMENT = 2,
+        KBANK_PAYMENT = 11,
         CASHIER_MONITORING_EDC = 9,
-        KBANK_QR_PAYMENT = 11,
+        KBANK_QR_PAYMENT = 110,
         BEAM_QR_PAYMENT = 15,
         KBANK_QR_STATIC_PAYMENT = 101,
         KTC_QR_PAYMENT = 102,

@@ -11,7 +11,9 @@ namespace solbeto.Services
     /// server recorded the payment (no answer, or the same id still in progress), the stored outcome
     /// of that id is polled: completed/error give the server's answer, not_found sends again under
     /// the same id (the server then records it at most once). When polling gives no answer the
-    /// user is asked to check again or stop; stopping returns the last answer with a message.
+    /// user is asked to check again or stop. Stopping returns the last answer with a message when
+    /// cancelSavesOffline is set (the caller may then queue the payment offline); otherwise it throws
+    /// OperationCanceledException, so the caller queues nothing that the server may already hold.
     /// </summary>
     public class PaymentRequestIdFlow
     {
@@ -91,6 +93,10 @@ namespace solbeto.Services
                 }
 
                 _log.Information($"PaymentRequestIdFlow {requestId} => unconfirmed, stopped by user (savesOffline: {_cancelSavesOffline})");
+                if (!_cancelSavesOffline)
+                {
+                    throw new OperationCanceledException(UnconfirmedMessage);
+                }
                 setMessage(response, UnconfirmedMessage);
                 return response;
             }

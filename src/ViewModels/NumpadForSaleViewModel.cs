@@ -31,7 +31,12 @@ namespace solbeto.ViewModels
         private readonly IEventAggregator _ea;
         private readonly IShopsRepository _repository;
 
-        public double NetTotal;
+        private double _netTotal;
+        public double NetTotal
+        {
+            get { return _netTotal; }
+            set { SetProperty(ref _netTotal, value); }
+        }
         public double RoundingAmount;
         private double tempNumber;
         private bool isPayment;

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace OBLAREX.Tests
 {
-    // The refund plan RefundBillDialogViewModel builds from a bill (pay_type 1 cash, 2 KBank card,
-    // 4 QR code, 15 Beam QR).
+    // The refund plan RefundBillDialogViewModel builds from a bill (pay_type 1 cash, 2 hand-keyed
+    // credit card, 4 QR code, 11 KBank QR, 15 Beam QR).
     public class RefundChannelTests
     {
         private static readonly DateTime Now = new DateTime(2026, 3, 10, 10, 0, 0, DateTimeKind.Local);
@@ -27,7 +27,7 @@ namespace OBLAREX.Tests
         [Fact]
         public void Build_BlockedCardAmountGoesToTheCashRowLessChange()
         {
-            var plan = RefundChannelBuilder.Build(Bill(780, 0, 20, Seg(1, 500), Seg(2, 300)), 0, Now, Title);
+            var plan = RefundChannelBuilder.Build(Bill(780, 0, 20, Seg(1, 500), Seg(11, 300)), 0, Now, Title);
 
             var cash = Assert.Single(plan.Rows);
             Assert.Equal((1, 780d, false), (cash.PayType, cash.Price, cash.IsLocked));
@@ -44,7 +44,7 @@ namespace OBLAREX.Tests
         [Fact]
         public void Build_WithoutCashBlockedChannelsShareOneCashRowAndBeamQrRefundsUntilSettlement()
         {
-            var bill = Bill(180, 0, 0, Seg(15, 100), Seg(15, 50, "ch_1", Utc(Now.AddHours(-1))), Seg(2, 30));
+            var bill = Bill(180, 0, 0, Seg(15, 100), Seg(15, 50, "ch_1", Utc(Now.AddHours(-1))), Seg(11, 30));
 
             var plan = RefundChannelBuilder.Build(bill, 2, Now, Title);
             Assert.Equal(new[] { (1, 130d, false), (15, 50d, true) }, plan.Rows.Select(r => (r.PayType, r.Price, r.IsLocked)));
@@ -60,16 +60,28 @@ namespace OBLAREX.Tests
         [Fact]
         public void CheckKbank_VoidOnlySameBankSameDayBeforeElevenPm()
         {
-            var card = Seg(2, 99.98, "KB_2026-03-10_0001");
+            var card = Seg(11, 99.98, "KB_2026-03-10_0001");
             card.note = "card";
 
             var plan = RefundChannelBuilder.Build(Bill(99.98, 0.02, 0, card), 2, Now, Title);
-            Assert.Equal((2, 100d, true), plan.Rows.Select(r => (r.PayType, r.Price, r.IsLocked)).Single());
+            Assert.Equal((11, 100d, true), plan.Rows.Select(r => (r.PayType, r.Price, r.IsLocked)).Single());
             Assert.True(RefundChannelBuilder.CheckKbank(card, Now.Date.AddHours(22).AddMinutes(59)).IsVoidAllowed);
             Assert.False(RefundChannelBuilder.CheckKbank(card, Now.Date.AddHours(23)).IsVoidAllowed);
             Assert.False(RefundChannelBuilder.CheckKbank(card, Now.AddDays(1)).IsVoidAllowed);
             card.note = "via api";
             Assert.True(RefundChannelBuilder.CheckKbank(card, Now).IsOtherBank);
+        }
+
+        // A hand-keyed credit card (pay_type 2) carries no KBank reference; it is refunded on its own
+        // channel, not blocked by the KBank QR checks and moved to cash.
+        [Fact]
+        public void Build_HandKeyedCardKeepsItsOwnChannel()
+        {
+            var plan = RefundChannelBuilder.Build(Bill(300, 0, 0, Seg(2, 300)), 2, Now, Title);
+
+            Assert.Equal((2, 300d, false), plan.Rows.Select(r => (r.PayType, r.Price, r.IsLocked)).Single());
+            Assert.Empty(plan.Restrictions);
+            Assert.False(plan.HasKbank);
         }
 
         [Fact]
