@@ -253,6 +253,18 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _selectedProductForListTemplate, value); }
         }
 
+        /// <summary>
+        /// The list template's search box: it offers the products the search term filters, and
+        /// its text is that search term.
+        /// </summary>
+        public ICollectionView FilteredProducts => ProductListCollectionView;
+
+        public string SuggestCompleteProductName
+        {
+            get { return SearchTerm; }
+            set { SearchTerm = value; }
+        }
+
         private ObservableCollection<Product> _orderProductListForNotiConverter;
         public ObservableCollection<Product> OrderProductListForNotiConverter
         {

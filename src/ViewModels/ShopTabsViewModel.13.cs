@@ -336,6 +336,7 @@ namespace solbeto.ViewModels
             set
             {
                 SetProperty(ref _searchTerm, value);
+                RaisePropertyChanged(nameof(SuggestCompleteProductName));
                 OnFilterChangedAsync();
             }
         }

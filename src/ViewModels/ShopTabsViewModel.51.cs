@@ -208,6 +208,48 @@ namespace solbeto.ViewModels
         }
 
         /// <summary>
+        /// Ends a load that wrote nothing to Realm. A server load keeps the server's lists. An
+        /// offline load reads back from Realm each list PrepareDataAsync stores there that the
+        /// load left empty, and asks for an update once back online.
+        /// </summary>
+        private void GetDataFromRealm()
+        {
+            if (isFetchDataFromServer)
+            {
+                LoadDataComplete();
+                return;
+            }
+
+            List<T> Stored<T>(List<T> list, Func<List<T>> read) => list != null && list.Count > 0 ? list : read();
+            if (CategoryList == null || CategoryList.Count == 0) CategoryList = new ObservableCollection<Category>(_realmManager.GetCategoryAll());
+            if (RelationPriceList == null || RelationPriceList.Count == 0)
+            {
+                RelationPriceList = _realmManager.GetRelationPriceAll();
+                if (ShopSetting.enable_relation_price) RelationPriceList.ForEach(AddRelationPriceToDict);
+            }
+            BaseProductList = Stored(BaseProductList, _realmManager.GetProductAll);
+            if (ToppingList == null || ToppingList.Count == 0)
+            {
+                ToppingList = _realmManager.GetProductToppingAll();
+                ToppingList.ForEach(AddToppingToDict);
+            }
+            if (ProductSKUShops == null || ProductSKUShops.Count == 0)
+            {
+                ProductSKUShops = _realmManager.GetSKUShops();
+                ProductSKUShops.Where(sku => sku.has_resource && sku.ref_product_id != null && !sku.ref_product_id.Equals("-1")).ToList().ForEach(AddProductSKUToDict);
+            }
+            MemberList = Stored(MemberList, _realmManager.GetMemberAll);
+            BasePromotionList = Stored(BasePromotionList, _realmManager.GetPromotionAll);
+            BankAccountList = Stored(BankAccountList, _realmManager.GetBankAccountAll);
+            OnlinePaymentList = Stored(OnlinePaymentList, _realmManager.GetOnlinePaymentAll);
+            CreditCardList = Stored(CreditCardList, _realmManager.GetCreditCardTypeAll);
+            BankList = Stored(BankList, _realmManager.GetBankAll);
+            FoodDeliveryList = Stored(FoodDeliveryList, _realmManager.GetFoodDeliveryAll);
+            ExchangeRates = Stored(ExchangeRates, _realmManager.GetExchangeRateAll);
+            LoadDataFailed();
+        }
+
+        /// <summary>
         /// Payment stays enabled, so selling can go on after the load fails.
         /// </summary>
         private void ConnectDBMysqlFailed()

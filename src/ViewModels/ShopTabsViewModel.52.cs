@@ -22,8 +22,8 @@ namespace solbeto.ViewModels
     {
         /// <summary>
         /// Loads payment, bank, delivery, rate, branch, staff and notification data after products,
-        /// pushes it to the screen, then copies it to Realm when a sync is due. Any failure is
-        /// logged and shown as an alert.
+        /// pushes it to the screen, then copies it to Realm when a sync is due (else reads Realm
+        /// back) and connects the devices. Any failure is logged and shown as an alert.
         /// </summary>
         private async Task PrepareDataAsync(InfoResponseList<Product> productResponse, bool _cachingEnable, bool cachingEnable, string cacheKey, bool isEnableSyncOffline, bool forceSaveCache)
         {
@@ -124,7 +124,7 @@ namespace solbeto.ViewModels
                     defaultBackAccount = bankAccountList[0];
                 }
                 // All lists are assigned in a single dispatcher call so bound properties change on
-                // the UI thread together.
+                // the UI thread together; payment opens once they are in place.
                 Application.Current.Dispatcher.Invoke(delegate ()
                 {
                     viewModel.BranchList = new System.Collections.ObjectModel.ObservableCollection<Shop>(branchList);
@@ -138,6 +138,7 @@ namespace solbeto.ViewModels
                     viewModel.StaffList = staffList;
                     viewModel.ExchangeRates = exchangeRates;
                     viewModel.notificationList = notificationList;
+                    viewModel.isEnablePayment = true;
                 });
 
                 await viewModel.LoadNotificationEcommerceAsync();
@@ -257,8 +258,9 @@ namespace solbeto.ViewModels
                 }
                 else
                 {
-                    Application.Current.Dispatcher.Invoke(() => { viewModel.LoadDataFailed(); });
+                    Application.Current.Dispatcher.Invoke(() => { viewModel.GetDataFromRealm(); });
                 }
+                Application.Current.Dispatcher.Invoke(() => { viewModel.ConnectDevicesAfterLoadData(); });
             }
             catch (Exception ex)
             {

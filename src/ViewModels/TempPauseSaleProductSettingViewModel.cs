@@ -22,9 +22,9 @@ namespace solbeto.ViewModels
 {
     /// <summary>
     /// Dialog for the products paused from sale for a while (the PauseSaleProducts rows). A product
-    /// is picked from the shop's products held in the local store; each row may get a start and an
-    /// end time. Saving replaces every stored row, hands the rows to Utility and publishes
-    /// TempPauseSaleProductsChangedEvent.
+    /// is picked from the shop's products, loaded as the sale screen loads them; each row may get a
+    /// start and an end time. Saving replaces every stored row, hands the rows to Utility and
+    /// publishes TempPauseSaleProductsChangedEvent.
     /// </summary>
     public class TempPauseSaleProductSettingViewModel : BindableBase, IDialogAware
     {
@@ -34,6 +34,7 @@ namespace solbeto.ViewModels
         private const string TEMP_PAUSE_SALE_DIALOG_HOST = "TempPauseSaleProductSettingDialogHost";
 
         private readonly IEventAggregator _ea;
+        private readonly IShopsRepository _repository;
         private List<Product> _productList = new List<Product>();
 
         private string _title = "ปิดการขายสินค้าชั่วคราว";
@@ -94,9 +95,10 @@ namespace solbeto.ViewModels
 
         public event Action<IDialogResult> RequestClose;
 
-        public TempPauseSaleProductSettingViewModel(IEventAggregator ea)
+        public TempPauseSaleProductSettingViewModel(IEventAggregator ea, IShopsRepository repository)
         {
             _ea = ea;
+            _repository = repository;
             AddProductCommand = new DelegateCommand<Product>(OnAddProduct);
             RemoveProductCommand = new DelegateCommand<TempPauseSaleProduct>(OnRemoveProduct);
             SaveCommand = new DelegateCommand(async () => await OnSaveAsync());
@@ -215,8 +217,9 @@ namespace solbeto.ViewModels
         #endregion
 
         /// <summary>
-        /// The stored rows come from SQLite, the products to pick from from the local Realm store
-        /// (only products with a code, since a pause is matched by code).
+        /// The stored rows come from SQLite, the products to pick from from the server as the sale
+        /// screen loads them, or from the local Realm store when the server cannot be reached (only
+        /// products with a code, since a pause is matched by code).
         /// </summary>
         private async void LoadData()
         {
@@ -225,9 +228,8 @@ namespace solbeto.ViewModels
                 isLoading = true;
                 var rows = await SQLiteHelper.InstanceCustoms.GetPauseSaleProducts();
                 PausedProducts = new ObservableCollection<TempPauseSaleProduct>(rows);
-                var realmManager = new RealmManager();
-                var products = await Task.Run(() => realmManager.GetProductAll());
-                _productList = products.Where(p => !string.IsNullOrEmpty(p.code)).ToList();
+                var products = await _repository.LoadProductsWithPaginationAsync(true, true, "", false, "", true);
+                _productList = products.data.Where(p => !string.IsNullOrEmpty(p.code)).ToList();
                 ApplyFilter();
             }
             catch (Exception ex)

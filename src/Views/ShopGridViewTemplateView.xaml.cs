@@ -429,6 +429,12 @@ namespace solbeto.Views
                 OrderCartRoot.Width = savedOrderCartWidth;
             }
 
+            // The quick toolbar opens or stays closed as the shop settings left it.
+            if (RightToolbarMenu.IsQuickToolbarExpanded != Utility.Instance.SolveNorettings.isQuickToolbarExpanded)
+            {
+                RightToolbarMenu.ToggleQuickToolbar();
+            }
+
             if (DataContext is not ShopTabsViewModel) return;
             if (DataContext is not ShopTabsViewModel viewModel) return;
 

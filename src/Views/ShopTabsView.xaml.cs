@@ -20,6 +20,7 @@ namespace solbeto.Views
             try
             {
                 InitializeComponent();
+                Unloaded += UserControl_Unloaded;
                 sw.Stop();
                 Serilog.Log.Information("ShopTabsView: ctor (XAML init) finished in {Ms} ms", sw.ElapsedMilliseconds);
             }
@@ -67,6 +68,9 @@ namespace solbeto.Views
 
                     // Gives the view model a reference back to this view.
                     dataContext._ShopView = this;
+                    // Every opening loads the sale data, as the other screens run their load
+                    // commands on Loaded.
+                    dataContext.LoadDataCommand.Execute();
                 }
 
                 // Runs on every Loaded, and Loaded can fire again when the control re-enters the
@@ -79,6 +83,11 @@ namespace solbeto.Views
                 Serilog.Log.Error(ex, "ShopTabsView: UserControl_Loaded THREW — {Msg}", ex.Message);
                 throw;
             }
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ShopTabsViewModel)?.UnLoadDataCommand.Execute();
         }
 
         private void KioskBackgroundVideo_MediaEnded(object sender, RoutedEventArgs e)

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using solbeto.DatabaseServices;
 using solbeto.Events;
 using solbeto.Helper;
 using solbeto.Model;
+using solbeto.Services;
 using solbeto.ViewModels;
 using Prism.Events;
 using Xunit;
@@ -54,7 +56,7 @@ namespace OBLAREX.Tests
             var ea = new EventAggregator();
             var saved = new TaskCompletionSource<bool>();
             ea.GetEvent<TempPauseSaleProductsChangedEvent>().Subscribe(() => saved.TrySetResult(true));
-            var vm = new TempPauseSaleProductSettingViewModel(ea);
+            var vm = new TempPauseSaleProductSettingViewModel(ea, null);
             vm.AddProductCommand.Execute(new Product { _id = "p1", code = "P1", name = "Tea" });
             vm.AddProductCommand.Execute(new Product { _id = "p2", code = "P2", name = "Cake" });
             vm.AddProductCommand.Execute(new Product { _id = "p1", code = "P1", name = "Tea" });
@@ -68,5 +70,36 @@ namespace OBLAREX.Tests
             Assert.Equal("14:00", stored[1].endTime);
             Assert.Equal(new[] { "P1", "P2" }, Utility.Instance.PausedProductCodes.ToArray());
         }
-    }
+    
+        // The paused-products dialog offers the shop's products as the sale screen loads them (the
+        // shop repository), not only those an offline sync left in Realm.
+        [Fact]
+        public async Task TempPauseSaleDialog_OffersTheProductsTheRepositoryLoads()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "oblarex-sqlite-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            Utility.Instance.SolveNorettings ??= new SolveNorettings { DBName = "test-" + Guid.NewGuid().ToString("N") };
+            await SQLiteHelper.InstanceCustoms.CreatePauseSaleProductsTable();
+            var repository = DispatchProxy.Create<IShopsRepository, ProductsRepository>();
+            ((ProductsRepository)(object)repository).Products = new List<Product> { new Product { _id = "p1", code = "P1", name = "Tea" }, new Product { _id = "p2", name = "No code" } };
+
+            var vm = new TempPauseSaleProductSettingViewModel(new EventAggregator(), repository);
+            vm.OnDialogOpened(null);
+            for (int i = 0; i < 100 && vm.SearchProductList.Count == 0; i++) await Task.Delay(50);
+
+            Assert.Equal("P1", Assert.Single(vm.SearchProductList).code);
+        }
+
+        public class ProductsRepository : DispatchProxy
+        {
+            public List<Product> Products;
+
+            protected override object Invoke(MethodInfo targetMethod, object[] args)
+            {
+                if (targetMethod.Name != nameof(IShopsRepository.LoadProductsWithPaginationAsync)) throw new NotSupportedException(targetMethod.Name);
+                return Task.FromResult(new InfoResponseList<Product> { success = 1, data = Products });
+            }
+        }
+}
 }
