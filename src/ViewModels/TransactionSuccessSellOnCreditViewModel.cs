@@ -131,6 +131,7 @@ namespace solbeto.ViewModels
             PreviewFirstCommand = new DelegateCommand(OnPreviewFirst);
             PreviewSecondCommand = new DelegateCommand(OnPreviewSecond);
             PrintReceiptCommand = new DelegateCommand(OnClickPrintReceipt);
+            PrintReceiptDeliveryCommand = new DelegateCommand(OnPrintReceiptDelivery);
             PrintReceiptReturnCommand = new DelegateCommand(OnPrintReceiptReturn);
             AddDeliveryCommand = new DelegateCommand(OnClickAddDelivery);
             PreviewReceiptItemCommand = new DelegateCommand<SellOnCreditReceiptItem>(OnPreviewReceiptItem);
