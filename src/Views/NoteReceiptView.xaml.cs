@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace solbeto.Views
 {
@@ -7,6 +8,13 @@ namespace solbeto.Views
         public NoteReceiptView()
         {
             InitializeComponent();
+        }
+
+        // Return or Tab adds the typed favourite note, as in ProductToppingView.
+        private void TextBox_KeyDown_NoteFavorite(object sender, KeyEventArgs e)
+        {
+            if ((e.Key == Key.Return || e.Key == Key.Tab) && DataContext is ViewModels.NoteReceiptViewModel viewModel)
+                viewModel.OnAddNoteFavoriteForClickOutside();
         }
     }
 }
