@@ -165,11 +165,11 @@ namespace solbeto.ViewModels
             dialogLog.Add("NumpadType", NumpadType.Price);
             dialogLog.Add("Mode", "SellOnCredit");
             dialogLog.Add("Balance", balance);
-            // A numpad result other than Yes ends the flow here, with no cash dialog and no change
+            // A numpad result other than OK ends the flow here, with no cash dialog and no change
             // to the entered amounts.
             _dialogService.ShowDialogSafe("NumpadView", dialogLog, result =>
             {
-                if (result.Result == ButtonResult.Yes)
+                if (result.Result == ButtonResult.OK)
                 {
                     // The amount is turned into a string here and parsed again below. Both steps
                     // use the current culture, so the value round-trips.
@@ -186,10 +186,10 @@ namespace solbeto.ViewModels
                         _dialogService.ShowDialogSafe("CashMachineView", cashMachineParams,
                              r =>
                              {
-                                 if (r.Result == ButtonResult.Yes)
+                                 if (r.Result == ButtonResult.OK)
                                  {
                                      var orderId = r.Parameters.GetValue<string>("order_id");
-                                     // The amount is applied only after the machine reports Yes.
+                                     // The amount is applied only after the machine reports OK.
                                      // Any other result goes to OnCancel instead.
                                      UpdateValueNumpad(double.Parse(valueFromNumPad));
                                  }
@@ -206,9 +206,9 @@ namespace solbeto.ViewModels
                             { "MinimumPaymentAmount", valueFromNumPad },
                         }, r =>
                             {
-                                if (r.Result == ButtonResult.Yes)
+                                if (r.Result == ButtonResult.OK)
                                 {
-                                    // As with the cash machine, the amount is applied only on Yes.
+                                    // As with the cash machine, the amount is applied only on OK.
                                     UpdateValueNumpad(double.Parse(valueFromNumPad));
                                 }
                                 else
