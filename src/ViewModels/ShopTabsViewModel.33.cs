@@ -628,7 +628,7 @@ namespace solbeto.ViewModels
 
         private void OnExchangePoint()
         {
-            var memberPoint = SelectedMember?.point_value.Subtract(SelectedMember.pending_point).ToDouble();
+            var memberPoint = SelectedMember.point_value.Subtract(SelectedMember.pending_point).ToDouble();
             if (SelectedMember != null && memberPoint <= 0)
             {
                 notifier.ShowWarning("DialogConfirmEmptyPoint".Translate());
