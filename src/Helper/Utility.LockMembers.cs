@@ -10,11 +10,13 @@ namespace solbeto.Helper
     {
         /// <summary>
         /// True while a login is held, so the pass code is in reach: OnLockScreenProcess then offers
-        /// to create one when none is stored, else locks the screen with it.
+        /// to create one when none is stored, else locks the screen with it. A login confirmed
+        /// offline leaves isLogin false (every attempt runs ClearDataLogoutAsync first) and works
+        /// as the staff kept in Realm, which the logout commands clear (RealmManager.ClearDataLogout).
         /// </summary>
         public Task<bool> ConfirmLoginPasscodeAccess()
         {
-            return Task.FromResult(SolveNorettings?.isLogin == true);
+            return Task.FromResult(SolveNorettings != null && (SolveNorettings.isLogin || new solbeto.Services.RealmManager().GetStaff() != null));
         }
 
         /// <summary>

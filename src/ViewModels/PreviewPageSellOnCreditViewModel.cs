@@ -6,6 +6,7 @@ using solbeto.Extensions;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.Services;
+using solbeto.Views;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -20,6 +21,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
+using System.Windows.Documents;
 
 namespace solbeto.ViewModels
 {

@@ -25,7 +25,7 @@ namespace OBLAREX.Tests
         private static string Utc(DateTime time) => time.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
         [Fact]
-        public void Build_BlockedCardAmountGoesToTheCashRowLessChange()
+        public void Build_BlockedKbankQrAmountGoesToTheCashRowLessChange()
         {
             var plan = RefundChannelBuilder.Build(Bill(780, 0, 20, Seg(1, 500), Seg(11, 300)), 0, Now, Title);
 
@@ -60,16 +60,16 @@ namespace OBLAREX.Tests
         [Fact]
         public void CheckKbank_VoidOnlySameBankSameDayBeforeElevenPm()
         {
-            var card = Seg(11, 99.98, "KB_2026-03-10_0001");
-            card.note = "card";
+            var kbankQr = Seg(11, 99.98, "KB_2026-03-10_0001");
+            kbankQr.note = "card";
 
-            var plan = RefundChannelBuilder.Build(Bill(99.98, 0.02, 0, card), 2, Now, Title);
+            var plan = RefundChannelBuilder.Build(Bill(99.98, 0.02, 0, kbankQr), 2, Now, Title);
             Assert.Equal((11, 100d, true), plan.Rows.Select(r => (r.PayType, r.Price, r.IsLocked)).Single());
-            Assert.True(RefundChannelBuilder.CheckKbank(card, Now.Date.AddHours(22).AddMinutes(59)).IsVoidAllowed);
-            Assert.False(RefundChannelBuilder.CheckKbank(card, Now.Date.AddHours(23)).IsVoidAllowed);
-            Assert.False(RefundChannelBuilder.CheckKbank(card, Now.AddDays(1)).IsVoidAllowed);
-            card.note = "via api";
-            Assert.True(RefundChannelBuilder.CheckKbank(card, Now).IsOtherBank);
+            Assert.True(RefundChannelBuilder.CheckKbank(kbankQr, Now.Date.AddHours(22).AddMinutes(59)).IsVoidAllowed);
+            Assert.False(RefundChannelBuilder.CheckKbank(kbankQr, Now.Date.AddHours(23)).IsVoidAllowed);
+            Assert.False(RefundChannelBuilder.CheckKbank(kbankQr, Now.AddDays(1)).IsVoidAllowed);
+            kbankQr.note = "via api";
+            Assert.True(RefundChannelBuilder.CheckKbank(kbankQr, Now).IsOtherBank);
         }
 
         // A hand-keyed credit card (pay_type 2) carries no KBank reference; it is refunded on its own
