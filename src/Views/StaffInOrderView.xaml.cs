@@ -1,4 +1,6 @@
+using solbeto.ViewModels;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace solbeto.Views
 {
@@ -7,6 +9,17 @@ namespace solbeto.Views
         public StaffInOrderView()
         {
             InitializeComponent();
+        }
+
+        private void StaffInOrderView_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (this.DataContext is StaffInOrderViewModel)
+            {
+                var viewModel = this.DataContext as StaffInOrderViewModel;
+                if (viewModel == null) return;
+
+                viewModel.KeyDownEventHandler(e);
+            }
         }
     }
 }
