@@ -247,8 +247,9 @@ namespace solbeto.Views
                     // not retried.
                     if (container == null)
                         break;
-                    Canvas.SetLeft(container, x);
-                    Canvas.SetTop(container, y);
+                    // SetCurrentValue keeps the container's binding to TablePositions in the view.
+                    container.SetCurrentValue(Canvas.LeftProperty, x);
+                    container.SetCurrentValue(Canvas.TopProperty, y);
                     return;
                 }
                 index++;
@@ -876,8 +877,9 @@ namespace solbeto.Views
             newLeft = Math.Max(0, newLeft);
             newTop = Math.Max(0, newTop);
 
-            Canvas.SetLeft(_dragContainer, newLeft);
-            Canvas.SetTop(_dragContainer, newTop);
+            // SetCurrentValue keeps the container's binding to TablePositions in the view.
+            _dragContainer.SetCurrentValue(Canvas.LeftProperty, newLeft);
+            _dragContainer.SetCurrentValue(Canvas.TopProperty, newTop);
 
             // Notify view model for real-time connection line updates
             var viewModel = this.DataContext as RestaurantViewModel;
@@ -1179,8 +1181,9 @@ namespace solbeto.Views
             double newWidth = Math.Max(80, _tableResizeStartWidth + deltaX);
             double newHeight = Math.Max(60, _tableResizeStartHeight + deltaY);
 
-            _resizingTableBorder.Width = newWidth;
-            _resizingTableBorder.Height = newHeight;
+            // SetCurrentValue keeps the table's size binding to TablePositions in the view.
+            _resizingTableBorder.SetCurrentValue(WidthProperty, newWidth);
+            _resizingTableBorder.SetCurrentValue(HeightProperty, newHeight);
 
             e.Handled = true;
         }
