@@ -1,4 +1,5 @@
 using solbeto.ViewModels;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
@@ -9,6 +10,15 @@ namespace solbeto.Views
         public StaffInOrderView()
         {
             InitializeComponent();
+        }
+
+        void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            // The view model moves focus to ConfirmButton after a staff member is picked.
+            if (this.DataContext is StaffInOrderViewModel viewModel)
+            {
+                viewModel.ConfirmButton = ConfirmButton;
+            }
         }
 
         private void StaffInOrderView_PreviewKeyDown(object sender, KeyEventArgs e)
