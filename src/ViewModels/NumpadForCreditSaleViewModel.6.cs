@@ -384,9 +384,10 @@ namespace solbeto.ViewModels
                     method = "";
                     break;
             }
-            // The EDC channel does not close the dialog here. Every other channel returns its
-            // parameters now, and isExactPaid is reset after the close request.
-            if (SelectedPaymentType != 5)
+            // The EDC channel and the KBank QR do not close the dialog here (the QR closes through
+            // OnSubmitQRCodeBkank once paid). Every other channel returns its parameters now, and
+            // isExactPaid is reset after the close request.
+            if (SelectedPaymentType != 5 && !(SelectedPaymentType == 1 && BankType.Equals("QRCodeKbank")))
             {
                 paras.Add("isMultiPaymentChannel", isMultiPaymentChannel);
                 paras.Add("isExactPaid", isExactPaid);
@@ -652,6 +653,8 @@ namespace solbeto.ViewModels
                 bool closed = await ConfirmDiscardHeldBeamQrAsync();
                 if (closed)
                 {
+                    // Cleared before the close, or the view's close veto would still see it set.
+                    IsShowingConfirmClose = false;
                     SafeRequestClose(new DialogResult(ButtonResult.Cancel));
                 }
             }
