@@ -457,6 +457,7 @@ namespace solbeto.ViewModels
             {
                 UpdateTableSize(tableNo, CellWidth, CellHeight);
             }
+            PositionUpdateCounter++;
         }
 
         private void OnGetOrderResponse(InfoResponseMQTTList<PauseSaleMQTT> response)
