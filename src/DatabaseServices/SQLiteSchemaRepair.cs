@@ -88,12 +88,14 @@ namespace solbeto.DatabaseServices
                 // Map CLR types to SQLite storage types
                 var colType = "nvarchar";
                 // The match is on exact type. string, decimal, DateTime and nullable types such as
-                // int? all fall through to nvarchar. long is stored as float.
+                // int? all fall through to nvarchar. long is stored as integer.
                 if (prop.PropertyType == typeof(bool))
                     colType = "bit";
                 else if (prop.PropertyType == typeof(int))
                     colType = "int";
-                else if (prop.PropertyType == typeof(float) || prop.PropertyType == typeof(double) || prop.PropertyType == typeof(long))
+                else if (prop.PropertyType == typeof(long))
+                    colType = "integer";
+                else if (prop.PropertyType == typeof(float) || prop.PropertyType == typeof(double))
                     colType = "float";
 
                 // Each column has its own try, so one failed ALTER does not stop the columns after
