@@ -314,6 +314,7 @@ namespace solbeto.DatabaseServices
                 timestamp = transaction.timestamp,
                 status = transaction.status,
                 comment = transaction.comment,
+                staff = transaction.staff,
                 tax_invoice = transaction.tax_invoice,
                 register_vat = transaction.register_vat,
                 segment_type = transaction.segment_type,
