@@ -574,11 +574,11 @@ namespace solbeto.EDCLib.Helper
                         // current time is used, so approved replies always carry a timestamp.
                         if (DateTime.TryParseExact(edcData.date + " " + edcData.time, new string[] { "yyMMdd HHmmss", "yyyyMMdd HHmmss" }, new CultureInfo("en-US"), DateTimeStyles.None, out parsedPaymentDate))
                         {
-                            edcData.timestamp = parsedPaymentDate.ToString("yyyy-MM-ddTHH:mm:ss.sssZ", new CultureInfo("en-US"));
+                            edcData.timestamp = parsedPaymentDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", new CultureInfo("en-US"));
                         }
                         else
                         {
-                            edcData.timestamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.sssZ", new CultureInfo("en-US"));
+                            edcData.timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", new CultureInfo("en-US"));
                         }
                         string transactionCode = GetTransactionCodeForKTC(edcData.transaction_type, edcData.payment_type, edcData.card_issuer_name);
                         if (transactionCode.Equals("20"))
@@ -721,7 +721,7 @@ namespace solbeto.EDCLib.Helper
             // the timestamp stays unset.
             if (DateTime.TryParseExact(data.date + " " + data.time, "yyMMdd HHmmss", new CultureInfo("en-US"), DateTimeStyles.None, out parsedPaymentDate))
             {
-                data.timestamp = parsedPaymentDate.ToString("yyyy-MM-ddTHH:mm:ss.sssZ", new CultureInfo("en-US"));
+                data.timestamp = parsedPaymentDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", new CultureInfo("en-US"));
             }
             if (transactionCode.Equals("20"))
             {
