@@ -418,7 +418,7 @@ namespace solbeto.EDCLib.Helper
                         }
                     }
                 }
-                else
+                else if (start < 0)
                 {
                     string controlHex = EDCHelper.Instance.ByteArrayToHexString(received.ToArray(), false);
                     if (!controlSignalRaised && !string.IsNullOrEmpty(controlHex))
