@@ -217,14 +217,19 @@ namespace solbeto.EDCLib.Services
             if (string.IsNullOrWhiteSpace(intentId))
             {
                 // A sale still waiting on its create POST has no intent id yet. Bumping the
-                // generation makes SaleAsync return null once that POST comes back, so nothing
-                // reaches Beam's cancel endpoint in that case.
+                // generation makes SaleAsync cancel the intent on Beam once that POST comes back
+                // with an id, and then return null.
                 CancelPolling();
                 return new BeamResult { Approved = false, Code = "CANCELLED",
                     Message = StringExtenstions.Translate("EDCTransactionCancelled") };
             }
 
             try { Log.Information("[Beam] Cancel requested => intent {IntentId}", intentId); } catch { }
+
+            // Bumping the generation here makes the original SaleAsync return null, so the result
+            // returned by this method is the only one that reports this sale. It runs before the
+            // PATCH and GET, so the poll loop cannot settle the sale while they are in flight.
+            CancelPolling();
 
             // PATCH /bolt-intents/{id}/cancel. The GET below decides the outcome, not this.
             var cancelResponse = await RequestAsync(new HttpMethod("PATCH"),
@@ -233,10 +238,6 @@ namespace solbeto.EDCLib.Services
             // The read runs whether or not the PATCH succeeded. A null outcome means the intent is
             // still pending or the read failed, and the PATCH result below then decides.
             var outcome = await ReadIntentOutcomeAsync(intentId);
-            // Bumping the generation here makes the original SaleAsync return null, so the result
-            // returned by this method is the only one that reports this sale. It runs after the
-            // GET, so the poll loop can still be running while the PATCH and GET are in flight.
-            CancelPolling();
 
             if (outcome != null && outcome.Approved)
             {
@@ -478,8 +479,15 @@ namespace solbeto.EDCLib.Services
                 channel.MethodType, amountBaht, reference, BoltConnectionId); } catch { }
 
             var createResponse = await RequestAsync(HttpMethod.Post, "/api/v1/bolt-intents", body);
-            // Superseded while the request was in flight - the result would be stale.
-            if (generation != _pollGeneration) return null;
+            // Superseded while the request was in flight - the result would be stale. An intent
+            // that was created anyway is cancelled on Beam so it cannot be paid.
+            if (generation != _pollGeneration)
+            {
+                var orphanId = createResponse.IsSuccess ? ReadString(createResponse.Body, "id") : "";
+                if (!string.IsNullOrWhiteSpace(orphanId))
+                    await RequestAsync(new HttpMethod("PATCH"), "/api/v1/bolt-intents/" + orphanId + "/cancel", null);
+                return null;
+            }
 
             // Unknown rather than Fail: the intent may exist on Beam even though no response
             // arrived, and no intent id is known to look it up.
