@@ -12,164 +12,65 @@ namespace solbeto.Extensions
         /* Addition */
         public static decimal Addition(this double v1, double v2)
         {
-            // Only OverflowException is handled; any other exception reaches the caller.
-            try
-            {
-                return decimal.Add((decimal)v1, (decimal)v2);
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return decimal.Add((decimal)temp1, (decimal)temp2);
-            }
+            return decimal.Add((decimal)v1, (decimal)v2);
         }
         /// <summary>
         /// Only v1 is rounded to 15 digits here; the decimal operand keeps its full precision.
         /// </summary>
         public static decimal Addition(this double v1, decimal v2)
         {
-            try
-            {
-                return decimal.Add((decimal)v1, v2);
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return decimal.Add((decimal)temp1, (decimal)temp2);
-            }
+            return decimal.Add((decimal)v1, v2);
         }
 
         /* Subtract */
         public static decimal Subtract(this double v1, double v2)
         {
-            try
-            {
-                return decimal.Subtract((decimal)v1, (decimal)v2);
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return decimal.Subtract((decimal)temp1, (decimal)temp2);
-            }
+            return decimal.Subtract((decimal)v1, (decimal)v2);
         }
         public static decimal Subtract(this double v1, decimal v2)
         {
-            try
-            {
-                return decimal.Subtract((decimal)v1, v2);
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return decimal.Subtract((decimal)temp1, (decimal)temp2);
-            }
+            return decimal.Subtract((decimal)v1, v2);
         }
 
         /* Multiply */
         public static decimal Multiply(this double v1, double v2)
         {
-            try
-            {
-                return decimal.Multiply((decimal)v1, (decimal)v2);
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return decimal.Multiply((decimal)temp1, (decimal)temp2);
-            }
+            return decimal.Multiply((decimal)v1, (decimal)v2);
         }
         public static decimal Multiply(this double v1, decimal v2)
         {
-            try
-            {
-                return decimal.Multiply((decimal)v1, v2);
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return decimal.Multiply((decimal)temp1, (decimal)temp2);
-            }
+            return decimal.Multiply((decimal)v1, v2);
         }
 
         /* Divide */
         public static decimal Divide(this double v1, double v2)
         {
-            try
-            {
-                // A zero divisor throws DivideByZeroException, which is not caught.
-                return decimal.Divide((decimal)v1, (decimal)v2);
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return decimal.Divide((decimal)temp1, (decimal)temp2);
-            }
+            // A zero divisor throws DivideByZeroException.
+            return decimal.Divide((decimal)v1, (decimal)v2);
         }
         public static decimal Divide(this double v1, decimal v2)
         {
-            try
-            {
-                return decimal.Divide((decimal)v1, v2);
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return decimal.Divide((decimal)temp1, (decimal)temp2);
-            }
+            return decimal.Divide((decimal)v1, v2);
         }
 
         /* Modulus */
         public static decimal Modulus(this double v1, double v2)
         {
-            try
-            {
-                // Keeps the dividend's sign: 7.5 mod -2 gives 1.5 and -7.5 mod 2 gives -1.5. A
-                // zero divisor throws DivideByZeroException.
-                return (decimal)v1 % (decimal)v2;
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return (decimal)temp1 % (decimal)temp2;
-            }
+            // Keeps the dividend's sign: 7.5 mod -2 gives 1.5 and -7.5 mod 2 gives -1.5. A
+            // zero divisor throws DivideByZeroException.
+            return (decimal)v1 % (decimal)v2;
         }
         public static decimal Modulus(this double v1, decimal v2)
         {
-            try
-            {
-                return (decimal)v1 % v2;
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                double temp2 = Convert.ToDouble(v2.ToString().Split('E')[0]);
-                return (decimal)temp1 % (decimal)temp2;
-            }
+            return (decimal)v1 % v2;
         }
 
         /* ToDecimal */
         public static decimal ToDecimal(this double v1)
         {
-            try
-            {
-                // Same 15-digit rounding as the arithmetic overloads: 1.0 / 3 becomes
-                // 0.333333333333333.
-                return (decimal)v1;
-            }
-            catch (OverflowException)
-            {
-                double temp1 = Convert.ToDouble(v1.ToString().Split('E')[0]);
-                return (decimal)temp1;
-            }
+            // Same 15-digit rounding as the arithmetic overloads: 1.0 / 3 becomes
+            // 0.333333333333333.
+            return (decimal)v1;
         }
 
         /* ToInt */
