@@ -264,7 +264,7 @@ namespace solbeto.Helper
                             // this legacy path again.
                             await Utility.Instance.SetTokenAsync(responseToken.token, responseToken.token_expired_at, "", 0);
                             ApplyAuthHeaders(request, responseToken.token);
-                            response = await base.SendAsync(request, cancellationToken);
+                            response = await base.SendAsync(request, cts?.Token ?? cancellationToken);
                         }
                     }
 
