@@ -28,6 +28,7 @@ namespace solbeto.Helper
 
         private static int DOT_MATRIX_MAX_LENGTH_DISPLAY = 20; // characters
         private static int SEVEN_SEGMENT_MAX_LENGTH_DISPLAY = 8; // characters
+        private static readonly object serialPortLock = new object();
         public static void SetDataCustomerDisplay(CurrentOrder currentOrder, string portName, CustomerDisplay type)
         {
             if (currentOrder.order?.Count > 0)
@@ -172,6 +173,7 @@ namespace solbeto.Helper
             // never runs on the UI thread.
             Thread thread = new Thread(delegate ()
             {
+                lock (serialPortLock)
                 try
                 {
                     using (SerialPort port = new SerialPort())
@@ -233,6 +235,7 @@ namespace solbeto.Helper
             Thread t = new Thread(() =>
             {       
                 // This display runs at 2400 baud; the dot-matrix path uses 9600.
+                lock (serialPortLock)
                 using (SerialPort serialPort = new SerialPort(portName, 2400, Parity.None, 8, StopBits.One))
                 {
                     // Text is cut to its first 8 characters, so a right-aligned total longer than
