@@ -130,9 +130,9 @@ namespace solbeto.Helper
             var printerInterface = printer.PrinterInterface;
             var printerName = printer.PrinterName;
             var ipAddress = printer.IpAddress;
-            // Port must parse as an integer even for USB printers, or this throws before anything
+            // Port must parse as an integer for network printers, or this throws before anything
             // prints.
-            var port = int.Parse(printer.Port);
+            var port = printerInterface == (int)Model.Enum.PrinterInterface.IP ? int.Parse(printer.Port) : 0;
             var isEnableCashDrawer = printer.isEnableCashDrawer;
             var isEnableCutPaper = printer.isEnableCutPaper;
             var isEnableBeepSound = printer.isEnableBeepSound;
