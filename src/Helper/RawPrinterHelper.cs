@@ -1247,6 +1247,10 @@ namespace solbeto.Helper
                     BeepToneNetwork(client);
                 }
 
+                // All bytes are sent, so the caller is released here and the lingering close below
+                // does not count toward connectTimeoutMs.
+                try { callState.ConnectDone.Set(); } catch (ObjectDisposedException) { }
+
                 DisconnectClient(client);
 
                 // Counter counts callbacks, successful or failed. When it reaches CopyNumber it
@@ -1297,10 +1301,13 @@ namespace solbeto.Helper
             try
             {
                 client.BeginSend(byteData, 0, byteData.Length, 0, new AsyncCallback(SendCallback), sendState);
-                // Send blocks until SendCallback runs. SendCallback catches EndSend errors, so
-                // Send returns normally after a failed send. Only exceptions thrown by BeginSend
-                // itself reach the caller.
+                // Send blocks until SendCallback runs. An EndSend error recorded by SendCallback
+                // is thrown here, as are exceptions thrown by BeginSend itself.
                 sendState.SendDone.WaitOne();
+                if (sendState.SendException != null)
+                {
+                    throw sendState.SendException;
+                }
             }
             catch (Exception)
             {
@@ -1316,8 +1323,9 @@ namespace solbeto.Helper
                 // Завершаем асинхронную отправку
                 var bytesSent = state.Client.EndSend(ar);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                state.SendException = ex;
             }
             finally
             {
@@ -1340,6 +1348,7 @@ namespace solbeto.Helper
         {
             public Socket Client;
             public ManualResetEvent SendDone;
+            public Exception? SendException;
         }
     }
 }
