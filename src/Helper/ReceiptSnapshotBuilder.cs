@@ -127,7 +127,7 @@ namespace solbeto.Helper
 
             // Only the first segment with pay_type 12 is used. A blank reference_number leaves
             // FoodDeliveryNumber null rather than empty.
-            var foodDeliverySegment = snapshot.SegmentDetailTypeList.FirstOrDefault(item => item.pay_type == 12);
+            var foodDeliverySegment = snapshot.SegmentDetailTypeList.FirstOrDefault(item => item != null && item.pay_type == 12);
             if (foodDeliverySegment != null)
             {
                 snapshot.FoodDeliveryNumber = !string.IsNullOrWhiteSpace(foodDeliverySegment.reference_number)
