@@ -143,6 +143,7 @@ namespace solbeto.Helper
                         {
                             // KTC QR ยังไม่รองรับการคืนเงินบน terminal handler.
                             result.Restrictions.Add(NewDeviceRestriction(title));
+                            addFallbackCashRow();
                         }
                         else
                         {
@@ -268,7 +269,8 @@ namespace solbeto.Helper
                 case PaymentType.BEAM_QR_PAYMENT:
                     return !HasBeamQrReference(segment) || IsBeamSettled(segment, now);
                 case PaymentType.CASHIER_MONITORING_EDC:
-                    return IsBeamBolt(segment) && IsBeamSettled(segment, now);
+                    return CancelBillDialogViewModel.IsKTCQRSegment(segment) ||
+                           (IsBeamBolt(segment) && IsBeamSettled(segment, now));
                 default:
                     return false;
             }
