@@ -1532,25 +1532,32 @@ namespace solbeto.Helper
 
         /// <summary>
         /// qty is the leftover from the main level in GetDiscountPromotionList, and levels are
-        /// tried in list order.
+        /// tried in list order. The level with the largest total discount wins.
         /// </summary>
         private (decimal, decimal) findMatchLevel(decimal qty, List<PromotionDiscount> promotionLevels, decimal accDiscount, decimal promotionQty)
         {
+            decimal bestDiscount = accDiscount;
+            decimal bestQty = promotionQty;
             promotionLevels.ForEach(level =>
             {
                 if (qty >= level.qty.ToDecimal())
                 {
                     decimal divider = Math.Floor(qty.Divide(level.qty));
-                    accDiscount = level.discount.Multiply(divider);
-                    promotionQty = level.qty.Multiply(divider).Addition(promotionQty);
+                    decimal levelDiscount = level.discount.Multiply(divider).Addition(accDiscount);
+                    decimal levelQty = level.qty.Multiply(divider).Addition(promotionQty);
                     decimal rest = qty.Modulus(level.qty);
                     if (rest != decimal.Zero)
                     {
-                        findMatchLevel(rest, promotionLevels, accDiscount, promotionQty);
+                        (levelDiscount, levelQty) = findMatchLevel(rest, promotionLevels, levelDiscount, levelQty);
+                    }
+                    if (levelDiscount > bestDiscount)
+                    {
+                        bestDiscount = levelDiscount;
+                        bestQty = levelQty;
                     }
                 }
             });
-            return (accDiscount, promotionQty);
+            return (bestDiscount, bestQty);
         }
 
         private decimal GetTotalDiscountPromotion(List<DiscountExtra> discountPromotions)
