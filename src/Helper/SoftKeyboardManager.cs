@@ -286,7 +286,7 @@ namespace solbeto.Helper
                 if (_target != null)
                 {
                     var owner = Window.GetWindow(_target);
-                    if (owner != null && !ReferenceEquals(owner, _window)) return owner;
+                    if (owner != null && !ReferenceEquals(owner, _window) && PresentationSource.FromVisual(owner) != null) return owner;
                 }
 
                 if (Application.Current != null)
