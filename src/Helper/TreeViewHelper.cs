@@ -12,8 +12,8 @@ namespace solbeto.Helper
         #region Private fields
 
         /// <summary>
-        /// One behavior per TreeView, keyed by the TreeView and created on its first selection
-        /// change.
+        /// One behavior per TreeView, keyed by the TreeView and created when the property is
+        /// first set on it.
         /// </summary>
         private static Dictionary<DependencyObject, TreeViewSelectedItemBehavior> behaviors =
             new Dictionary<DependencyObject, TreeViewSelectedItemBehavior>();
@@ -37,12 +37,20 @@ namespace solbeto.Helper
         #region The SelectedItem Dependency Property
 
         /// <summary>
-        /// The default is null. Setting null first does not fire the callback, so the
-        /// tree-to-property sync starts only after the first non-null value.
+        /// The default is null. Setting null first does not fire the change callback, so the
+        /// coerce callback attaches the tree-to-property sync whenever a value is set.
         /// </summary>
         public static readonly DependencyProperty SelectedItemProperty =
             DependencyProperty.RegisterAttached("SelectedItem", typeof(object), typeof(TreeViewHelper),
-            new UIPropertyMetadata(null, SelectedItemChanged));
+            new UIPropertyMetadata(null, SelectedItemChanged, CoerceSelectedItem));
+
+        private static object CoerceSelectedItem(DependencyObject obj, object value)
+        {
+            TreeView view = obj as TreeView;
+            if (view != null && !behaviors.ContainsKey(obj))
+                behaviors.Add(obj, new TreeViewSelectedItemBehavior(view));
+            return value;
+        }
 
         private static void SelectedItemChanged(
             DependencyObject obj, DependencyPropertyChangedEventArgs e)
