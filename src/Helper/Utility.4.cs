@@ -608,7 +608,10 @@ namespace solbeto.Helper
                 using (MemoryStream stream = new MemoryStream())
                 {
                     encoder.Save(stream);
-                    return new System.Drawing.Bitmap(stream);
+                    using (System.Drawing.Bitmap streamBitmap = new System.Drawing.Bitmap(stream))
+                    {
+                        return new System.Drawing.Bitmap(streamBitmap);
+                    }
                 }
             }
             finally
