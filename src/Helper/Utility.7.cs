@@ -53,7 +53,7 @@ namespace solbeto.Helper
                     using (var content = response.Content)
                     {
                         var txt = await content.ReadAsStringAsync();
-                        var envelope = JsonConvert.DeserializeObject<CashInventoryEnvelope_tigerstandalone>(txt);
+                        var envelope = JsonConvert.DeserializeObject<CashInventoryEnvelope_tigerstandalone>(txt) ?? new CashInventoryEnvelope_tigerstandalone();
                         if (envelope != null && envelope.data == null && string.IsNullOrWhiteSpace(envelope.message))
                         {
                             envelope.message = string.Format("HTTP {0}", (int)response.StatusCode);
@@ -392,7 +392,7 @@ namespace solbeto.Helper
             Object newPrinters = null;
             var realm = solbeto.DatabaseServices.SQLiteHelper.Instance;
 
-            if (ignorePrinters)
+            if (!ignorePrinters)
             {
                 var printers = await realm.GetPrinterAllAsync();
                 newPrinters = printers.Select(item =>
