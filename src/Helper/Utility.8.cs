@@ -316,7 +316,7 @@ namespace solbeto.Helper
             // Check if we should show dialog (no more pending handlers)
             lock (_globalFailedPrintersLock)
             {
-                _globalPendingDialogHandlers--;
+                if (_globalPendingDialogHandlers > 0) _globalPendingDialogHandlers--;
                 
                 // Only show dialog if no other handlers are pending and not already showing a dialog
                 if (_globalPendingDialogHandlers == 0 && !_isGlobalRetryDialogShowing && _globalFailedPrinters.Count > 0)
@@ -425,10 +425,10 @@ namespace solbeto.Helper
                                 // can register and open a fresh prompt.
                                 if (result) // Retry all clicked
                                 {
-                                    // Prepare for retry by clearing failed printers list
+                                    // Prepare for retry by removing the answered printers from the list
                                     lock (_globalFailedPrintersLock)
                                     {
-                                        _globalFailedPrinters.Clear();
+                                        _globalFailedPrinters.RemoveAll(p => currentFailedPrinters.Contains(p));
                                         _isGlobalRetryDialogShowing = false;
                                         _globalPendingDialogHandlers = 0;
                                     }
@@ -457,10 +457,10 @@ namespace solbeto.Helper
                                 }
                                 else // Cancel clicked
                                 {
-                                    // User cancelled, reset flags and clear failed list
+                                    // User cancelled, reset flags and remove the answered printers from the list
                                     lock (_globalFailedPrintersLock)
                                     {
-                                        _globalFailedPrinters.Clear();
+                                        _globalFailedPrinters.RemoveAll(p => currentFailedPrinters.Contains(p));
                                         _isGlobalRetryDialogShowing = false;
                                         _globalPendingDialogHandlers = 0;
                                     }
@@ -471,6 +471,20 @@ namespace solbeto.Helper
                                         StatusPrinterReceipt.active = false;
                                     }
                                     
+                                }
+                                // Printers that failed while this prompt was open get their own prompt.
+                                bool showRemaining = false;
+                                lock (_globalFailedPrintersLock)
+                                {
+                                    if (_globalPendingDialogHandlers == 0 && !_isGlobalRetryDialogShowing && _globalFailedPrinters.Count > 0)
+                                    {
+                                        _isGlobalRetryDialogShowing = true;
+                                        showRemaining = true;
+                                    }
+                                }
+                                if (showRemaining)
+                                {
+                                    _ = ShowGlobalFailedPrintersRetryDialogAsync(_ea);
                                 }
                                 // This completes the task awaited below and lets the caller
                                 // continue.
