@@ -242,6 +242,8 @@ namespace solbeto.Helper
                 // after its await and before saving.
                 Gate.BeginClear();
                 Store.ClearOnLogout(CurrentDb());
+                // The returned task is dropped, and RemoveRestoreScriptAsync logs its own errors.
+                var _r = RemoveRestoreScriptAsync();
                 if (BrowserReady() && _browser.CanExecuteJavascriptInMainFrame)
                 {
                     var script = new System.Text.StringBuilder("try{");
@@ -259,6 +261,36 @@ namespace solbeto.Helper
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex, "WebStorageMirror.ClearOnLogout error");
+            }
+        }
+
+        private static async Task RemoveRestoreScriptAsync()
+        {
+            if (!BrowserReady())
+            {
+                return;
+            }
+            await ScriptGate.WaitAsync();
+            try
+            {
+                if (_scriptId != null)
+                {
+                    await _browser.GetDevToolsClient().ExecuteDevToolsMethodAsync(
+                        "Page.removeScriptToEvaluateOnNewDocument",
+                        new System.Collections.Generic.Dictionary<string, object>
+                        {
+                            { "identifier", _scriptId }
+                        });
+                    _scriptId = null;
+                }
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error(ex, "WebStorageMirror.RemoveRestoreScriptAsync error");
+            }
+            finally
+            {
+                ScriptGate.Release();
             }
         }
 
