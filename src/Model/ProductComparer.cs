@@ -51,7 +51,8 @@ namespace solbeto.Model
 
         public int GetHashCode(Product obj)
         {
-            return obj._id.GetHashCode();
+            // Equal products may differ in identifier and in every code, so no field gives a consistent hash.
+            return 0;
         }
     }
 }
