@@ -179,11 +179,11 @@ namespace PelteVo.Core
 
         private static Mat GaussianNoise(Mat src)
         {
-            var noise = new Mat(src.Size(), src.Type());
+            var noise = new Mat(src.Size(), MatType.CV_32FC(src.Channels()));
             double sigma = 10 + Rng.NextDouble() * 40; // 10–50
             Cv2.Randn(noise, Scalar.All(0), Scalar.All(sigma));
             var dst = new Mat();
-            Cv2.Add(src, noise, dst);
+            Cv2.Add(src, noise, dst, null, (int)src.Type());
             noise.Dispose();
             return dst;
         }
