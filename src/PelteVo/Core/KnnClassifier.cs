@@ -76,6 +76,9 @@ namespace PelteVo.Core
         public (bool success, string message) Fit(float[][] embeddings, string[] labels,
             int pcaDim = 128, int kNeighbors = 3)
         {
+            if (embeddings.Length < 2)
+                return (false, "At least 2 samples are needed to train the classifier");
+
             // Store classes (sorted)
             _classes = labels.Distinct().OrderBy(c => c).ToArray();
 
