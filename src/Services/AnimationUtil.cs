@@ -243,7 +243,7 @@ namespace solbeto.Services
                     From = 1.0,
                     To = 0.0,
                     Duration = TimeSpan.FromMilliseconds(300),
-                    BeginTime = TimeSpan.FromMilliseconds(10000)
+                    BeginTime = TimeSpan.Zero
                 };
 
                 // Flash border background red for delete animation
@@ -279,9 +279,8 @@ namespace solbeto.Services
                 Storyboard.SetTargetProperty(scaleOutAnimationY, new PropertyPath(ScaleTransform.ScaleYProperty));
                 storyboard.Children.Add(scaleOutAnimationY);
 
-                // Completed fires when the longest child ends. This fade starts at 10 000 ms, so
-                // the clone stays in the layer and onComplete runs about 10.3 s after Begin,
-                // although the scale already reaches 0 at 300 ms.
+                // Completed fires when the longest child ends. This fade runs alongside the scale,
+                // so the clone is removed and onComplete runs about 300 ms after Begin.
                 Storyboard.SetTarget(fadeAnimation, clonedWidget);
                 Storyboard.SetTargetProperty(fadeAnimation, new PropertyPath(FrameworkElement.OpacityProperty));
                 storyboard.Children.Add(fadeAnimation);
