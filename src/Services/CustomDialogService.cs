@@ -32,7 +32,12 @@ public class CustomDialogService : DialogService
             {
                 dialogWindow.Result = result;
                 dialogWindow.Close();
-                callback?.Invoke(result);
+            };
+
+            dialogWindow.Closed += (sender, args) =>
+            {
+                viewModel.OnDialogClosed();
+                callback?.Invoke(dialogWindow.Result ?? new DialogResult());
             };
 
             // Parameters reach the view model before the window opens; ShowDialog then blocks
