@@ -330,6 +330,8 @@ namespace solbeto.Services
                             {
                                 imageElement = OffScreenReceiptRenderer.CreateRenderedOrderListElement(
                                     snapshot, capturedTemplate, capturedTemplate.ReceiptWidth);
+                                // Put the counter back once rendered, before the awaited print lets other jobs run.
+                                snapshot.PrintCounter = savedCounter;
                                 try
                                 {
                                     await PrintForAllDeviceAsync(capturedPrinter, imageElement);
