@@ -1385,6 +1385,22 @@ namespace solbeto.Services
                 after_money = clockSchedule.after_money,
                 status = clockSchedule.status
             };
+            if (clockSchedule.before_denominations != null)
+            {
+                var before_denominations = clockSchedule.before_denominations.ToList();
+                before_denominations.ForEach(denomination =>
+                {
+                    newClockSchedule.before_denominations.Add(denomination.RealmClone<Denomination>());
+                });
+            }
+            if (clockSchedule.after_denominations != null)
+            {
+                var after_denominations = clockSchedule.after_denominations.ToList();
+                after_denominations.ForEach(denomination =>
+                {
+                    newClockSchedule.after_denominations.Add(denomination.RealmClone<Denomination>());
+                });
+            }
             return newClockSchedule;
         }
         #endregion
