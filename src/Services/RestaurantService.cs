@@ -757,6 +757,8 @@ namespace solbeto.Services
 
         public async void HandleTopicForRestaurantMode(MqttApplicationMessageReceivedEventArgs args, string mode = "private", bool checkUpgradePackage = true)
         {
+            try
+            {
             var currentTicketId = Utility.Instance.GetTicketID();
             var rawPayload = Encoding.UTF8.GetString(args.ApplicationMessage.Payload);
             var currentDbName = Utility.Instance.SolveNorettings.DBName;
@@ -1152,6 +1154,11 @@ namespace solbeto.Services
                     };
                     _ea.GetEvent<MQTTUpdateSubTableRequestEvent>().Publish(raw_update_subtable_view_model);
                     break;
+            }
+            }
+            catch (Exception ex)
+            {
+                _logError.Error(ex, ex.Message);
             }
         }
 
