@@ -419,8 +419,9 @@ namespace solbeto.Services
             string jsonResponse;
             try
             {
-                using (var cts = cancellationToken ?? new CancellationTokenSource())
+                using (var ownCts = cancellationToken == null ? new CancellationTokenSource() : null)
                 {
+                    var cts = cancellationToken ?? ownCts;
                     using (var client = HttpClientFactory.Create(new[] { new CustomDelegatingHandler(_realmManager) }))
                     {
                         // The DB name is appended before the cache lookup, so the cache key is the
@@ -1774,7 +1775,7 @@ namespace solbeto.Services
                 // show_out_of_stock.
                 while (!fetchCompleted)
                 {
-                    var result = await GetAsyncWithCache<InfoResponseList<Product>>($"product/shop/pagination?page={page}&limit={limit}&term={term}&type={type}&show_out_of_stock={showOutOfStock}", TimeSpan.FromMinutes(30), cachingEnable, null, forceSaveCache);
+                    var result = await GetAsyncWithCache<InfoResponseList<Product>>($"product/shop/pagination?page={page}&limit={limit}&term={Uri.EscapeDataString(term ?? string.Empty)}&type={type}&show_out_of_stock={showOutOfStock}", TimeSpan.FromMinutes(30), cachingEnable, null, forceSaveCache);
                     if (result.total_page == 0 || result.data == null)
                     {
                         fetchCompleted = true;
@@ -2568,7 +2569,7 @@ namespace solbeto.Services
                 }
                 else
                 {
-                    var result = await GetAsync<InfoResponseList<TransactionHistory>>($"transaction/optimize/duration/{startDate}/{endDate}?term={term}&page={config.page}&limit={config.limit}");
+                    var result = await GetAsync<InfoResponseList<TransactionHistory>>($"transaction/optimize/duration/{startDate}/{endDate}?term={Uri.EscapeDataString(term)}&page={config.page}&limit={config.limit}");
                     return result;
                 }
             }
