@@ -303,11 +303,13 @@ namespace solbeto.ViewModels
                 // commit.
                 trans.Commit();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await Utility.Instance.ShowAlertDialogAsync(Title, ex.Message, "", BANNER_SETTINGS_DIALOG_HOST, null);
+                return;
             }
 
-            // Published, and the dialog closed, even when saving failed above.
+            // Published, and the dialog closed, only when saving succeeded above.
             _ea.GetEvent<BannerSettingsChangedEvent>().Publish();
 
             await Utility.Instance.ShowAlertDialogAsync("RestartRecommendedTitle".Translate(),
@@ -372,8 +374,10 @@ namespace solbeto.ViewModels
 
                 trans.Commit();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await Utility.Instance.ShowAlertDialogAsync(Title, ex.Message, "", BANNER_SETTINGS_DIALOG_HOST, null);
+                return;
             }
 
             _ea.GetEvent<BannerSettingsChangedEvent>().Publish();
