@@ -147,12 +147,22 @@ namespace solbeto.ViewModels
                     {
                         foreach (var cctv in list)
                         {
-                            if (File.Exists(cctv.path))
+                            try
                             {
-                                File.Delete(cctv.path);
+                                if (File.Exists(cctv.path))
+                                {
+                                    File.Delete(cctv.path);
+                                }
+                            }
+                            catch (IOException)
+                            {
+                            }
+                            catch (UnauthorizedAccessException)
+                            {
                             }
                             await SQLiteHelper.InstanceCustoms.DeleteCCTVHistoryTable((long)cctv.id);
                         }
+                        GetPage();
                     }
                 });
             }
@@ -295,11 +305,6 @@ namespace solbeto.ViewModels
         public void GetPage()
         {
             GetCCTVHistory();
-            TotalPages = GetTotalPage();
-            PageCCTVHistories.Clear();
-            // The page is 1-based. With page 3 and 8 per page, this skips 16 clips and takes clips
-            // 17 to 24.
-            PageCCTVHistories.AddRange(CCTVHistories.Skip((CurrentPage - 1) * SelectedLimitPerPage).Take(SelectedLimitPerPage));
         }
         public int GetTotalPage()
         {
@@ -352,6 +357,11 @@ namespace solbeto.ViewModels
             var respond = await SQLiteHelper.InstanceCustoms.GetSearchedTypedCCTVHistory(SearchText, GetDBSearchType().ToLower() == "code" ? "name" : GetDBSearchType(), SearchDate);
             CCTVHistories.Clear();
             CCTVHistories.AddRange(respond);
+            TotalPages = GetTotalPage();
+            PageCCTVHistories.Clear();
+            // The page is 1-based. With page 3 and 8 per page, this skips 16 clips and takes clips
+            // 17 to 24.
+            PageCCTVHistories.AddRange(CCTVHistories.Skip((CurrentPage - 1) * SelectedLimitPerPage).Take(SelectedLimitPerPage));
         }
         #endregion
 
