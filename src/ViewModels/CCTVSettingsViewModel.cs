@@ -327,13 +327,22 @@ namespace solbeto.ViewModels
                 bool isNew = string.IsNullOrWhiteSpace(SelectedCCTV._id);
                 if (isNew) { SelectedCCTV._id = Guid.NewGuid().ToString(); }
                 // Leaving the using block without Commit discards the insert or update.
-                using (IDbTransaction trans = SQLiteHelper.Instance.GetDBTransaction())
+                try
                 {
-                    if (isNew)
-                        await SQLiteHelper.Instance.AddCCTV(SelectedCCTV, trans);
-                    else
-                        await SQLiteHelper.Instance.UpdateCCTV(SelectedCCTV, trans);
-                    trans.Commit();
+                    using (IDbTransaction trans = SQLiteHelper.Instance.GetDBTransaction())
+                    {
+                        if (isNew)
+                            await SQLiteHelper.Instance.AddCCTV(SelectedCCTV, trans);
+                        else
+                            await SQLiteHelper.Instance.UpdateCCTV(SelectedCCTV, trans);
+                        trans.Commit();
+                    }
+                }
+                catch
+                {
+                    // A new record that was not stored gets its empty _id back, so the next save inserts it.
+                    if (isNew) { SelectedCCTV._id = null; }
+                    throw;
                 }
 
                 // The folder is created only after the commit. A failure here is reported, but the
