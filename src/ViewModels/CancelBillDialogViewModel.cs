@@ -1231,7 +1231,7 @@ namespace solbeto.ViewModels
                             string dateNowStr = DateTime.Now.ToString("yyyy-MM-dd 16:00:00.000Z");
                             DateTime dateNow = DateTime.Parse(dateNowStr); //now
                             string refundDateStr = InputSegmentDetailType.reference_number;
-                            var noteStr = InputSegmentDetailType.note?.ToLower();
+                            var noteStr = InputSegmentDetailType.note?.ToLower() ?? "";
                             string[] refundDateArray = refundDateStr.Split('_');
                             string dateStr = refundDateArray[1];
                             var refundDate = DateTime.Parse(dateStr); //timestamp
