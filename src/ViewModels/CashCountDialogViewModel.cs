@@ -142,6 +142,8 @@ namespace solbeto.ViewModels
 
         private DispatcherTimer _valueStabilizationTimer;
 
+        private readonly StringBuilder _receivedText = new StringBuilder();
+
         private DelegateCommand _confirmCommand;
         public DelegateCommand ConfirmCommand => _confirmCommand ?? (_confirmCommand = new DelegateCommand(OnConfirm));
 
@@ -279,6 +281,7 @@ namespace solbeto.ViewModels
                     if (Utility.Instance.SerialPortStreamForCashCounter != null && !Utility.Instance.SerialPortStreamForCashCounter.IsOpen)
                     {
                         Utility.Instance.SerialPortStreamForCashCounter.Open();
+                        _receivedText.Clear();
                         // The handler is removed before it is added, so it is attached at most
                         // once however often the dialog opens.
                         Utility.Instance.SerialPortStreamForCashCounter.DataReceived -= SerialPort_DataReceived;
@@ -318,6 +321,7 @@ namespace solbeto.ViewModels
                 {
                     sp.DiscardOutBuffer();
                     sp.DiscardInBuffer();
+                    _receivedText.Clear();
                     return;
                 }
 
@@ -325,7 +329,16 @@ namespace solbeto.ViewModels
                 sp.Read(buffer, 0, buffer.Length);
 
                 string data = Encoding.ASCII.GetString(buffer);
-                ProcessReceivedData(data);
+                // Text is collected across events and handed on only up to the last line end or
+                // closing parenthesis, so a report split over several reads is parsed whole.
+                _receivedText.Append(data);
+                string pending = _receivedText.ToString();
+                int endIndex = Math.Max(pending.LastIndexOfAny(new[] { '\r', '\n' }), pending.LastIndexOf(')'));
+                if (endIndex >= 0)
+                {
+                    _receivedText.Remove(0, endIndex + 1);
+                    ProcessReceivedData(pending.Substring(0, endIndex + 1));
+                }
             }
             catch (Exception ex)
             {
