@@ -417,15 +417,15 @@ namespace solbeto.ViewModels
                     note = Note
                 };
 
-                // Any exception in this block is swallowed by the catch below. The dialog then
-                // still closes, and neither the toast nor the history upload happens.
+                // Any exception in this block hides the loading state and is passed to the outer
+                // catch. The dialog then stays open, and neither the toast nor the history upload happens.
                 try
                 {
                     ShowLoading();
                     var printerInterface = SelectedPrinter.PrinterInterface;
                     var printerName = SelectedPrinter.PrinterName;
                     var ipAddress = SelectedPrinter.IpAddress;
-                    var port = int.Parse(SelectedPrinter.Port);
+                    var port = printerInterface == (int)Model.Enum.PrinterInterface.IP ? int.Parse(SelectedPrinter.Port) : 0;
                     var portType = SolveNorettings.CashDrawerType;
                     var selectedComport = SolveNorettings.PortCOMCashDrawer;
 
@@ -463,6 +463,8 @@ namespace solbeto.ViewModels
                 }
                 catch (Exception ex)
                 {
+                    HideLoading();
+                    throw;
                 }
 
                 // The notification is sent only when the flag came in with the dialog parameters
@@ -477,8 +479,7 @@ namespace solbeto.ViewModels
                         ShopSetting.name);
                 }
 
-                // Closes with OK after any drawer attempt, including one whose exception was
-                // swallowed above.
+                // Closes with OK after a drawer attempt that raised no exception.
                 RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
                 //Send Track Analytics.
                 SendTrackAnlytics("OpenCashDrawer " + CashDrawerTypeName);
