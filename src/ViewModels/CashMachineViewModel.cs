@@ -256,9 +256,10 @@ namespace solbeto.ViewModels
 
                 SendTrackNavigateAnlytics();
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 await Task.Delay(300);
+                await ShowAlert("Error", e.Message, true);
             }
         }
 
@@ -498,6 +499,7 @@ namespace solbeto.ViewModels
                             StatusMessage = "Failed".Translate();
                             IsWaiting = false;
                             await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                            return;
                         }
 
                         await Task.Delay(TimeSpan.FromSeconds(2));
@@ -757,6 +759,18 @@ namespace solbeto.ViewModels
                                         break; // Exit the retry loop before reaching maxRetries
                                     }
                                 }
+                                else
+                                {
+                                    retryCount++;
+                                    if (retryCount > maxRetries)
+                                    {
+                                        await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                                    }
+                                    else
+                                    {
+                                        await Task.Delay(TimeSpan.FromSeconds(1));
+                                    }
+                                }
                             }
 
                             Log.Warning("Maximum retry limit reached. Stopping attempts.");
@@ -767,6 +781,14 @@ namespace solbeto.ViewModels
                             Log.Error(e, MethodBase.GetCurrentMethod().Name + " " + GetType().Name + "\n");
                             retryCount++;
                             StatusMessage = "Connecting".Translate() + $" {retryCount}/{maxRetries} secs. - failed last time";
+                            if (retryCount > maxRetries)
+                            {
+                                await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                            }
+                            else
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(1));
+                            }
                         }
                     }
                 }
@@ -938,7 +960,7 @@ namespace solbeto.ViewModels
                                 {
                                     if (errorRs.success == false)
                                     {
-                                        await ShowAlert(errorRs.error, "", false);
+                                        await ShowAlert(errorRs.error, "", true);
                                         return;
                                     }
 
@@ -1047,6 +1069,18 @@ namespace solbeto.ViewModels
                                     }
 
                                 }
+                                else
+                                {
+                                    retryCount++;
+                                    if (retryCount > maxRetries)
+                                    {
+                                        await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                                    }
+                                    else
+                                    {
+                                        await Task.Delay(TimeSpan.FromSeconds(1));
+                                    }
+                                }
                             }
 
                             Log.Warning("Maximum retry limit reached. Stopping attempts.");
@@ -1056,6 +1090,14 @@ namespace solbeto.ViewModels
                             Log.Error(e, MethodBase.GetCurrentMethod().Name + " " + GetType().Name + "\n");
                             retryCount++;
                             StatusMessage = "Connecting".Translate() + $" {retryCount}/{maxRetries} secs. - failed last time";
+                            if (retryCount > maxRetries)
+                            {
+                                await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                            }
+                            else
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(1));
+                            }
                         }
                     }
                 }
@@ -1367,7 +1409,7 @@ namespace solbeto.ViewModels
                                 {
                                     if (errorRs.success == false)
                                     {
-                                        await ShowAlert(errorRs.error, "", false);
+                                        await ShowAlert(errorRs.error, "", true);
                                         return;
                                     }
 
@@ -1476,6 +1518,18 @@ namespace solbeto.ViewModels
                                     }
 
                                 }
+                                else
+                                {
+                                    retryCount++;
+                                    if (retryCount > maxRetries)
+                                    {
+                                        await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                                    }
+                                    else
+                                    {
+                                        await Task.Delay(TimeSpan.FromSeconds(1));
+                                    }
+                                }
                             }
 
                             Log.Warning("Maximum retry limit reached. Stopping attempts.");
@@ -1485,6 +1539,14 @@ namespace solbeto.ViewModels
                             Log.Error(e, MethodBase.GetCurrentMethod().Name + " " + GetType().Name + "\n");
                             retryCount++;
                             StatusMessage = "Connecting".Translate() + $" {retryCount}/{maxRetries} secs. - failed last time";
+                            if (retryCount > maxRetries)
+                            {
+                                await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                            }
+                            else
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(1));
+                            }
                         }
                     }
                 }
@@ -1529,7 +1591,7 @@ namespace solbeto.ViewModels
                                 {
                                     if (errorRs.success == false)
                                     {
-                                        await ShowAlert(errorRs.error, "", false);
+                                        await ShowAlert(errorRs.error, "", true);
                                         return;
                                     }
 
@@ -1604,6 +1666,18 @@ namespace solbeto.ViewModels
                                     }
 
                                 }
+                                else
+                                {
+                                    retryCount++;
+                                    if (retryCount > maxRetries)
+                                    {
+                                        await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                                    }
+                                    else
+                                    {
+                                        await Task.Delay(TimeSpan.FromSeconds(1));
+                                    }
+                                }
                             }
 
                             Log.Warning("Maximum retry limit reached. Stopping attempts.");
@@ -1613,6 +1687,14 @@ namespace solbeto.ViewModels
                             Log.Error(e, MethodBase.GetCurrentMethod().Name + " " + GetType().Name + "\n");
                             retryCount++;
                             StatusMessage = "Connecting".Translate() + $" {retryCount}/{maxRetries} secs. - failed last time";
+                            if (retryCount > maxRetries)
+                            {
+                                await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                            }
+                            else
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(1));
+                            }
                         }
                     }
                 }
@@ -2179,7 +2261,14 @@ namespace solbeto.ViewModels
                         retryCount++;
                         StatusMessage = "Connecting".Translate() + $" {retryCount}/{maxRetries} secs. - failed last time";
                         // Back off before retrying.
-                        await Task.Delay(TimeSpan.FromSeconds(1));
+                        if (retryCount > maxRetries)
+                        {
+                            await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                        }
+                        else
+                        {
+                            await Task.Delay(TimeSpan.FromSeconds(1));
+                        }
                     }
                 }
             }
@@ -2691,7 +2780,14 @@ namespace solbeto.ViewModels
                         retryCount++;
                         StatusMessage = "Connecting".Translate() + $" {retryCount}/{maxRetries} secs. - failed last time";
                         // Back off before retrying.
-                        await Task.Delay(TimeSpan.FromSeconds(1));
+                        if (retryCount > maxRetries)
+                        {
+                            await ShowAlert("ErrorConnectionFailed".Translate(), "", true);
+                        }
+                        else
+                        {
+                            await Task.Delay(TimeSpan.FromSeconds(1));
+                        }
                     }
                 }
             }
@@ -3054,7 +3150,7 @@ namespace solbeto.ViewModels
                         bool isEnableBeepSound = defPrinter.isEnableBeepSound;
                         string printerName = defPrinter.PrinterName;
                         string ipAddress = defPrinter.IpAddress;
-                        int port = int.Parse(defPrinter.Port);
+                        int port = printerInterface == (int)PrinterInterface.IP ? int.Parse(defPrinter.Port) : 0;
                         int printImageMode = printerType == (int)PrinterType.Thermal ? (int)PrintModeEnum.ESCPosThermal : (int)PrintModeEnum.ESCPosAllDevice;
                         int cutMM = Math.Max(defPrinter.WhiteSpaceFooterReceipt, 200);
                         int feedBeforeCut = DoubleExtension.ToInt(Math.Ceiling(cutMM / 100d));
