@@ -508,6 +508,11 @@ namespace solbeto.ViewModels
             isStartDownload = false;
             ProgressValue = 0;
             StateDownload = StringExtenstions.Translate("Download");
+            if (e.Cancelled || e.Error != null)
+            {
+                Serilog.Log.Error("Installer download did not complete: " + (e.Error?.Message ?? "cancelled"));
+                return;
+            }
             ShowConfirmDialog();
         }
 
@@ -534,6 +539,11 @@ namespace solbeto.ViewModels
         {
             isStartVCDownload = false;
             VCProgressValue = 0;
+            if (e.Cancelled || e.Error != null)
+            {
+                Serilog.Log.Error("VC++ download did not complete: " + (e.Error?.Message ?? "cancelled"));
+                return;
+            }
             var pathSetup = @"/select, " + "\"" + Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\vc_redist.x64.exe";
             Process.Start("explorer.exe", pathSetup);
         }
