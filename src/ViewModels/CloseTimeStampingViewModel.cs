@@ -780,6 +780,10 @@ namespace solbeto.ViewModels
                         _realmManager.ClearAllClockSchedule();
                     }
                 }
+                else
+                {
+                    throw new Exception("Update clock schedule failed");
+                }
 
                 DialogParameters parameters = new DialogParameters();
                 // Parameters are filled only when a summary exists. Otherwise the dialog still
