@@ -528,7 +528,7 @@ namespace solbeto.ViewModels
                 this.StopMqttTimeout();
                 this.LastTopic = "";
                 this.LastDataForMQTT = null;
-                this._clientRequestDoneEvent.Unsubscribe(this._clientRequestDoneToken);
+                this._clientRequestDoneEvent?.Unsubscribe(this._clientRequestDoneToken);
             }
         }
 
