@@ -332,7 +332,7 @@ namespace solbeto.ViewModels
             // only the last character is dropped, e.g. "12.34" gives "12.3".
             if (CheckLengthDecimalLessTwoDigit())
             {
-                string paymentCash = ExchangePayment.Remove(ExchangePayment.Length - 1);
+                string paymentCash = string.IsNullOrWhiteSpace(ExchangePayment) ? "" : ExchangePayment.Remove(ExchangePayment.Length - 1);
                 ExchangePayment = paymentCash.Length == 0 ? "0" : double.Parse(paymentCash).ToString();
             }
             else
