@@ -617,7 +617,7 @@ namespace solbeto.ViewModels
                 // SetProperty would then stay silent, so this explicit notification makes bindings
                 // reread it.
                 RaisePropertyChanged("SolveNorettings");
-                AdsWidth = isHideLeftSection ? SolveNorettings.FullImageSizeScaleCustomerDisplay : SolveNorettings.ImageSizeScaleCustomerDisplay;
+                AdsWidth = isHideLeftSection && SolveNorettings.FullImageSizeScaleCustomerDisplay != 0 ? SolveNorettings.FullImageSizeScaleCustomerDisplay : SolveNorettings.ImageSizeScaleCustomerDisplay;
                 QRImageHeight = AdsWidth - 100;
             }
             catch (Exception ex)
@@ -909,7 +909,7 @@ namespace solbeto.ViewModels
 
             // The left section hides when the order has no lines, except on a "success" status.
             isHideLeftSection = OrderProductList.Count == 0 && !Status.Equals("success");
-            AdsWidth = isHideLeftSection ? SolveNorettings.FullImageSizeScaleCustomerDisplay : SolveNorettings.ImageSizeScaleCustomerDisplay;
+            AdsWidth = isHideLeftSection && SolveNorettings.FullImageSizeScaleCustomerDisplay != 0 ? SolveNorettings.FullImageSizeScaleCustomerDisplay : SolveNorettings.ImageSizeScaleCustomerDisplay;
             // QR height is the ads width minus 100: a width of 500 gives 400.
             QRImageHeight = AdsWidth - 100;
         }
