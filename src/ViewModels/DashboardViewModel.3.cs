@@ -660,6 +660,7 @@ namespace solbeto.ViewModels
             {
                 tranCustoms.TryRollback(_logError);
                 _logError.Error(ex, ex.Message);
+                return;
             }
 
             var trans = SQLiteHelper.Instance.GetDBTransaction();
