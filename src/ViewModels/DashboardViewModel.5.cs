@@ -88,6 +88,10 @@ namespace solbeto.ViewModels
                     {
                         doGoToShopTabPage(isKioskMode);                        
                     }
+                    else
+                    {
+                        HideLoading();
+                    }
                 });
             }
             else
