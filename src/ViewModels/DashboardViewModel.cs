@@ -402,6 +402,11 @@ namespace solbeto.ViewModels
                     _regionManager.RequestNavigate("ContentRegion", "LoginView");
                     return;
                 }
+                // As when offline, a failed reload leaves no balance, so package checks fail open.
+                Utility.Instance.PackageBalance = getPackageBalance.data;
+                Log.Information($"RefreshPackageBalance: refresh failed");
+                HideLoading();
+                return;
             }
 
             Utility.Instance.PackageBalance = getPackageBalance.data;
