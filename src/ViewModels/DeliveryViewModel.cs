@@ -195,7 +195,11 @@ namespace solbeto.ViewModels
                 {
                     ReceiverInformation.province = value;
                     if (!isInitializeData)
+                    {
+                        ReceiverInformation.district = null;
+                        ReceiverInformation.sub_district = null;
                         LoadDistrict(value);
+                    }
                 }
             }
         }
@@ -216,7 +220,10 @@ namespace solbeto.ViewModels
                 {
                     ReceiverInformation.district = value;
                     if (!isInitializeData)
+                    {
+                        ReceiverInformation.sub_district = null;
                         LoadSubDistrict(value);
+                    }
                 }
             }
         }
@@ -560,6 +567,7 @@ namespace solbeto.ViewModels
             }
             catch (Exception ex)
             {
+                isInitializeData = false;
                 HideLoading();
                 Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message, "", DELIVERY_DIALOG_HOST);
             }
