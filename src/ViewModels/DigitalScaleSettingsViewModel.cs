@@ -876,9 +876,9 @@ namespace solbeto.ViewModels
                     COMPortList[0] :
                     COMPortList.Where(item => item.name.Equals(SolveNorettings.PortCOMDigitalScale)).FirstOrDefault();
 
-                SelectedOriginUnitTypeDigitalScale = UnitTypeDigitalScaleList.Where(item => item.value.Equals(SolveNorettings.OriginUnitTypeDigitalScale.ToString())).FirstOrDefault();
+                SelectedOriginUnitTypeDigitalScale = UnitTypeDigitalScaleList.Where(item => item.value.Equals(SolveNorettings.OriginUnitTypeDigitalScale)).FirstOrDefault() ?? UnitTypeDigitalScaleList[0];
 
-                SelectedPOSUnitTypeDigitalScale = UnitTypeDigitalScaleList.Where(item => item.value.Equals(SolveNorettings.POSUnitTypeDigitalScale.ToString())).FirstOrDefault();
+                SelectedPOSUnitTypeDigitalScale = UnitTypeDigitalScaleList.Where(item => item.value.Equals(SolveNorettings.POSUnitTypeDigitalScale)).FirstOrDefault() ?? UnitTypeDigitalScaleList[0];
 
                 // Assigned after the model, so the stored baud rate replaces the default that the
                 // model setter picked.
