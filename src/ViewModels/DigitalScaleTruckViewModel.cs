@@ -324,6 +324,8 @@ namespace solbeto.ViewModels
 
         private int countSameResult;
 
+        private bool _isAutoAddStarted;
+
         private SolveNorettings _solveNorettings;
         
         public SolveNorettings SolveNorettings
@@ -855,7 +857,7 @@ namespace solbeto.ViewModels
                     product.special_price = adjustPrice;
                     product.price = adjustPrice;
 
-                    var totalPrice = ProductPrice.Multiply(WeightBefore);
+                    var totalPrice = ProductPrice.Multiply(WeightDiff);
                     TotalPrice = totalPrice.ToDouble();
 
                     if (SolveNorettings.isEnableCustomerDisplay)
@@ -1022,7 +1024,7 @@ namespace solbeto.ViewModels
             Product.is_update_price_order_lines = false;
             Product.status_edited_price = false;
 
-            var totalPrice = ProductPrice.Multiply(WeightBefore);
+            var totalPrice = ProductPrice.Multiply(WeightDiff);
             TotalPrice = totalPrice.ToDouble();
 
             if (SolveNorettings.isEnableCustomerDisplay)
@@ -1919,13 +1921,12 @@ namespace solbeto.ViewModels
                                             LockWeightAfter();
                                         }
 
-                                        // Auto-add is tried on every stable frame.
-                                        // OnAddProductToOrderWithDigitalScaleAsync stops at its
-                                        // alert until both boxes are locked, so the dialog closes
-                                        // on its own only on a stable frame after both locks
-                                        // exist.
-                                        if (this.isAddProductToOrderAuto)
+                                        // Auto-add runs once, on the first stable frame after
+                                        // both boxes are locked and the driver and plate are
+                                        // filled in.
+                                        if (this.isAddProductToOrderAuto && isLockedBefore && isLockedAfter && !_isAutoAddStarted && !string.IsNullOrEmpty(DriverName) && !string.IsNullOrEmpty(RegistrationPlate))
                                         {
+                                            _isAutoAddStarted = true;
                                             this.OnAddProductToOrderWithDigitalScaleAsync();
                                         }
                                     });
@@ -2027,8 +2028,9 @@ namespace solbeto.ViewModels
                                         LockWeightAfter();
                                     }
 
-                                    if (this.isAddProductToOrderAuto)
+                                    if (this.isAddProductToOrderAuto && isLockedBefore && isLockedAfter && !_isAutoAddStarted && !string.IsNullOrEmpty(DriverName) && !string.IsNullOrEmpty(RegistrationPlate))
                                     {
+                                        _isAutoAddStarted = true;
                                         this.OnAddProductToOrderWithDigitalScaleAsync();
                                     }
                                 });
@@ -2108,6 +2110,7 @@ namespace solbeto.ViewModels
             // more delayed lock.
             Task.Delay(2000).ContinueWith(_ =>
             {
+                if (!isBlinkBefore) return;
                 isLockedBefore = true;
                 Beep();
             });
@@ -2127,6 +2130,7 @@ namespace solbeto.ViewModels
             // this again and queue further delayed locks.
             Task.Delay(2000).ContinueWith(_ =>
             {
+                if (!isBlinkAfter) return;
                 isLockedAfter = true;
                 Beep();
             });
@@ -2454,6 +2458,7 @@ namespace solbeto.ViewModels
                 Utility.Instance.SerialPortStream.DataReceived -= new EventHandler<SerialDataReceivedEventArgs>(SerialPort_DataReceived);
             isConnected = false;
             _writeTimer?.Stop();
+            timer?.Stop();
             _log.Information("Digital Scale Dialog Closed.\n");
         }
 
