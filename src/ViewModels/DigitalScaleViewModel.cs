@@ -887,6 +887,7 @@ namespace solbeto.ViewModels
                     product.price = unitPrice;
                     var totalPrice = ProductPrice.Multiply(Weight);
                     TotalPrice = totalPrice.ToDouble();
+                    UpdateBarcodeFormat();
 
                     if (SolveNorettings.isEnableCustomerDisplay)
                     {
@@ -1052,6 +1053,7 @@ namespace solbeto.ViewModels
             Product.status_edited_price = false;
             var totalPrice = ProductPrice.Multiply(Weight);
             TotalPrice = totalPrice.ToDouble();
+            UpdateBarcodeFormat();
             if (SolveNorettings.isEnableCustomerDisplay)
             {
                 if (SolveNorettings.CustomerDisplayType?.Equals(CustomerDisplay.LCD.ToString("D")) == true)
@@ -2360,6 +2362,7 @@ namespace solbeto.ViewModels
             isConnected = false;
             _isDialogClosed = true;
             _writeTimer?.Stop();
+            timer?.Stop();
             autoCloseDT?.CancelDebounce();
             StopAITrainingCameraStream();
             _log.Information($"Digital Scale Dialog Closed.\n");
