@@ -291,7 +291,7 @@ namespace solbeto.ViewModels
         /// The list and the bound collection are reloaded only after the user confirms and a print
         /// is given. A failure is shown to the user and not rethrown.
         /// </summary>
-        private void OnDeleteFingerPrint(FingerPrint fp)
+        private async void OnDeleteFingerPrint(FingerPrint fp)
         {
             MessageBoxResult result = System.Windows.MessageBox.Show("DialogConfirmDeleteFingerPrintContent".Translate(),
                                           "DialogConfirmBtn".Translate(),
@@ -303,7 +303,7 @@ namespace solbeto.ViewModels
                 {
                     if (fp != null)
                     {
-                        DeleteFingerPrints(fp);
+                        await DeleteFingerPrints(fp);
 
                         FpList = GetFingerPrints().Result;
                         ListLen = FpList.Count;
@@ -336,7 +336,7 @@ namespace solbeto.ViewModels
         /// and none is added. Any other result leaves both dialogs open, and EnrollPrint has
         /// already set the warning to show.
         /// </summary>
-        private void OnEnrollPrint(List<String> ignore)
+        private async void OnEnrollPrint(List<String> ignore)
         {
             try
             {
@@ -354,7 +354,7 @@ namespace solbeto.ViewModels
 
                 if (result == "OK")
                 {
-                    AddFingerPrints(new FingerPrint() { name = NameText, encryption = EncryptionText, path = filePath + "\\" + EncryptionText + ".fp" });
+                    await AddFingerPrints(new FingerPrint() { name = NameText, encryption = EncryptionText, path = filePath + "\\" + EncryptionText + ".fp" });
                 }
 
                 FpList = GetFingerPrints().Result;
@@ -517,7 +517,7 @@ namespace solbeto.ViewModels
         }
 
         /// <summary>
-        /// If the device does not open, the method returns before the image size is read or the
+        /// If the device does not open, the method throws before the image size is read or the
         /// capture loop is started.
         /// </summary>
         public void ConnectDevice(int deviceIndex)
@@ -526,7 +526,7 @@ namespace solbeto.ViewModels
 
             if (zkfp.ZKFP_ERR_OK != ret)
             {
-                return;
+                throw new InvalidOperationException("OpenDevice failed: " + ret);
             }
 
             int count = 1;
@@ -582,6 +582,11 @@ namespace solbeto.ViewModels
 
                         foreach (FingerPrint Fp in FpList)
                         {
+                            if (!System.IO.File.Exists(Fp.path))
+                            {
+                                continue;
+                            }
+
                             byte[] filedata = System.IO.File.ReadAllBytes(Fp.path);
 
                             int match = zkfp2.DBMatch(_templateDB, filedata, CapTmp);
@@ -589,7 +594,7 @@ namespace solbeto.ViewModels
                             if (match > 0)
                             {
                                 // run dialog on ui thread                
-                                System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.MessageBox.Show("พบลายนิ้วมือในระบบ : " + Fp.name));
+                                System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.MessageBox.Show("พบลายนิ้วมือในระบบ : " + Fp.name), System.Windows.Threading.DispatcherPriority.Normal, token);
                             }
                         }
                     }
@@ -700,11 +705,13 @@ namespace solbeto.ViewModels
                     return "FAE";
                 }
 
+                bool fileExisted = System.IO.File.Exists(filePath + "\\" + fileName + ".fp");
+
                 System.IO.File.WriteAllBytes(filePath + "\\" + fileName + ".fp", fpCapture);
 
                 // The existing file was overwritten, so the caller must not add a second database
                 // row.
-                if (ignore.Contains("SFFAE"))
+                if (fileExisted)
                 {
                     return "OKO";
                 }
@@ -829,7 +836,7 @@ namespace solbeto.ViewModels
             await SQLiteHelper.Instance.Update(Utility.Instance.SolveNorettings, null);
         }
 
-        public async void AddFingerPrints(FingerPrint fp)
+        public async Task AddFingerPrints(FingerPrint fp)
         {
             System.Data.IDbTransaction trans = SQLiteHelper.InstanceCustoms.GetDBTransaction();
 
@@ -850,7 +857,7 @@ namespace solbeto.ViewModels
 
         }
 
-        public async void DeleteFingerPrints(FingerPrint fp)
+        public async Task DeleteFingerPrints(FingerPrint fp)
         {
             System.Data.IDbTransaction trans = SQLiteHelper.InstanceCustoms.GetDBTransaction();
 
