@@ -264,6 +264,7 @@ namespace solbeto.ViewModels
 
         public async Task CaptureBackgroundAfterCloseAsync()
         {
+            _captureAborted = false;
             PelteVo.ImageRecognitionEngine engine = PelteVo.ImageRecognitionEngine.Instance;
             if (engine == null)
             {
@@ -283,6 +284,7 @@ namespace solbeto.ViewModels
             bool confirmed = await ConfirmBoundaryChangeAsync();
             if (!confirmed)
             {
+                _captureAborted = true;
                 return;
             }
 
@@ -347,6 +349,7 @@ namespace solbeto.ViewModels
                 // runs the finally block, which resets the capture flag and timer.
                 if (captured == 0)
                 {
+                    _captureAborted = true;
                     CaptureStatusText = "Background capture failed — no frame from camera. Please retry.";
                     await Task.Delay(2000);
                     return;
@@ -462,6 +465,10 @@ namespace solbeto.ViewModels
             // without a closed polygon of at least three points.
             GenerateAutoBoundary();
             await CaptureBackgroundAfterCloseAsync();
+            if (_captureAborted)
+            {
+                return;
+            }
             await PerformSaveAsync();
         }
 
@@ -841,6 +848,7 @@ namespace solbeto.ViewModels
         private const int DEBUG_MAX_ERRORS = 5;
 
         private bool _isCapturingBackground;
+        private bool _captureAborted;
 
         #region Zoom
 
