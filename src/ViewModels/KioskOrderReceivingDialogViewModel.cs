@@ -54,14 +54,13 @@ namespace solbeto.ViewModels
         {
             if (message == "GO_HOME_PAGE")
             {
-                // Closes with OK but no parameters, so a caller that reads
-                // "KioskOrderReceivingMethod" finds no value after a go-home message.
+                // Closes with Cancel, as no receiving method was chosen before the go-home message.
                 OnCloseDialog();
             }
         }
         void OnCloseDialog()
         {
-            RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
+            RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel));
         }
 
         void OnSelectPickUpAtCounter()
