@@ -104,7 +104,14 @@ namespace solbeto.ViewModels
         public string ShowId
         {
             get => _showId;
-            set => SetProperty(ref _showId, value);
+            set
+            {
+                if (SetProperty(ref _showId, value))
+                {
+                    _testCommand?.RaiseCanExecuteChanged();
+                    _saveCommand?.RaiseCanExecuteChanged();
+                }
+            }
         }
         public string IpAddress
         {
