@@ -283,13 +283,14 @@ namespace solbeto.ViewModels
             }
 
             UpdateOrders();
-            // The count changed, and CanDeleteSheet depends on it.
-            DeleteSheetCommand?.RaiseCanExecuteChanged();
 
             // Clear delete state
             IsDeleting = false;
             _deletingSheet = null;
             DeletingSheetName = "";
+
+            // The count changed, and CanDeleteSheet depends on it.
+            DeleteSheetCommand?.RaiseCanExecuteChanged();
         }
 
         private void OnCancelDelete()
@@ -478,9 +479,11 @@ namespace solbeto.ViewModels
 
                     try
                     {
-                        // The single-settings fallback runs only when this throws. A file that
-                        // parses into a collection without sheets is rejected by the check below.
+                        // The single-settings fallback runs when this throws or when the parsed
+                        // collection holds no sheets.
                         collection = JsonConvert.DeserializeObject<TableLayoutSheetCollection>(json);
+                        if (collection?.sheets == null || collection.sheets.Count == 0)
+                            throw new JsonException("No sheets in collection.");
                     }
                     catch
                     {
