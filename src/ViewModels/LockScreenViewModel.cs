@@ -381,7 +381,7 @@ namespace solbeto.ViewModels
                     playerFpNotFound.Load();
                 }
 
-                FingerPrintsInDB = LoadAllFingerPrintsFromDB().Result;
+                FingerPrintsInDB = Task.Run(() => LoadAllFingerPrintsFromDB()).Result;
 
                 InitialFingerPrintDevice();
             }
@@ -395,6 +395,8 @@ namespace solbeto.ViewModels
         {
             try
             {
+                if (_captureTask != null && !_captureTask.IsCompleted)
+                    return;
                 fpInstance.Initialize();
                 int ret = fpInstance.OpenDevice(0);
                 if (zkfp.ZKFP_ERR_OK != ret)
@@ -447,6 +449,8 @@ namespace solbeto.ViewModels
                         bool fpFoundInDB = false;
                         foreach (var Fp in FingerPrintsInDB)
                         {
+                            if (!File.Exists(Fp.path))
+                                continue;
                             byte[] dbTemplate = File.ReadAllBytes(Fp.path);
                             int score = zkfp2.DBMatch(_templateDB, dbTemplate, CapTmp);
                             if (score > 0)
@@ -480,6 +484,7 @@ namespace solbeto.ViewModels
             }
             catch (Exception ex)
             {
+                Log.Error(ex, "Fingerprint capture loop stopped");
             }
 
         }
@@ -1004,7 +1009,7 @@ namespace solbeto.ViewModels
 
         public bool CanCloseDialog()
         {
-            return true;
+            return canCloseDialog;
         }
 
         public void OnDialogClosed()
