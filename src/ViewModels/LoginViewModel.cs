@@ -465,7 +465,7 @@ namespace solbeto.ViewModels
                     return;
                 }
 
-                if (isValidate())
+                if (isValidate() && !IsLoginLocked)
                 {
                     LogLogin("KeyDown Enter validation passed -> OnNormalLogin");
                     OnNormalLogin();
@@ -541,6 +541,7 @@ namespace solbeto.ViewModels
             // The timer ticks once a second, decrementing before it updates the text, so the first
             // tick shows "Wait 89 sec". After 90 ticks it stops and clears the failures.
             CountdownSeconds = 90; // 1 minute 30 seconds
+            StopLockoutTimer();
 
             _lockoutTimer = new DispatcherTimer
             {
@@ -699,6 +700,7 @@ namespace solbeto.ViewModels
                     if (string.IsNullOrWhiteSpace(Email) || string.IsNullOrWhiteSpace(EmailAdmin) || string.IsNullOrWhiteSpace(PasswordAdmin))
                     {
                         LogLogin($"!! ADMIN early-return without HideLoading: EmailEmpty={string.IsNullOrWhiteSpace(Email)} EmailAdminEmpty={string.IsNullOrWhiteSpace(EmailAdmin)} PasswordAdminEmpty={string.IsNullOrWhiteSpace(PasswordAdmin)} [t+{sw.ElapsedMilliseconds}ms]");
+                        HideLoading();
                         return;
                     }
                     LogLogin($"-> LoginForAdminAsync... [t+{sw.ElapsedMilliseconds}ms]");
