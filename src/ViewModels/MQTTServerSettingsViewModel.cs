@@ -798,10 +798,16 @@ namespace solbeto.ViewModels
                     isClearPauseSale = pauseSaleAll[0].name_length == 0;
                 }
 
-                // int.Parse runs only when a stored table count exists, and AmountTable must then
-                // hold an integer or this throws. Example: with 20 stored, entering 15 asks to
+                // The entered count is compared only when a stored table count exists, and
+                // AmountTable must then hold an integer or an alert is shown. Example: with 20 stored, entering 15 asks to
                 // clear held bills, while entering 25 saves directly.
-                if ((SolveNorettings.AmountTable == 0 || int.Parse(AmountTable) < SolveNorettings.AmountTable) || isClearPauseSale == true)
+                int amountTableValue = 0;
+                if (SolveNorettings.AmountTable != 0 && !int.TryParse(AmountTable, out amountTableValue))
+                {
+                    ShowAlertDialog("", "PleaseSpecifyTableAmount".Translate());
+                    return;
+                }
+                if ((SolveNorettings.AmountTable == 0 || amountTableValue < SolveNorettings.AmountTable) || isClearPauseSale == true)
                 {
                     // Inside the callback: log each held bill, delete them all, reset the table
                     // layout, publish the now-empty list, then save so the layout reset is
@@ -949,10 +955,15 @@ namespace solbeto.ViewModels
                 body.ServiceChargeRate = serviceChargeRateDouble;
             }
 
-            // In other modes body.AmountTable keeps its default. A non-numeric value throws here.
+            // In other modes body.AmountTable keeps its default. A non-numeric value shows an alert.
             if (isEnableRestaurant && ModeType.Equals("Restaurant") && !string.IsNullOrWhiteSpace(AmountTable))
             {
-                body.AmountTable = int.Parse(AmountTable);
+                if (!int.TryParse(AmountTable, out int amountTableInt))
+                {
+                    ShowAlertDialog("", "PleaseSpecifyTableAmount".Translate());
+                    return;
+                }
+                body.AmountTable = amountTableInt;
             }
 
             // Check Limit Data Restaurant
