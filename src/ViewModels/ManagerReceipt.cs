@@ -69,7 +69,7 @@ namespace solbeto.ViewModels
                     bool isEnableBeepSound = data.isEnableBeepSound;
                     string printerName = data.PrinterName;
                     string ipAddress = data.IpAddress;
-                    int port = int.Parse(data.Port);
+                    int port = (printInterface == 1) ? int.Parse(data.Port) : 0;
                     // Any nonzero PrinterType selects image mode 1. Zero selects mode 0.
                     int printImageMode = (printerType != 0) ? 1 : 0;
 
@@ -186,7 +186,7 @@ namespace solbeto.ViewModels
                 int printInterface = data.PrinterInterface;
                 string printerName = data.PrinterName;
                 string ipAddress = data.IpAddress;
-                int port = int.Parse(data.Port);
+                int port = (printInterface == 1 && SolveNorettings.CashDrawerType.Equals("Printer")) ? int.Parse(data.Port) : 0;
                 string cashDrawerType = SolveNorettings.CashDrawerType;
                 string portCOMCashDrawer = SolveNorettings.PortCOMCashDrawer;
 
@@ -256,10 +256,9 @@ namespace solbeto.ViewModels
             // Throws FormatException when the input is not valid base64.
             byte[] bytes = Convert.FromBase64String(base64);
             Image inImage;
-            using (MemoryStream mStream = new MemoryStream(bytes))
-            {
-                inImage = Image.FromStream(mStream);
-            }
+            // The stream stays open for the image's lifetime, as GDI+ requires.
+            MemoryStream mStream = new MemoryStream(bytes);
+            inImage = Image.FromStream(mStream);
             return inImage;
         }
     }
