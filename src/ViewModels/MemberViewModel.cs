@@ -2997,15 +2997,21 @@ namespace solbeto.ViewModels
                 return;
             }
 
+            if (!int.TryParse(KeyCardIDLength, out var keyCardIDLength))
+            {
+                ShowAlertMessage("กรุณาระบุจำนวนความยาว", "DialogConfirmErrorCommonTitle".Translate());
+                return;
+            }
+
             SolveNorettings.isEnableRFIDReader = isEnableRFIDReader;
-            SolveNorettings.KeyCardIDLength = int.Parse(KeyCardIDLength);
+            SolveNorettings.KeyCardIDLength = keyCardIDLength;
             SolveNorettings.KeyCardIDSpeed = KeyCardIDSpeed;
             Utility.Instance.SolveNorettings = SolveNorettings;
 
             var result = await SQLiteHelper.Instance.UpdateFields(
                     new Dictionary<string, object>() {
                             {"isEnableRFIDReader",isEnableRFIDReader},
-                            {"KeyCardIDLength",int.Parse(KeyCardIDLength)},
+                            {"KeyCardIDLength",keyCardIDLength},
                             {"KeyCardIDSpeed",KeyCardIDSpeed}
                         }
                 );
@@ -4341,6 +4347,11 @@ namespace solbeto.ViewModels
                     }
 
 
+                }
+                // Every key is passed to the card reader buffer as it arrives, without debounce.
+                if (this.SelectedTabIndex == 0 && SolveNorettings.isEnableRFIDReader)
+                {
+                    SearchMemberByScanCode(key);
                 }
                 // Only the last key inside 0.5 s is handled. Enter with search text picks the
                 // first visible member and confirms it straight away.
