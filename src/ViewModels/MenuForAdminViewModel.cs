@@ -50,6 +50,8 @@ namespace solbeto.ViewModels
             }
         }
 
+        private bool _storedEnablePrivateConnect;
+
         private bool _isEnablePrivateConnect;
         public bool isEnablePrivateConnect
         {
@@ -197,6 +199,10 @@ namespace solbeto.ViewModels
 
       private void OnCancel()
       {
+          if (SolveNorettings != null)
+          {
+              SolveNorettings.isEnablePrivateConnect = _storedEnablePrivateConnect;
+          }
           RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel));
       }
 
@@ -327,6 +333,7 @@ namespace solbeto.ViewModels
             // SolveNorettings must be assigned before this line reads from it. This assignment is
             // the first one, so no address prompt appears.
             isEnablePrivateConnect = SolveNorettings.isEnablePrivateConnect;
+            _storedEnablePrivateConnect = SolveNorettings.isEnablePrivateConnect;
             BaseURLPrivateConnect = Settings.Default.BaseURLPrivateConnect;
             MQTTURLPrivateConnect = Settings.Default.MqttURLPrivateConnect;
             MqttPORTPrivateConnect = Settings.Default.MqttPORTPrivateConnect;
