@@ -221,6 +221,10 @@ namespace solbeto.ViewModels
 
         private void OnToggleEditNote()
         {
+            if (NoteFavoriteCollection == null)
+            {
+                return;
+            }
             isEditNote = !isEditNote;
             if (isEditNote)
             {
