@@ -226,8 +226,14 @@ namespace solbeto.ViewModels
                 // is only logged.
                 BeamBoltService.Instance.CancelActiveSaleAsync().ContinueWith(t =>
                 {
-                    // Faulted, cancelled or empty results are dropped without a log entry.
-                    if (t.Status != TaskStatus.RanToCompletion || t.Result == null) return;
+                    // A faulted or cancelled call is logged, since the intent may still have been paid.
+                    if (t.Status != TaskStatus.RanToCompletion)
+                    {
+                        boltLog.Warning($"[Close-Audit] Beam intent {liveBeamIntent} cancel on close did not complete ({t.Status}: {t.Exception?.GetBaseException().Message}) => needs manual reconciliation");
+                        return;
+                    }
+                    // Empty results are dropped without a log entry.
+                    if (t.Result == null) return;
                     if (t.Result.Approved)
                         boltLog.Warning($"[Close-Audit] Beam intent {liveBeamIntent} was PAID after the screen closed => charge {t.Result.ChargeId} needs manual reconciliation");
                     else
