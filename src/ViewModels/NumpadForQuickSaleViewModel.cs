@@ -990,12 +990,12 @@ namespace solbeto.ViewModels
             {
                 return;
             }
-            if (!operatorValue.Equals("="))
-            {
-                Operator = operatorValue;
-            }
             if (!FirstValue.HasValue)
             {
+                if (!operatorValue.Equals("="))
+                {
+                    Operator = operatorValue;
+                }
                 FirstValue = double.TryParse(ValueNumpad, out double firstNumber) ? firstNumber : 0;
                 ValueNumpad = "";
                 return;
@@ -1020,6 +1020,10 @@ namespace solbeto.ViewModels
                 FirstValue = TotalPaid;
                 ValueNumpad = "";
                 SecondValue = null;
+            }
+            if (!operatorValue.Equals("="))
+            {
+                Operator = operatorValue;
             }
         }
 
