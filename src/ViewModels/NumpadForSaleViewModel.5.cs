@@ -538,9 +538,9 @@ namespace solbeto.ViewModels
 				{
 					BankDetail bankDetail = new BankDetail()
 					{
-						_id = SelectedBankAccount._id,
-						account_number = SelectedBankAccount.account_number,
-						bank_id = SelectedBankAccount.bank_id
+						_id = selectedEdcBank._id,
+						account_number = selectedEdcBank.account_number,
+						bank_id = selectedEdcBank.bank_id
 					};
 
 					segmentDetail.bank_detail = bankDetail;
