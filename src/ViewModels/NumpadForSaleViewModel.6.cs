@@ -654,6 +654,11 @@ namespace solbeto.ViewModels
                     return true;
                 case 1:
                     // BankTransfer
+                    if (BankType == null)
+                    {
+                        return false;
+                    }
+
                     if (BankType.Equals("QRCodeKbank"))
                     {
                         // A Kbank QR needs a merchant id, a generated transaction and an unexpired
