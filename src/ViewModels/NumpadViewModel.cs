@@ -405,6 +405,7 @@ namespace solbeto.ViewModels
                         {
                             ValueNumpad += ".";
                         }
+                        hasUserClickedAnyThing = true;
                     }
                 }
             }
@@ -438,11 +439,15 @@ namespace solbeto.ViewModels
             {
                 if (string.IsNullOrWhiteSpace(ValueNumpad))
                     ValueNumpad = "0";
-                // Fewer than two decimals: the shortened text is re-read as an invariant-culture
-                // double. For example, "12.0" becomes "12." and then 12, so the trailing dot
+                // Fewer than two decimals: outside passcode and text mode, the shortened text is
+                // re-read as an invariant-culture double. For example, "12.0" becomes "12." and then 12, so the trailing dot
                 // disappears too. "5" becomes "", which falls back to "0".
                 var newValue = ValueNumpad.Remove(ValueNumpad.Length - 1);
-                if (newValue.Length > 0 && double.TryParse(newValue, NumberStyles.Number, CultureInfo.InvariantCulture, out double dvalue))
+                if (newValue.Length > 0 && (NumpadType == NumpadType.PassCode || IsTextMode))
+                {
+                    ValueNumpad = newValue;
+                }
+                else if (newValue.Length > 0 && double.TryParse(newValue, NumberStyles.Number, CultureInfo.InvariantCulture, out double dvalue))
                 {
                     ValueNumpad = dvalue.ToString(CultureInfo.InvariantCulture);
                 }
