@@ -190,7 +190,7 @@ namespace solbeto.ViewModels
             get
             {
                 // Text that fails to parse counts as zero, so the full remaining balance shows.
-                double.TryParse(ValueNumpad, out var entered);
+                double.TryParse(ValueNumpad, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var entered);
                 var remaining = MaxAmount - entered;
                 if (remaining < 0) remaining = 0;
                 return Utility.Instance.DisplayCurrencyType(remaining, DisplayCurrencyType.symbol);
@@ -258,7 +258,7 @@ namespace solbeto.ViewModels
         private bool CanConfirm()
         {
             return SelectedOnlinePayment != null
-                && double.TryParse(ValueNumpad, out var amount) && amount > 0
+                && double.TryParse(ValueNumpad, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var amount) && amount > 0
                 && !ExceedsMax(amount);
         }
 
@@ -309,7 +309,7 @@ namespace solbeto.ViewModels
 
             // An entry above the cap is replaced by the cap and flagged rather than rejected. For
             // example, with NetTotal 50 and AllocatedAmount 20, typing 3 then 5 gives 30, not 35.
-            if (double.TryParse(candidate, out var candidateAmount) && ExceedsMax(candidateAmount))
+            if (double.TryParse(candidate, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var candidateAmount) && ExceedsMax(candidateAmount))
             {
                 IsExceedLimit = true;
                 ValueNumpad = ClampedMaxAmount().ToString(CultureInfo.InvariantCulture);
@@ -343,7 +343,7 @@ namespace solbeto.ViewModels
                     ValueNumpad = "0";
                 }
                 var value = ValueNumpad.Remove(ValueNumpad.Length - 1);
-                ValueNumpad = value.Length == 0 ? "0" : double.Parse(value).ToString();
+                ValueNumpad = value.Length == 0 ? "0" : double.Parse(value, CultureInfo.InvariantCulture).ToString();
             }
             DisplayNumber = ValueNumpad;
         }
@@ -466,7 +466,7 @@ namespace solbeto.ViewModels
             var detail = new SegmentDetail
             {
                 pay_type = (int)PaymentType.Online,
-                price = double.Parse(ValueNumpad),
+                price = double.Parse(ValueNumpad, CultureInfo.InvariantCulture),
                 timestamp = datetimeString,
                 reference_number = ReferenceNumber,
                 note = Note,
