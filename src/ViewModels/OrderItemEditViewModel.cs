@@ -417,6 +417,7 @@ namespace solbeto.ViewModels
             if (SelectedProduct != null)
             {
                 SelectedProduct.discount_type = 1;
+                DiscountType = 1;
                 SelectedProduct.cost_discount_price = 0;
                 DiscountValue = 0;
             }
@@ -426,6 +427,7 @@ namespace solbeto.ViewModels
             if (SelectedProduct != null)
             {
                 SelectedProduct.discount_type = 2;
+                DiscountType = 2;
                 SelectedProduct.cost_discount_price = 0;
                 DiscountValue = 0;
             }
