@@ -350,7 +350,7 @@ namespace solbeto.ViewModels
                     await Helper.Utility.Instance.ShowAlertDialogAsync(StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), "การเชื่อมต่อกับเครื่องหลักมีปัญหา, กรุณาทำรายการใหม่อีกครั้ง", "", PAUSE_SALE_DIALOG_HOST, null);
                     RequestClose?.Invoke(new DialogResult(ButtonResult.Cancel));
                 }
-                else if (LastTopic.Contains("get/order/request"))
+                else if (LastTopic.Contains("get/order/request") || LastTopic.Contains("/print/invoice/request") || LastTopic.Contains("/print/order/request"))
                 {
                     ShowAlertMessage("การเชื่อมต่อกับเครื่องหลักมีปัญหา, กรุณาทำรายการใหม่อีกครั้ง", StringExtenstions.Translate("DialogConfirmErrorCommonTitle"));
                 }
