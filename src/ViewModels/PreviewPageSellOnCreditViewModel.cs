@@ -168,7 +168,7 @@ namespace solbeto.ViewModels
                     order.number = number;
                     transactionData[index].order_list.Add(order);
                     number++;
-                    if (number < TransactionDataOnBill.order_list.Count)
+                    if (number <= TransactionDataOnBill.order_list.Count)
                     {
                         transactionData.Add(ObjectCopier.Clone<TransactionData>(TransactionDataOnBill));
                         totalLine = 0;
@@ -283,10 +283,10 @@ namespace solbeto.ViewModels
                     // Only the first installment of each payment group is used. Transfer and
                     // cheque share one group, crypto fills OnlineSegmentDetail, and online banking
                     // and deferred fill CreditCardSegmentDetail.
-                    var installmentAtCash = ReceiptInvoice.installments_history.Where(installment => installment.segment_type == (int)SegmentType.Cash).FirstOrDefault();
-                    var installmentAtTransferOrCheque = ReceiptInvoice.installments_history.Where(installment => installment.segment_type == (int)SegmentType.Transfer || installment.segment_type == (int)SegmentType.Cheque).FirstOrDefault();
-                    var installmentAtCrypto = ReceiptInvoice.installments_history.Where(installment => installment.segment_type == (int)SegmentType.Crypto).FirstOrDefault();
-                    var installmentAtOnlineBanking = ReceiptInvoice.installments_history.Where(installment => installment.segment_type == (int)SegmentType.OnlineBanking || installment.segment_type == (int)SegmentType.Deferred).FirstOrDefault();
+                    var installmentAtCash = ReceiptInvoice.installments_history?.Where(installment => installment.segment_type == (int)SegmentType.Cash).FirstOrDefault();
+                    var installmentAtTransferOrCheque = ReceiptInvoice.installments_history?.Where(installment => installment.segment_type == (int)SegmentType.Transfer || installment.segment_type == (int)SegmentType.Cheque).FirstOrDefault();
+                    var installmentAtCrypto = ReceiptInvoice.installments_history?.Where(installment => installment.segment_type == (int)SegmentType.Crypto).FirstOrDefault();
+                    var installmentAtOnlineBanking = ReceiptInvoice.installments_history?.Where(installment => installment.segment_type == (int)SegmentType.OnlineBanking || installment.segment_type == (int)SegmentType.Deferred).FirstOrDefault();
                     if (installmentAtCash != null)
                     {
                         // Cloned so that changes made through the bound detail never reach the
