@@ -352,13 +352,21 @@ namespace solbeto.ViewModels
             var fileName = $"log-printer{dateStr}.txt";
             var filePath = Path.Combine(LogFolder, fileName);
 
-            var result = await Task.Run(() => ParseLogFile(filePath), ct);
+            ParseResult result;
+            try
+            {
+                result = await Task.Run(() => ParseLogFile(filePath), ct);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
             if (ct.IsCancellationRequested)
                 return;
 
             _allJobs = result.Jobs;
-            JobCount = _allJobs.Count;
-            TotalPages = Math.Max(1, (int)Math.Ceiling(_allJobs.Count / (double)PAGE_SIZE));
+            JobCount = FilterJobs(_allJobs).Count;
+            TotalPages = Math.Max(1, (int)Math.Ceiling(JobCount / (double)PAGE_SIZE));
             CurrentPage = 1;
 
             if (result.FileExists)
