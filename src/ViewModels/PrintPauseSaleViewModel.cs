@@ -1180,7 +1180,7 @@ namespace solbeto.ViewModels
             try
             {
                 ShowLoading();
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(new Action(async () =>
+                await await System.Windows.Application.Current.Dispatcher.InvokeAsync(new Func<Task>(async () =>
                 {
                 if (parameters.ContainsKey("Title"))
                 {
