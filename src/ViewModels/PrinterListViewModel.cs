@@ -69,6 +69,8 @@ namespace solbeto.ViewModels
 
         DispatcherTimer debounceEvent = new DispatcherTimer();
 
+        private readonly Dictionary<string, DispatcherTimer> _toggleDebounceTimers = new Dictionary<string, DispatcherTimer>();
+
         private bool _isTicket;
         public bool IsTicket
         {
@@ -97,10 +99,18 @@ namespace solbeto.ViewModels
 
         private async void LoadPrinterList()
         {
-            this.SolveNorettings = Utility.Instance.SolveNorettings;
-            var printerList = await SQLiteHelper.Instance.GetPrinterAllAsync();
-            PrinterList = new ObservableCollection<Printer>(printerList);
-            this.AddPrinterCommand.RaiseCanExecuteChanged();
+            try
+            {
+                this.SolveNorettings = Utility.Instance.SolveNorettings;
+                var printerList = await SQLiteHelper.Instance.GetPrinterAllAsync();
+                PrinterList = new ObservableCollection<Printer>(printerList);
+                this.AddPrinterCommand.RaiseCanExecuteChanged();
+            }
+            catch (Exception ex)
+            {
+                await System.Threading.Tasks.Task.Delay(300);
+                this.ShowAlertMessage(ex.Message, StringExtenstions.Translate("DialogConfirmErrorCommonTitle"));
+            }
         }
 
         private bool OnCanAddPrinter()
@@ -170,9 +180,15 @@ namespace solbeto.ViewModels
 
         private void OnToggleEnablePrinter(Printer printer)
         {
-            // The toggle work goes through the shared debounceEvent timer with LONG_DEBOUNCE_TIME,
+            // The toggle work goes through a per-printer debounce timer with LONG_DEBOUNCE_TIME,
             // which is one second.
-            debounceEvent.Debounce(async () =>
+            var timerKey = this.GetPrinterName(printer) ?? string.Empty;
+            if (!_toggleDebounceTimers.TryGetValue(timerKey, out var toggleTimer))
+            {
+                toggleTimer = new DispatcherTimer();
+                _toggleDebounceTimers[timerKey] = toggleTimer;
+            }
+            toggleTimer.Debounce(async () =>
             {
                 var trans = SQLiteHelper.Instance.GetDBTransaction();
                 try
