@@ -931,17 +931,20 @@ namespace solbeto.ViewModels
                     if (string.IsNullOrWhiteSpace(SelectedPrinter.IpAddress))
                     {
                         ShowAlertDialog("PleaseSpecifyIpAddress".Translate(), "");
+                        trans.TryRollback();
                         return;
                     }
 
                     if (!Utility.Instance.ValidateIPv4(SelectedPrinter.IpAddress))
                     {
                         ShowAlertDialog("InvalidFormatIpAddress".Translate(), "");
+                        trans.TryRollback();
                         return;
                     }
                     if (SelectedPrinterType == 1 || SelectedPrinterType == 2)
                     {
                         ShowAlertDialog("ไม่รองรับ รูปแบบประเภทนี้", "");
+                        trans.TryRollback();
                         return;
                     }
                 }
@@ -1021,13 +1024,15 @@ namespace solbeto.ViewModels
                                 Utility.OpenUrl("https://store.example/core/package");
                             }
                         });
+                        trans.TryRollback();
                         return;
                     };
                 }
 
-                // The lookup runs after PrinterName was reassigned above, so a network printer is
-                // matched by IP and port, and a USB printer by its final name.
-                var index = GetIndexPrinterList();
+                // When adding, the lookup runs after PrinterName was reassigned above, so a network
+                // printer is matched by IP and port, and a USB printer by its final name. When
+                // updating, the printer is matched by its id.
+                var index = isUpdate ? PrinterList.FindIndex(item => item._id == SelectedPrinter._id) : GetIndexPrinterList();
                 if (isUpdate)
                 {
                     bool isUpdateAll = false;
@@ -1083,6 +1088,7 @@ namespace solbeto.ViewModels
                         {
                             ShowAlertDialog("IpAddressIsExists".Translate(), "");
                         }
+                        trans.TryRollback();
                         return;
                     }
                     else
@@ -1099,6 +1105,7 @@ namespace solbeto.ViewModels
                             {
                                 printer.isDefault = false;
                             });
+                            await SQLiteHelper.Instance.UpdatePrinterList(PrinterList, trans);
                         }
                         PrinterList.Add(SelectedPrinter);
                     }
@@ -1267,7 +1274,11 @@ namespace solbeto.ViewModels
         {
              int printerInterface = SelectedPrinterInterface;
             string printerName = SelectedPrinterName;
-            var printScale = int.Parse(PrintScale);
+            if (!int.TryParse(PrintScale, out int printScale))
+            {
+                ShowAlertDialog("ระบุสเกลเครื่องพิมพ์", "");
+                return;
+            }
             string ipAddress = SelectedPrinter.IpAddress;
             if(!int.TryParse(SelectedPrinter.Port, out int port))
             {
