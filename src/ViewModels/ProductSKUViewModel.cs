@@ -377,8 +377,8 @@ namespace solbeto.ViewModels
                 {
                     var value = r.Parameters.GetValue<double>("ValueNumpad");
                     // With show_out_of_stock off, the entered value is clamped to the range 1 to
-                    // ProductSKUCount. With it on, the value is taken as entered.
-                    if ((value <= 0) && !ShopSetting.show_out_of_stock)
+                    // ProductSKUCount. With it on, only the lower bound of 1 applies.
+                    if (value <= 0)
                     {
                         SelectedProductSKUCount = 1;
                         return;
