@@ -592,8 +592,9 @@ namespace solbeto.ViewModels
 
                 RequestClose?.Invoke(new Prism.Services.Dialogs.DialogResult(ButtonResult.OK));
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Error(e, "QueueDisplaySettingsViewModel: Error saving settings");
                 RequestClose?.Invoke(new Prism.Services.Dialogs.DialogResult(ButtonResult.Cancel));
             }
         }
