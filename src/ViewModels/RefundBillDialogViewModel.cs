@@ -26,6 +26,7 @@ namespace solbeto.ViewModels
         private readonly CancellationTokenSource _closed = new CancellationTokenSource();
 
         private RefundChannelPlan _plan;
+        private RefundChannelRow _voidingRow;
         private Func<CancelBillRequest, Task> _submitCancelAsync;
         private Shop _shop;
         private string _notifyToken;
@@ -613,6 +614,7 @@ namespace solbeto.ViewModels
             // anything is refunded, so nothing is left half done.
             bool hasSettledKbank = Rows.Any(r => r.PayType == (int)PaymentType.CreditCard
                                                  && r.IsLocked
+                                                 && !r.IsVoided
                                                  && !RefundChannelBuilder.CheckKbank(r.Segment, now).IsVoidAllowed);
             if (hasSettledKbank)
             {
@@ -754,6 +756,7 @@ namespace solbeto.ViewModels
             // them.
             needSegmentPaymentDetail = true;
             InputSegmentDetailType = row.Segment;
+            _voidingRow = row;
             // The void uses SourcePrice, the amount the payment originally took, not the Price
             // edited in the row.
             VoidAmount = row.SourcePrice;
@@ -770,13 +773,13 @@ namespace solbeto.ViewModels
         {
             Log.Information("Refund void approved => cancelling the bill");
             IsVoided = true;
-            // Mark the void as done so the chain moves on to cancelling the bill.
+            // Mark the void as done so the chain moves on to the next void or the cancel.
             foreach (RefundChannelRow row in Rows)
             {
                 row.IsFrozen = true;
-                // Only rows that chose to void on the terminal are marked voided. Rows whose box
-                // was unticked stay unvoided and are not retried.
-                if (row.CanVoidOnTerminal && row.VoidOnTerminal) row.IsVoided = true;
+                // Only the row just voided on the terminal is marked voided. Other rows keep
+                // their state, and rows whose box was unticked are not retried.
+                if (row == _voidingRow) row.IsVoided = true;
             }
             await ProceedWithRefundAsync();
         }
