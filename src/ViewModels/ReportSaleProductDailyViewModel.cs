@@ -1800,6 +1800,7 @@ namespace solbeto.ViewModels
         public void OnDialogClosed()
         {
             Utility.Instance.isInactivityPolicyTemporarilyDisabled = false;
+            timer?.Stop();
         }
 
         public async void OnDialogOpened(IDialogParameters parameters)
