@@ -286,12 +286,14 @@ namespace solbeto.ViewModels
 
         public void OnDialogClosed()
         {
+            timer.Stop();
            
         }
 
         public async void OnDialogOpened(IDialogParameters parameters)
         {
             Log.Information($"{MethodBase.GetCurrentMethod().Name} {this.GetType().Name}\n");
+            timer.Start();
 
             try
             {
