@@ -976,7 +976,7 @@ namespace solbeto.ViewModels
         /// </summary>
         private bool isBuffetAlmostExceed(PauseSale pauseSale)
         {
-            if (isBuffetExceed(pauseSale))
+            if (pauseSale.buffetTableTimeLimit <= 0 || isBuffetExceed(pauseSale))
             {
                 return false;
             }
@@ -996,6 +996,10 @@ namespace solbeto.ViewModels
         /// </summary>
         private bool isBuffetExceed(PauseSale pauseSale)
         {
+            if (pauseSale.buffetTableTimeLimit <= 0)
+            {
+                return false;
+            }
             if (pauseSale.amount == 0 && pauseSale.customer_amount == 0)
             {
                 return false;
@@ -1193,6 +1197,7 @@ namespace solbeto.ViewModels
                 _summaryRealtimeResponseEvent.Unsubscribe(_summaryRealtimeResponseToken);
             }
             _updateSubTablePauseSaleSentEvent.Unsubscribe(_updateSubTablePauseSaleToken);
+            timerLastUpdate?.Stop();
         }
 
         public async void OnDialogOpened(IDialogParameters parameters)
