@@ -171,6 +171,8 @@ namespace solbeto.ViewModels
                 // refreshes however the dialog was closed.
                 _dialogService.ShowDialogSafe("SplitSubTablesView", parameters, async _r =>
                 {
+                    try
+                    {
                     List<PauseSale> pauseSaleList = await PauseSaleHelper.Instance.GetAll();
                     MapingRenderPauseSaleList(pauseSaleList);
                     if (_r.Result == ButtonResult.OK)
@@ -248,6 +250,13 @@ namespace solbeto.ViewModels
                     else if (_r.Result == ButtonResult.Yes)
                     {
                         OnEditPauseSale();
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        _logError.Error(ex, ex.Message);
+                        await Task.Delay(300);
+                        ShowAlertMessage(ex.Message, "DialogConfirmErrorCommonTitle".Translate());
                     }
                 });
                 OnClearLatestTableNo();
