@@ -45,6 +45,7 @@ namespace solbeto.ViewModels
                 // was on the old table.
                 var actionMoveSaleSelected = ObjectCopier.Clone(SelectedPauseSale);
                 var pauseSaleFrom = ActionPauseSaleList.Where(item => item.is_selected).FirstOrDefault();
+                bool isMoved = false;
                 if (pauseSaleFrom != null)
                 {
                     try
@@ -117,6 +118,7 @@ namespace solbeto.ViewModels
                             }
                         }
                         SendTrackAnlytics("TableMove");
+                        isMoved = true;
                     }
                     catch (Exception ex)
                     {
@@ -129,6 +131,7 @@ namespace solbeto.ViewModels
 
                 // The note reads old name then new name, using the name saved before the
                 // overwrite.
+                if (isMoved)
                 _ea.GetEvent<TableChangeToPrintEvent>().Publish(new TicketMessage()
                 {
                     tableName = $"{StringExtenstions.Translate("HasMoveTable")}",
@@ -214,6 +217,9 @@ namespace solbeto.ViewModels
                     {
                         transaction.TryRollback(_log);
                         _logError.Error(e, e.Message);
+                        HideLoading();
+                        await Task.Delay(300);
+                        ShowAlertMessage(e.Message, StringExtenstions.Translate("DialogConfirmErrorCommonTitle"));
                     }
                 }
             }
