@@ -548,11 +548,6 @@ namespace solbeto.ViewModels
                     }
                 }
             }
-            else
-            {
-                // Initialize filter
-                PauseSaleGroupListCollectionView.Filter = e => true;
-            }
         }
 
         private async void SaveLastSelectedGroupId(string groupId)
