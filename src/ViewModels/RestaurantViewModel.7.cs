@@ -681,8 +681,8 @@ namespace solbeto.ViewModels
                 additionalPrintingPauseSale.staff = PauseSaleAdd.staff;
                 additionalPrintingPauseSale.actual_staff_detail = PauseSaleAdd.actual_staff_detail;
 
-                // There is no child-mode branch here. In child modes this method saves and
-                // publishes nothing, yet it still tracks analytics and opens split payment.
+                // Child modes send the added orders to the parent, as the main-table path does,
+                // and do not open split payment on the local record.
                 if (isOBLAREXParentMode() || isPrivateParentMode() || isEnableNormalMode())
                 {
                     ActionType = ActionPauseSaleType.None;
@@ -699,6 +699,31 @@ namespace solbeto.ViewModels
                     {
                         PublishPauseSaleAll(pauseSaleList);
                     }
+                }
+                else if (isOBLAREXChildMode() || isPrivateChildMode())
+                {
+                    ShowLoading();
+                    //get lattest pause sale
+                    MQTTClientRequest getOrderRequest = new MQTTClientRequest
+                    {
+                        topic = string.Format("{0}/get/order/request", pauseSale.table_no),
+                        dbname = SolveNorettings.DBName,
+                        version = Utility.Instance.Version,
+                        platform = "windows",
+                    };
+                    _ea.GetEvent<MQTTClientRequestSentEvent>().Publish(getOrderRequest);
+
+                    //send new pause sale to parent
+                    var postData = GetPauseSaleDataForMQTT(string.Format("{0}/update/order/request", newPauseSale.table_no), additionalPrintingPauseSale, new List<int>(), new List<int>());
+                    LastTopic = string.Format("{0}/get/order/request", pauseSale.table_no);
+                    LastDataForMQTT = postData;
+                    LastDataForPrint = additionalPrintingPauseSale;
+
+                    StartMQttimeout();
+                    WriteLogFiles(pauseSale, string.Format("{0}/get/order/request", pauseSale.table_no));
+
+                    SendTrackAnlytics("UpdatePauseSale");
+                    return;
                 }
 
                 SendTrackAnlytics("UpdatePauseSale");
