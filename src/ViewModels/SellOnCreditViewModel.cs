@@ -413,7 +413,7 @@ namespace solbeto.ViewModels
             try
             {
                 int dayCount = (int)(EndDate - StartDate).TotalDays + 1;
-                string startDateString = StartDate.AddDays(-(dayCount + 1)).ToString("yyyy-MM-dd");
+                string startDateString = StartDate.AddDays(-dayCount).ToString("yyyy-MM-dd");
                 string endDateString = EndDate.AddDays(-dayCount).ToString("yyyy-MM-dd");
                 string type = GetFilterType(SelectedFilterSellOnCredit);
                 await LoadData(type, true, startDateString, endDateString);
@@ -430,7 +430,7 @@ namespace solbeto.ViewModels
             try
             {
                 int dayCount = (int)(EndDate - StartDate).TotalDays + 1;
-                string startDateString = StartDate.AddDays(dayCount - 1).ToString("yyyy-MM-dd");
+                string startDateString = StartDate.AddDays(dayCount).ToString("yyyy-MM-dd");
                 string endDateString = EndDate.AddDays(dayCount).ToString("yyyy-MM-dd");
                 // The cast truncates toward zero, so the end is capped at today only when the
                 // projected end is at least a full day past now.
@@ -539,6 +539,7 @@ namespace solbeto.ViewModels
 
         private bool _isRefreshing;
         private bool _isDialogClosed;
+        private int _loadDataVersion;
 
         /// <summary>
         /// Refreshes are skipped while one is running or after the dialog has closed, so alert
@@ -757,6 +758,7 @@ namespace solbeto.ViewModels
         /// </summary>
         private async Task LoadData(string type, bool useLoading = true, string _tmpStartDate = null, string _tmpEndDate = null)
         {
+            int loadVersion = ++_loadDataVersion;
             try
             {
                 if (useLoading)
@@ -802,7 +804,9 @@ namespace solbeto.ViewModels
                 }
                 else if (type.Equals("customs"))
                 {
-                    startDateString = StartDate.AddDays(-1).ToString("yyyy-MM-dd");
+                    // Adding 7 hours maps both a picked day at 00:00 and a stored 17:00
+                    // boundary of the previous day onto the same picked day.
+                    startDateString = StartDate.AddHours(7).AddDays(-1).ToString("yyyy-MM-dd");
                     endDateString = EndDate.ToString("yyyy-MM-dd");
                 }
                 // Each selected day D is sent as 17:00:00 on D-1 through 16:59:59 on D, which is
@@ -840,6 +844,14 @@ namespace solbeto.ViewModels
                 // lands at or before now.
                 CanNextDate = (DateTime.Now - StartDate.AddDays(dayCount)).TotalDays >= 0;
                 InfoResponseList<TaxInvoiceUsingTransactionHistory> response = await _repository.LoadSellOnCreditListAsync(paginationConfig);
+                if (loadVersion != _loadDataVersion)
+                {
+                    if (useLoading)
+                    {
+                        HideLoading();
+                    }
+                    return;
+                }
                 // The tracking context leaves out page and page size, so paging within one filter
                 // keeps the remembered balances. Any change of status, filter type, dates or
                 // search resets them.
@@ -1698,10 +1710,17 @@ namespace solbeto.ViewModels
         /// </summary>
         private async void OnReorderFromHistoryCommand(TaxInvoiceUsingTransactionHistory taxInvoice)
         {
-            DialogParameters parameters = new DialogParameters();
-            TransactionData transaction = await _repository.LoadTransactionByIDAsync(taxInvoice.transaction._id);
-            parameters.Add("ReorderTransaction", transaction);
-            RequestClose?.Invoke(new DialogResult(ButtonResult.OK, parameters));
+            try
+            {
+                DialogParameters parameters = new DialogParameters();
+                TransactionData transaction = await _repository.LoadTransactionByIDAsync(taxInvoice.transaction._id);
+                parameters.Add("ReorderTransaction", transaction);
+                RequestClose?.Invoke(new DialogResult(ButtonResult.OK, parameters));
+            }
+            catch (Exception ex)
+            {
+                ShowAlertMessage(ex.Message, "DialogConfirmErrorCommonTitle".Translate());
+            }
         }
         /// <summary>
         /// Cancel is refused when the shop's VAT registration differs from the bill's, and for
@@ -1718,9 +1737,19 @@ namespace solbeto.ViewModels
                         ShowAlertMessage("ไม่สามารถยกเลิกได้ เนื่องจากรายการนี้ยังชำระเงินไม่ครบ", "");
                         return;
                     }
-                    ShowLoading();
-                    TransactionData transactionData = await _repository.LoadTransactionByIDAsync(taxInvoice.transaction._id);
-                    HideLoading();
+                    TransactionData transactionData;
+                    try
+                    {
+                        ShowLoading();
+                        transactionData = await _repository.LoadTransactionByIDAsync(taxInvoice.transaction._id);
+                        HideLoading();
+                    }
+                    catch (Exception ex)
+                    {
+                        HideLoading();
+                        ShowAlertMessage(ex.Message, "DialogConfirmErrorCommonTitle".Translate());
+                        return;
+                    }
                     // ConfirmCancelBill builds the new note from taxInvoice.note, so the
                     // transaction comment is copied in first.
                     taxInvoice.note = transactionData.comment;
