@@ -443,13 +443,13 @@ namespace solbeto.ViewModels
 		}
 
 		/// <summary>
-		/// Renames the first AmountTable entries to "1", "2", …. TitleTableList must hold at least
-		/// that many items. Changes stay in memory until Save.
+		/// Renames the first AmountTable entries to "1", "2", …. Only as many entries as
+		/// TitleTableList holds are renamed. Changes stay in memory until Save.
 		/// </summary>
 		void OnReset()
         {
 			int amountTable = SolveNorettings.AmountTable;
-			for (var index = 0; index < amountTable; index++)
+			for (var index = 0; index < amountTable && index < TitleTableList.Count; index++)
 			{
 				string name = $"{index + 1}";
 				int nameLength = Utility.Instance.GetTitleTableNameLength(name);
