@@ -159,41 +159,67 @@ namespace solbeto.ViewModels
 			}
 		}
 
+		// The printed ticket view shows MessageTicket, so tickets print one at a time: the next
+		// ticket is set only after the printers have taken the current one.
+		private readonly System.Threading.SemaphoreSlim _ticketPrintLock = new System.Threading.SemaphoreSlim(1, 1);
+
 		private async void TableChangeToPrintReceived(TicketMessage messageTicket)
 		{
-			MessageTicket = messageTicket;
-			await Task.Delay(300);
-			// A ticket naming a printer goes only to that printer, and only if it is enabled with
-			// pause-sale printing on. Without one, every enabled pause-sale printer that also
-			// prints table events is used.
-			List<global::solbeto.Model.Printer> printerTickets = (from printer in PrinterList
-				where (messageTicket.printer != null) ? (printer.isEnablePrinter && printer.isEnablePauseSale && messageTicket.printer._id.Equals(printer._id)) : (printer.isEnablePrinter && printer.isEnablePauseSale && printer.isEnablePrintTableEvent)
-				select printer).ToList();
-			// Returns before ticket contents are built, so nothing is prepared when no printer
-			// matches.
-			if (printerTickets.Count == 0)
+			await _ticketPrintLock.WaitAsync();
+			try
 			{
-				return;
+				MessageTicket = messageTicket;
+				await Task.Delay(300);
+				// A ticket naming a printer goes only to that printer, and only if it is enabled with
+				// pause-sale printing on. Without one, every enabled pause-sale printer that also
+				// prints table events is used.
+				List<global::solbeto.Model.Printer> printerTickets = (from printer in PrinterList
+					where (messageTicket.printer != null) ? (printer.isEnablePrinter && printer.isEnablePauseSale && messageTicket.printer._id.Equals(printer._id)) : (printer.isEnablePrinter && printer.isEnablePauseSale && printer.isEnablePrintTableEvent)
+					select printer).ToList();
+				// Returns before ticket contents are built, so nothing is prepared when no printer
+				// matches.
+				if (printerTickets.Count == 0)
+				{
+					return;
+				}
+				SetupTicketContentsForPrint();
+				// Waits the configured debounce in seconds, then prints on all matched printers in
+				// parallel and awaits them together.
+				await Task.Delay(TimeSpan.FromSeconds(_technicalPrinterConfiguration.debounce));
+				List<Task> tasks = new List<Task>();
+				printerTickets.ForEach(delegate(global::solbeto.Model.Printer printer)
+				{
+					tasks.Add(OnPrintTicketAsync(printer));
+				});
+				await Task.WhenAll(tasks);
 			}
-			SetupTicketContentsForPrint();
-			// Waits the configured debounce in seconds, then prints on all matched printers in
-			// parallel and awaits them together.
-			await Task.Delay(TimeSpan.FromSeconds(_technicalPrinterConfiguration.debounce));
-			List<Task> tasks = new List<Task>();
-			printerTickets.ForEach(delegate(global::solbeto.Model.Printer printer)
+			finally
 			{
-				tasks.Add(OnPrintTicketAsync(printer));
-			});
-			await Task.WhenAll(tasks);
+				_ticketPrintLock.Release();
+			}
 		}
 
 		private async void MessageTicketReceived(TicketMessage messageTicket)
 		{
-			MessageTicket = messageTicket;
-			await Task.Delay(300);
-			// MessageTicket is read after the delay, so a ticket arriving within the 300 ms
-			// replaces the first, and both calls print the last one stored.
-			OnPrintTicketList(MessageTicket);
+			await PrintTicketMessageAsync(messageTicket);
+		}
+
+		/// <summary>
+		/// Holds the ticket lock until the printers have printed this ticket.
+		/// </summary>
+		private async Task PrintTicketMessageAsync(TicketMessage messageTicket)
+		{
+			await _ticketPrintLock.WaitAsync();
+			try
+			{
+				MessageTicket = messageTicket;
+				await Task.Delay(300);
+				await OnPrintTicketList(messageTicket);
+			}
+			finally
+			{
+				_ticketPrintLock.Release();
+			}
 		}
 
 		private void ChangeLanguageToFrontEnd(string lang)

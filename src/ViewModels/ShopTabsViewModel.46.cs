@@ -287,7 +287,7 @@ public partial class ShopTabsViewModel : BindableBase, INavigationAware, IRegion
         };
     }
 
-    private async void OnPrintTicketList(TicketMessage messageTicket)
+    private async Task OnPrintTicketList(TicketMessage messageTicket)
     {
         // When the message names a printer, only that printer is used, matched by _id. Otherwise
         // every enabled printer with pause sale turned on is used.
