@@ -116,9 +116,10 @@ namespace solbeto.ViewModels
                 {
                     isActivePromotion = true;
                 }
-                // Both the start date and the anchored start time must lie after now, and the
-                // promotion must run today.
-                return (item.startDate >= currentDate && item.startDateTime > currentDate) && isActivePromotion;
+                // The anchored start time must lie after now, and the promotion must run today.
+                // The start date must also lie after now, unless the promotion has active days and
+                // its date range has not ended.
+                return ((item.startDate >= currentDate || (item.promotion.days_active != null && item.endDate >= DateTime.Today)) && item.startDateTime > currentDate) && isActivePromotion;
             });
 
             var expirePromotionsTemp = prepareActivePromotionList.OrderBy(item => item.endDateTime).Select(item => item);
