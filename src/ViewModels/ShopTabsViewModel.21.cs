@@ -33,7 +33,7 @@ namespace solbeto.ViewModels
         private void OnViewPromotionDetail(Promotion promotion)
         {
             // can select only 1 promotion buffet at a time
-            if (SelectedBuffetPromotionId != null && promotion._id != SelectedBuffetPromotionId && !promotion.type._id.Equals("62be72a2611ab84d5b10c0ed"))
+            if (SelectedBuffetPromotionId != null && promotion._id != SelectedBuffetPromotionId && !(promotion.type != null && promotion.type._id.Equals("62be72a2611ab84d5b10c0ed")))
             {
                 notifier.ShowWarning("มีการเลือก Buffet ไปแล้วก่อนหน้านี้");
                 return;
