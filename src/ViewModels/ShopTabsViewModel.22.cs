@@ -425,7 +425,7 @@ namespace solbeto.ViewModels
 
         private void DispatcherTimeoutNextPromotion()
         {
-            timeoutNextPromotion = new DispatcherTimer(new TimeSpan(0, 0, 0, 30, 0), DispatcherPriority.Background, TimeoutNextPromotion_Tick, Dispatcher.CurrentDispatcher);
+            timeoutNextPromotion = new DispatcherTimer(new TimeSpan(0, 0, 0, 1, 0), DispatcherPriority.Background, TimeoutNextPromotion_Tick, Dispatcher.CurrentDispatcher);
             // Timers are created disabled. StartNextPromotionTimeout sets the remaining value
             // first and then starts the timer.
             timeoutNextPromotion.IsEnabled = false;
@@ -433,7 +433,7 @@ namespace solbeto.ViewModels
 
         private void DispatcherTimeoutExpirePromotion()
         {
-            timeoutExpirePromotion = new DispatcherTimer(new TimeSpan(0, 0, 0, 30, 0), DispatcherPriority.Background, TimeoutExpirePromotion_Tick, Dispatcher.CurrentDispatcher);
+            timeoutExpirePromotion = new DispatcherTimer(new TimeSpan(0, 0, 0, 1, 0), DispatcherPriority.Background, TimeoutExpirePromotion_Tick, Dispatcher.CurrentDispatcher);
             timeoutExpirePromotion.IsEnabled = false;
         }
 
