@@ -169,12 +169,16 @@ namespace solbeto.ViewModels
                     if (path.Length > 0)
                     {
                         // When the source file is missing, the entry stays at the head and its
-                        // count is not raised.
+                        // count is raised.
                         if (System.IO.File.Exists(path[0]))
                         {
                             _logError.Information(path[0] + " === " + path[1]);
                             System.IO.File.Move(path[0], path[1]);
                             MoveFileCCTVList.Remove(moveFileCCTV);
+                        }
+                        else
+                        {
+                            moveFileCCTV.value = $"{int.Parse(moveFileCCTV.value) + 1}";
                         }
                     }
 
@@ -569,10 +573,10 @@ namespace solbeto.ViewModels
 
                 trans.Commit();
             }
-            catch (Exception)
+            catch (Exception err)
             {
                 trans.TryRollback(_logError);
-                throw;
+                _logError.Error(err, err.Message);
             }
         }
 
@@ -622,10 +626,10 @@ namespace solbeto.ViewModels
 
                 trans.Commit();
             }
-            catch (Exception)
+            catch (Exception err)
             {
                 trans.TryRollback(_logError);
-                throw;
+                _logError.Error(err, err.Message);
             }
         }
 
