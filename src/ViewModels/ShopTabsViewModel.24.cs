@@ -97,18 +97,18 @@ namespace solbeto.ViewModels
                                                 }
                                                 else
                                                 {
-                                                    stock = stock.Subtract(orderLine.unit).ToDouble();
                                                     string status = orderLine.alert.Find(alertStatus => alertStatus.Equals(ActionKitchenType.Cancel.Value));
                                                     // A line already flagged as cancelled is not counted
                                                     // against the stock a second time and is not written
                                                     // again.
                                                     if (status == null)
                                                     {
+                                                        stock = stock.Subtract(orderLine.unit).ToDouble();
                                                         orderLine.alert.Clear();
                                                         orderLine.alert.Add(ActionKitchenType.Cancel.Value);
-                                                        List<OrderAlert> lstalert = kitchenOrderTable.alert.Select(item => new OrderAlert()
+                                                        List<OrderAlert> lstalert = orderLine.alert.Select(item => new OrderAlert()
                                                         {
-                                                            alertId = kitchenOrderTable.id,
+                                                            alertId = orderLine.orderLineId,
                                                             name = item
                                                         }).ToList();
                                                         await SQLiteHelper.Instance.UpdateOrderAlertList(new List<string>() { orderLine.orderLineId }, lstalert, trans);
@@ -507,6 +507,10 @@ namespace solbeto.ViewModels
                     // The term is used only to scan a barcode against the freshly loaded products.
                     // Loading is hidden before that scan.
                     await OnScanBarcodeAddProductToOrderListAsync(term);
+                }
+                else
+                {
+                    HideLoading();
                 }
             }
             catch (Exception ex)
