@@ -605,7 +605,7 @@ namespace solbeto.ViewModels
                 d.Add("TableName", TmpPauseSale.name);
             }
             else
-            if (PauseSaleWaitUpdate.name != null && !string.IsNullOrWhiteSpace(PauseSaleWaitUpdate.name))
+            if (PauseSaleWaitUpdate != null && !string.IsNullOrWhiteSpace(PauseSaleWaitUpdate.name))
             {
                 string tableName = PauseSaleWaitUpdate.name;
                 if (Utility.Instance.latestSubTableNo != null && Utility.Instance.latestSubTableNo != "-1")
