@@ -308,14 +308,14 @@ public partial class ShopTabsViewModel : BindableBase, INavigationAware, IRegion
     /// </summary>
     bool isAtStoreComment()
     {
-        return ReceiptComment.Equals("At Store") || ReceiptComment.Equals("ทานที่ร้าน")
-            || ReceiptComment.Equals(TemplatePauseSale.quick_note_one.value);
+        return ReceiptComment != null && (ReceiptComment.Equals("At Store") || ReceiptComment.Equals("ทานที่ร้าน")
+            || ReceiptComment.Equals(TemplatePauseSale.quick_note_one.value));
     }
 
     bool isTakeHomeComment()
     {
-        return ReceiptComment.Equals("Take Home") || ReceiptComment.Equals("สั่งกลับบ้าน")
-            || ReceiptComment.Equals(TemplatePauseSale.quick_note_two.value);
+        return ReceiptComment != null && (ReceiptComment.Equals("Take Home") || ReceiptComment.Equals("สั่งกลับบ้าน")
+            || ReceiptComment.Equals(TemplatePauseSale.quick_note_two.value));
     }
 
     /// <summary>
