@@ -91,7 +91,18 @@ namespace solbeto.ViewModels
                         // Devices cannot switch the buffet package of an open table. The whole
                         // update is refused when both sides have a package and they differ.
                         ToastMessage("คำสั่งยกเลิกเพราะเครื่องลูกมีการเปลี่ยน Buffet package จาก " + pauseSaleDB.selected_buffet_promotion_title + " เป็น " + pauseSaleClient.selected_buffet_promotion_title, true, "success");
-                        _ea.GetEvent<MQTTOrderResponseOldVersionSentEvent>().Publish(responseList);
+                        if (!string.IsNullOrWhiteSpace(topic))
+                        {
+                            _ea.GetEvent<MQTTResponseSentEvent<object>>().Publish(new MQTTTResponse<object>()
+                            {
+                                topic = topic.Replace("request", "response"),
+                                transaction_id = responseList.transaction_id,
+                            });
+                        }
+                        else
+                        {
+                            _ea.GetEvent<MQTTOrderResponseOldVersionSentEvent>().Publish(responseList);
+                        }
                         return;
                     }
 
