@@ -225,7 +225,8 @@ namespace solbeto.ViewModels
                                     // In .NET Framework, File.Move throws if a file with the sale
                                     // code already exists in the output folder.
                                     File.Move(fileName, newFileName);
-                                    TmpVideoFileName = "";
+                                    if (Path.Combine(CCTVSetting.outputPath, TmpVideoFileName + ".mp4") == fileName)
+                                        TmpVideoFileName = "";
                                     saveCCTVHistoryAsync(code, newFileName);
                                 }
                             }
@@ -294,7 +295,8 @@ namespace solbeto.ViewModels
                                 {
                                     _logError.Information(fileName + " === " + newFileName);
                                     File.Move(fileName, newFileName);
-                                    TmpVideoFileName = "";
+                                    if (Path.Combine(CCTVSetting.outputPath, TmpVideoFileName + ".mp4") == fileName)
+                                        TmpVideoFileName = "";
                                     saveCCTVHistoryAsync(code, newFileName);
                                 }
                             }
@@ -350,17 +352,27 @@ namespace solbeto.ViewModels
                 {
                     Task.Run(async () =>
                     {
-                        var fileName = Path.Combine(CCTVSetting.outputPath, TmpVideoFileName + ".mp4");
-                        // Stop before deleting so the player no longer holds the file. The delay
-                        // below gives it time to release the file.
-                        videoPlayer?.Stop();
-                        if (File.Exists(fileName))
+                        try
                         {
-                            await Task.Delay(2000);
-                            File.Delete(fileName);
-                            // Both fields are reset only when the file existed. Otherwise
-                            // StartTimestamp keeps its value, and StartCameraVideoRecording will
-                            // not start a new clip while it is non-empty.
+                            var fileName = Path.Combine(CCTVSetting.outputPath, TmpVideoFileName + ".mp4");
+                            // Stop before deleting so the player no longer holds the file. The delay
+                            // below gives it time to release the file.
+                            videoPlayer?.Stop();
+                            if (File.Exists(fileName))
+                            {
+                                await Task.Delay(2000);
+                                File.Delete(fileName);
+                                // Both fields are reset only when the file existed or the delete
+                                // failed. Otherwise StartTimestamp keeps its value, and
+                                // StartCameraVideoRecording will not start a new clip while it is
+                                // non-empty.
+                                TmpVideoFileName = "";
+                                StartTimestamp = "";
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            _logError.Error(ex, ex.Message);
                             TmpVideoFileName = "";
                             StartTimestamp = "";
                         }
