@@ -58,7 +58,7 @@ namespace solbeto.ViewModels
             {
                 // The held sale that still has products decides the table name. TmpPauseSale is
                 // checked before PauseSaleWaitUpdate.
-                transaction.table_name = !string.IsNullOrWhiteSpace(TmpPauseSale.product_list) ? TmpPauseSale.name : PauseSaleWaitUpdate.name;
+                transaction.table_name = !string.IsNullOrWhiteSpace(TmpPauseSale.product_list) ? TmpPauseSale.name : PauseSaleWaitUpdate?.name;
 
                 if (isUseServiceCharge)
                 {
@@ -81,7 +81,7 @@ namespace solbeto.ViewModels
                     var service_time = Utility.Instance.GetDurationBetweenDateTime(DateTime.Parse(TmpPauseSale.createAt), DateTime.Now);
 
                     // Receive and service times are added only for the eat-in notes listed here.
-                    bool isShowTime = TmpPauseSale.note.Equals("At Store") || TmpPauseSale.note.Equals("ทานที่ร้าน") || TmpPauseSale.note.Equals(TemplatePauseSale.quick_note_one.value);
+                    bool isShowTime = TmpPauseSale.note != null && (TmpPauseSale.note.Equals("At Store") || TmpPauseSale.note.Equals("ทานที่ร้าน") || TmpPauseSale.note.Equals(TemplatePauseSale.quick_note_one.value));
 
                     var tmpQueueText = isShowTime ? $" \n{TemplatePauseSale.create_time.value}: {receive_time} \n{TemplatePauseSale.service_time.value}: {service_time}\n{TmpPauseSale.customer_amount} ท่าน" : "";
 
@@ -90,14 +90,14 @@ namespace solbeto.ViewModels
                     transaction.comment = isEnableReceiptNoteRestaurant ? $"{ReceiptComment} | {TemplatePauseSale.table.value} {tableText} #{TmpPauseSale.increment_number}{tmpQueueText}" : ReceiptComment;
                     transaction.start_timestamp = TmpPauseSale.createAt;
                 }
-                else if (!string.IsNullOrWhiteSpace(PauseSaleWaitUpdate.product_list))
+                else if (PauseSaleWaitUpdate != null && !string.IsNullOrWhiteSpace(PauseSaleWaitUpdate.product_list))
                 {
                     var enablePrinter = PrinterList.Where(printer => printer.isEnablePrinter && (printer.isEnableReceipt || printer.isDefault))?.FirstOrDefault();
                     var isEnableReceiptNoteRestaurant = enablePrinter?.isEnableReceiptNoteRestaurant ?? true;
                     var receive_time = DateTime.Parse(PauseSaleWaitUpdate.createAt).ToString("HH:mm:ss", new CultureInfo("en-US"));
                     var service_time = Utility.Instance.GetDurationBetweenDateTime(DateTime.Parse(PauseSaleWaitUpdate.createAt), DateTime.Now);
 
-                    bool isShowTime = PauseSaleWaitUpdate.note.Equals("At Store") || PauseSaleWaitUpdate.note.Equals("ทานที่ร้าน") || PauseSaleWaitUpdate.note.Equals(TemplatePauseSale.quick_note_one.value);
+                    bool isShowTime = PauseSaleWaitUpdate.note != null && (PauseSaleWaitUpdate.note.Equals("At Store") || PauseSaleWaitUpdate.note.Equals("ทานที่ร้าน") || PauseSaleWaitUpdate.note.Equals(TemplatePauseSale.quick_note_one.value));
 
                     var tmpQueueText = isShowTime ? $" \n{TemplatePauseSale.create_time.value}: {receive_time} \n{TemplatePauseSale.service_time.value}: {service_time}\n{PauseSaleWaitUpdate.customer_amount} ท่าน" : "";
 
@@ -147,7 +147,7 @@ namespace solbeto.ViewModels
 
                 if (newOrder.status_topping && newOrder.topping_in_order.Count > 0)
                 {
-                    var items = newOrder.topping_in_order.Select((item) => JsonConvert.DeserializeObject<ProductToppingForTransaction>(JsonConvert.SerializeObject(item)));
+                    var items = newOrder.topping_in_order.Select((item) => JsonConvert.DeserializeObject<ProductToppingForTransaction>(JsonConvert.SerializeObject(item))).ToList();
                     newOrder.topping_in_order.Clear();
                     items.ForEach((item) =>
                     {
@@ -257,7 +257,7 @@ namespace solbeto.ViewModels
                     }
                     PointHistoryList.ForEach(point =>
                     {
-                        SelectedMember.point_history.Add(point);
+                        SelectedMember.point_history?.Add(point);
                     });
                     SelectedMember.point_value = memberPointValue.ToDouble();
 
