@@ -603,7 +603,7 @@ namespace solbeto.ViewModels
                     // the same serial cannot be added twice in this session.
                     BaseProductList[indexFoundedProduct].serial_numbers.RemoveAt(SerialIndex);
                     BaseProductList[indexFoundedProduct].stock = BaseProductList[indexFoundedProduct].stock.Subtract(1).ToDouble();
-                    objTotalSelectedStock = BaseProductList[indexFoundedProduct].selected_stock.Addition(1).ToDouble();
+                    objTotalSelectedStock = BaseProductList[indexFoundedProduct].selected_stock = BaseProductList[indexFoundedProduct].selected_stock.Addition(1).ToDouble();
 
                     // Each serial gets its own order line with quantity 1 and a new order_id.
                     productClonedForSerial = ObjectCopier.Clone(product);
