@@ -642,10 +642,11 @@ namespace solbeto.ViewModels
                                 // The ceiling for this line is the shelf stock plus what the line
                                 // already holds, because those units were taken off the shelf when
                                 // they were ordered. For example, shelf 4 plus order 2 gives 6, so
-                                // entering 7 warns and stops unless allow_sell_out_of_stock is on.
+                                // entering 7 warns and stops unless allow_sell_out_of_stock is on
+                                // or the product has unlimited stock.
                                 var stockTotal = BaseProductList[indexProduct].stock.Addition(OrderProductList[indexOrder].stock).ToDouble();
 
-                                if (stockByNumpad > stockTotal && !ShopSetting.allow_sell_out_of_stock)
+                                if (stockByNumpad > stockTotal && !ShopSetting.allow_sell_out_of_stock && !newProduct.unlimited_stock)
                                 {
                                     notifier.ShowWarning("ProductOutOfStockAlert".Translate());
                                     return;
