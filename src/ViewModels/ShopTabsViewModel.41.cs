@@ -150,9 +150,9 @@ namespace solbeto.ViewModels
                         order.price = BaseProductList[itemIndex].price.Addition(order.total_topping_price).ToDouble();
                         order.cost = BaseProductList[itemIndex].cost;
 
-                        order.cost_discount_price = order.cost_discount_price;
-                        order.discount_status = order.discount_status;
-                        order.discount_type = order.discount_type;
+                        order.cost_discount_price = BaseProductList[itemIndex].cost_discount_price;
+                        order.discount_status = BaseProductList[itemIndex].discount_status;
+                        order.discount_type = BaseProductList[itemIndex].discount_type;
                     }
 
                     // The special price and the before-update snapshots start from the refreshed
