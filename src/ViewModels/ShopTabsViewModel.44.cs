@@ -109,12 +109,12 @@ namespace solbeto.ViewModels
             {
                 // The note matches either fixed label, in English or Thai, or the template's first
                 // quick note. It is then stored as the template's value.
-                if (TmpPauseSale.note.Equals("At Store") || TmpPauseSale.note.Equals("ทานที่ร้าน") || TmpPauseSale.note.Equals(TemplatePauseSale.quick_note_one.value))
+                if (TmpPauseSale.note != null && (TmpPauseSale.note.Equals("At Store") || TmpPauseSale.note.Equals("ทานที่ร้าน") || TmpPauseSale.note.Equals(TemplatePauseSale.quick_note_one.value)))
                 {
                     NoteRestaurantType = 1;
                     ReceiptComment = TemplatePauseSale.quick_note_one.value;
                 }
-                else if (TmpPauseSale.note.Equals("Take Home") || TmpPauseSale.note.Equals("สั่งกลับบ้าน") || TmpPauseSale.note.Equals(TemplatePauseSale.quick_note_two.value))
+                else if (TmpPauseSale.note != null && (TmpPauseSale.note.Equals("Take Home") || TmpPauseSale.note.Equals("สั่งกลับบ้าน") || TmpPauseSale.note.Equals(TemplatePauseSale.quick_note_two.value)))
                 {
                     NoteRestaurantType = 2;
                     ReceiptComment = TemplatePauseSale.quick_note_two.value;
