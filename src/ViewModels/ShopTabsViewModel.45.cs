@@ -647,7 +647,7 @@ namespace solbeto.ViewModels
                     };
 
                     labelStickerList.Add(label);
-                    if (isEnableDigitalScale) break; // else add qty stickers
+                    if (isEnableDigitalScale) { seq++; break; } // else add qty stickers
 
                     i++;
                     seq++;
