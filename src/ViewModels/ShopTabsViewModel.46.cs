@@ -472,7 +472,8 @@ public partial class ShopTabsViewModel : BindableBase, INavigationAware, IRegion
 
         lock (_failedPrintersLock)
         {
-            _pendingDialogHandlers--;
+            if (_pendingDialogHandlers > 0)
+                _pendingDialogHandlers--;
             // Only the last handler to finish waiting shows the dialog, if the failed list is non-empty
             if (_pendingDialogHandlers == 0 && !_isRetryDialogShowing && _failedPrinters.Count > 0)
             {
@@ -580,12 +581,13 @@ public partial class ShopTabsViewModel : BindableBase, INavigationAware, IRegion
                                 // User clicked "Yes" - remove from list FIRST
                                 lock (_failedPrintersLock)
                                 {
-                                    // The list and flags are reset before the retries start. A
+                                    // The entries shown in this dialog and the flags are reset
+                                    // before the retries start. A
                                     // retry that fails inside its own print method goes back
                                     // through HandlePrinterConnectionErrorAsync, and this reset
                                     // lets it build a fresh dialog instead of being dropped while
                                     // this one is still marked as showing.
-                                    _failedPrinters.Clear();
+                                    _failedPrinters.RemoveAll(p => currentFailedPrinters.Contains(p));
                                     _isRetryDialogShowing = false;
                                     _pendingDialogHandlers = 0;
                                 }
@@ -655,7 +657,7 @@ public partial class ShopTabsViewModel : BindableBase, INavigationAware, IRegion
                                         {
                                             _failedPrinters.Add(failed);
                                         }
-                                        _isRetryDialogShowing = false; // Allow new dialog
+                                        _isRetryDialogShowing = true; // The dialog is shown again below
                                     }
 
                                     // Show dialog again
@@ -705,10 +707,25 @@ public partial class ShopTabsViewModel : BindableBase, INavigationAware, IRegion
                                 // Reset state
                                 lock (_failedPrintersLock)
                                 {
-                                    _failedPrinters.Clear();
+                                    _failedPrinters.RemoveAll(p => currentFailedPrinters.Contains(p));
                                     _isRetryDialogShowing = false;
                                     _pendingDialogHandlers = 0;
                                 }
+                            }
+
+                            // Printers that failed while this dialog was open get their own dialog.
+                            bool showRemaining = false;
+                            lock (_failedPrintersLock)
+                            {
+                                if (_pendingDialogHandlers == 0 && !_isRetryDialogShowing && _failedPrinters.Count > 0)
+                                {
+                                    _isRetryDialogShowing = true;
+                                    showRemaining = true;
+                                }
+                            }
+                            if (showRemaining)
+                            {
+                                ShowFailedPrintersRetryDialogAsync();
                             }
 
                             // The last failing handler awaits this result, so its call returns
