@@ -317,7 +317,7 @@ namespace solbeto.ViewModels
                     productFirst = OrderProductList.Where(order =>
                     {
                         string orderID = findKeyOrderedDictionary(order);
-                        return orderID.Equals(idOrderFirst);
+                        return string.Equals(orderID, idOrderFirst);
                     }).FirstOrDefault();
                 }
                 OrderDict.Clear();
