@@ -504,21 +504,28 @@ namespace solbeto.ViewModels
 
         private (decimal, decimal) findMatchLevel(decimal qty, List<PromotionDiscount> promotionLevels, decimal accDiscount, decimal promotionQty)
         {
+            decimal bestDiscount = accDiscount;
+            decimal bestQty = promotionQty;
             promotionLevels.ForEach(level =>
                 {
                     if (qty >= level.qty.ToDecimal())
                     {
                         decimal countableQty = Math.Floor(qty.Divide(level.qty));
-                        accDiscount = level.discount.Multiply(countableQty);
-                        promotionQty = level.qty.Multiply(countableQty).Addition(promotionQty);
+                        decimal levelDiscount = level.discount.Multiply(countableQty).Addition(accDiscount);
+                        decimal levelQty = level.qty.Multiply(countableQty).Addition(promotionQty);
                         decimal remainQty = qty.Modulus(level.qty);
                         if (remainQty != 0)
                         {
-                            findMatchLevel(remainQty, promotionLevels, accDiscount, promotionQty);
+                            (levelDiscount, levelQty) = findMatchLevel(remainQty, promotionLevels, levelDiscount, levelQty);
+                        }
+                        if (levelDiscount > bestDiscount)
+                        {
+                            bestDiscount = levelDiscount;
+                            bestQty = levelQty;
                         }
                     }
                 });
-            return (accDiscount, promotionQty);
+            return (bestDiscount, bestQty);
         }
 
         /// <summary>
