@@ -253,7 +253,7 @@ namespace solbeto.ViewModels
                     if (pauseSaleFrom == null)
                     {
                         ToastMessage("ไม่สามารถรวมโต๊ะได้ กรุณาลองใหม่อีกครั้ง", true, "error");
-                        return;
+                        continue;
                     }
 
                     customerAmount += pauseSaleFrom.customer_amount;
@@ -541,10 +541,11 @@ namespace solbeto.ViewModels
                 {
                     var requestDataDict = new Dictionary<string, string>();
                     var discountExtraList = new List<DiscountExtra>();
-                    ShopHelper.Instance.HandleRestoreDiscountCoupon(pauseSaleDB.discount_coupon, PromotionList, discountExtraList, requestDataDict);
+                    var promotionList = ObjectCopier.Clone(PromotionList);
+                    ShopHelper.Instance.HandleRestoreDiscountCoupon(pauseSaleDB.discount_coupon, promotionList, discountExtraList, requestDataDict);
                     var merchantFee = Utility.Instance.DeserializeObject<MerchantFeeData>(pauseSaleDB.merchant_fee);
 
-                    var rawSummaryReceipt = ShopHelper.Instance.GetRawSummaryReceipt(pauseSaleDB, productDBList, PromotionList, discountExtraList, SolveNorettings, ShopSetting, false, RelationPriceParentDict, RelationPriceDict, MerchantFeeList, merchantFee);
+                    var rawSummaryReceipt = ShopHelper.Instance.GetRawSummaryReceipt(pauseSaleDB, productDBList, promotionList, discountExtraList, SolveNorettings, ShopSetting, false, RelationPriceParentDict, RelationPriceDict, MerchantFeeList, merchantFee);
                     var summaryReceipt = ShopHelper.Instance.GetSummaryReceipt(rawSummaryReceipt);
                     var newPauseSale = ShopHelper.Instance.GetNewPauseSale(pauseSaleDB, productDBList, summaryReceipt, false, null);
 
