@@ -372,6 +372,8 @@ namespace solbeto.ViewModels
 
         private async void ReceiveManageTable(InfoResponseMQTTList<PauseSale> responseList, string topic = "")
         {
+            try
+            {
             if (responseList.data.Count > 0)
             {
                 var pauseSaleClient = responseList.data[0];
@@ -488,6 +490,14 @@ namespace solbeto.ViewModels
                     ToastMessage($"{deviceNameText}{tableOrNameText} {pauseSaleClient.name} แก้ไขโต๊ะเรียบร้อย!!", true,
                         "success");
                 }
+            }
+            }
+            catch (Exception ex)
+            {
+                _logError.Error(ex, ex.Message);
+                var message = ex.Message;
+                Utility.Instance.ShowAlertDialogWithForegroundAsync("DialogConfirmErrorCommonTitle".Translate(), message,
+                    "", SHOP_DIALOG_HOST);
             }
         }
 
