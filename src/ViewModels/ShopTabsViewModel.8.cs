@@ -478,21 +478,28 @@ namespace solbeto.ViewModels
 
         private async void RequestMQTTSummaryAll(MQTTTRequest<object> request)
         {
-            var responseData = await PauseSaleHelper.Instance.GetSummaryAll();
-
-            // This envelope leaves platform and version unset, unlike the other replies.
-            InfoResponseMQTTList<PauseSaleForSummaryTopic> responseList = new InfoResponseMQTTList<PauseSaleForSummaryTopic>()
+            try
             {
-                _id = "",
-                success = 1,
-                device_name = SolveNorettings.DeviceName,
-                data = responseData,
-                dbname = SolveNorettings.DBName,
-                message = "",
-                ticket_id = request.ticket_id
-            };
+                var responseData = await PauseSaleHelper.Instance.GetSummaryAll();
 
-            _ea.GetEvent<MQTTResponseSentEvent<PauseSaleForSummaryTopic>>().Publish(new MQTTTResponse<PauseSaleForSummaryTopic>() { topic = request.topic.Replace("request", "response"), payload = responseList });
+                // This envelope leaves platform and version unset, unlike the other replies.
+                InfoResponseMQTTList<PauseSaleForSummaryTopic> responseList = new InfoResponseMQTTList<PauseSaleForSummaryTopic>()
+                {
+                    _id = "",
+                    success = 1,
+                    device_name = SolveNorettings.DeviceName,
+                    data = responseData,
+                    dbname = SolveNorettings.DBName,
+                    message = "",
+                    ticket_id = request.ticket_id
+                };
+
+                _ea.GetEvent<MQTTResponseSentEvent<PauseSaleForSummaryTopic>>().Publish(new MQTTTResponse<PauseSaleForSummaryTopic>() { topic = request.topic.Replace("request", "response"), payload = responseList });
+            }
+            catch (Exception e)
+            {
+                _logError.Error(e, e.Message);
+            }
         }
 
         /// <summary>
