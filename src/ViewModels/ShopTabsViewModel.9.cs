@@ -70,6 +70,7 @@ namespace solbeto.ViewModels
                     if (cookingIndex > -1)
                     {
                         pauseSale.alert.RemoveAt(cookingIndex);
+                        pauseSale.alert_list = Utility.Instance.SerializeObject(pauseSale.alert);
                         await PauseSaleHelper.Instance.UpdateById(pauseSale);
                         PublishPauseSaleAll();
                     }
@@ -294,13 +295,13 @@ namespace solbeto.ViewModels
                     _ea.GetEvent<MQTTKitchenDisplayOrderTableAllSentEvent>().Publish(kitchenDisplayList);
 
                     PauseSale pauseSale = await PauseSaleHelper.Instance.GetByTableNo(kitchen.order_table.table_no);
-                    if (pauseSale == null) return;
+                    if (pauseSale == null) { trans.Commit(); return; }
                     // The held sale toggles independently, except that it never drops Cooking when
                     // a display has just added it.
                     int indexPauseSaleCooking = pauseSale.alert.ToList().FindIndex((string status) => { return status.Equals(ActionKitchenType.Cooking.Value); });
                     if (indexPauseSaleCooking > -1)
                     {
-                        if (forceAddAlert) return;
+                        if (forceAddAlert) { trans.Commit(); return; }
                         pauseSale.alert.RemoveAt(indexPauseSaleCooking);
                     }
                     else
@@ -369,11 +370,11 @@ namespace solbeto.ViewModels
                     _ea.GetEvent<MQTTKitchenDisplayOrderTableAllSentEvent>().Publish(kitchenDisplayList);
 
                     PauseSale pauseSale = await PauseSaleHelper.Instance.GetByTableNo(kitchen.order_table.table_no);
-                    if (pauseSale == null) return;
+                    if (pauseSale == null) { trans.Commit(); return; }
                     int indexPausePriority = pauseSale.alert.ToList().FindIndex((string status) => { return status.Equals(ActionKitchenType.Priority.Value); });
                     if (indexPausePriority > -1)
                     {
-                        if (forceAddAlert) return;
+                        if (forceAddAlert) { trans.Commit(); return; }
                         pauseSale.alert.RemoveAt(indexPausePriority);
                     }
                     else
@@ -441,11 +442,11 @@ namespace solbeto.ViewModels
                     _ea.GetEvent<MQTTKitchenDisplayOrderTableAllSentEvent>().Publish(kitchenDisplayList);
 
                     PauseSale pauseSale = await PauseSaleHelper.Instance.GetByTableNo(kitchen.order_table.table_no);
-                    if (pauseSale == null) return;
+                    if (pauseSale == null) { trans.Commit(); return; }
                     int indexPauseSaleIssue = pauseSale.alert.ToList().FindIndex((string status) => { return status.Equals(ActionKitchenType.Issue.Value); });
                     if (indexPauseSaleIssue > -1)
                     {
-                        if (forceAddAlert) return;
+                        if (forceAddAlert) { trans.Commit(); return; }
                         pauseSale.alert.RemoveAt(indexPauseSaleIssue);
                     }
                     else
@@ -480,7 +481,7 @@ namespace solbeto.ViewModels
                     // Only the display whose ShowId matches is cleared; an unknown ShowId does
                     // nothing.
                     int index = KitchenDisplayList.FindIndex(display => display.ShowId.Equals(kitchen.ShowId));
-                    if (index < 0) return;
+                    if (index < 0) { trans.Commit(); return; }
                     // Only the "ALL" condition acts. Any other condition commits an empty
                     // transaction.
                     if (kitchen.condition.Equals("ALL"))
