@@ -359,7 +359,7 @@ namespace solbeto.ViewModels {
         private void OnPreviousDate() {
             try {
                 var totalDays = (int)(EndDate - StartDate).TotalDays + 1;
-                var currentDate = StartDate.AddDays(-(totalDays + 1)).ToString("yyyy-MM-dd");
+                var currentDate = StartDate.AddDays(-totalDays).ToString("yyyy-MM-dd");
                 var endDate = EndDate.AddDays(-totalDays).ToString("yyyy-MM-dd");
                 LoadData(currentDate, endDate);
             } catch (Exception exception) {
@@ -370,7 +370,7 @@ namespace solbeto.ViewModels {
         private void OnNextDate() {
             try {
                 var totalDays = (int)(EndDate - StartDate).TotalDays + 1;
-                var currentDate = StartDate.AddDays(totalDays - 1).ToString("yyyy-MM-dd");
+                var currentDate = StartDate.AddDays(totalDays).ToString("yyyy-MM-dd");
                 var endDate = EndDate.AddDays(totalDays).ToString("yyyy-MM-dd");
 
                 var currentDateTime = DateTime.Now;
@@ -657,7 +657,9 @@ namespace solbeto.ViewModels {
                         currentDateString = startDate.AddDays(-1).ToString("yyyy-MM-dd");
                         endDateString = endDate.ToString("yyyy-MM-dd");
                     } else if (SelectedFilterType.value.Equals("customs")) {
-                        currentDateString = StartDate.AddDays(-1).ToString("yyyy-MM-dd");
+                        // Adding 7 hours maps both a picked day at 00:00 and a stored 17:00
+                        // boundary of the previous day onto the same picked day.
+                        currentDateString = StartDate.AddHours(7).AddDays(-1).ToString("yyyy-MM-dd");
                         endDateString = EndDate.ToString("yyyy-MM-dd");
                     }
                 }
