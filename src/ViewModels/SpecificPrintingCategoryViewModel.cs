@@ -202,6 +202,7 @@ namespace solbeto.ViewModels
             }
             catch (Exception ex)
             {
+                HideLoading();
                 await Task.Delay(300);
                 ShowAlertMessage(ex.Message, "DialogConfirmErrorCommonTitle".Translate());
             }
