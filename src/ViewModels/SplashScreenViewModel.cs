@@ -436,6 +436,7 @@ namespace solbeto.ViewModels
                             {
                                 //Get settings data from file
                                 var settingJSON = await sr.ReadToEndAsync();
+                                sr.Close();
 
                                 // Deserialize setting on background thread to avoid blocking UI
                                 setting = await Task.Run(() => JsonConvert.DeserializeObject<SolveNorettings>(settingJSON, _serializerSettings));
@@ -460,7 +461,8 @@ namespace solbeto.ViewModels
                                 }
                             }
                             // Rename file to backup (after success migration)
-                            File.Move(fileName, backupFileName);
+                            if (File.Exists(fileName))
+                                File.Move(fileName, backupFileName);
                         }
                         else // When new install at first time
                         {
@@ -490,6 +492,8 @@ namespace solbeto.ViewModels
                 }
                 else // Has Migrated Setting Into SQLite Already
                 {
+                    try
+                    {
 
                     /// <summary>
                     /// Checking Table Schema found on each version for correct of sqlite table
@@ -541,6 +545,17 @@ namespace solbeto.ViewModels
                     {
                         // Create New setting when not found in SQLite (latest version)
                         await CreateNewSettingAsync();
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        await OnConfirmCloseAppOrResetSetting();
+
+                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            isError = true;
+                            ErrorMessage = ex.Message;
+                        });
                     }
                 }
 
