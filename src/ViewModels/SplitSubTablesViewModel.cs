@@ -552,6 +552,7 @@ namespace solbeto.ViewModels
                 if (CurrentProductList[indexOrder].sku_list?.Count > 0)
                     CurrentProductList[indexOrder].sku_list[0].stock = CurrentProductList[indexOrder].stock;
             }
+            RebuildSelectedSubTable();
             RaisePropertyChanged(nameof(FilteredCurrentProductList));
         }
 
@@ -579,7 +580,22 @@ namespace solbeto.ViewModels
                 if (CurrentProductList[indexOrder].sku_list?.Count > 0)
                     CurrentProductList[indexOrder].sku_list[0].stock = CurrentProductList[indexOrder].stock;
             }
+            RebuildSelectedSubTable();
             RaisePropertyChanged(nameof(FilteredCurrentProductList));
+        }
+
+        private void RebuildSelectedSubTable()
+        {
+            if (SelectedSubTable == null || SubTableList == null)
+                return;
+            int index = SubTableList.IndexOf(SelectedSubTable);
+            if (index > -1)
+            {
+                SubTableData newSubTable = CreateSubTableData(SelectedSubTable.mainTableNo, SelectedSubTable.subTableNo, SelectedSubTable.productList, SelectedSubTable.customerAmount);
+                SubTableList[index] = newSubTable;
+                SelectedSubTable = newSubTable;
+            }
+            PublishEventToRestaurantView();
         }
 
         private void OnRemoveProductFromSubTable(Product product)
@@ -944,7 +960,7 @@ namespace solbeto.ViewModels
                     if (productList[orderIndex].attribute_status)
                     {
                         if (productList[orderIndex].sku_list?.Count > 0)
-                            productList[orderIndex].sku_list[0].stock = CurrentProductList[indexOrder].stock;
+                            productList[orderIndex].sku_list[0].stock = productList[orderIndex].stock;
                     }
                 }
 
