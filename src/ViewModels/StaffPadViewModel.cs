@@ -12,6 +12,7 @@ using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Drawing.Printing;
 using System.Windows.Documents;
 using System.Windows.Markup;
@@ -106,14 +107,14 @@ namespace solbeto.ViewModels
         }
 
         /// <summary>
-        /// Blank input and the decimal point are ignored. Input is capped at 6 entries, and extra
-        /// presses add nothing.
+        /// Blank input and the decimal point are ignored. In PIN mode input is capped at 6 entries,
+        /// and extra presses add nothing.
         /// </summary>
         private async void OnClickNumpad(string value)
         {
             if (string.IsNullOrWhiteSpace(value)) return;
             if (value == ".") return; // ไม่รับจุดทศนิยม
-            if (CodeList.Count < 6)
+            if (CodeList.Count < 6 || !isPinMode)
             {
                 isInvalid = false;
                 CodeList.Add(value);
@@ -171,7 +172,7 @@ namespace solbeto.ViewModels
         /// <summary>
         /// Runs after every digit, so a short code matches as soon as it is complete. For example,
         /// typing "1" matches "S1" before "12" can be entered. The error shows and the input clears
-        /// only at 6 digits with no match.
+        /// only at 6 digits, or the length of the longest card number, with no match.
         /// </summary>
         private void TryMatchStaff()
         {
@@ -196,7 +197,8 @@ namespace solbeto.ViewModels
             }
 
             // ครบความยาวแต่ไม่พบ staff
-            if (CodeList.Count >= 6)
+            int maxCardLength = _staffList.Select(s => s.rfid_code?.Length ?? 0).DefaultIfEmpty(0).Max();
+            if (CodeList.Count >= Math.Max(6, maxCardLength))
             {
                 isInvalid = true;
                 ErrorMessage = "ไม่พบรหัสพนักงาน";
