@@ -256,7 +256,7 @@ namespace solbeto.ViewModels
             string firstName = a.firstname.ValueOrDefault().ToLower().Replace(" ", "");
             string lastName = a.lastname.ValueOrDefault().ToLower().Replace(" ", "");
             string fullName = firstName + lastName;
-            return firstName.Contains(strSearch) || lastName.Contains(strSearch) || fullName.Contains(strSearch) || a.phonenumber.ValueOrDefault().Replace("-", "").Contains(strSearch) || a.code.Contains(strSearch);
+            return firstName.Contains(strSearch) || lastName.Contains(strSearch) || fullName.Contains(strSearch) || a.phonenumber.ValueOrDefault().Replace("-", "").Contains(strSearch) || a.code.ToLower().Contains(strSearch);
         }
 
         private void OnClearSearchText()
