@@ -162,6 +162,7 @@ namespace solbeto.ViewModels
 
                     if (isError)
                     {
+                        trans.TryRollback();
                         HideLoading();
                         ShowAlertMessage("กรอกข้อมูลไม่ครบ", "DialogConfirmErrorCommonTitle".Translate());
                         return;
