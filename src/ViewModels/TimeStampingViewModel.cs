@@ -843,6 +843,7 @@ namespace solbeto.ViewModels
                 // The round number comes from the newest schedule returned. Status "on" means the
                 // shift is still open and its round is reused. Otherwise the next round is the
                 // last one + 1, so a closed round 4 gives 5. No schedules gives round 1.
+                ClockScheduleFromServer = null;
                 var roundClockScheduleResult = await _repository.LoadRoundClockScheduleAsync(ClockSchedule);
                 if (roundClockScheduleResult.success == 1)
                 {
@@ -922,13 +923,8 @@ namespace solbeto.ViewModels
                     DependencyObject d = _PreviewReportSummaryClockScheduleView.FindName("RootReceipt") as DependencyObject;
                     FrameworkElement element = d as FrameworkElement;
 
-                    if (ShopSetting.notification_enables && ShopSetting.notification_config.clock_in_enable)
+                    if (ShopSetting.notification_enables && ShopSetting.notification_config.clock_in_enable && !string.IsNullOrWhiteSpace(notificationToken))
                     {
-                        if (string.IsNullOrWhiteSpace(notificationToken))
-                        {
-                            return;
-                        }
-
                         // The capture runs through the dispatcher because the element is a WPF
                         // visual.
                         byte[] pngBytes = await Dispatcher.CurrentDispatcher.InvokeAsync(() =>
@@ -1459,9 +1455,9 @@ namespace solbeto.ViewModels
                 var specifiedDenominations = GetSpecifiedDenominations();
                 // Only rows with a quantity above zero are copied, and their type is not carried
                 // over.
+                ClockSchedule.before_denominations.Clear();
                 if (specifiedDenominations.Count > 0)
                 {
-                    ClockSchedule.before_denominations.Clear();
                     foreach (var d in specifiedDenominations)
                     {
                         ClockSchedule.before_denominations.Add(new Denomination()
@@ -1486,6 +1482,10 @@ namespace solbeto.ViewModels
                     {
                         _realmManager.SetClockSchedule(createScheduleResult.data[0]);
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("Could not create the clock schedule.");
                 }
 
                 SolveNorettings.isClockIn = true;
