@@ -880,10 +880,17 @@ namespace solbeto.ViewModels
             }
             else if (TransactionHistory.installment_status == true)
             {
-                var installmentDataResponse = await _repository.LoadInstallmentsByTransactionIdAsync(TransactionHistory._id);
-                if (installmentDataResponse.data.Count > 0)
+                try
                 {
-                    InstallmentReceipt = installmentDataResponse.data[installmentDataResponse.data.Count - 1];
+                    var installmentDataResponse = await _repository.LoadInstallmentsByTransactionIdAsync(TransactionHistory._id);
+                    if (installmentDataResponse.data.Count > 0)
+                    {
+                        InstallmentReceipt = installmentDataResponse.data[installmentDataResponse.data.Count - 1];
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.Error(e, "TransactionHistory: LoadInstallmentsByTransactionIdAsync failed");
                 }
             }
 
