@@ -380,8 +380,9 @@ namespace solbeto.ViewModels
 			try
 			{
 				var dateRangeDays = (int)(EndDate - StartDate).TotalDays + 1;
-				var _tmpStartDate = StartDate.AddDays(-(dateRangeDays + 1)).ToString("yyyy-MM-dd");
+				var _tmpStartDate = StartDate.AddDays(-dateRangeDays).ToString("yyyy-MM-dd");
 				var _tmpEndDate = EndDate.AddDays(-dateRangeDays).ToString("yyyy-MM-dd");
+				CurrentPage = 1;
 				LoadData(_tmpStartDate, _tmpEndDate);
 			}
 			catch (Exception ex)
@@ -395,7 +396,7 @@ namespace solbeto.ViewModels
 			try
 			{
 				var dateRangeDays = (int)(EndDate - StartDate).TotalDays + 1;
-				var _tmpStartDate = StartDate.AddDays(dateRangeDays - 1).ToString("yyyy-MM-dd");
+				var _tmpStartDate = StartDate.AddDays(dateRangeDays).ToString("yyyy-MM-dd");
 				var _tmpEndDate = EndDate.AddDays(dateRangeDays).ToString("yyyy-MM-dd");
 
 				DateTime currentDate = DateTime.Now;
@@ -409,6 +410,7 @@ namespace solbeto.ViewModels
 					_tmpEndDate = DateTime.Now.ToString("yyyy-MM-dd");
 				}
 
+				CurrentPage = 1;
 				LoadData(_tmpStartDate, _tmpEndDate);
 			}
 			catch (Exception ex)
@@ -477,12 +479,13 @@ namespace solbeto.ViewModels
 				var endDate = DateTime.Now.ToString("yyyy-MM-dd");
 
 				// Dates passed from date stepping win only when both are non-blank. They are used
-				// as given, without the one-day shift the filter branches apply, and they ignore
-				// SelectedFilterType.
+				// as given, without the one-day shift the filter branches apply, and they switch
+				// SelectedFilterType to the custom range so later reloads keep the same window.
 				if (!string.IsNullOrWhiteSpace(_tmpStartDate) && !string.IsNullOrWhiteSpace(_tmpEndDate))
 				{
 					startDate = _tmpStartDate;
 					endDate = _tmpEndDate;
+					SetProperty(ref _selectedFilterType, FilterTypeList.Find(f => f.value == "customs"), nameof(SelectedFilterType));
 				}
 				else if (SelectedFilterType.value.Equals("yesterday"))
 				{
@@ -517,7 +520,7 @@ namespace solbeto.ViewModels
 				}
 				else if (SelectedFilterType.value.Equals("customs"))
 				{
-					startDate = StartDate.AddDays(-1).ToString("yyyy-MM-dd");
+					startDate = StartDate.AddHours(7).AddDays(-1).ToString("yyyy-MM-dd");
 					endDate = EndDate.ToString("yyyy-MM-dd");
 				}
 
