@@ -1623,7 +1623,7 @@ namespace solbeto.ViewModels
                     transaction.service_charge_percent, transaction.service_charge_total, transaction.merchant_fee,
                     merchantFeeRaw, roundingAmount, transaction.rounding_amount, "", transaction.comment ,Template ,
                     transaction.segment_detail_type, ShopSetting, !transaction.setting_shop_tax_inclusive,
-                    true, transaction.reference_credit_delivery != null, transaction.segment_detail_type_list.Count > 1, documentCode);
+                    true, transaction.reference_credit_delivery != null, (transaction.segment_detail_type_list?.Count ?? 0) > 1, documentCode);
 
                 Clipboard.SetText(string.Join("\n", resultTexts));
                 ShowAlertMessage("DialogConfirmShareReceiptToLineTitle".Translate(), "");
@@ -2550,7 +2550,7 @@ namespace solbeto.ViewModels
                 // and EndDate is dropped before 17:00 and 16:59:59 are applied. day is measured on
                 // the shifted bounds of the current window.
                 int day = (int)(EndDate - StartDate).TotalDays + 1;
-                string startDate = StartDate.AddDays(-(day + 1)).ToString("yyyy-MM-dd");
+                string startDate = StartDate.AddDays(-day).ToString("yyyy-MM-dd");
                 string endDate = EndDate.AddDays(-day).ToString("yyyy-MM-dd");
                 var start = DateTime.Parse(startDate);
                 start = start.AddHours(17);
@@ -2600,7 +2600,7 @@ namespace solbeto.ViewModels
             {
                 ShowLoading();
                 int day = (int)(EndDate - StartDate).TotalDays + 1;
-                string startDate = StartDate.AddDays(day - 1).ToString("yyyy-MM-dd");
+                string startDate = StartDate.AddDays(day).ToString("yyyy-MM-dd");
                 string endDate = EndDate.AddDays(day).ToString("yyyy-MM-dd");
                 // When moving forward would pass the current date, the end is clamped to today.
                 if ((int)(DateTime.Now - EndDate.AddDays(day)).TotalDays < 0)
@@ -2717,10 +2717,9 @@ namespace solbeto.ViewModels
             }
             else if (SelectedFilterTransaction.value.Equals("customs"))
             {
-                // Only the date part of StartDate survives the string round trip, so the 17:00
-                // left over from a previous load is dropped here. The day StartDate holds still
-                // counts, and one more day is taken off it.
-                startDate = StartDate.AddDays(-1).ToString("yyyy-MM-dd");
+                // Adding 7 hours maps both a picked day at 00:00 and a stored 17:00
+                // boundary of the previous day onto the same picked day.
+                startDate = StartDate.AddHours(7).AddDays(-1).ToString("yyyy-MM-dd");
                 endDate = EndDate.ToString("yyyy-MM-dd");
             }
             // A server window for a calendar day runs from 17:00 of the day before to 16:59:59 of
@@ -2805,7 +2804,10 @@ namespace solbeto.ViewModels
                 isShowCodeFullColumn = false;
                 // Leaving the sales tab sets isInitial until GetTransactionOfflineAll clears it,
                 // so filter setters fired in the meantime do not start another load.
-                isInitial = true;
+                if (!TransactionHistoryMode.Equals(mode))
+                {
+                    isInitial = true;
+                }
             }
 
             // Data reloads only when the tab actually changes, but analytics is sent on every
@@ -2871,6 +2873,7 @@ namespace solbeto.ViewModels
         public void OnDialogClosed()
         {
             Utility.Instance.isInactivityPolicyTemporarilyDisabled = false;
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= NetworkChange_NetworkAvailabilityChanged;
         }
 
         /// <summary>
