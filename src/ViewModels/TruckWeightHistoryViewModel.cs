@@ -186,6 +186,8 @@ public class TruckWeightHistoryViewModel : BindableBase, IDialogAware
         /// </summary>
         private async void LoadData()
         {
+            try
+            {
             var pauseSales = await SQLiteHelper.Instance.GetTruckWeightingPause();
             // Highest id first, so the most recent pause sits at the top.
             pauseSales = pauseSales.OrderByDescending(item => item.id).ToList();
@@ -196,6 +198,13 @@ public class TruckWeightHistoryViewModel : BindableBase, IDialogAware
             // the old list.
             TruckWeightHistoryListCollectionView = (ListCollectionView)CollectionViewSource.GetDefaultView(PauseList);
             RaisePropertyChanged("TruckWeightHistoryListCollectionView");
+            }
+            catch (Exception e)
+            {
+                _logError.Error(e, e.Message);
+                await Task.Delay(300);
+                ShowAlertMessage(e.Message, "DialogConfirmErrorCommonTitle".Translate());
+            }
         }
         private void OnRemoveItem(TruckWeightingPause truckWeightingPause)
         {
