@@ -139,6 +139,10 @@ namespace solbeto.ViewModels
                 isInvalid = false;
                 PinCodeList.Add(value);
             }
+            else
+            {
+                return;
+            }
 
             // The list is cleared after every attempt (match, mismatch or failure), so the next
             // attempt starts from an empty entry.
