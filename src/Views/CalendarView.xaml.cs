@@ -41,7 +41,7 @@ namespace solbeto.Views
 
                     // oneMonthAgo itself is blacked out, so a date that is too early moves to the
                     // day after it.
-                    if (currentDate < oneMonthAgo)
+                    if (currentDate.Date <= oneMonthAgo.Date)
                     {
                         currentDate = oneMonthAgo.AddDays(1);
                     }
