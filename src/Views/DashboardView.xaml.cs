@@ -12,6 +12,8 @@ namespace solbeto.Views
     /// </summary>
     public partial class DashboardView : UserControl
     {
+        private Window _hostWindow;
+
         public DashboardView()
         {
             // Only InitializeComponent is timed. On failure the elapsed time is logged and the
@@ -48,8 +50,11 @@ namespace solbeto.Views
             {
                 // Both moving and resizing re-check orientation, because a move alone can put the
                 // window on a different monitor.
+                window.LocationChanged -= OnWindowMoved;
+                window.SizeChanged -= OnWindowMoved;
                 window.LocationChanged += OnWindowMoved;
                 window.SizeChanged += OnWindowMoved;
+                _hostWindow = window;
             }
 
             if (this.DataContext is DashboardViewModel)
@@ -95,6 +100,12 @@ namespace solbeto.Views
 
         void UserControl_Unloaded(object sender, System.Windows.RoutedEventArgs e)
         {
+            if (_hostWindow != null)
+            {
+                _hostWindow.LocationChanged -= OnWindowMoved;
+                _hostWindow.SizeChanged -= OnWindowMoved;
+                _hostWindow = null;
+            }
         }
 
 
