@@ -137,6 +137,14 @@ namespace solbeto.Views
                 {
                     try
                     {
+                        if (_mediaPlayer != null)
+                        {
+                            if (_mediaPlayer.IsPlaying)
+                                _mediaPlayer.Stop();
+                            _mediaPlayer.Dispose();
+                            _libVLC.Dispose();
+                        }
+
                         _libVLC = new LibVLC(); ;
                         var vString = "dshow://";
                         var media = new Media(_libVLC, vString, FromType.FromLocation);
