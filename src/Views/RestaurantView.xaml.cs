@@ -752,10 +752,13 @@ namespace solbeto.Views
                 else
                 {
                     window.WindowState = WindowState.Maximized;
-                    ExtraSettings ExtraSettingsObj = ObjectCopier.Clone(vm.SolveNorettings.ExtraSettingsObj);
-                    ExtraSettingsObj.isShowRestViewFullscreen = true;
-                    vm.SolveNorettings.ExtraSettingsObj = ExtraSettingsObj;
-                    vm.SaveCurrentSolveNorettingsInDatabase();
+                    if (vm.SolveNorettings?.ExtraSettingsObj != null)
+                    {
+                        ExtraSettings ExtraSettingsObj = ObjectCopier.Clone(vm.SolveNorettings.ExtraSettingsObj);
+                        ExtraSettingsObj.isShowRestViewFullscreen = true;
+                        vm.SolveNorettings.ExtraSettingsObj = ExtraSettingsObj;
+                        vm.SaveCurrentSolveNorettingsInDatabase();
+                    }
                     ExpandButtonIcon.Kind = MaterialDesignThemes.Wpf.PackIconKind.WindowRestore;
                 }
             }
