@@ -87,9 +87,9 @@ namespace solbeto.ViewModels
             // value.
             int printScale = ((printer.PrinterType == (int)PrinterTypeEnum.Thermal || printer.PrinterType == (int)PrinterTypeEnum.GSv0)) ? int.Parse(printer.PrintScaleThermal) : int.Parse(printer.PrintScaleAllDevice);
             string ipAddress = printer.IpAddress;
-            // Port must parse as an integer even for USB printers, or the method throws before
+            // Port must parse as an integer for network printers, or the method throws before
             // anything is printed.
-            int port = int.Parse(printer.Port);
+            int port = printerInterface == (int)PrinterInterface.IP ? int.Parse(printer.Port) : 0;
             // Only Receipt58mm uses image mode 0. Every other printer type uses 1.
             int printImageMode = (printerType != (int)PrinterTypeEnum.Thermal) ? 1 : 0;
             // The footer whitespace is never below 200, and feedBeforeCut is that value divided by
@@ -229,7 +229,7 @@ namespace solbeto.ViewModels
             int printScale = ((printer.PrinterType == (int)PrinterTypeEnum.Thermal || printer.PrinterType == (int)PrinterTypeEnum.GSv0)) ? int.Parse(printer.PrintScaleThermal) : int.Parse(printer.PrintScaleAllDevice);
             string printerName = printer.PrinterName;
             string ipAddress = printer.IpAddress;
-            int port = int.Parse(printer.Port);
+            int port = printerInterface == (int)PrinterInterface.IP ? int.Parse(printer.Port) : 0;
             bool isEnableReceipt = printer.isEnableReceipt;
             bool isEnableCashDrawer = printer.isEnableCashDrawer;
             bool isEnableCutPaper = printer.isEnableCutPaper;
@@ -361,10 +361,10 @@ namespace solbeto.ViewModels
                 var printerName = defaultPrinter.PrinterName;
                 var isEnableCashDrawer = defaultPrinter.isEnableCashDrawer;
                 var ipAddress = defaultPrinter.IpAddress;
-                // Port is parsed even when the default printer is USB. This method is not async,
-                // so a FormatException from int.Parse reaches the caller directly instead of a
-                // faulted task.
-                int port = int.Parse(defaultPrinter.Port);
+                // Port is parsed only when the default printer is on the network. This method is
+                // not async, so a FormatException from int.Parse reaches the caller directly
+                // instead of a faulted task.
+                int port = interfaceType == (int)PrinterInterface.IP ? int.Parse(defaultPrinter.Port) : 0;
 
                 _log.Information($"[CashDrawer] defaultPrinter={printerName} interface={(PrinterInterface)interfaceType} isEnableCashDrawer={isEnableCashDrawer} ip={ipAddress}:{port}");
 
@@ -474,7 +474,7 @@ namespace solbeto.ViewModels
             int printScale = ((printer.PrinterType == (int)PrinterTypeEnum.Thermal || printer.PrinterType == (int)PrinterTypeEnum.GSv0)) ? int.Parse(printer.PrintScaleThermal) : int.Parse(printer.PrintScaleAllDevice);
             string printerName = printer.PrinterName;
             string ipAddress = printer.IpAddress;
-            int port = int.Parse(printer.Port);
+            int port = printerInterface == (int)PrinterInterface.IP ? int.Parse(printer.Port) : 0;
             int numberCopyPauseSale = printer.NumberCopyPauseSale;
             bool isEnableCutPaper = printer.isEnableCutPaper;
             bool isEnableBeepSound = printer.isEnableBeepSound;
