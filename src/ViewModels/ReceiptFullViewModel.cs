@@ -734,9 +734,9 @@ namespace solbeto.ViewModels
                         // PrintScaleThermal.
                         var printScale = SelectedPrinter.PrinterType == (int)PrintTypeEnum.Thermal || printerType == (int)PrintTypeEnum.Normal ? int.Parse(SelectedPrinter.PrintScaleThermal) : int.Parse(SelectedPrinter.PrintScaleAllDevice);
                         var ipAddress = SelectedPrinter.IpAddress;
-                        // Port must parse as an integer for every receipt-printer job, USB
-                        // included; otherwise int.Parse throws and the catch block takes over.
-                        var port = int.Parse(SelectedPrinter.Port);
+                        // Port must parse as an integer for a network printer; otherwise
+                        // int.Parse throws and the catch block takes over.
+                        var port = printerInterface == (int)PrinterInterfaceEnum.NETWORK ? int.Parse(SelectedPrinter.Port) : 0;
                         // If neither the USB name nor the network address is usable, nothing
                         // prints and the dialog stays open.
                         if (printerInterface == (int)PrinterInterfaceEnum.USB && !String.IsNullOrWhiteSpace(printerName))
