@@ -749,7 +749,7 @@ namespace solbeto.ViewModels
                              // and that lands in the catch below like a connection failure.
                              int printScale = (selectedPrinter.PrinterType == 0 || selectedPrinter.PrinterType == 3) ? int.Parse(selectedPrinter.PrintScaleThermal) : int.Parse(selectedPrinter.PrintScaleAllDevice);
                              string ipAddress = selectedPrinter.IpAddress;
-                             int port = int.Parse(selectedPrinter.Port);
+                             int port = printerInterface == 1 ? int.Parse(selectedPrinter.Port) : 0;
                              int printImageMode = printerType == 0 ? 0 : 1;
                              // The feed is at least 200. It is turned into lines by hundreds,
                              // rounded up: 200 gives 2 lines, 250 gives 3, 450 gives 5.
