@@ -178,7 +178,7 @@ namespace solbeto.ViewModels
                         };
                         SegmentDetailTypeList = new ObservableCollection<SegmentDetail>(segmentDetailList);
                     }
-                    var foodOrderSegment = SegmentDetailTypeList.FirstOrDefault(item => item.pay_type == Config.SEGMENT_FOOD_ORDER);
+                    var foodOrderSegment = SegmentDetailTypeList.FirstOrDefault(item => item != null && item.pay_type == Config.SEGMENT_FOOD_ORDER);
                     if (foodOrderSegment != null)
                     {
                         // A blank reference number is stored as null, not as an empty string.
@@ -266,7 +266,7 @@ namespace solbeto.ViewModels
                         };
                         SegmentDetailTypeList = new ObservableCollection<SegmentDetail>(segmentDetailList);
                     }
-                    var foodOrderSegment = SegmentDetailTypeList.FirstOrDefault(item => item.pay_type == Config.SEGMENT_FOOD_ORDER);
+                    var foodOrderSegment = SegmentDetailTypeList.FirstOrDefault(item => item != null && item.pay_type == Config.SEGMENT_FOOD_ORDER);
                     if (foodOrderSegment != null)
                     {
                         FoodDeliveryNumber = !string.IsNullOrWhiteSpace(foodOrderSegment.reference_number) ? foodOrderSegment.reference_number : null;
