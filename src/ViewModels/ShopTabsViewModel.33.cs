@@ -358,7 +358,7 @@ namespace solbeto.ViewModels
                         SegmentDetailTypeList = new ObservableCollection<SegmentDetail>(detail);
                     }
 
-                    var foodPanda = SegmentDetailTypeList.FirstOrDefault(item => item.pay_type == 12);
+                    var foodPanda = SegmentDetailTypeList.FirstOrDefault(item => item != null && item.pay_type == 12);
                     if (foodPanda != null)
                     {
                         // A blank reference number is stored as null, not as an empty string.
