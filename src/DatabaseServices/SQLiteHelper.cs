@@ -1271,14 +1271,15 @@ namespace solbeto.DatabaseServices
 
         /// <summary>
         /// Only exact bool, int, long, float and double are recognised. Nullable types such as int?
-        /// and anything else fall through to "nvarchar". For example, long maps to "float" and
+        /// and anything else fall through to "nvarchar". For example, long maps to "integer" and
         /// DateTime maps to "nvarchar".
         /// </summary>
         private static string MapClrTypeToSqlType(Type clrType)
         {
             if (clrType == typeof(bool)) return "bit";
             if (clrType == typeof(int)) return "int";
-            if (clrType == typeof(long) || clrType == typeof(float) || clrType == typeof(double)) return "float";
+            if (clrType == typeof(long)) return "integer";
+            if (clrType == typeof(float) || clrType == typeof(double)) return "float";
             return "nvarchar";
         }
 
