@@ -1,3 +1,5 @@
+using System;
+using solbeto.Extensions;
 using solbeto.Helper;
 using Xunit;
 
@@ -32,6 +34,15 @@ namespace OBLAREX.Tests
             Assert.Equal(9.7m, RoundingMath.ApplyDiscountRounding(9.6m, 9.7m, 1, 1, 1));
             Assert.Equal(10m, RoundingMath.ApplyDiscountRounding(9.8m, 9.7m, 1, 1, 1));
             Assert.Equal(0m, RoundingMath.ApplyDiscountRounding(0.4m, -1m, 1, 3, 1));
+        }
+
+        // A double beyond decimal's range cannot be worked in decimal; it must not come back as
+        // its mantissa alone (1e30 + 1 giving 2).
+        [Fact]
+        public void DoubleExtension_ValueBeyondDecimalRangeThrows()
+        {
+            Assert.Throws<OverflowException>(() => 1e30.Addition(1));
+            Assert.Throws<OverflowException>(() => 1e40.ToDecimal());
         }
     }
 }
