@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Text;
 using solbeto.EDCLib.Helper;
 using solbeto.EDCLib.Model;
@@ -40,7 +42,9 @@ namespace OBLAREX.Tests
             Assert.Equal("APPROVED", response.responseText);
             Assert.Equal("123456", response.data.approval_code);
             Assert.Equal("visa", response.data.card_issuer_type);
-            Assert.StartsWith("2026-03-10T14:30:00", response.data.timestamp);
+            // The terminal's local time goes out as UTC with milliseconds.
+            string utc = new DateTime(2026, 3, 10, 14, 30, 0, DateTimeKind.Local).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+            Assert.Equal(utc, response.data.timestamp);
         }
 
         [Fact]
