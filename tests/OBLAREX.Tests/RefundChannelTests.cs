@@ -84,6 +84,21 @@ namespace OBLAREX.Tests
             Assert.False(plan.HasKbank);
         }
 
+        // KTC QR paid through the monitoring EDC (pay_type 9) cannot be refunded on the terminal; its
+        // amount moves to a cash row like the other blocked channels.
+        [Fact]
+        public void Build_KtcQrOnMonitoringEdcMovesToCash()
+        {
+            var ktcQr = Seg(9, 120);
+            ktcQr.edc_detail = new EDCPayment { provider_name = "KTC", type = "promptpay" };
+
+            var plan = RefundChannelBuilder.Build(Bill(200, 0, 0, ktcQr, Seg(2, 80)), 2, Now, Title);
+
+            Assert.Equal(new[] { (1, 120d, false), (2, 80d, false) }, plan.Rows.Select(r => (r.PayType, r.Price, r.IsLocked)));
+            Assert.Equal(RefundChannelBuilder.DeviceNotSupportedKey, Assert.Single(plan.Restrictions).Messages.Single());
+            Assert.True(RefundChannelBuilder.CalculateTotals(plan.Rows, plan.NetAmount, plan.Decimals).IsComplete);
+        }
+
         [Fact]
         public void BuildRequest_SortsByPayTypeAndStampsDeviceAndUndatedChannels()
         {
