@@ -90,6 +90,24 @@ namespace OBLAREX.Tests
             Assert.Equal("A5", stored.Find(p => p._id == id).PrinterPaperSize);
         }
 
+        // A sale saved while offline is read back for the later upload with the staff who made it.
+        [Fact]
+        public async Task OfflineTransaction_IsReadBackWithItsStaff()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "oblarex-sqlite-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            Utility.Instance.SolveNorettings ??= new SolveNorettings { DBName = "test-" + Guid.NewGuid().ToString("N") };
+            var store = TransactionHelper.Instance;
+            await store.CreateTable();
+            await store.RepairColumns<TransactionOfflineSQLite>("TransactionOfflines");
+
+            string id = Guid.NewGuid().ToString("N");
+            store.AddTransactionOffline(new TransactionData { transaction_id = id, staff = "staff-1" });
+
+            Assert.Equal("staff-1", store.GetTransactionOfflineByID(id).staff);
+        }
+
         // The paused-products dialog offers the shop's products as the sale screen loads them (the
         // shop repository), not only those an offline sync left in Realm.
         [Fact]
