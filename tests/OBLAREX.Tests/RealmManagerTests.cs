@@ -42,5 +42,31 @@ namespace OBLAREX.Tests
                 foreach (var f in Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(path)))) if (f.Contains(dbName)) File.Delete(f);
             }
         }
+
+        // Clocking in with counted cash: the counted bank notes come back with the stored schedule.
+        [Fact]
+        public void ClockScheduleKeepsItsCountedDenominations()
+        {
+            var dbName = "test-" + Guid.NewGuid().ToString("N");
+            Utility.Instance.SolveNorettings = new SolveNorettings { DBName = dbName };
+            var manager = new RealmManager();
+            try
+            {
+                var schedule = new ClockSchedule { _id = "c1", staff_id = "s1", before_money = 1500 };
+                schedule.before_denominations.Add(new Denomination { denom = "1000", qty = 1, value = 1000 });
+                schedule.before_denominations.Add(new Denomination { denom = "500", qty = 1, value = 500 });
+                schedule.after_denominations.Add(new Denomination { denom = "100", qty = 3, value = 100 });
+                manager.SetClockSchedule(schedule);
+
+                var stored = manager.GetClockSchedule();
+                Assert.Equal(new[] { "1000", "500" }, new List<Denomination>(stored.before_denominations).ConvertAll(d => d.denom).ToArray());
+                Assert.Equal(3, Assert.Single(stored.after_denominations).qty);
+            }
+            finally
+            {
+                var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\OBLAREX\\" + dbName + ".realm";
+                foreach (var f in Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(path)))) if (f.Contains(dbName)) File.Delete(f);
+            }
+        }
     }
 }
