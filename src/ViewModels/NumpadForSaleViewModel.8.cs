@@ -724,8 +724,8 @@ namespace solbeto.ViewModels
             // Cancel any in-flight Beam intent server-side too. The outcome
             // matters — a late approval must be reported, never silently dropped.
             var liveBeamIntent = BeamBoltService.Instance.ActiveIntentId;
-            // The cancel is not awaited, so the dialog closes at once. The continuation logs only
-            // a completed, non-null outcome; a faulted or cancelled task logs nothing.
+            // The cancel is not awaited, so the dialog closes at once. A faulted or cancelled call
+            // is logged, since the intent may still have been paid; an empty result logs nothing.
             if (!string.IsNullOrWhiteSpace(liveBeamIntent))
             {
                 // The logger is copied to a local so the continuation does not read the field
@@ -733,7 +733,12 @@ namespace solbeto.ViewModels
                 var closeLog = _log;
                 BeamBoltService.Instance.CancelActiveSaleAsync().ContinueWith(t =>
                 {
-                    if (t.Status != TaskStatus.RanToCompletion || t.Result == null) return;
+                    if (t.Status != TaskStatus.RanToCompletion)
+                    {
+                        closeLog.Warning($"[Close-Audit] Beam intent {liveBeamIntent} cancel on close did not complete ({t.Status}: {t.Exception?.GetBaseException().Message}) => needs manual reconciliation");
+                        return;
+                    }
+                    if (t.Result == null) return;
                     if (t.Result.Approved)
                         closeLog.Warning($"[Close-Audit] Beam intent {liveBeamIntent} was PAID after the screen closed => charge {t.Result.ChargeId} needs manual reconciliation");
                     else
