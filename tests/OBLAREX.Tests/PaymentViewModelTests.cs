@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Prism.Services.Dialogs;
 using solbeto.Model;
@@ -33,6 +34,40 @@ namespace OBLAREX.Tests
             vm.RequestClose += r => result = r;
             vm.ConfirmCommand.Execute();
             Assert.Equal(30, result.Parameters.GetValue<SegmentDetail>("SegmentDetail").price);
+        }
+
+        // On a machine whose culture writes decimals with a comma, the numpad's "12.5" is still
+        // twelve and a half, not 125 capped to the remaining 30.
+        [Fact]
+        public void OnlinePaymentSegment_DotAmountUnderCommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var online = new OnlinePayment { _id = "o1" };
+                var vm = new OnlinePaymentSegmentDialogViewModel(null);
+                vm.OnDialogOpened(new DialogParameters
+                {
+                    { "OnlinePaymentList", new List<OnlinePayment> { online } },
+                    { "SelectedOnlinePayment", online },
+                    { "NetTotal", 50d },
+                    { "AllocatedAmount", 20d }
+                });
+
+                foreach (var key in new[] { "1", "2", ".", "5" })
+                    vm.ClickNumpadCommand.Execute(key);
+
+                Assert.Equal("12.5", vm.ValueNumpad);
+                IDialogResult result = null;
+                vm.RequestClose += r => result = r;
+                vm.ConfirmCommand.Execute();
+                Assert.Equal(12.5, result.Parameters.GetValue<SegmentDetail>("SegmentDetail").price);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         // Merchant fee choice: a fixed fee is offered as is, a percentage fee as that share of the
