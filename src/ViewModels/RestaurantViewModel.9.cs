@@ -280,7 +280,7 @@ namespace solbeto.ViewModels
         /// </summary>
         bool isBuffetAlmostExceed(PauseSale pauseSale)
         {
-            if (isBuffetExceed(pauseSale))
+            if (pauseSale.buffetTableTimeLimit <= 0 || isBuffetExceed(pauseSale))
             {
                 return false;
             }
@@ -303,6 +303,11 @@ namespace solbeto.ViewModels
 
         bool isBuffetExceed(PauseSale pauseSale)
         {
+            if (pauseSale.buffetTableTimeLimit <= 0)
+            {
+                return false;
+            }
+
             if (pauseSale.amount == 0 && pauseSale.customer_amount == 0)
             {
                 return false;
