@@ -213,7 +213,7 @@ namespace solbeto.ViewModels
         /// <summary>
         /// Filter predicate for the list view. Names are lowercased and stripped of spaces, and
         /// phone numbers have dashes removed. For example, "Ann Lee" becomes "annlee" and matches
-        /// the joined first and last name. The code is compared as stored, without lowercasing.
+        /// the joined first and last name. The code is lowercased too.
         /// </summary>
         public bool Contains(object e)
         {
@@ -224,7 +224,7 @@ namespace solbeto.ViewModels
             string firstName = staff.firstname.ValueOrDefault().ToLower().Replace(" ", "");
             string lastName = staff.lastname.ValueOrDefault().ToLower().Replace(" ", "");
             string phoneNumber = staff.phonenumber.ValueOrDefault().Replace("-", "");
-            return firstName.Contains(FilterText) || lastName.Contains(FilterText) || fullname.Contains(FilterText) || phoneNumber.Contains(FilterText) || staff.code.Contains(FilterText);
+            return firstName.Contains(FilterText) || lastName.Contains(FilterText) || fullname.Contains(FilterText) || phoneNumber.Contains(FilterText) || staff.code.ToLower().Contains(FilterText);
         }
         private void OnClearSearchText()
         {
