@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Prism.Services.Dialogs;
 using solbeto.Model;
@@ -42,6 +43,48 @@ namespace OBLAREX.Tests
             Assert.Equal(45, chosen.price);
         }
 
+        // Out-of-stock selling on: a quantity of zero typed on the numpad still leaves at least one.
+        [Fact]
+        public void ProductSku_NumpadZeroKeepsOneWithOutOfStockSelling()
+        {
+            var product = new Product { _id = "p" };
+            var attribute = new ProductAttribute();
+            attribute.child.Add(new ProductAttributeChild { _id = "red" });
+            product.attribute.Add(attribute);
+            var sku = new ProductSKUList { _id = "s1", price = 45, stock = 9, visible = true };
+            sku.options.Add(new ProductSKUListOptions { _id = "red" });
+
+            var vm = new ProductSKUViewModel(new NumpadAnswers(0), null);
+            vm.OnDialogOpened(new DialogParameters
+            {
+                { "SelectedProduct", product },
+                { "ShopSetting", new Shop { show_out_of_stock = true } },
+                { "ProductSKUDict", new Dictionary<string, List<ProductSKUList>> { { "p", new List<ProductSKUList> { sku } } } }
+            });
+            vm.SelectAttributeCommand.Execute(vm.ProductAttributeList[0].child[0]);
+            vm.AddStockSKUByNumpadCommand.Execute();
+
+            Assert.Equal(1, vm.SelectedProductSKUCount);
+        }
+
+        // Staff pad: a staff card number longer than six digits typed on the pad finds its owner.
+        [Fact]
+        public void StaffPad_MatchesCardNumberLongerThanSixDigits()
+        {
+            var vm = new StaffPadViewModel(null);
+            vm.OnDialogOpened(new DialogParameters
+            {
+                { "StaffList", new List<Staff> { new Staff { code = "S12", rfid_code = "0012345678" } } },
+                { "RequirePin", false }
+            });
+            IDialogResult result = null;
+            vm.RequestClose += r => result = r;
+
+            foreach (var key in "0012345678")
+                vm.ClickNumpadCommand.Execute(key.ToString());
+            Assert.Equal("0012345678", result.Parameters.GetValue<string>("TextNumpad"));
+        }
+
         // Staff pad: digits are matched against staff codes ("S" + digits) as they are typed;
         // six digits that match nobody are refused and cleared.
         [Fact]
@@ -65,6 +108,16 @@ namespace OBLAREX.Tests
             vm.ClickNumpadCommand.Execute("1");
             vm.ClickNumpadCommand.Execute("2");
             Assert.Equal("12", result.Parameters.GetValue<string>("TextNumpad"));
+        }
+
+        // Answers every numpad dialog with OK and the given value.
+        private class NumpadAnswers : IDialogService
+        {
+            private readonly double _value;
+            public NumpadAnswers(double value) => _value = value;
+            public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback) => ShowDialog(name, parameters, callback);
+            public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback) =>
+                callback(new DialogResult(ButtonResult.OK, new DialogParameters { { "ValueNumpad", _value } }));
         }
     }
 }
