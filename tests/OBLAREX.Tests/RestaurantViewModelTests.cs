@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Prism.Events;
 using Prism.Services.Dialogs;
+using solbeto.Events;
 using solbeto.Helper;
 using solbeto.Model;
 using solbeto.ViewModels;
@@ -58,6 +59,35 @@ namespace OBLAREX.Tests
 
             Assert.Equal(new[] { 2d, 0d }, vm.CurrentProductList.Select(p => p.stock));
             Assert.Equal(2, vm.SelectedSubTable.subTableNo);
+        }
+
+        // Removing a unit of an option product from the order while a sub-table holds one: the
+        // held line's option quantity follows the line's new total (2 left), not the main list's.
+        [Fact]
+        public void SplitSubTables_RemoveFromOrderKeepsOptionStockWithTheLine()
+        {
+            Product Option(double stock)
+            {
+                var product = new Product { _id = "a", stock = stock, attribute_status = true };
+                product.sku_list.Add(new ProductSKUList { _id = "s1", stock = stock });
+                return product;
+            }
+            var saved = new List<SubTableData> { new SubTableData { subTableNo = 1, productList = new List<Product> { Option(1) } } };
+            var ea = new EventAggregator();
+            string published = null;
+            ea.GetEvent<UpdateMainTablePauseSaleSentEvent>().Subscribe(value => published = value);
+            var vm = new SplitSubTablesViewModel(null, ea);
+            vm.OnDialogOpened(new DialogParameters
+            {
+                { "PauseSale", new PauseSale { product_list = Lines(Option(3)), sub_table_list = Utility.Instance.SerializeObject(saved) } },
+                { "ActionType", "Payment" }
+            });
+
+            vm.RemoveProductFromMainTableCommand.Execute(vm.CurrentProductList[0]);
+
+            var line = Utility.Instance.DeserializeObjectList<Product>(published)[0];
+            Assert.Equal(2, line.stock);
+            Assert.Equal(2, line.sku_list[0].stock);
         }
     }
 }
