@@ -530,11 +530,8 @@ namespace solbeto.ViewModels
                     // A null data list throws here, and the catch below logs it.
                     foreach (var item in request.payload.data)
                     {
-                        MessageTicket = item;
-                        // Each ticket is printed 300 ms after MessageTicket is set to it. Three
-                        // tickets therefore take at least 900 ms in all.
-                        await Task.Delay(300);
-                        OnPrintTicketList(item);
+                        // Each ticket is printed before the next one is set.
+                        await PrintTicketMessageAsync(item);
                     }
                 }
                 catch (Exception ex)
