@@ -1215,11 +1215,11 @@ namespace solbeto.ViewModels
                 if (PrinterType == 0 || PrinterType == 3)
                 {
                     int printWidth = SelectedPrinter.PrintWidth;
-                    // Int32.Parse throws on a non-numeric scale or port string. The exception is
-                    // caught below and reported, and nothing is printed.
+                    // Int32.Parse throws on a non-numeric scale or network port string. The
+                    // exception is caught below and reported, and nothing is printed.
                     int printScale = SelectedPrinter.PrinterType == 0 || SelectedPrinter.PrinterType == 3 ? Int32.Parse(SelectedPrinter.PrintScaleThermal) : Int32.Parse(SelectedPrinter.PrintScaleAllDevice);
                     string ipAddress = SelectedPrinter.IpAddress;
-                    int port = Int32.Parse(SelectedPrinter.Port);
+                    int port = printerInterface == 1 ? Int32.Parse(SelectedPrinter.Port) : 0;
                     // PrinterType 0 selects image mode 0 and type 3 selects mode 1. Inside this
                     // branch the type is always 0 or 3, so printScale always comes from
                     // PrintScaleThermal.
