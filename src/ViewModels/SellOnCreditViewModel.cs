@@ -1109,9 +1109,9 @@ namespace solbeto.ViewModels
                     int printerInterface = SelectedPrinter.PrinterInterface;
                     string printerName = SelectedPrinter.PrinterName;
                     string ipAddress = SelectedPrinter.IpAddress;
-                    // Port is parsed for every interface, so a non-numeric port throws here even
-                    // for USB and ends in the catch.
-                    int port = int.Parse(SelectedPrinter.Port);
+                    // Port is parsed for network printers only; a non-numeric port then throws
+                    // here and ends in the catch.
+                    int port = printerInterface == 1 ? int.Parse(SelectedPrinter.Port) : 0;
                     string cashDrawerType = SolveNorettings.CashDrawerType;
                     string portCOMCashDrawer = SolveNorettings.PortCOMCashDrawer;
                     if (cashDrawerType.Equals("Printer"))
