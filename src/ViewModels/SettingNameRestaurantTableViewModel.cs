@@ -274,10 +274,11 @@ namespace solbeto.ViewModels
 
 						int printWidth = printerConfigWarning.PrintWidth;
 						// Inside this branch the type is always thermal, so PrintScaleThermal is
-						// what gets parsed. A non-numeric scale or port throws and ends the print.
+						// what gets parsed. A non-numeric scale or network port throws and ends the
+						// print.
 						int printScale = printerConfigWarning.PrinterType == (int)Model.Enum.PrinterType.Thermal || printerConfigWarning.PrinterType == (int)Model.Enum.PrinterType.GSv0 ? int.Parse(printerConfigWarning.PrintScaleThermal) : int.Parse(printerConfigWarning.PrintScaleAllDevice);
 						string ipAddress = printerConfigWarning.IpAddress;
-						int port = int.Parse(printerConfigWarning.Port);
+						int port = printerInterface == (int)Model.Enum.PrinterInterface.IP ? int.Parse(printerConfigWarning.Port) : 0;
 						// 0 for Thermal, 1 for MonochromeThermal.
 						int printImageMode = printerType == (int)Model.Enum.PrinterType.Thermal ? 0 : 1;
 
