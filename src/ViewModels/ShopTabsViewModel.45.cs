@@ -365,7 +365,7 @@ namespace solbeto.ViewModels
                     else
                         SegmentDetailTypeList = new ObservableCollection<SegmentDetail> { TransactionReceipt.segment_detail_type };
 
-                    var deliveryConfig = SegmentDetailTypeList.FirstOrDefault(item => item.pay_type == (int)PaymentMethodType.delivery);
+                    var deliveryConfig = SegmentDetailTypeList.FirstOrDefault(item => item != null && item.pay_type == (int)PaymentMethodType.delivery);
                     // This stays null unless a food-delivery segment has a non-blank reference
                     // number.
                     FoodDeliveryNumber = deliveryConfig != null && !string.IsNullOrWhiteSpace(deliveryConfig.reference_number)
