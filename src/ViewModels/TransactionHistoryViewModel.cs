@@ -996,10 +996,10 @@ namespace solbeto.ViewModels
                                 ? int.Parse(SelectedPrinter.PrintScaleThermal)
                                 : int.Parse(SelectedPrinter.PrintScaleAllDevice);
                             var ipAddress = SelectedPrinter.IpAddress;
-                            // Port is parsed for both interfaces, so a non-numeric Port throws
-                            // here even for USB printing and ends in the catch below. The
-                            // int.Parse of the scale above behaves the same way.
-                            var port = int.Parse(SelectedPrinter.Port);
+                            // Port is parsed for network printers only; a non-numeric Port then
+                            // throws here and ends in the catch below. The int.Parse of the scale
+                            // above behaves the same way.
+                            var port = printerInterface == 1 ? int.Parse(SelectedPrinter.Port) : 0;
                             // Image mode is 0 for printer type 0 and 1 for type 3, the only other
                             // type that reaches this branch.
                             var printImageMode = printerType != 0 ? 1 : 0;
@@ -1459,7 +1459,7 @@ namespace solbeto.ViewModels
                 SegmentDetailTypeList = new ObservableCollection<SegmentDetail>(segmentDetailTypeList);
             }
 
-            var foudDelivery = SegmentDetailTypeList.FirstOrDefault(item => item.pay_type == 12);
+            var foudDelivery = SegmentDetailTypeList.FirstOrDefault(item => item != null && item.pay_type == 12);
            
             if(foudDelivery != null)
             {
