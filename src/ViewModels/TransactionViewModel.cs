@@ -1038,7 +1038,7 @@ namespace solbeto.ViewModels
                     // The first segment with pay_type 12 supplies FoodDeliveryNumber. A blank
                     // reference_number is stored as null.
                     SegmentDetail firstSegmentDetailWithType = SegmentDetailTypeList
-                        .FirstOrDefault(segment => segment.pay_type == 12);
+                        .FirstOrDefault(segment => segment != null && segment.pay_type == 12);
 
                     if (firstSegmentDetailWithType != null)
                     {
@@ -1142,7 +1142,7 @@ namespace solbeto.ViewModels
                     SegmentDetailTypeList = new ObservableCollection<SegmentDetail>(segmentDetailTypeList);
                 }
                 SegmentDetail firstSegmentDetailWithType = SegmentDetailTypeList
-                        .FirstOrDefault(segment => segment.pay_type == 12);
+                        .FirstOrDefault(segment => segment != null && segment.pay_type == 12);
 
                 if (firstSegmentDetailWithType != null)
                 {
@@ -1408,12 +1408,19 @@ namespace solbeto.ViewModels
             GrandTotal = TransactionHistory.grand_total;
             if (TransactionHistory.installment_status)
             {
-                InfoResponseList<InstallmentData> installments = await _repository.LoadInstallmentsByTransactionIdAsync(TransactionHistory._id);
-
-                if (installments.data.Count > 0)
+                try
                 {
-                    // Only the last installment returned is shown.
-                    InstallmentReceipt = installments.data[installments.data.Count - 1];
+                    InfoResponseList<InstallmentData> installments = await _repository.LoadInstallmentsByTransactionIdAsync(TransactionHistory._id);
+
+                    if (installments.data.Count > 0)
+                    {
+                        // Only the last installment returned is shown.
+                        InstallmentReceipt = installments.data[installments.data.Count - 1];
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.Error(e, "Transaction: LoadInstallmentsByTransactionIdAsync failed");
                 }
             }
             Paid = TransactionHistory.paid;
