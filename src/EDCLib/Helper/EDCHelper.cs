@@ -570,8 +570,8 @@ namespace solbeto.EDCLib.Helper
                     else
                     {
                         DateTime parsedPaymentDate;
-                        // Accepts both two-digit and four-digit years. If parsing fails, the local
-                        // current time is used, so approved replies always carry a timestamp.
+                        // Accepts both two-digit and four-digit years. If parsing fails, the current
+                        // UTC time is used, so approved replies always carry a timestamp.
                         if (DateTime.TryParseExact(edcData.date + " " + edcData.time, new string[] { "yyMMdd HHmmss", "yyyyMMdd HHmmss" }, new CultureInfo("en-US"), DateTimeStyles.None, out parsedPaymentDate))
                         {
                             edcData.timestamp = parsedPaymentDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", new CultureInfo("en-US"));
