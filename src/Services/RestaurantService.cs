@@ -864,9 +864,9 @@ namespace solbeto.Services
             {
                 try
                 {
-                    var mittPayload = JsonConvert.DeserializeObject<InfoResponseMQTTList<object>>(rawPayload, serializerSettings);
-                    var fromIds = mittPayload.from.Select(item => item.ToString()).ToList();
-                    var toIds = mittPayload.to.Select(item => item.ToString()).ToList();
+                    var mqttPayload = JsonConvert.DeserializeObject<InfoResponseMQTTList<object>>(rawPayload, serializerSettings);
+                    var fromIds = mqttPayload.from.Select(item => item.ToString()).ToList();
+                    var toIds = mqttPayload.to.Select(item => item.ToString()).ToList();
                     if (fromIds.Any(item => item.Equals(Utility.Instance.latestTableNo.ToString())) || toIds.Any(item => item.Equals(Utility.Instance.latestTableNo.ToString())))
                     {
                         _ea.GetEvent<MQTTSettingsSendBroadcastByIDSentEvent>().Publish(new MqttBroadCast()
@@ -1946,9 +1946,9 @@ namespace solbeto.Services
         {
             if (_logMQTT != null)
             {
-                var mys = "  Recv " + clientId.Substring(0, 4) + ": " + msg;
-                _logMQTT.Information(mys);
-                SendLogToServer(mys);
+                var logLine = "  Recv " + clientId.Substring(0, 4) + ": " + msg;
+                _logMQTT.Information(logLine);
+                SendLogToServer(logLine);
             }
         }
 
@@ -1959,17 +1959,17 @@ namespace solbeto.Services
                 var restTopic = "oblarex/v1/restaurant/";
                 int restLen = restTopic.Length;
                 var tableNo = topic.Contains(restTopic) ? topic.Substring(restLen, 4) : "(**)";
-                var mys = "";
+                var logLine = "";
                 if (isContainNumber(tableNo))
                 {
-                    mys = "  Send " + tableNo + ": " + msg;
+                    logLine = "  Send " + tableNo + ": " + msg;
                 }
                 else
                 {
-                    mys = "  Send (**): " + msg;
+                    logLine = "  Send (**): " + msg;
                 }
-                _logMQTT.Information(mys);
-                SendLogToServer(mys);
+                _logMQTT.Information(logLine);
+                SendLogToServer(logLine);
             }
         }
 
