@@ -83,8 +83,7 @@ namespace solbeto.Extensions
             }
             catch (OverflowException)
             {
-                int temp1 = Convert.ToInt32(v1.ToString().Split('E')[0]);
-                return temp1;
+                return Convert.ToInt32(v1.ToString().Split('E')[0]);
             }
         }
     }

@@ -891,8 +891,7 @@ namespace solbeto.Helper
             contentBytes.Add(Convert.ToByte('3'));
             contentBytes.Add((byte)30);
 
-            var a = contentBytes.ToArray();
-            return a;
+            return contentBytes.ToArray();
         }
 
         private static byte[] GetByteFromBitmap_ESC_Star_J(BitmapData data, int lineSpacing)
@@ -948,8 +947,7 @@ namespace solbeto.Helper
                 contentBytes.Add((byte)lineSpacing);
             }
 
-            var a = contentBytes.ToArray();
-            return a;
+            return contentBytes.ToArray();
         }
 
         private static byte[] GetByteFromBitmap_GS_v_0(BitmapData data, int feedBeforeCut = 2)

@@ -661,8 +661,7 @@ namespace solbeto.Helper
                     using (HttpContent content = response.Content)
                     {
                         var contentStr = await content.ReadAsStringAsync();
-                        var res = await content.ReadAsAsync<PaymentWebhookCreateResponse_tiger>();
-                        return res;
+                        return await content.ReadAsAsync<PaymentWebhookCreateResponse_tiger>();
                     }
                 }
             }
@@ -690,8 +689,7 @@ namespace solbeto.Helper
                     using (HttpResponseMessage response = await client.GetAsync(url))
                     using (HttpContent content = response.Content)
                     {
-                        var res = await content.ReadAsAsync<PaymentWebhookGetBalanceResponse_creatus>();
-                        return res;
+                        return await content.ReadAsAsync<PaymentWebhookGetBalanceResponse_creatus>();
                     }
                 }
             }
@@ -719,8 +717,7 @@ namespace solbeto.Helper
                     using (HttpResponseMessage response = await client.GetAsync(url))
                     using (HttpContent content = response.Content)
                     {
-                        var res = await content.ReadAsAsync<PaymentWebhookGetBalanceResponse_generic>();
-                        return res;
+                        return await content.ReadAsAsync<PaymentWebhookGetBalanceResponse_generic>();
                     }
                 }
             }

@@ -1445,8 +1445,7 @@ namespace solbeto.Services
 
                                 if (response.IsSuccessStatusCode)
                                 {
-                                    var temp = await Task.Run(() => JsonConvert.DeserializeObject<InfoResponseList<Shop>>(jsonResponse, _serializerSettings));
-                                    return temp;
+                                    return await Task.Run(() => JsonConvert.DeserializeObject<InfoResponseList<Shop>>(jsonResponse, _serializerSettings));
                                 }
                                 return new InfoResponseList<Shop>();
                             }
@@ -2053,8 +2052,7 @@ namespace solbeto.Services
 
                                 if (response.IsSuccessStatusCode)
                                 {
-                                    var temp = await Task.Run(() => JsonConvert.DeserializeObject<InfoResponseList<Shop>>(jsonResponse, _serializerSettings));
-                                    return temp;
+                                    return await Task.Run(() => JsonConvert.DeserializeObject<InfoResponseList<Shop>>(jsonResponse, _serializerSettings));
                                 }
                                 return new InfoResponseList<Shop>();
                             }
