@@ -382,9 +382,9 @@ namespace PelteVo.Core
         /// </summary>
         public (double[] distances, int[] indices) KNeighbors(double[] query, int? k = null)
         {
-            // kk must not exceed the number of training points, because the loop below reads the
-            // first kk sorted entries.
-            int kk = k ?? NNeighbors;
+            // neighborCount must not exceed the number of training points, because the loop below
+            // reads the first neighborCount sorted entries.
+            int neighborCount = k ?? NNeighbors;
             if (_trainingPoints == null)
                 throw new InvalidOperationException("Classifier not trained");
 
@@ -400,9 +400,9 @@ namespace PelteVo.Core
             Array.Sort(distances, (a, b) => a.dist.CompareTo(b.dist));
 
             // Take K nearest
-            var dists = new double[kk];
-            var indices = new int[kk];
-            for (int i = 0; i < kk; i++)
+            var dists = new double[neighborCount];
+            var indices = new int[neighborCount];
+            for (int i = 0; i < neighborCount; i++)
             {
                 dists[i] = distances[i].dist;
                 indices[i] = distances[i].idx;
