@@ -390,11 +390,11 @@ namespace solbeto.Helper
             }
 
             Object newPrinters = null;
-            var realm = solbeto.DatabaseServices.SQLiteHelper.Instance;
+            var sqlite = solbeto.DatabaseServices.SQLiteHelper.Instance;
 
             if (!ignorePrinters)
             {
-                var printers = await realm.GetPrinterAllAsync();
+                var printers = await sqlite.GetPrinterAllAsync();
                 newPrinters = printers.Select(item =>
                 {
                     var printerOptions = GetPrinterOptions(item);
@@ -410,7 +410,7 @@ namespace solbeto.Helper
             var dbname = SolveNorettings.DBName;
             var eMenuQRCodeType = SolveNorettings.EMenuQRCodeType;
 
-            var productGroups = await realm.GetProductGroups();
+            var productGroups = await sqlite.GetProductGroups();
             var productGroupsTemp = productGroups
                 .Select(g => new { _id = g._id, name = g.name, color = g.color })
                 .ToArray<object>();
