@@ -699,7 +699,7 @@ namespace solbeto.ViewModels
                     // this is where they are enforced.
                     if (string.IsNullOrWhiteSpace(Email) || string.IsNullOrWhiteSpace(EmailAdmin) || string.IsNullOrWhiteSpace(PasswordAdmin))
                     {
-                        LogLogin($"!! ADMIN early-return without HideLoading: EmailEmpty={string.IsNullOrWhiteSpace(Email)} EmailAdminEmpty={string.IsNullOrWhiteSpace(EmailAdmin)} PasswordAdminEmpty={string.IsNullOrWhiteSpace(PasswordAdmin)} [t+{sw.ElapsedMilliseconds}ms]");
+                        LogLogin($"!! ADMIN early-return: EmailEmpty={string.IsNullOrWhiteSpace(Email)} EmailAdminEmpty={string.IsNullOrWhiteSpace(EmailAdmin)} PasswordAdminEmpty={string.IsNullOrWhiteSpace(PasswordAdmin)} [t+{sw.ElapsedMilliseconds}ms]");
                         HideLoading();
                         return;
                     }

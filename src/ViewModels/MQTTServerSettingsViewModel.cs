@@ -149,7 +149,7 @@ namespace solbeto.ViewModels
                 if (value.Equals("Common"))
                 {
                     isShowTableNameHistoryBill = false;
-                    // "0" rather than blank keeps AmountTable parseable by int.Parse in
+                    // "0" rather than blank keeps AmountTable parseable by int.TryParse in
                     // OnCheckSaveSettings.
                     AmountTable = "0";
                     ServiceChargeRate = "";
