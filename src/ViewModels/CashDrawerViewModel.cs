@@ -434,9 +434,9 @@ namespace solbeto.ViewModels
                     // other CashDrawerType uses the serial port from settings.
                     if (portType.Equals("Printer"))
                     {
-                        if (printerInterface == 0 && !string.IsNullOrWhiteSpace(printerName))
+                        if (printerInterface == (int)Model.Enum.PrinterInterface.USB && !string.IsNullOrWhiteSpace(printerName))
                             RawPrinterHelper.OpenCashDrawerUSB(printerName, SolveNorettings.CustomCommandOpenCashDrawer);
-                        else if (printerInterface == 1 && !string.IsNullOrWhiteSpace(ipAddress))
+                        else if (printerInterface == (int)Model.Enum.PrinterInterface.IP && !string.IsNullOrWhiteSpace(ipAddress))
                             await Task.Run(() => RawPrinterHelper.OpenCashDrawerNetwork(ipAddress, port, ConnectCallback));
                     }
                     else
