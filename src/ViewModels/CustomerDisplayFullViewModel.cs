@@ -837,7 +837,7 @@ namespace solbeto.ViewModels
                 List<Product> newProducts = new List<Product>();
                 foreach (var (value, index) in OrderedValues.WithIndex())
                 {
-                    Product p = value as Product;
+                    Product p = value;
                     p.index = index + 1;
                     newProducts.Add(p);
                 }

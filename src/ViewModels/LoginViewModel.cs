@@ -431,10 +431,7 @@ namespace solbeto.ViewModels
 
                 #region Load list Email Suggestion
                 var eMailSuggestion = await SQLiteHelper.Instance.GetEmailSuggestionAllAsync();
-                // The cast gives null unless the helper returns a List<string>. The collection
-                // constructor then throws, and that exception ends in the catch below.
-                var list = eMailSuggestion as List<string>;
-                EmailSuggestList = new ObservableCollection<string>(list);
+                EmailSuggestList = new ObservableCollection<string>(eMailSuggestion);
                 var isOldEmailData = EmailSuggestList.Where(item => item.Equals(Email)).FirstOrDefault();
                 // This overrides the remember-me value loaded from settings just above. It is true
                 // only when the current Email is already in the saved list.
