@@ -253,10 +253,9 @@ namespace solbeto.ViewModels
 
                     MQTTPublishPauseSaleAll();
 
-                    var kdd = await SQLiteHelper.Instance.GetKitchenDisplayFullAllAsync();
+                    var kitchenDisplayTemplates = await SQLiteHelper.Instance.GetKitchenDisplayFullAllAsync();
 
-                    var KitchenDisplayTemplates = kdd;
-                    MQTTPublishKitchenOrderAll(KitchenDisplayTemplates);
+                    MQTTPublishKitchenOrderAll(kitchenDisplayTemplates);
                     OnMQTTPrivatePublishTopicSyncSettings();
                     OnMQTTQueueDisplayPublish();
                     OnMQTTPOSPOSPublishTopicSyncSettings();

@@ -165,8 +165,7 @@ namespace solbeto.ViewModels
 
                         Serilog.Log.Information("OnLoadData: LoadShopCurrencyAsync start (API)");
                         swStep.Restart();
-                        ShopCurrency currency = await _repository.LoadShopCurrencyAsync(true, ShopSetting.dbname);
-                        var shopCurrencyData = currency;
+                        ShopCurrency shopCurrencyData = await _repository.LoadShopCurrencyAsync(true, ShopSetting.dbname);
                         Serilog.Log.Information("OnLoadData: LoadShopCurrencyAsync done in {Ms} ms", swStep.ElapsedMilliseconds);
                         if (shopCurrencyData != null)
                             ShopSetting.currency = shopCurrencyData;
@@ -189,8 +188,7 @@ namespace solbeto.ViewModels
 
                     Serilog.Log.Information("OnLoadData: LoadStaffAsync start (API)");
                     swStep.Restart();
-                    InfoResponse<Staff> staffResponse = await _repository.LoadStaffAsync(true);
-                    var staffResponseData = staffResponse;
+                    InfoResponse<Staff> staffResponseData = await _repository.LoadStaffAsync(true);
                     Serilog.Log.Information("OnLoadData: LoadStaffAsync done in {Ms} ms", swStep.ElapsedMilliseconds);
                     Staff = staffResponseData.data;
 
@@ -313,8 +311,7 @@ namespace solbeto.ViewModels
 
                     Serilog.Log.Information("OnLoadData: LoadNoticeShop start (API)");
                     swStep.Restart();
-                    var noticeList = await _repository.LoadNoticeShop();
-                    var loadNoticeData = noticeList;
+                    var loadNoticeData = await _repository.LoadNoticeShop();
                     Serilog.Log.Information("OnLoadData: LoadNoticeShop done in {Ms} ms (count={Count})", swStep.ElapsedMilliseconds, loadNoticeData.Count);
 
                     // This is true only when not already in kiosk mode and the setting is exactly

@@ -1247,8 +1247,7 @@ namespace solbeto.ViewModels
             // Always UTC in the round-trip pattern. Example: 0 gives
             // "1970-01-01T00:00:00.0000000+00:00".
             var offset = DateTimeOffset.FromUnixTimeMilliseconds(timeMillis);
-            var format = offset.ToString("o");
-            return format;
+            return offset.ToString("o");
         }
 
         private void OnPrintBarcodeSticker()
@@ -1627,8 +1626,7 @@ namespace solbeto.ViewModels
                     var decimalRawValue = rawValue.Substring(rawValue.LastIndexOf(":W=") + 3).Substring(0, 6);
                     var decimalPoint = rawValue.Substring(rawValue.LastIndexOf(".w=") + 3).Substring(0, 1);
 
-                    var hex = decimalRawValue;
-                    long decValue = Convert.ToInt64(hex, 16);
+                    long decValue = Convert.ToInt64(decimalRawValue, 16);
 
                     var decSplitter = Math.Pow(10.0, double.Parse(decimalPoint));
                     var weight = decimal.Parse(decValue.ToString()).Divide(decSplitter);
@@ -1653,8 +1651,7 @@ namespace solbeto.ViewModels
                 // without 'p', is the weight.
                 if (spRawValue.Length > 2)
                 {
-                    string weight = spRawValue[1].ToLower().Replace("p", "");
-                    return weight;
+                    return spRawValue[1].ToLower().Replace("p", "");
                 }
             }
             catch (Exception ex)
@@ -2087,8 +2084,7 @@ namespace solbeto.ViewModels
                 valueStr = Utility.Instance.UnixTimeStampToDateTime(doubleValue).ToString();
             }
             var timeParsed = DateTime.Parse(valueStr);
-            string format = timeParsed.ToString("HH:mm:ss");
-            return format;
+            return timeParsed.ToString("HH:mm:ss");
         }
 
         private void LockWeightBefore()
@@ -2206,20 +2202,17 @@ namespace solbeto.ViewModels
             // The three limits are the same load in each unit: 30.09 kg is 30090 g and about
             // 66.337 lb. Any UnitType other than g, k or kg, including an empty one, gets the
             // pound value.
-            var limit = (UnitType.Equals("g") || UnitType.Equals("k")) ? 30090 : UnitType.Equals("kg") ? 30.09 : 66.337;
-            return limit;
+            return (UnitType.Equals("g") || UnitType.Equals("k")) ? 30090 : UnitType.Equals("kg") ? 30.09 : 66.337;
         }
 
         private double geZeroLimit()
         {
-            var limit = (UnitType.Equals("g") || UnitType.Equals("k")) ? 600 : UnitType.Equals("kg") ? 0.6 : 1.322;
-            return limit;
+            return (UnitType.Equals("g") || UnitType.Equals("k")) ? 600 : UnitType.Equals("kg") ? 0.6 : 1.322;
         }
 
         private double geTareLimit()
         {
-            var limit = (UnitType.Equals("g") || UnitType.Equals("k")) ? 15000 : UnitType.Equals("kg") ? 15 : 33.069;
-            return limit;
+            return (UnitType.Equals("g") || UnitType.Equals("k")) ? 15000 : UnitType.Equals("kg") ? 15 : 33.069;
         }
 
         private void WriteDataToLogs(object sender, ElapsedEventArgs e)

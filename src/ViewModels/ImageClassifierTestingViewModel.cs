@@ -792,8 +792,7 @@ namespace solbeto.ViewModels
                         return;
                     }
 
-                    DetectionResult r = result;
-                    DebugText = string.Format("{0}\nConf: {1:F2}\nDist: {2:F2}", r.ClassName, r.Score, r.MeanDistance);
+                    DebugText = string.Format("{0}\nConf: {1:F2}\nDist: {2:F2}", result.ClassName, result.Score, result.MeanDistance);
                 }
             }
             catch (Exception ex)

@@ -255,11 +255,9 @@ namespace solbeto.ViewModels
         {
             // Throws FormatException when the input is not valid base64.
             byte[] bytes = Convert.FromBase64String(base64);
-            Image inImage;
             // The stream stays open for the image's lifetime, as GDI+ requires.
             MemoryStream mStream = new MemoryStream(bytes);
-            inImage = Image.FromStream(mStream);
-            return inImage;
+            return Image.FromStream(mStream);
         }
     }
 }

@@ -1958,9 +1958,7 @@ namespace solbeto.ViewModels
                 if (string.IsNullOrWhiteSpace(AddressSuggest)) return;
 
                 ShowLoading();
-                var item = await _repository.UtilityAddressParserAsync(AddressSuggest);
-
-                var autoFillAddress = item;
+                var autoFillAddress = await _repository.UtilityAddressParserAsync(AddressSuggest);
 
                 // Address and zipcode are replaced only when the parser returned something.
                 if (!string.IsNullOrWhiteSpace(autoFillAddress.address))
