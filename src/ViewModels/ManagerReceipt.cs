@@ -56,8 +56,8 @@ namespace solbeto.ViewModels
             {
                 var list = await SQLiteHelper.Instance.GetPrinterAllAsync();
                 // Falls back to a blank Printer when no printer is both enabled and default.
-                // int.Parse below throws on a missing or non-numeric scale or port, and the catch
-                // turns that into an alert.
+                // int.Parse below throws on a missing or non-numeric scale, or port for a network
+                // printer, and the catch turns that into an alert.
                 var data = list.Where((Printer item) => item.isEnablePrinter && item.isDefault).FirstOrDefault() ?? new Printer();
                 using (Bitmap bmp = (Bitmap)this.base64ToImage(msg))
                 {
