@@ -75,7 +75,7 @@ namespace solbeto.ViewModels
 					{
 						if (_qrPollingController != null)
 						{
-							// #KB3 diff7: when the CUSTOMER cancels at the terminal the frame is rc=ND/status="Trans Cancelled".
+							// When the CUSTOMER cancels at the terminal the frame is rc=ND/status="Trans Cancelled".
 							var edcPollStatus = obj.data != null ? obj.data.status : null;
 							// A customer cancel at the terminal is caught here, before the
 							// controller sees the frame. The response code must be exactly "ND";
@@ -349,7 +349,7 @@ namespace solbeto.ViewModels
 			// bill and the dialog does not close as cancelled.
 			if (result != null && result.Approved)
 			{
-				// #KB3 diff4: the terminal already accepted the payment while cancel was in flight => never lose
+				// The terminal already accepted the payment while cancel was in flight => never lose
 				// the money, complete the bill instead of closing the dialog.
 				_log.Information("[Close-Audit] Beam cancel arrived too late => charge: " + result.ChargeId + ", saving the bill");
 				await Utility.Instance.ShowAlertDialogAsync(Extensions.StringExtenstions.Translate("EDCBeamAlreadyPaid"), "", "", NUMPAD_FOR_SALE_DIALOG_HOST, null);
@@ -557,7 +557,7 @@ namespace solbeto.ViewModels
 			SafeRequestClose(new DialogResult(ButtonResult.OK, parameters));
 		}
 
-		// kiosk + KBank + #KB3 diff3: wallet types whose success may surface as 00-QR-gen then 00-paid over polling
+		// kiosk + KBank: wallet types whose success may surface as 00-QR-gen then 00-paid over polling
 		private bool IsKioskQrWalletEdc()
 		{
 			if (!isKioskMode || SolveNorettings == null || !SolveNorettings.isEnableEDCKioskMode)
@@ -695,7 +695,7 @@ namespace solbeto.ViewModels
 				return;
 			}
 
-			// #KB3 follow-up #11: QR generated => a pre-ACK window cancel is meaningless, kill the wallet QR instead.
+			// QR generated => a pre-ACK window cancel is meaningless, kill the wallet QR instead.
 			if (_qrPollingController != null)
 			{
 				_qrPollingController.Cancel();
@@ -724,7 +724,7 @@ namespace solbeto.ViewModels
 
 			_log.Information("EDC EDCBusyReceived => " + error);
 
-			// #8.1 guard: never pop alert dialogs for late echoes while the dialog is already closing.
+			// Guard: never pop alert dialogs for late echoes while the dialog is already closing.
 			if (_isClosingDialog)
 			{
 				return;
@@ -767,7 +767,7 @@ namespace solbeto.ViewModels
 			// logged.
 			_log.Information($"[Close-Audit] EDC ErrorReceived (serial port error / อาจสายหลุด) => {error}, remainingEDCTimeout: {remainingEDCTimeout}, EDCReferenceCode: '{EDCReferenceCode}', _edcSaleInProgress: {_edcSaleInProgress}");
 
-			// #8.1 guard: silence serial alerts after user/inactivity close started dispatching.
+			// Guard: silence serial alerts after user/inactivity close started dispatching.
 			if (_isClosingDialog)
 			{
 				return;
@@ -799,7 +799,7 @@ namespace solbeto.ViewModels
 
 			_log.Information($"[Close-Audit] EDC ExceptionEvent => {ex.Message}, remainingEDCTimeout: {remainingEDCTimeout}, EDCReferenceCode: '{EDCReferenceCode}', _edcSaleInProgress: {_edcSaleInProgress}");
 
-			// #8.1 guard: same late-exception alert storm protection as ErrorReceived above.
+			// Guard: same late-exception alert storm protection as ErrorReceived above.
 			if (_isClosingDialog)
 			{
 				return;

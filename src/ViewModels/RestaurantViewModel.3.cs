@@ -302,7 +302,7 @@ namespace solbeto.ViewModels
 
         #endregion
 
-        #region Phase 4: Alignment Commands
+        #region Alignment Commands
 
 
         /// <summary>
