@@ -450,8 +450,7 @@ namespace solbeto.ViewModels
                     return null;
 
                 var jsonStr = line.Substring(jsonStart);
-                var job = JsonConvert.DeserializeObject<PrintJobLog>(jsonStr);
-                return job;
+                return JsonConvert.DeserializeObject<PrintJobLog>(jsonStr);
             }
             catch (Exception)
             {

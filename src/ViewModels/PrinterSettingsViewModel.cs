@@ -915,8 +915,7 @@ namespace solbeto.ViewModels
         {
             // Matching rule: network printers match on both IP address and port, USB printers on
             // name only.
-            int index = PrinterList.FindIndex(item => SelectedPrinter.PrinterInterface != 0 ? item.IpAddress.Equals(SelectedPrinter.IpAddress) && item.Port.Equals(SelectedPrinter.Port) : item.PrinterName.Equals(SelectedPrinter.PrinterName));
-            return index;
+            return PrinterList.FindIndex(item => SelectedPrinter.PrinterInterface != 0 ? item.IpAddress.Equals(SelectedPrinter.IpAddress) && item.Port.Equals(SelectedPrinter.Port) : item.PrinterName.Equals(SelectedPrinter.PrinterName));
         }
 
         private async void OnConnect()

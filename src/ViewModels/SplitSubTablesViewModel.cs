@@ -425,8 +425,7 @@ namespace solbeto.ViewModels
             RawSummaryReceipt.isUseServiceCharge = newPauseSale.is_use_service_charge;
             RawSummaryReceipt.isEnableAvoidVat = newPauseSale.enable_avoid_vat;
             RawSummaryReceipt.MerchantFee = Utility.Instance.DeserializeObject<MerchantFeeData>(newPauseSale.merchant_fee);
-            var sumRawData = ShopHelper.Instance.GetSummaryReceipt(RawSummaryReceipt);
-            return sumRawData;
+            return ShopHelper.Instance.GetSummaryReceipt(RawSummaryReceipt);
         }
 
         private bool hasProductInAnySubTable()

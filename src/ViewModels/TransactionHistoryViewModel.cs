@@ -987,8 +987,7 @@ namespace solbeto.ViewModels
                             // before the element is captured.
                             rawImageBitmap = await Dispatcher.CurrentDispatcher.InvokeAsync(() =>
                             {
-                                var capturedBitmap = Utility.Instance.CaptureElementToBitmap(element);
-                                return capturedBitmap;
+                                return Utility.Instance.CaptureElementToBitmap(element);
                             }, System.Windows.Threading.DispatcherPriority.Render);
 
                             var printWidth = SelectedPrinter.PrintWidth;
