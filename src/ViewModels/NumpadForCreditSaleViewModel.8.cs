@@ -42,7 +42,7 @@ namespace solbeto.ViewModels
                 // providers take the model from GetKTCEDCModel.
                 edcModel = edcProvider == EDCLib.Model.Enum.ProviderType.KBANK
                     ? (EDCLib.Model.Enum.EDCModelType)(!string.IsNullOrWhiteSpace(SolveNorettings.EDCModel) ? int.Parse(SolveNorettings.EDCModel) : 1)
-                    : (EDCLib.Model.Enum.EDCModelType)(int)GetKTCEDCModel();
+                    : GetKTCEDCModel();
                 var ktcSettings = SolveNorettings.ExtraSettingsObj.ktcEDCSettings;
                 // The terminal counts as enabled if either the KBANK flag or the KTC settings are
                 // on.

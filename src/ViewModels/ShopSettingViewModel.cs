@@ -2688,7 +2688,7 @@ namespace solbeto.ViewModels
                 // Only a stored size from 6 to 30 is selected, matching CategoryLabelFontSizeList.
                 // Outside that range the selection stays null, and OnSaveSettings then leaves the
                 // stored size untouched.
-                int savedCatFontSize = (int)SolveNorettings.ExtraSettingsObj.categoryLabelFontSize;
+                int savedCatFontSize = SolveNorettings.ExtraSettingsObj.categoryLabelFontSize;
                 if (savedCatFontSize >= 6 && savedCatFontSize <= 30)
                 {
                     SelectedCategoryLabelFontSize = CategoryLabelFontSizeList.Where(item => item.value == savedCatFontSize).FirstOrDefault();

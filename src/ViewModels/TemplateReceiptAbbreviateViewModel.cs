@@ -149,7 +149,7 @@ namespace solbeto.ViewModels
                         if (!prop.Name.Equals("DynamicApi"))
                         {
                             var value = prop.GetValue(Template, null);
-                            if ((object)value is IndexObject)
+                            if (value is IndexObject)
                             {
                                 IndexObject indexObject = (IndexObject)value;
                                 if (string.IsNullOrWhiteSpace(indexObject.value))
