@@ -112,8 +112,8 @@ namespace solbeto.ViewModels
                         {
                             // The sum is done in decimal and stored back as double, e.g. 1.5 + 2
                             // gives 3.5.
-                            decimal num2 = currentOrderList[index].stock.Addition(productFrom.stock);
-                            currentOrderList[index].stock = num2.ToDouble();
+                            decimal mergedStock = currentOrderList[index].stock.Addition(productFrom.stock);
+                            currentOrderList[index].stock = mergedStock.ToDouble();
                             // This return leaves only the lambda for this product. The merge goes
                             // on with the next one.
                             if (!currentOrderList[index].attribute_status)
@@ -127,8 +127,8 @@ namespace solbeto.ViewModels
                             currentOrderList.Add(productFrom);
                     }));
                 }));
-                PauseSale pauseSale1 = GetNewPauseSale(SelectedPauseSale, currentOrderList, false, false);
-                pauseSale1.alert_list = Utility.Instance.SerializeObject<string>((IEnumerable<string>)pauseSale1.alert);
+                PauseSale mergedPauseSale = GetNewPauseSale(SelectedPauseSale, currentOrderList, false, false);
+                mergedPauseSale.alert_list = Utility.Instance.SerializeObject<string>((IEnumerable<string>)mergedPauseSale.alert);
                 // Parent and normal modes write the merge locally. Child modes forward it to the
                 // main terminal instead.
                 if (isOBLAREXParentMode() || isPrivateParentMode() || isEnableNormalMode())
@@ -136,13 +136,13 @@ namespace solbeto.ViewModels
                     // Source orders are deleted before the target is updated, in the same
                     // transaction.
                     await PauseSaleHelper.Instance.DeleteList(pauseSaleFromList, dbTransaction);
-                    await PauseSaleHelper.Instance.UpdateByTableNo(pauseSale1, dbTransaction);
-                    WriteLogFiles(pauseSale1, "merge/pauseSale");
+                    await PauseSaleHelper.Instance.UpdateByTableNo(mergedPauseSale, dbTransaction);
+                    WriteLogFiles(mergedPauseSale, "merge/pauseSale");
                     if (KitchenDisplayList.Count > 0)
                     {
                         SelectedPauseSale.alert.Clear();
                         SelectedPauseSale.alert.Add(ActionKitchenType.Merge.Value);
-                        string str2 = Utility.Instance.GetTicketID();
+                        string ticketId = Utility.Instance.GetTicketID();
                         // from lists the source table numbers, to holds the single target table.
                         InfoResponseMQTTList<PauseSale> infoResponseMqttList = new InfoResponseMQTTList<PauseSale>()
                         {
@@ -150,7 +150,7 @@ namespace solbeto.ViewModels
                             platform = "windows",
                             version = Utility.Instance.Version,
                             device_name = SolveNorettings.DeviceName,
-                            ticket_id = str2,
+                            ticket_id = ticketId,
                             data = new List<PauseSale>()
                             {
                                 SelectedPauseSale
@@ -176,14 +176,14 @@ namespace solbeto.ViewModels
                     _ea.GetEvent<TableChangeToPrintEvent>().Publish(new TicketMessage()
                     {
                         tableName = "HasMergeTable".Translate(),
-                        note = tableNameDisplay + " -> " + pauseSale1.name,
+                        note = tableNameDisplay + " -> " + mergedPauseSale.name,
                         staffName = StaffData.name_on_receipt,
                         remarks = ""
                     });
                 }
                 else if (isOBLAREXChildMode() || isPrivateChildMode())
                 {
-                    InfoResponseMQTTList<PauseSaleMQTT> pauseSaleDataMqtt = GetPauseSaleDataForMQTT(string.Format("{0}/merge/all/request", (object)SelectedPauseSale.table_no), pauseSale1, tableNoList, new List<int>()
+                    InfoResponseMQTTList<PauseSaleMQTT> pauseSaleDataMqtt = GetPauseSaleDataForMQTT(string.Format("{0}/merge/all/request", (object)SelectedPauseSale.table_no), mergedPauseSale, tableNoList, new List<int>()
                     {
                         SelectedPauseSale.table_no
                     });
@@ -193,7 +193,7 @@ namespace solbeto.ViewModels
                     LastDataForMQTT = pauseSaleDataMqtt;
                     _ea.GetEvent<MQTTClientWithBodyRequestSentEvent>().Publish(pauseSaleDataMqtt);
                     StartMQttimeout(5);
-                    WriteLogFiles(pauseSale1, "merge/all/request");
+                    WriteLogFiles(mergedPauseSale, "merge/all/request");
                 }
                 // In child mode this commits a transaction with no writes.
                 dbTransaction.Commit();

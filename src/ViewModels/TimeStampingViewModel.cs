@@ -1376,8 +1376,8 @@ namespace solbeto.ViewModels
             {
                 return true;
             }
-            var str2 = ValueNumpad.Split('.').ToList();
-            return str2.Count > 1 && str2[1].Length >= 2 ? false : true;
+            var parts = ValueNumpad.Split('.').ToList();
+            return parts.Count > 1 && parts[1].Length >= 2 ? false : true;
         }
 
         private string _shopTabPageTitle = "";
