@@ -112,7 +112,7 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _selectedScreen, value, nameof(SelectedScreen)); }
         }
 
-        // Font size level options for dropdown (Factor 2: Level Based Display)
+        // Font size level options for dropdown (Level Based Display)
         private ObservableCollection<FontSizeLevelItem> _fontSizeLevelOptions;
         private FontSizeLevelItem _selectedFontSizeLevel;
 
@@ -128,23 +128,23 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _selectedFontSizeLevel, value, nameof(SelectedFontSizeLevel)); }
         }
 
-        // Scheduled Queue Reset Properties (Factor 3: Time-Based Functionality)
+        // Scheduled Queue Reset Properties (Time-Based Functionality)
         private bool _isEnableScheduledQueueReset;
         private DateTime? _scheduledQueueResetTime;
 
-        // Queue Ads Display Properties (Factor 1: External Media Playback)
+        // Queue Ads Display Properties (External Media Playback)
         private bool _isEnableQueueAds;
         private string _queueAdsFolderPath;
         private int _queueAdsIntervalSeconds;
         private ObservableCollection<int> _adsIntervalOptions;
 
-        // Queue Ads Width Properties (Factor 3: Adaptive Media Layout)
+        // Queue Ads Width Properties (Adaptive Media Layout)
         private string _queueAdsWidthText;
         private const int MIN_ADS_WIDTH = 50;
         private const int MAX_ADS_WIDTH = 2500;
         private const int DEFAULT_ADS_WIDTH = 450;
 
-        // Queue Ads Stretch Mode Properties (Factor 4: Flexible Media Scaling Modes)
+        // Queue Ads Stretch Mode Properties (Flexible Media Scaling Modes)
         private ObservableCollection<AdsStretchModeItem> _adsStretchModeOptions;
         private AdsStretchModeItem _selectedAdsStretchMode;
 
@@ -345,7 +345,7 @@ namespace solbeto.ViewModels
                 TimeoutOptions.Add(i);
             }
 
-            // Initialize font size level options (Factor 2: Level Based Display)
+            // Initialize font size level options (Level Based Display)
             FontSizeLevelOptions = new ObservableCollection<FontSizeLevelItem>
             {
                 new FontSizeLevelItem { Level = 1, DisplayName = "QueueFontSizeSmall".Translate() },
@@ -356,7 +356,7 @@ namespace solbeto.ViewModels
             // Initialize ads interval options
             AdsIntervalOptions = new ObservableCollection<int> { 3, 5, 7, 10, 15, 20, 30 };
 
-            // Initialize ads stretch mode options (Factor 4: Flexible Media Scaling Modes)
+            // Initialize ads stretch mode options (Flexible Media Scaling Modes)
             AdsStretchModeOptions = new ObservableCollection<AdsStretchModeItem>
             {
                 new AdsStretchModeItem { Mode = 0, DisplayName = "QueueAdsStretchNone".Translate() },
@@ -437,7 +437,7 @@ namespace solbeto.ViewModels
         }
 
         /// <summary>
-        /// Validates and enforces Queue Ads Width limits (Factor 3: Adaptive Media Layout).
+        /// Validates and enforces Queue Ads Width limits (Adaptive Media Layout).
         /// If less than 50, sets to 50. If more than 2500, sets to 2500.
         /// If empty or non-numeric, sets to default 450.
         /// </summary>
@@ -532,24 +532,24 @@ namespace solbeto.ViewModels
                 // preparing-first, so any other stored number reads as mode 1.
                 extraSettings.queueStatusUpdateMode = isPreparingFirstMode ? 2 : 1;
 
-                // Persist font size level (Factor 2: Level Based Display)
+                // Persist font size level (Level Based Display)
                 extraSettings.queueDisplayFontSizeLevel = SelectedFontSizeLevel != null ? SelectedFontSizeLevel.Level : 2;
 
-                // Persist Scheduled Queue Reset settings (Factor 3: Time-Based Functionality)
+                // Persist Scheduled Queue Reset settings (Time-Based Functionality)
                 extraSettings.isEnableScheduledQueueReset = isEnableScheduledQueueReset;
                 extraSettings.scheduledQueueResetTime = FormatTimeString(ScheduledQueueResetTime);
 
-                // Persist Queue Ads Display settings (Factor 1: External Media Playback)
+                // Persist Queue Ads Display settings (External Media Playback)
                 extraSettings.isEnableQueueAds = isEnableQueueAds;
                 // Stored as an empty string rather than null.
                 extraSettings.queueAdsFolderPath = queueAdsFolderPath ?? "";
                 // Zero or negative saves 5, the same fallback LoadSettings applies when reading.
                 extraSettings.queueAdsIntervalSeconds = queueAdsIntervalSeconds > 0 ? queueAdsIntervalSeconds : 5;
 
-                // Persist Queue Ads Width (Factor 3: Adaptive Media Layout)
+                // Persist Queue Ads Width (Adaptive Media Layout)
                 extraSettings.queueAdsWidth = GetValidatedAdsWidth();
 
-                // Persist Queue Ads Stretch Mode (Factor 4: Flexible Media Scaling Modes)
+                // Persist Queue Ads Stretch Mode (Flexible Media Scaling Modes)
                 extraSettings.queueAdsStretchMode = SelectedAdsStretchMode != null ? SelectedAdsStretchMode.Mode : 1;
 
                 // A null selection and the Disable entry both store an empty screen name. On load,
@@ -670,7 +670,7 @@ namespace solbeto.ViewModels
 
                     isPreparingFirstMode = posSettings.ExtraSettingsObj.queueStatusUpdateMode == 2;
 
-                    // Load font size level (Factor 2: Level Based Display) - default to 2 (Medium) if invalid
+                    // Load font size level (Level Based Display) - default to 2 (Medium) if invalid
                     int fontSizeLevel = posSettings.ExtraSettingsObj.queueDisplayFontSizeLevel;
                     // The accepted range must match the levels built in the constructor (1 to 3).
                     // Otherwise FirstOrDefault returns null and nothing is selected.
@@ -680,24 +680,24 @@ namespace solbeto.ViewModels
                     }
                     SelectedFontSizeLevel = FontSizeLevelOptions.FirstOrDefault(f => f.Level == fontSizeLevel);
 
-                    // Load Scheduled Queue Reset settings (Factor 3: Time-Based Functionality)
+                    // Load Scheduled Queue Reset settings (Time-Based Functionality)
                     isEnableScheduledQueueReset = posSettings.ExtraSettingsObj.isEnableScheduledQueueReset;
                     ScheduledQueueResetTime = ParseTimeString(posSettings.ExtraSettingsObj.scheduledQueueResetTime);
 
-                    // Load Queue Ads Display settings (Factor 1: External Media Playback)
+                    // Load Queue Ads Display settings (External Media Playback)
                     isEnableQueueAds = posSettings.ExtraSettingsObj.isEnableQueueAds;
                     queueAdsFolderPath = posSettings.ExtraSettingsObj.queueAdsFolderPath ?? "";
                     queueAdsIntervalSeconds = posSettings.ExtraSettingsObj.queueAdsIntervalSeconds > 0 
                         ? posSettings.ExtraSettingsObj.queueAdsIntervalSeconds 
                         : 5;
 
-                    // Load Queue Ads Width (Factor 3: Adaptive Media Layout) - default to 450 if 0 or negative
+                    // Load Queue Ads Width (Adaptive Media Layout) - default to 450 if 0 or negative
                     int loadedAdsWidth = posSettings.ExtraSettingsObj.queueAdsWidth > 0 
                         ? posSettings.ExtraSettingsObj.queueAdsWidth 
                         : DEFAULT_ADS_WIDTH;
                     queueAdsWidthText = loadedAdsWidth.ToString();
 
-                    // Load Queue Ads Stretch Mode (Factor 4: Flexible Media Scaling Modes) - default to 1 (Uniform) if invalid
+                    // Load Queue Ads Stretch Mode (Flexible Media Scaling Modes) - default to 1 (Uniform) if invalid
                     int stretchMode = posSettings.ExtraSettingsObj.queueAdsStretchMode;
                     // The accepted range 0 to 3 must match the Mode values of
                     // AdsStretchModeOptions. Out-of-range values fall back to 1.
@@ -744,15 +744,15 @@ namespace solbeto.ViewModels
                     // FormatTimeString produces.
                     ScheduledQueueResetTime = ParseTimeString("00:00");
 
-                    // Queue Ads Display default settings (Factor 1: External Media Playback)
+                    // Queue Ads Display default settings (External Media Playback)
                     isEnableQueueAds = false;
                     queueAdsFolderPath = "";
                     queueAdsIntervalSeconds = 5;
 
-                    // Queue Ads Width default settings (Factor 3: Adaptive Media Layout)
+                    // Queue Ads Width default settings (Adaptive Media Layout)
                     queueAdsWidthText = DEFAULT_ADS_WIDTH.ToString();
 
-                    // Queue Ads Stretch Mode default settings (Factor 4: Flexible Media Scaling Modes)
+                    // Queue Ads Stretch Mode default settings (Flexible Media Scaling Modes)
                     SelectedAdsStretchMode = AdsStretchModeOptions.FirstOrDefault(s => s.Mode == 1);
 
                     // With no stored settings, the screen stays on Disable until a monitor is
@@ -773,15 +773,15 @@ namespace solbeto.ViewModels
                 isEnableScheduledQueueReset = false;
                 ScheduledQueueResetTime = ParseTimeString("00:00");
 
-                // Queue Ads Display exception default settings (Factor 1: External Media Playback)
+                // Queue Ads Display exception default settings (External Media Playback)
                 isEnableQueueAds = false;
                 queueAdsFolderPath = "";
                 queueAdsIntervalSeconds = 5;
 
-                // Queue Ads Width exception default settings (Factor 3: Adaptive Media Layout)
+                // Queue Ads Width exception default settings (Adaptive Media Layout)
                 queueAdsWidthText = DEFAULT_ADS_WIDTH.ToString();
 
-                // Queue Ads Stretch Mode exception default settings (Factor 4: Flexible Media Scaling Modes)
+                // Queue Ads Stretch Mode exception default settings (Flexible Media Scaling Modes)
                 SelectedAdsStretchMode = AdsStretchModeOptions.FirstOrDefault(s => s.Mode == 1);
 
                 SelectedScreen = ScreenList.FirstOrDefault();
