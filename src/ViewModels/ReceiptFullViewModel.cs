@@ -586,7 +586,7 @@ namespace solbeto.ViewModels
                     ServiceChargeRate = TransactionHistory.service_charge_percent * 100;
                     ServiceChargeValue = TransactionHistory.service_charge_total;
                 }
-                else if(TransactionHistory.register_vat && TransactionHistory.product_tax_inclusive && TransactionHistory.vat_layout == 2)
+                else if(TransactionHistory.register_vat && TransactionHistory.product_tax_inclusive && TransactionHistory.vat_layout == (int)PrintSummaryVatLayout.ShowVatExternal)
                 {
                     // On older tax-inclusive receipts with VAT layout 2, Total is sub_total plus
                     // sub_total_exclude_vat, with the discount added back.
