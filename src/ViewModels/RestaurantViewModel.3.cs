@@ -745,7 +745,7 @@ namespace solbeto.ViewModels
                          {
                              int printWidth = selectedPrinter.PrintWidth;
                              // Inside this branch the type is always 0 or 3, so the thermal scale
-                             // is the one read. int.Parse throws on a non-numeric scale or port,
+                             // is the one read. int.Parse throws on a non-numeric scale or network port,
                              // and that lands in the catch below like a connection failure.
                              int printScale = (selectedPrinter.PrinterType == 0 || selectedPrinter.PrinterType == 3) ? int.Parse(selectedPrinter.PrintScaleThermal) : int.Parse(selectedPrinter.PrintScaleAllDevice);
                              string ipAddress = selectedPrinter.IpAddress;
