@@ -85,7 +85,7 @@ namespace solbeto.ViewModels
                     // notification. Example: qty 2 with discount 50 becomes qty 3, discount_max
                     // 150.
                     var discount = ObjectCopier.Clone(DiscountCouponList[discountIndex]);
-                    var qty = (double)discount.qty.Addition(1).ToDouble();
+                    var qty = discount.qty.Addition(1).ToDouble();
                     discount.discount_max = discountAmount.Multiply(qty).ToDouble();
                     discount.qty = qty;
                     discount.qty_max = qty;
@@ -676,7 +676,7 @@ namespace solbeto.ViewModels
                                 Format = ZXing.BarcodeFormat.QR_CODE,
                                 Options = new ZXing.Common.EncodingOptions()
                                 {
-                                    Height = (int)200,
+                                    Height = 200,
                                     Width = 200,
                                     Margin = 0,
                                     PureBarcode = true

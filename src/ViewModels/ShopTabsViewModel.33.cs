@@ -720,7 +720,7 @@ namespace solbeto.ViewModels
             // becomes 235, and the discount becomes exactly 23.45.
             if (DiscountPointValue > totalPriceIncludeVat)
             {
-                UsePointValue = ((decimal)Math.Ceiling(totalPriceIncludeVat.Divide(ratio)));
+                UsePointValue = Math.Ceiling(totalPriceIncludeVat.Divide(ratio));
                 DiscountPointValue = totalPriceIncludeVat;
             }
 
