@@ -651,8 +651,7 @@ namespace solbeto.ViewModels
         /// </summary>
         public Product GetBaseProductListForLiteMode(ProductLite product)
         {
-            var foundProductIndex = this.BaseProductList.Find(item => item._id.Equals(product._id));
-            return foundProductIndex;
+            return this.BaseProductList.Find(item => item._id.Equals(product._id));
 
         }
 

@@ -578,8 +578,7 @@ namespace solbeto.ViewModels
             var tGain = product.exclude_vat ? "N" : "";
             // Products with attributes show "SKU" instead of a single price. Products that exclude
             // VAT get an "N" after the amount.
-            var tPrice = product.attribute_status ? "SKU" : Utility.Instance.DisplayCurrencyType(product.price, DisplayCurrencyType.symbol) + tGain;
-            return tPrice;
+            return product.attribute_status ? "SKU" : Utility.Instance.DisplayCurrencyType(product.price, DisplayCurrencyType.symbol) + tGain;
         }
 
         /// <param name="captureServerValue">

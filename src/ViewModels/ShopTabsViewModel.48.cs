@@ -609,8 +609,7 @@ namespace solbeto.ViewModels
 
                 decimal allProductPrice = products.Aggregate(0.0.ToDecimal(), (pre, current) =>
                 {
-                    decimal total = current.price_include_vat.Multiply(current.stock).Addition(pre);
-                    return total;
+                    return current.price_include_vat.Multiply(current.stock).Addition(pre);
                 });
 
                 products.ForEach(product =>
