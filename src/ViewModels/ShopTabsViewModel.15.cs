@@ -109,14 +109,14 @@ namespace solbeto.ViewModels
                 // รอให้ timerLastUpdate พร้อม
                 int waitedMs = 0;
                 // Polls in 50 ms steps until timerLastUpdate exists, waiting at most
-                // LIMIT_PER_REQUEST ms in total. If the limit is used up, the camera is not
+                // 5000 ms in total. If the limit is used up, the camera is not
                 // auto-started.
-                while (timerLastUpdate == null && waitedMs < LIMIT_PER_REQUEST)
+                while (timerLastUpdate == null && waitedMs < 5000)
                 {
                     await Task.Delay(50);
                     waitedMs += 50;
                 }
-                if (waitedMs >= LIMIT_PER_REQUEST) return;
+                if (waitedMs >= 5000) return;
 
                 await OnOpenAICameraSuggestion();
 

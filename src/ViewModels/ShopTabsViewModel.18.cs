@@ -139,9 +139,9 @@ namespace solbeto.ViewModels
 				OnClearOrderAllInKioskMode();
 				UpdateSaleReadyForKioskStatus(value: false);
 				int idleCountDownMinutesLockScreen = Utility.Instance.SolveNorettings.idleCountDownMinutesLockScreen;
-				// A setting at or above CACHE_EXPIRE is labelled in seconds, and below it in
+				// A setting at or above 15 is labelled in seconds, and below it in
 				// minutes. The number shown is the same either way.
-				string text = ((idleCountDownMinutesLockScreen >= CACHE_EXPIRE) ? $"{idleCountDownMinutesLockScreen} {"Seconds".Translate()}" : $"{idleCountDownMinutesLockScreen} {"Minutes".Translate()}");
+				string text = ((idleCountDownMinutesLockScreen >= 15) ? $"{idleCountDownMinutesLockScreen} {"Seconds".Translate()}" : $"{idleCountDownMinutesLockScreen} {"Minutes".Translate()}");
 				Utility.Instance.ShowToast(string.Format("KioskIdleResetNotice".Translate(), text), ToastMessageType.Success);
 			}
 			else if (isEnablePayment && !string.IsNullOrWhiteSpace(SolveNorettings.PassCode))

@@ -521,7 +521,7 @@ namespace solbeto.ViewModels
 
         private void DispatcherTimerEDCConnected()
         {
-            timerEDCConnected = new DispatcherTimer(new TimeSpan(0, 0, 0, CACHE_EXPIRE, 0), DispatcherPriority.Background, EDCConnected_Tick, Dispatcher.CurrentDispatcher);
+            timerEDCConnected = new DispatcherTimer(new TimeSpan(0, 0, 0, 15, 0), DispatcherPriority.Background, EDCConnected_Tick, Dispatcher.CurrentDispatcher);
             timerEDCConnected.IsEnabled = false;
         }
 
@@ -577,9 +577,9 @@ namespace solbeto.ViewModels
 
         private void DispatcherTimerSendNotifyLine()
         {
-            // This constructor slot is minutes, so CACHE_EXPIRE counts minutes here but seconds in
-            // the EDC and RAM timers.
-            timerSendNotifyLine = new DispatcherTimer(new TimeSpan(0, 0, CACHE_EXPIRE, 0, 0), DispatcherPriority.Background, SendNotifyLine_Tick, Dispatcher.CurrentDispatcher);
+            // This constructor slot is minutes, so this timer fires every 15 minutes, unlike the
+            // 15-second EDC and RAM timers.
+            timerSendNotifyLine = new DispatcherTimer(new TimeSpan(0, 0, 15, 0, 0), DispatcherPriority.Background, SendNotifyLine_Tick, Dispatcher.CurrentDispatcher);
             timerSendNotifyLine.IsEnabled = true;
         }
 
@@ -637,13 +637,13 @@ namespace solbeto.ViewModels
 
                     SolveNorettings.PauseSaleTableActiveTimestamp = Utility.Instance.GetDateTimeCurrent();
 
-                    var mod = results.Count % HYBRID_RECOVERY_COUNT;
+                    var mod = results.Count % 10;
 
                     // The next report waits until the count passes the next multiple of
-                    // HYBRID_RECOVERY_COUNT above the current one. With a step of 10, 23 open
+                    // 10 above the current one. For example, 23 open
                     // sales give 23 - 3 + 10 = 30, so nothing more is sent until 31. Exactly 30
                     // gives 40.
-                    SolveNorettings.PauseSaleTableActiveMax = results.Count - mod + HYBRID_RECOVERY_COUNT;
+                    SolveNorettings.PauseSaleTableActiveMax = results.Count - mod + 10;
                     var countTables = $"โต๊ะ: ( {results.Count}/{SolveNorettings.AmountTable} )\n";
 
                     var MQTTClientDict = Utility.Instance.MQTTClientDict;
@@ -700,8 +700,8 @@ namespace solbeto.ViewModels
 
         private void DispatcherTimerCheckResouceRAM()
         {
-            // RAM is checked every CACHE_EXPIRE seconds, and this timer starts enabled.
-            timerCheckResouceRAM = new DispatcherTimer(new TimeSpan(0, 0, 0, CACHE_EXPIRE, 0), DispatcherPriority.Background, CheckResouceRAM_Tick, Dispatcher.CurrentDispatcher);
+            // RAM is checked every 15 seconds, and this timer starts enabled.
+            timerCheckResouceRAM = new DispatcherTimer(new TimeSpan(0, 0, 0, 15, 0), DispatcherPriority.Background, CheckResouceRAM_Tick, Dispatcher.CurrentDispatcher);
             timerCheckResouceRAM.IsEnabled = true;
         }
 

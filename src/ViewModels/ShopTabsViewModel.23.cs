@@ -138,9 +138,9 @@ namespace solbeto.ViewModels
 
         private void DispatcherTimerMoveFileCCTV()
         {
-            // The interval is CACHE_EXPIRE seconds. Like the other queue timers, it starts on
+            // The interval is 15 seconds. Like the other queue timers, it starts on
             // creation.
-            this.timerMoveFileCCTV = new DispatcherTimer(new TimeSpan(0, 0, 0, CACHE_EXPIRE, 0), DispatcherPriority.Background, new EventHandler(MoveFileCCTV_Tick), Dispatcher.CurrentDispatcher);
+            this.timerMoveFileCCTV = new DispatcherTimer(new TimeSpan(0, 0, 0, 15, 0), DispatcherPriority.Background, new EventHandler(MoveFileCCTV_Tick), Dispatcher.CurrentDispatcher);
         }
 
         /// <summary>

@@ -330,7 +330,7 @@ namespace solbeto.ViewModels
                     // Pruning happens after the new-order check. It keeps the set bounded by
                     // cutting it back to the ids of this page. An id dropped here that comes back
                     // later will count as new and sound again.
-                    if (_seenEcommerceOrderIds.Count > LIMIT_PER_REQUEST)
+                    if (_seenEcommerceOrderIds.Count > 5000)
                     {
                         _seenEcommerceOrderIds.IntersectWith(orderIds);
                     }

@@ -722,7 +722,7 @@ namespace solbeto.ViewModels
 
                     // This pay type only puts the item in the cart. Every other pay type adds it
                     // and settles the sale immediately.
-                    if (segmentDetail.pay_type == HYBRID_RECOVERY_COUNT)
+                    if (segmentDetail.pay_type == 10)
                     {
                         OnAddProductToOrder(product, indexProduct);
                         SendTrackAnlytics("QuickSaleAddCart", "ProductView");

@@ -464,7 +464,7 @@ namespace solbeto.ViewModels
         }
 
         /// <summary>
-        /// Handles three dialog result codes: OK, HYBRID_RECOVERY_COUNT and 11. Any other result
+        /// Handles three dialog result codes: OK, 10 and 11. Any other result
         /// does nothing. Each handled code stores the sale's table_no as latestTableNo and
         /// publishes that sale on MQTTLatestPauseSaleSentEvent before loading it into the cart.
         /// </summary>
@@ -499,7 +499,7 @@ namespace solbeto.ViewModels
                 }
 
             }
-            else if (r.Result == (ButtonResult)HYBRID_RECOVERY_COUNT)
+            else if (r.Result == (ButtonResult)10)
             {
                 try
                 {

@@ -372,9 +372,9 @@ namespace solbeto.ViewModels
                                     byte[] bytes = imageBytes;
                                     try
                                     {
-                                        // Falls back to LIMIT_PER_REQUEST when no technical
+                                        // Falls back to 5000 ms when no technical
                                         // printer configuration is loaded.
-                                        int timeoutMs = _technicalPrinterConfiguration != null ? _technicalPrinterConfiguration.networkPrinterTimeoutMs : LIMIT_PER_REQUEST;
+                                        int timeoutMs = _technicalPrinterConfiguration != null ? _technicalPrinterConfiguration.networkPrinterTimeoutMs : 5000;
                                         // The copy count is passed as 1 because the surrounding
                                         // loop produces each copy.
                                         OffScreenReceiptRenderer.SendToPrinter(bytes, capturedPrinter, capturedPrintImageMode, capturedFeedBeforeCut, receipt.isForcePrint, 1, receipt.isOpenCashdrawer, SolveNorettings, _jobLogger, timeoutMs);
@@ -426,7 +426,7 @@ namespace solbeto.ViewModels
                                             // sent. The render error is already logged above.
                                             if (retryBytes != null && retryBytes.Length != 0)
                                             {
-                                                int retryTimeoutMs = _technicalPrinterConfiguration != null ? _technicalPrinterConfiguration.networkPrinterTimeoutMs : LIMIT_PER_REQUEST;
+                                                int retryTimeoutMs = _technicalPrinterConfiguration != null ? _technicalPrinterConfiguration.networkPrinterTimeoutMs : 5000;
                                                 OffScreenReceiptRenderer.SendToPrinter(retryBytes, capturedPrinter, capturedPrintImageMode, capturedFeedBeforeCut, receipt.isForcePrint, 1, receipt.isOpenCashdrawer, SolveNorettings, _jobLogger, retryTimeoutMs);
                                             }
                                         }, "PrintReceipt", _jobLogger, receiptSummary);
