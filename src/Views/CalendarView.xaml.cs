@@ -32,18 +32,17 @@ namespace solbeto.Views
 
                 if (type == "start")
                 {
-                    // Despite the name, oneMonthAgo lies six months before endDate. The start date
-                    // may fall after that day and up to endDate; both blackout ranges include
-                    // their ends.
-                    var oneMonthAgo = endDate.AddMonths(-6);
+                    // The start date may fall after sixMonthsAgo and up to endDate; both blackout
+                    // ranges include their ends.
+                    var sixMonthsAgo = endDate.AddMonths(-6);
                     Calendar.BlackoutDates.Add(new CalendarDateRange(endDate.AddDays(1), DateTime.MaxValue));
-                    Calendar.BlackoutDates.Add(new CalendarDateRange(DateTime.MinValue, oneMonthAgo));
+                    Calendar.BlackoutDates.Add(new CalendarDateRange(DateTime.MinValue, sixMonthsAgo));
 
-                    // oneMonthAgo itself is blacked out, so a date that is too early moves to the
+                    // sixMonthsAgo itself is blacked out, so a date that is too early moves to the
                     // day after it.
-                    if (currentDate.Date <= oneMonthAgo.Date)
+                    if (currentDate.Date <= sixMonthsAgo.Date)
                     {
-                        currentDate = oneMonthAgo.AddDays(1);
+                        currentDate = sixMonthsAgo.AddDays(1);
                     }
                     else if (currentDate > endDate)
                     {

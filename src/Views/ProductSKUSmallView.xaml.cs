@@ -62,15 +62,14 @@ namespace solbeto.Views
             var primaryScreen = Screen.AllScreens.Where(s => s.Primary).FirstOrDefault();
             if (primaryScreen != null)
             {
-                // Despite the names, this is the horizontal centre. Working-area values are in WPF
-                // units, so on a 1920x1040 area with Width 800 and height 600, Left = 960 - 400 -
-                // 3 = 557 and Top = 520 - 300 - 3 = 217.
-                var screenCenterVertical = primaryScreen.WpfWorkingArea.Width / 2;
-                var dlgCenterVertical = this.Width / 2;
+                // Working-area values are in WPF units, so on a 1920x1040 area with Width 800 and
+                // height 600, Left = 960 - 400 - 3 = 557 and Top = 520 - 300 - 3 = 217.
+                var screenCenterHorizontal = primaryScreen.WpfWorkingArea.Width / 2;
+                var dlgCenterHorizontal = this.Width / 2;
 
                 var screenCenter = primaryScreen.WpfWorkingArea.Height / 2;
                 var dlgCenter = actualHeight / 2;
-                window.Left = (screenCenterVertical - dlgCenterVertical) - BORDER_WIDTH;
+                window.Left = (screenCenterHorizontal - dlgCenterHorizontal) - BORDER_WIDTH;
                 window.Top = (screenCenter - dlgCenter) - BORDER_WIDTH;
             }
         }
