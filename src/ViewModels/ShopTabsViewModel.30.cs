@@ -120,8 +120,8 @@ namespace solbeto.ViewModels
             // offline branch and the sale is queued.
             if (response.code == 490)
             {
-                var hasBeamOrFoodOrder = segmentDetails.Any(item => item.pay_type == 11 || item.pay_type == Config.SEGMENT_QR_BEAM || item.pay_type == 9);
-                if (!isEnableRestaurant && !hasBeamOrFoodOrder)
+                var hasQrOrEdcSegment = segmentDetails.Any(item => item.pay_type == 11 || item.pay_type == Config.SEGMENT_QR_BEAM || item.pay_type == 9);
+                if (!isEnableRestaurant && !hasQrOrEdcSegment)
                 {
                     HideLoading();
                     await Utility.Instance.ShowAlertDialogAsync(Extensions.StringExtenstions.Translate("DialogConfirmErrorCommonTitle"), "จำนวนสินค้าคงเหลือไม่เพียงพอ สำหรับการขาย", "", SHOP_DIALOG_HOST);
