@@ -9,7 +9,7 @@ using Xunit;
 
 namespace OBLAREX.Tests
 {
-    public class DialogMendTests
+    public class DeliveryTests
     {
         // A Thai address whose province is changed keeps no district or sub-district of the old
         // province.

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace OBLAREX.Tests
 {
-    public class DeviceMendTests
+    public class LayoutSheetTests
     {
         // Deleting one of three layout sheets: the delete button of a sheet that is left is
         // enabled again once the confirmation closes, as two sheets still remain.

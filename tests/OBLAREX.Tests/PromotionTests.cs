@@ -5,7 +5,7 @@ using Xunit;
 
 namespace OBLAREX.Tests
 {
-    public class ServiceMendTests
+    public class PromotionTests
     {
         // A promotion with levels 5 for 100, 2 for 30 and 1 for 5, and 8 units in the cart: 5 units
         // give 100, and the 3 left over give 30 for 2 and 5 for the last one, 135 for all 8 units.

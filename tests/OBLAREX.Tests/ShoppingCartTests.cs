@@ -9,7 +9,7 @@ using Xunit;
 
 namespace OBLAREX.Tests
 {
-    public class HistoryMendTests
+    public class ShoppingCartTests
     {
         // The shop repository as the shopping cart history uses it: one page of carts and the
         // day's sales total, both empty.
