@@ -54,7 +54,7 @@ namespace solbeto.Helper
                     {
                         var txt = await content.ReadAsStringAsync();
                         var envelope = JsonConvert.DeserializeObject<CashInventoryEnvelope_tigerstandalone>(txt) ?? new CashInventoryEnvelope_tigerstandalone();
-                        if (envelope != null && envelope.data == null && string.IsNullOrWhiteSpace(envelope.message))
+                        if (envelope.data == null && string.IsNullOrWhiteSpace(envelope.message))
                         {
                             envelope.message = string.Format("HTTP {0}", (int)response.StatusCode);
                         }

@@ -67,8 +67,6 @@ namespace solbeto.ViewModels
             set { SetProperty(ref _pauseSale, value); }
         }
 
-        DispatcherTimer debounceEvent = new DispatcherTimer();
-
         private readonly Dictionary<string, DispatcherTimer> _toggleDebounceTimers = new Dictionary<string, DispatcherTimer>();
 
         private bool _isTicket;

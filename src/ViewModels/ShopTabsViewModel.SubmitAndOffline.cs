@@ -38,7 +38,6 @@ public partial class ShopTabsViewModel : BindableBase, INavigationAware, IRegion
     private int _hybridConsecutiveSuccess = 0;
     private const string SHOP_DIALOG_HOST = "ShopDialogHost";
     private readonly IDialogService _dialogService;
-    private const int CACHE_EXPIRE = 15;
     private Serilog.Core.Logger _log;
     private Serilog.Core.Logger _logError;
     private readonly List<DateTime> _hybridFailures = new List<DateTime>();

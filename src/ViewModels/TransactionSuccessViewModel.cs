@@ -879,10 +879,6 @@ namespace solbeto.ViewModels
                 // that opened the dialog.
                 countDownTimer = new DispatcherTimer(new TimeSpan(0, 0, 0, 1, 0), DispatcherPriority.Background, CountDownTimer_Tick, Dispatcher.CurrentDispatcher);
                 countDownTimer.IsEnabled = enable;
-                if (enable)
-                {
-                    countDownTimer.Start();
-                }
             }
         }
 
