@@ -775,8 +775,8 @@ namespace solbeto.ViewModels
         private async void OnCheckSaveSettings()
         {
 
-            // Only "Restaurant" mode needs a table count.
-            if (isEnable() && ModeType.Equals("Restaurant") && string.IsNullOrWhiteSpace(AmountTable))
+            // Only "Restaurant" mode needs a table count, and it must be a whole number.
+            if (isEnable() && ModeType.Equals("Restaurant") && !int.TryParse(AmountTable, out _))
             {
                 ShowAlertDialog("", "PleaseSpecifyTableAmount".Translate());
                 return;
@@ -799,8 +799,8 @@ namespace solbeto.ViewModels
                 }
 
                 // The entered count is compared only when a stored table count exists, and
-                // AmountTable must then hold an integer or an alert is shown. Example: with 20 stored, entering 15 asks to
-                // clear held bills, while entering 25 saves directly.
+                // AmountTable must then hold an integer or an alert is shown. Example: with 20
+                // stored, entering 15 asks to clear held bills, while entering 25 saves directly.
                 int amountTableValue = 0;
                 if (SolveNorettings.AmountTable != 0 && !int.TryParse(AmountTable, out amountTableValue))
                 {
