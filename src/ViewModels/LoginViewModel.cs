@@ -462,7 +462,7 @@ namespace solbeto.ViewModels
                     return;
                 }
 
-                if (isValidate() && !IsLoginLocked)
+                if (OnCanLoginExcute())
                 {
                     LogLogin("KeyDown Enter validation passed -> OnNormalLogin");
                     OnNormalLogin();
@@ -529,8 +529,7 @@ namespace solbeto.ViewModels
         }
 
         /// <summary>
-        /// A new timer is created on each call. StopLockoutTimer stops only the one referenced in
-        /// _lockoutTimer.
+        /// A new timer is created on each call, after any running lockout timer is stopped.
         /// </summary>
         private void StartLockoutTimer()
         {
