@@ -25,12 +25,19 @@ namespace solbeto.Helper
                 "OBLAREX", fileName);
         }
 
-        /// <summary>Every non-blank line; a missing or unreadable file is empty.</summary>
+        /// <summary>
+        /// True while the last Read found the file but could not read it. Write then leaves the
+        /// file as it is, so a list built without its lines does not replace them.
+        /// </summary>
+        public bool Unreadable { get; private set; }
+
+        /// <summary>Every non-blank line; a missing or unreadable file is empty (see Unreadable).</summary>
         public List<string> Read()
         {
             var lines = new List<string>();
             try
             {
+                Unreadable = false;
                 if (!File.Exists(_path)) return lines;
                 // ReadAllLines reads everything before the loop starts, so a read error leaves the
                 // list empty.
@@ -39,14 +46,16 @@ namespace solbeto.Helper
             }
             catch (Exception)
             {
-                // Unreadable — return what was read so far.
+                // Unreadable — the list is empty, and Unreadable tells it from an empty file.
+                Unreadable = true;
             }
             return lines;
         }
 
-        /// <summary>False when the file could not be written.</summary>
+        /// <summary>False when the file could not be written, or the last Read could not read it.</summary>
         public bool Write(IEnumerable<string> lines)
         {
+            if (Unreadable) return false;
             try
             {
                 string dir = Path.GetDirectoryName(_path);

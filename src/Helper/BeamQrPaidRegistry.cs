@@ -139,10 +139,10 @@ namespace solbeto.Helper
 
         private List<string> Load()
         {
-            if (_ids == null)
+            if (_ids == null || _file.Unreadable)
             {
                 // The file is read once, then cached. MarkUsed changes this list in place before
-                // writing it.
+                // writing it. A file that could not be read is read again on the next call.
                 _ids = _file.Read();
             }
             return _ids;

@@ -186,5 +186,18 @@ namespace OBLAREX.Tests
             Assert.False(reloaded.IsUsed("id0"));
             Assert.True(reloaded.IsUsed("id" + BeamQrPaidRegistry.Limit));
         }
+
+        [Fact]
+        public void PaidRegistry_LockedFileIsReadAgainAndNotOverwritten()
+        {
+            new BeamQrPaidRegistry(File("paid.txt")).MarkUsed(new[] { "a" });
+            var registry = new BeamQrPaidRegistry(File("paid.txt"));
+            using (new FileStream(Path.Combine(_dir, "paid.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                registry.MarkUsed(new[] { "b" });
+            }
+            Assert.True(registry.IsUsed("a"));
+            Assert.True(new BeamQrPaidRegistry(File("paid.txt")).IsUsed("a"));
+        }
     }
 }
