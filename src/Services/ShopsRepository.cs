@@ -261,9 +261,10 @@ namespace solbeto.Services
 
         /// <summary>
         /// GET through the delegating handler. It returns T on 2xx and throws otherwise. Timeouts
-        /// surface as exceptions to the caller.
+        /// surface as exceptions to the caller. savelogFile false keeps the query out of the
+        /// activity log.
         /// </summary>
-        public async Task<T> GetAsync<T>(string url)
+        public async Task<T> GetAsync<T>(string url, bool savelogFile = true)
         {
             string jsonResponse;
             try
@@ -276,7 +277,8 @@ namespace solbeto.Services
                         var request = new HttpRequestMessage(HttpMethod.Get, u);
 
                         // Logs the relative url, not the base-joined one.
-                        WriteActivityInfo(Newtonsoft.Json.JsonConvert.SerializeObject(new { method = HttpMethod.Get, url }) + "\n");
+                        var logUrl = savelogFile ? url : url.Split('?')[0];
+                        WriteActivityInfo(Newtonsoft.Json.JsonConvert.SerializeObject(new { method = HttpMethod.Get, url = logUrl }) + "\n");
 
                         using (var response = await client.SendAsync(request, cts.Token))
                         {
@@ -296,7 +298,7 @@ namespace solbeto.Services
                                 if (response.StatusCode == HttpStatusCode.BadRequest)
                                 {
                                     string result400 = await content.ReadAsStringAsync();
-                                    WriteActivityInfo(Newtonsoft.Json.JsonConvert.SerializeObject(new { status = response.StatusCode, result = result400, baseUrl = optimizedBaseUrl(url), requestHeader = client.DefaultRequestHeaders, responseHeader = response.Headers }));
+                                    WriteActivityInfo(Newtonsoft.Json.JsonConvert.SerializeObject(new { status = response.StatusCode, result = result400, baseUrl = optimizedBaseUrl(logUrl), requestHeader = client.DefaultRequestHeaders, responseHeader = response.Headers }));
                                     throw new Exception("ข้อมูลไม่ถูกต้อง (400)");
                                 }
 
@@ -3317,9 +3319,9 @@ namespace solbeto.Services
         {
             try
             {
-                // Goes through GetAsync, so the full url, query included, is written to the
-                // activity log.
-                var result = await GetAsync<InfoResponse<object>>($"staff/verify-staff?staff_code={staffCode}&pin_code={pinCode}");
+                // savelogFile is false, so the activity log records the url without its query,
+                // and pin_code stays out of it.
+                var result = await GetAsync<InfoResponse<object>>($"staff/verify-staff?staff_code={Uri.EscapeDataString(staffCode)}&pin_code={Uri.EscapeDataString(pinCode)}", false);
                 return result;
             }
             catch (Exception)
