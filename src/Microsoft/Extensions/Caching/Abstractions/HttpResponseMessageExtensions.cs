@@ -13,8 +13,8 @@ namespace Microsoft.Extensions.Caching.Abstractions
         /// <returns></returns>
         public static async Task<CacheData> ToCacheEntry(this HttpResponseMessage response)
         {
-            // The whole body is read into memory here. The copy built below has no content until
-            // PrepareCachedEntry attaches these bytes.
+            // The whole body is read into memory here. The copy built below has no content;
+            // PrepareCachedEntry attaches these bytes to each response it builds from it.
             var bytedData = await response.Content.ReadAsByteArrayAsync();
 
             var cachableResponse = new HttpResponseMessage
@@ -41,9 +41,12 @@ namespace Microsoft.Extensions.Caching.Abstractions
         /// <returns></returns>
         public static HttpResponseMessage PrepareCachedEntry(this HttpRequestMessage request, CacheData cachedData)
         {
-            // Returns the response object held in cachedData itself, not a new one, so its Content
-            // and RequestMessage are overwritten on each call.
-            var cachableResponse = cachedData.CachableResponse;
+            // A new response is built from the stored one on each call, so the stored headers are
+            // added once and concurrent requests do not share one response.
+            var cachableResponse = new HttpResponseMessage
+            {
+                ReasonPhrase = cachedData.CachableResponse.ReasonPhrase, StatusCode = cachedData.CachableResponse.StatusCode, Version = cachedData.CachableResponse.Version
+            };
 
             if (cachedData.Headers != null)
             {
