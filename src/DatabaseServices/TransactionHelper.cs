@@ -371,6 +371,7 @@ namespace solbeto.DatabaseServices
             newTransaction.reference_quotation = Utility.Instance.DeserializeObject<TransactionQuotation>(transaction.reference_quotation);
             newTransaction.reference_credit_delivery = Utility.Instance.DeserializeObject<TransactionDeliveryInvoice>(transaction.reference_credit_delivery);
             newTransaction.merchant_fee = Utility.Instance.DeserializeObject<MerchantFeeData>(transaction.merchant_fee);
+            newTransaction.foreign_exchange = Utility.Instance.DeserializeObject<ForeignExchange>(transaction.foreign_exchange);
 
             // Deserialize Lists
             var orderList = Utility.Instance.DeserializeObjectList<Order>(transaction.order_list);

@@ -122,6 +122,8 @@ namespace solbeto.Model
 
         public double before_service_charge { get; set; }
 
+        public string foreign_exchange { get; set; }
+
         public string sales_channel { get; set; }
 
         public string shopping_cart { get; set; }

@@ -90,9 +90,10 @@ namespace OBLAREX.Tests
             Assert.Equal("A5", stored.Find(p => p._id == id).PrinterPaperSize);
         }
 
-        // A sale saved while offline is read back for the later upload with the staff who made it.
+        // A sale saved while offline is read back for the later upload with the staff who made it
+        // and the foreign currency it was paid in.
         [Fact]
-        public async Task OfflineTransaction_IsReadBackWithItsStaff()
+        public async Task OfflineTransaction_IsReadBackWithItsStaffAndForeignExchange()
         {
             string folder = Path.Combine(Path.GetTempPath(), "oblarex-sqlite-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -103,9 +104,13 @@ namespace OBLAREX.Tests
             await store.RepairColumns<TransactionOfflineSQLite>("TransactionOfflines");
 
             string id = Guid.NewGuid().ToString("N");
-            store.AddTransactionOffline(new TransactionData { transaction_id = id, staff = "staff-1" });
+            store.AddTransactionOffline(new TransactionData { transaction_id = id, staff = "staff-1", foreign_exchange = new ForeignExchange { payment_selected_abbreviation = "USD", payment_rate = 35.5, payment_amt = 20 } });
 
-            Assert.Equal("staff-1", store.GetTransactionOfflineByID(id).staff);
+            TransactionData stored = store.GetTransactionOfflineByID(id);
+            Assert.Equal("staff-1", stored.staff);
+            Assert.Equal("USD", stored.foreign_exchange?.payment_selected_abbreviation);
+            Assert.Equal(35.5, stored.foreign_exchange.payment_rate);
+            Assert.Equal(20, stored.foreign_exchange.payment_amt);
         }
 
         // The paused-products dialog offers the shop's products as the sale screen loads them (the
