@@ -205,10 +205,9 @@ namespace solbeto.Model
         }
         public TransactionData CreateDeepCopy()
         {
-            // MemberwiseClone copies only field values, so this is a shallow copy despite the
-            // name. order_list, promotions and every related object stay shared with the source,
-            // and changes made through either copy reach the same instances.
-            return (TransactionData)this.MemberwiseClone();
+            // A JSON round trip copies order_list, promotions and every related object, so the
+            // copy shares nothing with the source and no realm manages it.
+            return Helper.ObjectCopier.Clone(this);
         }
     }
 }

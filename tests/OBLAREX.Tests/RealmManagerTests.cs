@@ -68,5 +68,22 @@ namespace OBLAREX.Tests
                 foreach (var f in Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(path)))) if (f.Contains(dbName)) File.Delete(f);
             }
         }
+
+        // Editing a copy of a sale (its orders and its member) leaves the sale it came from as it was.
+        [Fact]
+        public void TransactionCopyLeavesTheOriginalSaleAsItWas()
+        {
+            var sale = new TransactionData { code = "T1", buyer = new Member { firstname = "Ann" } };
+            sale.order_list.Add(new Order { _id = "p1", number = 2 });
+
+            var copy = sale.CreateDeepCopy();
+            copy.order_list[0].number = 5;
+            copy.order_list.Add(new Order { _id = "p2", number = 1 });
+            copy.buyer.firstname = "Ben";
+
+            Assert.Equal("T1", copy.code);
+            Assert.Equal(2, Assert.Single(sale.order_list).number);
+            Assert.Equal("Ann", sale.buyer.firstname);
+        }
     }
 }
