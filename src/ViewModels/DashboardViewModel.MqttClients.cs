@@ -152,7 +152,8 @@ namespace solbeto.ViewModels
         /// <summary>
         /// Demotes this terminal from main to secondary. The unsubscribe runs while the flags still
         /// say main mode, so it builds and removes the main-mode wildcard filter rather than the
-        /// secondary-mode list.
+        /// secondary-mode list. The subscribe runs after the flags say secondary mode, so it takes
+        /// the secondary-mode list.
         /// </summary>
         private async Task ChangeParentToClientMode()
         {
@@ -160,7 +161,6 @@ namespace solbeto.ViewModels
             OnMQTTRestaurantUnSubscribeAsync();
             await OnStopMQTTRestaurantClient();
             OnStartMQTTRestaurantClient();
-            OnMQTTRestaurantSubscribeAsync();
             // The new mode is set on the shared settings object, handed to Utility, then written
             // to SQLite so it holds after a restart. Private-broker modes are switched off
             // together with main mode.
@@ -170,6 +170,7 @@ namespace solbeto.ViewModels
             SolveNorettings.isMQTTPrivateParentMode = false;
             SolveNorettings.isMQTTPrivateChildMode = false;
             Utility.Instance.SolveNorettings = SolveNorettings;
+            OnMQTTRestaurantSubscribeAsync();
             await SQLiteHelper.Instance.UpdateFields(new Dictionary<string, object>()
             {
                 { "isMQTTPOSPOSChildMode", true },
