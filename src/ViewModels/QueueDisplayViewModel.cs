@@ -904,7 +904,9 @@ namespace solbeto.ViewModels
                         extraSettings.queueDisplayHistory = new QueueDisplayData();
                     }
                     
-                    extraSettings.queueDisplayHistory.queueCounter = _queueCounter;
+                    // Each local change advances the counter, so older data from another terminal,
+                    // which carries a lower counter, is refused rather than applied over it.
+                    extraSettings.queueDisplayHistory.queueCounter = ++_queueCounter;
                     extraSettings.queueDisplayHistory.currentPreparing = CurrentPreparing ?? string.Empty;
                     // Copies into new lists so the stored history does not share the bound
                     // collections.
