@@ -334,7 +334,7 @@ namespace solbeto.ViewModels
                                 case "priority":
                                 case "wait_payment":
                                 case "issue":
-                                    HandleKitchenDisplayActionType(kitchenPauseSale);
+                                    await HandleKitchenDisplayActionType(kitchenPauseSale);
                                     SendKitchenDisplayAll(kitchenPauseSale);
 
                                     if (Utility.Instance.StatusKitchenDisplay != null)
@@ -494,7 +494,7 @@ namespace solbeto.ViewModels
         /// Toggles the action on each of this table's rows, but adds it only when the stored sale
         /// for the table number also carries that alert. Otherwise the alert can only be removed.
         /// </summary>
-        private async void HandleKitchenDisplayActionType(KitchenPauseSale kitchenPauseSale)
+        private async System.Threading.Tasks.Task HandleKitchenDisplayActionType(KitchenPauseSale kitchenPauseSale)
         {
             var pauseSale = await PauseSaleHelper.Instance.GetByTableNo(kitchenPauseSale.currentPauseSale.table_no);
             var trans = SQLiteHelper.Instance.GetDBTransaction();
