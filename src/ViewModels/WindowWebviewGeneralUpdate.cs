@@ -9,6 +9,7 @@ using solbeto.Constants;
 using System.Printing;
 using System.Windows.Xps;
 using System.Windows.Xps.Packaging;
+using Newtonsoft.Json.Linq;
 
 namespace solbeto.ViewModels
 {
@@ -57,7 +58,14 @@ namespace solbeto.ViewModels
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                _ea.GetEvent<EditDigitalScaleModalSendEvent>().Publish(productJSON);
+                // The weight info comes apart from the product; as the product's weight_info it
+                // opens the truck dialog in edit mode with the existing weighing.
+                var product = JObject.Parse(productJSON);
+                if (!string.IsNullOrWhiteSpace(weightInfoJSON))
+                {
+                    product["weight_info"] = JToken.Parse(weightInfoJSON);
+                }
+                _ea.GetEvent<EditDigitalScaleModalSendEvent>().Publish(product.ToString());
             });
         }
 
