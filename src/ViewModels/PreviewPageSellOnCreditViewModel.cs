@@ -244,7 +244,7 @@ namespace solbeto.ViewModels
 
         /// <summary>
         /// Every parameter is optional. Shop settings and TransactionDataOnBill are still used
-        /// without a check, and any exception is caught and ignored, so the dialog stays open with
+        /// without a check; any exception is logged and shown, and the dialog stays open with
         /// whatever was set before the failure.
         /// </summary>
         public void OnDialogOpened(IDialogParameters parameters)
@@ -429,9 +429,10 @@ namespace solbeto.ViewModels
                 TransactionList = new ObservableCollection<TransactionData>(transactionList);
                 SendTrackNavigateAnlytics();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Log.Error(ex, ex.Message);
+                Utility.Instance.ShowAlertDialogAsync("DialogConfirmErrorCommonTitle".Translate(), ex.Message);
             }
         }
     }
