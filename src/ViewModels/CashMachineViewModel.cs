@@ -1661,6 +1661,8 @@ namespace solbeto.ViewModels
                                     }
                                     else
                                     {
+                                        // Out of retry attempts: cancel the dispense on the vendor side before telling the user.
+                                        SendWebHookCancelOrder_creatus();
                                         await ShowAlert("Order is cancelled due to timeout", "", true);
                                         break; // Exit the retry loop before reaching maxRetries
                                     }

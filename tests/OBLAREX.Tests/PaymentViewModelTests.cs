@@ -1,6 +1,10 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Prism.Services.Dialogs;
 using solbeto.Model;
 using solbeto.ViewModels;
@@ -88,6 +92,66 @@ namespace OBLAREX.Tests
             });
 
             Assert.Equal(new[] { 0m, 2m, 10m }, vm.MerchantFeeItems.Select(i => i.CalculatedFee));
+        }
+
+        // Creatus cash machine paying out: a dispense still in progress when the configured wait
+        // runs out is cancelled at the machine (the same cancel request the Cancel button sends)
+        // before the user is told it was cancelled.
+        [Fact]
+        public async Task CreatusDispense_StillInProgressWhenTheWaitRunsOut_IsCancelledAtTheMachine()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var machine = new HttpListener();
+            machine.Prefixes.Add($"http://127.0.0.1:{port}/");
+            machine.Start();
+            var cancelRequest = new TaskCompletionSource<string>();
+            _ = Task.Run(async () =>
+            {
+                while (machine.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await machine.GetContextAsync(); } catch { return; }
+                    string path = context.Request.Url.AbsolutePath;
+                    string body = path == "/dispense" ? "{\"success\":true,\"wipId\":7,\"data\":{\"id\":5,\"amount\":100}}"
+                        : path == "/status/wip" ? "{\"success\":true,\"data\":{\"id\":7,\"status\":\"WIP\"}}"
+                        : "{\"success\":true,\"message\":\"cancelled\"}";
+                    if (path.StartsWith("/cancel/"))
+                        cancelRequest.TrySetResult(context.Request.HttpMethod + " " + path);
+                    byte[] bytes = Encoding.UTF8.GetBytes(body);
+                    context.Response.ContentType = "application/json";
+                    context.Response.ContentLength64 = bytes.Length;
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                var vm = new CashMachineViewModel(null, null)
+                {
+                    TotalAmount = 100,
+                    WebHookConfig = new CashMachineConfiguration
+                    {
+                        vendor_id = "creatuscashbox",
+                        host = $"http://127.0.0.1:{port}",
+                        header = new List<Header>(),
+                        post_dispense_path = "/dispense",
+                        get_dispense_status_path = "/status",
+                        cancel_order_path = "/cancel",
+                        wait_success_status_duration = 1
+                    }
+                };
+                vm.SendWebHookCreateDispense_creatus();
+
+                Assert.Same(cancelRequest.Task, await Task.WhenAny(cancelRequest.Task, Task.Delay(15000)));
+                Assert.Equal("PATCH /cancel/5", cancelRequest.Task.Result);
+            }
+            finally
+            {
+                machine.Close();
+            }
         }
     }
 }
