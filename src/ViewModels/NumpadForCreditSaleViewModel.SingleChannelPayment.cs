@@ -67,15 +67,12 @@ namespace solbeto.ViewModels
             // Segments is replaced on every submit, so segments from an earlier attempt are not
             // reused.
             Segments = new List<SegmentDetail>();
-            // A zero or negative total shows the alert, but only a credit sale stops here; other
-            // sales continue to the payment switch.
-            if (GetTotalPaymentValue() <= 0)
+            // On a credit sale a zero or negative total shows the alert and stops here; other
+            // sales continue to the payment switch, as in the mixed payment.
+            if (isSellOnCredit && GetTotalPaymentValue() <= 0)
             {
                 ShowAlertDialog("ยอดเงินชำระต้องมากกว่า 0", "");
-                if (isSellOnCredit)
-                {
-                    return;
-                }
+                return;
             }
 
             var paras = new DialogParameters();
