@@ -914,7 +914,7 @@ namespace solbeto.ViewModels
         /// the product code, the payload digits filling 11 - productCodeDigit places, and a check
         /// digit. Example: code "12345", 5 code digits and weight 7.6 with 3 decimals give "7.600",
         /// then "7600", then "007600". The body is "212345007600" and the full code
-        /// "2123450076000".
+        /// "2123450076000". A payload wider than its places gives "Error Format ".
         /// </summary>
         private string GenerateBarcode(string productBarcode, decimal combinedPayload, int payloadDecimalDigit, int productCodeDigit)
         {
@@ -930,9 +930,10 @@ namespace solbeto.ViewModels
 
             if (combinedSection.Length > remainingDigits)
             {
-                // A payload wider than its space keeps its leftmost digits and loses the trailing
-                // ones.
-                combinedSection = combinedSection.Substring(0, remainingDigits);
+                // A payload wider than its space cannot be read back with its implied decimals
+                // (7600 kg as "7600000" in six places would read as 760 kg), so no code is made
+                // and the counter scale's fixed "Error Format " text stands in for it.
+                return "Error Format ";
             }
             else if (combinedSection.Length < remainingDigits)
             {
