@@ -174,6 +174,7 @@ namespace solbeto.Views
 
                 _mediaPlayer.Dispose();
                 _libVLC.Dispose();
+                _mediaPlayer = null;
             }
         }
 
