@@ -189,7 +189,8 @@ namespace solbeto.Helper
         /// </summary>
         private List<Entry> Load()
         {
-            if (_entries != null)
+            // A file that could not be read is read again on the next call.
+            if (_entries != null && !_file.Unreadable)
             {
                 return _entries;
             }

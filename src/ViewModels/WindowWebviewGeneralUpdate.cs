@@ -60,12 +60,13 @@ namespace solbeto.ViewModels
             {
                 // The weight info comes apart from the product; as the product's weight_info it
                 // opens the truck dialog in edit mode with the existing weighing.
-                var product = JObject.Parse(productJSON);
                 if (!string.IsNullOrWhiteSpace(weightInfoJSON))
                 {
+                    var product = JObject.Parse(productJSON);
                     product["weight_info"] = JToken.Parse(weightInfoJSON);
+                    productJSON = product.ToString();
                 }
-                _ea.GetEvent<EditDigitalScaleModalSendEvent>().Publish(product.ToString());
+                _ea.GetEvent<EditDigitalScaleModalSendEvent>().Publish(productJSON);
             });
         }
 
